@@ -1,0 +1,7 @@
+namespace CloudExport.DBLayer
+{
+    interface IDbMigration
+    {
+        bool Apply();
+    }
+}

@@ -1,0 +1,6 @@
+namespace CloudExport.DBLayer.Repositories.Interfaces;
+
+public interface IDbInfoRepository
+{
+    Task<long?> GetDbSizeBytesAsync();
+}

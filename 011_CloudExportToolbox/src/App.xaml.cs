@@ -1,0 +1,6 @@
+namespace CloudExport.Toolbox
+{
+    public partial class App : System.Windows.Application
+    {
+    }
+}

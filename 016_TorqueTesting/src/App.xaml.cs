@@ -1,0 +1,11 @@
+using System.Windows;
+
+namespace TorqueTesting
+{
+    /// <summary>
+    /// Interaction logic for App.xaml
+    /// </summary>
+    public partial class App : System.Windows.Application
+    {
+    }
+}

@@ -1,0 +1,7 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace namedpipe;
+public abstract class NamedPipeRequest
+{
+}
