@@ -84,7 +84,9 @@ namespace dmsCloudService.DbLayer.Repositories
 
         private const string GenerateDropTableScriptsSql = @"
             select 'DROP TABLE ' + QUOTENAME(name) + ';' from sys.tables
-            where name like '%' + @JobIdentifier + '%'";
+            where name in (@JobIdentifier + '_UnitList', @JobIdentifier + '_Events', @JobIdentifier + '_JobProperties')
+            or left(name, len(@JobIdentifier) + 10) = @JobIdentifier + '_Channels_'
+            or left(name, len(@JobIdentifier) + 6) = @JobIdentifier + '_Data_'";
 
         public ImportRepository(string connectionString) : base(connectionString)
         {

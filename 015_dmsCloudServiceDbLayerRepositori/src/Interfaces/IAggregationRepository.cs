@@ -1,0 +1,12 @@
+using System;
+using System.Threading.Tasks;
+
+namespace dmsCloudService.DbLayer.Repositories.Interfaces
+{
+    public interface IAggregationRepository
+    {
+        Task<int> GetRecordCountByUnit(string jobIdentifier, string unitConnection);
+
+        Task<DateTime?> GetLatestTimestampByChannel(string jobIdentifier, string unitConnection);
+    }
+}
