@@ -283,10 +283,12 @@ namespace dmsl
             /// <summary>
             /// Validation Flag
             /// </summary>
+            [JsonIgnore]
             public bool IsValid { get; set; }
             /// <summary>
             /// Validation Status
             /// </summary>
+            [JsonIgnore]
             public Statuses Status { get; set; }
         }
 

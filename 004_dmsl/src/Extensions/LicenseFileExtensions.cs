@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using LicenseLibrary;
+using static dmsl.LicenseLibrary;
 
 namespace dmsl.Extensions;
 

@@ -1,5 +1,5 @@
 using System.Text.Json.Serialization;
-using LicenseLibrary;
+using static dmsl.LicenseLibrary;
 using NLog;
 
 namespace dmsl.Models
@@ -130,6 +130,11 @@ namespace dmsl.Models
         /// Dictionary containing License and Online modules names.
         /// </summary>
         internal Dictionary<string, ModuleType> LicenseAndCloudModules { get; set; } = new Dictionary<string, ModuleType>();
+
+        /// <summary>
+        /// Names of the valid license and cloud modules
+        /// </summary>
+        public IEnumerable<string> Packages => LicenseAndCloudModules.Where(module => module.Value.IsValid).Select(module => module.Key);
         #endregion
 
         #region Getters/setters

@@ -1,4 +1,4 @@
-using LicenseLibrary;
+using static dmsl.LicenseLibrary;
 
 
 namespace dmsl.Models
