@@ -381,7 +381,7 @@ namespace TorqueTesting
             {
                 np.Send(Constants.NP_SET_VALUE + channel.unitConnection + $";;;" + channel.channelName + ";;;" + newValue.ToString().Replace(",", "."), d.Id.ToString(), 300);
             }
-            Task.Delay(100);
+            Task.Delay(100).Wait();
         }
     }
 }

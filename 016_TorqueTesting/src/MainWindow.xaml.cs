@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 
 using dct;
 using dmslib;
-using dmslib.EventLogger;
+using static dmslib.EventLogger;
 using TorqueTesting.models;
 using TorqueTesting.usercontrols;
 using WindowResizeBar;
@@ -103,7 +103,7 @@ namespace TorqueTesting
 
             // access license file
             var filepath = Path.Combine(mainData.mainDirectoryPath, mainData.configFolder, mainData.licenseFilename);
-            var licOk = Checker.Access(mainData, filepath, Checker.Options.CheckLicense | Checker.Options.Modules, ref licStatus);
+            var licOk = Checker.Access(mainData, filepath, Checker.Options.CheckLicense | Checker.Options.Modules, out licStatus);
             if (!licOk)
             {
                 gdDemo.Visibility = Visibility.Visible;
@@ -182,10 +182,10 @@ namespace TorqueTesting
                 return; 
             }
 
-            Task.Run(() => 
+            Task.Run(async () => 
             {
                 DmsDB.SetToolFactor(Data.Tool.KFactor);
-                Task.Delay(100);
+                await Task.Delay(100);
                 DmsDB.SetTorqueSetpoint(Data.CurrentTorqueSetpoint);
                 DmsDB.SetTorqueOvertight(Data.CurrentTorqueOvertight); 
             }); 
@@ -419,7 +419,7 @@ namespace TorqueTesting
                 TestingData data = null;
                 if (DmsDB.JobRunning) data = Data;
 
-                var windowReport = new ReportsWindow(mainData, TorqueTestingDB.Settings, dictionary, Data);
+                var windowReport = new ReportsWindow(mainData, TorqueTestingDB.Settings, dictionary, data);
                 windowReport.Owner = this;
                 windowReport.ShowDialog();
             }

@@ -10,6 +10,7 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
 using TorqueTesting.models;
+using dmslib;
 
 namespace TorqueTesting
 {
