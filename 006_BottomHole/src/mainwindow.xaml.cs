@@ -604,7 +604,7 @@ namespace BottomHole
                     {
                         if (createNewChannels && ldData.channelList.Count >= 2)
                         {
-                            if (ldData.channelList[0].unitConnection != "-" && ldData.channelList[0].unitConnection != "-")
+                            if (ldData.channelList[0].unitConnection != "-" && ldData.channelList[1].unitConnection != "-")
                             {
                                 if (!MyMessageBox.ShowWindow(this, dictionary.Translate("AreYouSureYouWantCloseProgram?"), dictionary.Translate("WindowTitleWellboreView")))
                                     e.Cancel = true;

@@ -676,7 +676,7 @@ namespace Wireline
         {
             if (data.Count < 1) return 0;
             DateTime now = data.Last().dateTime;
-            DateTime then = now.AddSeconds(ldData.wirelineSettings.DiffModeTimeBaseSec * -1d / 60);
+            DateTime then = now.AddSeconds(ldData.wirelineSettings.DiffModeTimeBaseSec * -1d);
 
             int num = data.Count - 1;
             for (int i = data.Count - 1; i >= 0; i--)

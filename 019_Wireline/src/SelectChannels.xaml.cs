@@ -261,6 +261,8 @@ namespace Wireline
             if (CheckChannelFields())
             {
                 List<ChannelViewType> channelList = new List<ChannelViewType>();
+                // without a pressure field there is no pressure channel
+                ldData.wirelineSettings.Pressure1NotAvailable = ldData.wirelineSettings.Pressure2NotAvailable = true;
                 for (int i = 0; i < icChannels.Items.Count; i++)
                 {
                     ucChannelField channelField = icChannels.Items[i] as ucChannelField;

@@ -343,7 +343,7 @@ namespace PumpingSchedule
 
 			#region Load unit conversion factors (read all existing units and update dictionary)
 
-			string connectionStringUnitConversion = dmslib.DB.GetConnectionString(databases[currentDbIndex].ip, mainData);
+			string connectionStringUnitConversion = dmslib.DB.GetConnectionString(databases[Math.Max(currentDbIndex, 0)].ip, mainData);
 			unitConverter = new dmslib.UnitConverter(connectionStringUnitConversion, mainData.SQLDatabaseName, "UnitConverter");
 			unitConverter.ReadDefaultUnitsAndUpdate(mainData);
 

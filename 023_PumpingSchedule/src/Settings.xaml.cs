@@ -169,7 +169,7 @@ namespace PumpingSchedule
         }
       } 
       // One refresh after all rows are written, rather than one per channel.
-      MainWindow.instance.RefreshPumpingSchedule(refresh: true);
+      MainWindow.instance.RefreshPumpingSchedule(forceReload: true);
     }
 
     // [Default] Unit
@@ -214,7 +214,7 @@ namespace PumpingSchedule
           allSettings.pumpingScheduleSettings.ChannelListSettings[idx].IsCustom =ucChannelField.IsSelected;
         }
       }
-      MainWindow.instance.RefreshPumpingSchedule(refresh: true);
+      MainWindow.instance.RefreshPumpingSchedule(forceReload: true);
     }
 
     // [OK]

@@ -149,7 +149,7 @@ namespace DBR
 									List<dmslib.ChannelType> channelList = db.ReadChannelList(idJob, unit.connection, dictionary);
 									// For example, 3 channels and endID 2000 give 3 * 2000 * 4 /
 									// 1000 = 24 added to the total.
-									totalBytes += (channelList.Count * tableInfo.endID * 4) / 1000;
+									totalBytes += (channelList.Count * tableInfo.endID * 4) / 1000.0;
 								}
 							}
 							catch (Exception exp)
