@@ -108,7 +108,7 @@ namespace dmslib
         /// <summary>Channel name translated into the program's language</summary>
         public string channelTranslations = "";
         public string Parameters = "";
-        public double A0 = 0, B0 = 1, A1 = 0, B1 = 1;
+        public double A0 = 1, B0 = 0, A1 = 1, B1 = 0;
         public int AxisId;
         public bool isSelected;
         public int orderIndex;
@@ -148,11 +148,11 @@ namespace dmslib
         public string channelUnitName { get; set; } = "";
         public string channelNameUser { get; set; } = "";
         public string channelUnitNameUser { get; set; } = "";
-        /// <summary>Display = (value * B0 + A0) ... scaling of the value and of the modified value</summary>
-        public double A0 { get; set; } = 0;
-        public double B0 { get; set; } = 1;
-        public double A1 { get; set; } = 0;
-        public double B1 { get; set; } = 1;
+        /// <summary>Factor (A) and offset (B) of the stored unit (0) and of the shown unit (1), see UnitConverter.CalculateValue</summary>
+        public double A0 { get; set; } = 1;
+        public double B0 { get; set; } = 0;
+        public double A1 { get; set; } = 1;
+        public double B1 { get; set; } = 0;
         public int yAxisId { get; set; }
         public int orderIndex { get; set; }
         public string Parameters { get; set; } = "";
