@@ -388,6 +388,7 @@ namespace dmsCloudService.Services
                         }
 
                         int blockNumber = 1;
+                        int sentRows = 0;
                         while (!token.IsCancellationRequested && !this.exportMonitor.IsExportBlockFinished(job.Identifier, unit.Connection, lastProcessed))
                         {
                             this.CheckAndPause(job.Identifier, unit.Connection, lastProcessed);
@@ -412,7 +413,7 @@ namespace dmsCloudService.Services
                                 }
                             }
 
-                            var data = channelData.Skip((blockNumber - 1) * blockSize).Take(blockSize);
+                            var data = channelData.Skip(sentRows).Take(blockSize);
                             if (!data.Any())
                             {
                                 break;
@@ -469,6 +470,7 @@ namespace dmsCloudService.Services
                                 this.exportMonitor.SetLastProcessedForUnitByIdentifier(job.Identifier, unit.Connection, lastExported);
                                 lastProcessedId = data.Max(c => (int)((IDictionary<string, object>)c)["ID"]);
                                 blockNumber++;
+                                sentRows += data.Count();
                                 unprocessibleCounter = 0;
                             }
                             catch (Exception exception)
@@ -715,7 +717,7 @@ namespace dmsCloudService.Services
             var cloudJobEventsByTypeResponse = await this.dmsCloudApiClient
                                                          .GetEventsByJobIdAndType(jobId, eventType, this.exportMonitor.AccessToken, this.exportMonitor.Headers);
 
-            var lastModificationDateTime = (cloudJobEventsByTypeResponse?.Events != null) ? DateTimeProvider.ToDateTimeOffset(cloudJobEventsByTypeResponse.Events.Max(c => c.ModificationDateTimeUtc)).DateTime
+            var lastModificationDateTime = (cloudJobEventsByTypeResponse?.Events != null && cloudJobEventsByTypeResponse.Events.Any()) ? DateTimeProvider.ToDateTimeOffset(cloudJobEventsByTypeResponse.Events.Max(c => c.ModificationDateTimeUtc)).DateTime
                                                                                           : new DateTime(1900, 01, 01);
 
             while (!token.IsCancellationRequested)
@@ -762,7 +764,7 @@ namespace dmsCloudService.Services
             }
             var cloudJob = await this.dmsCloudApiClient.GetJobPropertiesByJobId(jobId, this.exportMonitor.AccessToken, this.exportMonitor.Headers);
 
-            var lastModificationDateTime = (cloudJob?.JobProperties != null) ? DateTimeProvider.ToDateTimeOffset(cloudJob.JobProperties.Max(c => c.ModificationDateTimeUtc)).DateTime
+            var lastModificationDateTime = (cloudJob?.JobProperties != null && cloudJob.JobProperties.Any()) ? DateTimeProvider.ToDateTimeOffset(cloudJob.JobProperties.Max(c => c.ModificationDateTimeUtc)).DateTime
                                                                              : new DateTime(1900, 01, 01);
             var dmsJob = await this.jobRepository.GetJobByIdentifier(jobIdentifier);
             while (!token.IsCancellationRequested)

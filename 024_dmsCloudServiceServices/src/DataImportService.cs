@@ -79,7 +79,7 @@ namespace dmsCloudService.Services
                 }
 
                 if (importMonitor.ImportResponse.Jobs.Any() &&
-                    (importMonitor.ImportResponse.ImportId == null || importMonitor.ImportResponse.ImportId != Guid.Empty))
+                    (importMonitor.ImportResponse.ImportId == null || importMonitor.ImportResponse.ImportId == Guid.Empty))
                 {
                     importMonitor.ImportResponse.ImportId = Guid.NewGuid();
                 }
@@ -290,7 +290,8 @@ namespace dmsCloudService.Services
                     jobSizeMb);
             }
 
-            importMonitor.UpdateJobImportStatus(importJob.Id, Enums.ImportStatus.Completed);
+            importMonitor.UpdateJobImportStatus(importJob.Id, importJob.CancellationTokenSource.Token.IsCancellationRequested
+                ? Enums.ImportStatus.Canceled : Enums.ImportStatus.Completed);
         }
 
         private async Task ImportEvents(ImportJobResponse importJob)

@@ -1,0 +1,137 @@
+// Stand-in for the DMS cloud web API and its auth API: the in-memory data they keep (jobs, units, channels,
+// channel data, events, job properties, one-job passwords). Nothing is written to disk.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace DmsCloud
+{
+    public class CloudJob
+    {
+        public int Id { get; set; }
+        public string Identifier { get; set; }
+        public string StandardIdentifier { get; set; }
+        public string Name { get; set; }
+        public DateTime? StartTime { get; set; }
+        public DateTime? StopTime { get; set; }
+        public string TimeZone { get; set; }
+        public int JobType { get; set; }
+        public string LicenseId { get; set; }
+        public Guid CompanyId { get; set; }
+        public List<CloudUnit> Units { get; set; } = new List<CloudUnit>();
+        public List<CloudEvent> Events { get; set; } = new List<CloudEvent>();
+        public List<CloudJobProperty> JobProperties { get; set; } = new List<CloudJobProperty>();
+
+        public CloudJob Short() => new CloudJob
+        {
+            Id = Id, Identifier = Identifier, StandardIdentifier = StandardIdentifier, Name = Name, StartTime = StartTime,
+            StopTime = StopTime, TimeZone = TimeZone, JobType = JobType, LicenseId = LicenseId, CompanyId = CompanyId,
+            Units = null, Events = null, JobProperties = null
+        };
+    }
+
+    public class CloudUnit
+    {
+        public int Id { get; set; }
+        public int DmsId { get; set; }
+        public string Connection { get; set; }
+        public string Name { get; set; }
+        public string NameUser { get; set; }
+        public string UId { get; set; }
+        public List<CloudChannel> Channels { get; set; } = new List<CloudChannel>();
+    }
+
+    public class CloudChannel
+    {
+        public int Id { get; set; }
+        public int DmsId { get; set; }
+        public string Name { get; set; }
+        public string Unit { get; set; }
+        public string NameUser { get; set; }
+        public bool RequiresSpecialPrivileges { get; set; }
+        public string LastProcessed { get; set; }
+    }
+
+    public class CloudEvent
+    {
+        public int DmsId { get; set; }
+        public long Timestamp { get; set; }
+        public string Text { get; set; }
+        public string Parameters { get; set; }
+        public int Type { get; set; }
+        public string EventState { get; set; }
+        public string MessageCode { get; set; }
+        public string SenderMessageId { get; set; }
+        public string SenderName { get; set; }
+        public string SenderUId { get; set; }
+        public long SenderDateTimeUtc { get; set; }
+        public long ModificationDateTimeUtc { get; set; }
+        public bool IsDeleted { get; set; }
+        public bool RequiresSpecialPrivileges { get; set; }
+    }
+
+    public class CloudJobProperty
+    {
+        public int DmsId { get; set; }
+        public string Name { get; set; }
+        public string Value { get; set; }
+        public string Key { get; set; }
+        public bool Internal { get; set; }
+        public bool IsDeleted { get; set; }
+        public long ModificationDateTimeUtc { get; set; }
+        public bool RequiresSpecialPrivileges { get; set; }
+    }
+
+    /// <summary>
+    /// One value of a channel at a time (unix milliseconds)
+    /// </summary>
+    public record DataPoint(long Timestamp, double Value);
+
+    public class CloudStore
+    {
+        private int nextId;
+
+        public object Lock { get; } = new object();
+
+        public List<CloudJob> Jobs { get; } = new List<CloudJob>();
+
+        /// <summary>
+        /// Channel data by channel id
+        /// </summary>
+        public Dictionary<int, List<DataPoint>> Data { get; } = new Dictionary<int, List<DataPoint>>();
+
+        /// <summary>
+        /// Number of data rows of each post, in the order they came
+        /// </summary>
+        public List<int> DataPosts { get; } = new List<int>();
+
+        public Dictionary<int, string> OneJobPasswords { get; } = new Dictionary<int, string>();
+
+        public int NewId() => ++nextId;
+
+        public CloudUnit FindUnit(int unitId) => Jobs.SelectMany(j => j.Units).FirstOrDefault(u => u.Id == unitId);
+
+        public CloudChannel FindChannel(int channelId) =>
+            Jobs.SelectMany(j => j.Units).SelectMany(u => u.Channels).FirstOrDefault(c => c.Id == channelId);
+
+        public void AddChannel(CloudUnit unit, CloudChannel channel)
+        {
+            channel.Id = NewId();
+            channel.LastProcessed = null;
+            unit.Channels.Add(channel);
+            Data[channel.Id] = new List<DataPoint>();
+        }
+
+        public void AddUnit(CloudJob job, CloudUnit unit)
+        {
+            unit.Id = NewId();
+            var channels = unit.Channels ?? new List<CloudChannel>();
+            unit.Channels = new List<CloudChannel>();
+            job.Units.Add(unit);
+            foreach (var channel in channels)
+            {
+                AddChannel(unit, channel);
+            }
+        }
+    }
+}

@@ -1,0 +1,290 @@
+// Stand-in for the DMS cloud web API and its auth API (no registry serves them): a small ASP.NET minimal-API
+// program on 127.0.0.1 that keeps its data in memory (CloudStore). It serves the routes that the dmsCloudService
+// API clients call. Sign-in is not rebuilt: any client gets a token.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Text.Json;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace DmsCloud
+{
+    public class Program
+    {
+        public static void Main(string[] args)
+        {
+            Build(args).Run();
+        }
+
+        public static WebApplication Build(string[] args)
+        {
+            var builder = WebApplication.CreateBuilder(args);
+            builder.Services.AddSingleton<CloudStore>();
+            var app = builder.Build();
+            MapDmsCloudRoutes(app, app.Services.GetRequiredService<CloudStore>());
+            MapAuthRoutes(app, app.Services.GetRequiredService<CloudStore>());
+            return app;
+        }
+
+        private static void MapDmsCloudRoutes(WebApplication app, CloudStore store)
+        {
+            CloudJob ByIdentifier(string identifier) => store.Jobs.FirstOrDefault(j => j.Identifier == identifier);
+            CloudJob ById(int id) => store.Jobs.FirstOrDefault(j => j.Id == id);
+
+            app.MapGet("/api/jobs/identifier/{identifier}/short", (string identifier) =>
+            {
+                lock (store.Lock) { return ByIdentifier(identifier) is { } job ? Results.Ok(job.Short()) : Results.NotFound(); }
+            });
+            app.MapGet("/api/jobs/identifier/{identifier}", (string identifier) =>
+            {
+                lock (store.Lock) { return ByIdentifier(identifier) is { } job ? Results.Ok(job) : Results.NotFound(); }
+            });
+            app.MapGet("/api/jobs/{id:int}", (int id) =>
+            {
+                lock (store.Lock) { return ById(id) is { } job ? Results.Ok(job) : Results.NotFound(); }
+            });
+            app.MapPut("/api/jobs/{id:int}", (int id, JobUpdate update) =>
+            {
+                lock (store.Lock)
+                {
+                    if (ById(id) is not { } job) return Results.NotFound();
+                    job.StartTime = update.StartTime;
+                    job.StopTime = update.StopTime;
+                    job.Name = update.Name;
+                    return Results.NoContent();
+                }
+            });
+            app.MapGet("/api/jobs/short", () =>
+            {
+                lock (store.Lock) { return Results.Ok(store.Jobs.Select(j => j.Short()).ToList()); }
+            });
+            app.MapGet("/api/jobs/short/paged", (int skip, int take, int[] jobTypes) =>
+            {
+                lock (store.Lock)
+                {
+                    return Results.Ok(store.Jobs.Where(j => jobTypes == null || jobTypes.Length == 0 || jobTypes.Contains(j.JobType))
+                        .OrderByDescending(j => j.StartTime).Skip(skip).Take(take).Select(j => j.Short()).ToList());
+                }
+            });
+            app.MapPost("/api/jobs", (CloudJob job) =>
+            {
+                lock (store.Lock)
+                {
+                    if (ByIdentifier(job.Identifier) != null) return Results.Conflict();
+                    var units = job.Units ?? new List<CloudUnit>();
+                    job.Id = store.NewId();
+                    job.Units = new List<CloudUnit>();
+                    job.Events = new List<CloudEvent>();
+                    job.JobProperties = new List<CloudJobProperty>();
+                    store.Jobs.Add(job);
+                    foreach (var unit in units) store.AddUnit(job, unit);
+                    return Results.Ok(job);
+                }
+            });
+            app.MapPost("/api/jobs/{jobId:int}/units", (int jobId, CloudUnit unit) =>
+            {
+                lock (store.Lock)
+                {
+                    if (ById(jobId) is not { } job) return Results.NotFound();
+                    store.AddUnit(job, unit);
+                    return Results.Ok(unit);
+                }
+            });
+            app.MapPost("/api/units/{unitId:int}/channels", (int unitId, List<CloudChannel> channels) =>
+            {
+                lock (store.Lock)
+                {
+                    if (store.FindUnit(unitId) is not { } unit) return Results.NotFound();
+                    foreach (var channel in channels) store.AddChannel(unit, channel);
+                    return Results.Ok(channels);
+                }
+            });
+            app.MapGet("/api/units/{unitId:int}/channels/{channelId:int}", (int unitId, int channelId) =>
+            {
+                lock (store.Lock)
+                {
+                    var channel = store.FindUnit(unitId)?.Channels.FirstOrDefault(c => c.Id == channelId);
+                    return channel != null ? Results.Ok(channel) : Results.NotFound();
+                }
+            });
+            app.MapPut("/api/channels/{channelId:int}", (int channelId, CloudChannel update) =>
+            {
+                lock (store.Lock)
+                {
+                    if (store.FindChannel(channelId) is not { } channel) return Results.NotFound();
+                    channel.Name = update.Name;
+                    channel.Unit = update.Unit;
+                    channel.NameUser = update.NameUser;
+                    channel.RequiresSpecialPrivileges = update.RequiresSpecialPrivileges;
+                    return Results.NoContent();
+                }
+            });
+            app.MapPost("/api/channels/data/drop", (List<int> channelIds) =>
+            {
+                lock (store.Lock)
+                {
+                    foreach (var channelId in channelIds)
+                    {
+                        if (store.FindChannel(channelId) is not { } channel) continue;
+                        store.Data[channelId].Clear();
+                        channel.LastProcessed = null;
+                    }
+                    return Results.NoContent();
+                }
+            });
+            app.MapPost("/api/channels/data", (DataPost post) =>
+            {
+                lock (store.Lock)
+                {
+                    var channels = post.Channels.Select(c => store.FindChannel(c.Id)).ToList();
+                    if (channels.Any(c => c == null) || post.Rows.Count == 0)
+                    {
+                        return Results.BadRequest(new { IsSuccessful = false, Message = "Unknown channel or no rows" });
+                    }
+                    var last = DateTime.MinValue;
+                    foreach (var row in post.Rows)
+                    {
+                        var time = row["DateTime"].GetDateTime();
+                        var timestamp = new DateTimeOffset(DateTime.SpecifyKind(time, DateTimeKind.Utc)).ToUnixTimeMilliseconds();
+                        foreach (var channel in channels)
+                        {
+                            if (row.TryGetValue(channel.Name, out var value) && value.ValueKind == JsonValueKind.Number)
+                            {
+                                store.Data[channel.Id].Add(new DataPoint(timestamp, value.GetDouble()));
+                            }
+                        }
+                        last = time > last ? time : last;
+                    }
+                    var lastProcessed = last.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture);
+                    channels.ForEach(c => c.LastProcessed = lastProcessed);
+                    store.DataPosts.Add(post.Rows.Count);
+                    return Results.Ok(new { IsSuccessful = true, Item = lastProcessed });
+                }
+            });
+            app.MapPost("/api/jobs/identifier/{identifier}/refresh", (string identifier) =>
+            {
+                lock (store.Lock) { return ByIdentifier(identifier) != null ? Results.NoContent() : Results.NotFound(); }
+            });
+            app.MapGet("/api/jobs/{jobId:int}/data", (int jobId, Guid importId, long lastProcessed) =>
+            {
+                lock (store.Lock)
+                {
+                    if (ById(jobId) is not { } job) return Results.NotFound();
+                    var points = job.Units.SelectMany(u => u.Channels.SelectMany(c => store.Data[c.Id]
+                        .Where(p => p.Timestamp > lastProcessed)
+                        .Select(p => new { UnitCode = u.Connection, c.Name, p.Timestamp, p.Value }))).ToList();
+                    // whole timestamps only, so that the next call can go on after the last one sent
+                    var timestamps = points.Select(p => p.Timestamp).Distinct().OrderBy(t => t).Take(1000).ToHashSet();
+                    var channels = points.Where(p => timestamps.Contains(p.Timestamp)).OrderBy(p => p.Timestamp).ToList();
+                    return Results.Ok(new
+                    {
+                        DelaySeconds = (int?)null,
+                        LastProcessedTimestampUtc = timestamps.Count > 0 ? timestamps.Max() : lastProcessed,
+                        Channels = channels
+                    });
+                }
+            });
+            app.MapGet("/api/jobs/{jobId:int}/events", (int jobId, int? type, long? lastModification, int? skip, int? take) =>
+            {
+                lock (store.Lock)
+                {
+                    if (ById(jobId) is not { } job) return Results.NotFound();
+                    var events = job.Events.Where(e => (type == null || e.Type == type) && e.ModificationDateTimeUtc > (lastModification ?? -1))
+                        .OrderBy(e => e.ModificationDateTimeUtc).Skip(skip ?? 0).Take(take ?? int.MaxValue).ToList();
+                    return Results.Ok(new
+                    {
+                        Events = events,
+                        LastModification = events.Count > 0 ? events.Max(e => e.ModificationDateTimeUtc) : lastModification ?? 0
+                    });
+                }
+            });
+            app.MapPost("/api/jobs/{jobId:int}/events", (int jobId, EventsPost post) =>
+            {
+                lock (store.Lock)
+                {
+                    if (ById(jobId) is not { } job) return Results.NotFound();
+                    foreach (var e in post.Events)
+                    {
+                        e.RequiresSpecialPrivileges = post.RequiresSpecialPrivileges;
+                        job.Events.RemoveAll(c => c.DmsId == e.DmsId && c.Type == e.Type);
+                        job.Events.Add(e);
+                    }
+                    return Results.NoContent();
+                }
+            });
+            app.MapGet("/api/jobs/{jobId:int}/properties", (int jobId, long? lastModification, int? skip, int? take) =>
+            {
+                lock (store.Lock)
+                {
+                    if (ById(jobId) is not { } job) return Results.NotFound();
+                    var properties = job.JobProperties.Where(p => p.ModificationDateTimeUtc > (lastModification ?? -1))
+                        .OrderBy(p => p.ModificationDateTimeUtc).Skip(skip ?? 0).Take(take ?? int.MaxValue).ToList();
+                    return Results.Ok(new
+                    {
+                        JobProperties = properties,
+                        LastModification = properties.Count > 0 ? properties.Max(p => p.ModificationDateTimeUtc) : lastModification ?? 0
+                    });
+                }
+            });
+            app.MapPost("/api/jobs/{jobId:int}/properties", (int jobId, JobPropertiesPost post) =>
+            {
+                lock (store.Lock)
+                {
+                    if (ById(jobId) is not { } job) return Results.NotFound();
+                    foreach (var p in post.JobProperties)
+                    {
+                        p.RequiresSpecialPrivileges = post.RequiresSpecialPrivileges;
+                        job.JobProperties.RemoveAll(c => c.DmsId == p.DmsId);
+                        job.JobProperties.Add(p);
+                    }
+                    return Results.NoContent();
+                }
+            });
+            app.MapGet("/api/database/info", () =>
+            {
+                lock (store.Lock) { return Results.Ok(new { JobsCount = store.Jobs.Count }); }
+            });
+        }
+
+        private static void MapAuthRoutes(WebApplication app, CloudStore store)
+        {
+            app.MapPost("/auth/connect/token", () => Results.Ok(new Dictionary<string, object>
+            {
+                ["access_token"] = Guid.NewGuid().ToString("N"),
+                ["token_type"] = "Bearer",
+                ["expires_in"] = 3600
+            }));
+            app.MapPost("/auth/api/onejobpasswords", (OneJobPasswordRequest request) =>
+            {
+                lock (store.Lock)
+                {
+                    var password = Guid.NewGuid().ToString("N").Substring(0, 12);
+                    store.OneJobPasswords[request.JobId] = password;
+                    return Results.Ok(new { IsSuccessful = true, Item = new { Password = password } });
+                }
+            });
+            app.MapGet("/auth/api/onejobpasswords/{jobId:int}", (int jobId) =>
+            {
+                lock (store.Lock)
+                {
+                    return store.OneJobPasswords.TryGetValue(jobId, out var password) ? Results.Ok(new { Password = password }) : Results.NotFound();
+                }
+            });
+        }
+    }
+
+    public record JobUpdate(DateTime? StartTime, DateTime? StopTime, string Name, bool Notify);
+
+    public record DataChannel(int Id, string Name, string LastProcessed);
+
+    public record DataPost(string JobIdentifier, List<DataChannel> Channels, List<Dictionary<string, JsonElement>> Rows);
+
+    public record EventsPost(string JobIdentifier, bool RequiresSpecialPrivileges, List<CloudEvent> Events);
+
+    public record JobPropertiesPost(string JobIdentifier, bool RequiresSpecialPrivileges, List<CloudJobProperty> JobProperties);
+
+    public record OneJobPasswordRequest(int JobId, Guid CompanyId);
+}
