@@ -134,7 +134,7 @@ namespace Outlook
                 fullName = contactToRemove
             };
 
-            if (CheckIfContactExists(mainData, contact))
+            if (!CheckIfContactExists(mainData, contact))
                 return false;
 
             try

@@ -111,7 +111,7 @@ namespace Outlook
         {
             Microsoft.Office.Interop.Outlook.Application oApp = new Microsoft.Office.Interop.Outlook.Application();
             Microsoft.Office.Interop.Outlook.NameSpace nS = oApp.GetNamespace("MAPI");
-            Microsoft.Office.Interop.Outlook.MAPIFolder drafts = nS.GetDefaultFolder(Microsoft.Office.Interop.Outlook.OlDefaultFolders.olFolderSentMail);
+            Microsoft.Office.Interop.Outlook.MAPIFolder drafts = nS.GetDefaultFolder(Microsoft.Office.Interop.Outlook.OlDefaultFolders.olFolderDrafts);
             Microsoft.Office.Interop.Outlook.MailItem msg =
                 drafts.Items.Add(Microsoft.Office.Interop.Outlook.OlItemType.olMailItem) as Microsoft.Office.Interop.Outlook.MailItem;
 
@@ -152,7 +152,15 @@ namespace Outlook
                 }
             }
             string htmlBody = msg.HTMLBody;
-            msg.HTMLBody = body;
+            // A new mail's body holds the default signature: the text goes in front of it.
+            if (useSignature && !String.IsNullOrEmpty(htmlBody))
+            {
+                int bodyTag = htmlBody.IndexOf("<body", StringComparison.OrdinalIgnoreCase);
+                int insertAt = bodyTag < 0 ? 0 : htmlBody.IndexOf('>', bodyTag) + 1;
+                msg.HTMLBody = htmlBody.Insert(insertAt, body);
+            }
+            else
+                msg.HTMLBody = body;
             // The single "|" evaluates both sides, and either side being true shows the message: a
             // message with no usable recipients is always shown for the user to complete rather
             // than sent.

@@ -4,7 +4,7 @@
  * "@". ShowWindow blocks in ShowDialog, then reads the list's selection, and returns true only if
  * the dialog was left through OK.
  */
-using Contacts;
+using static Outlook.Contacts;
 using dct;
 using dmslib;
 using System;

@@ -7,7 +7,7 @@
  * re-run that check through RefreshButtons. Sending runs a background task that drives a progress
  * bar and calls back to the UI thread for the actual send, then closes the window.
  */
-using Contacts;
+using static Outlook.Contacts;
 using dct;
 using dmslib;
 using System;
@@ -411,10 +411,17 @@ namespace Outlook
                     this.Dispatcher.Invoke(new Action(() =>
                     {
                         // Executed on the UI thread because it reads the controls and may show
-                        // message boxes.
-                        if (PrepareAndSendEmail(false))
+                        // message boxes. An error ends the send, and the window still closes.
+                        try
                         {
-                            done = true;
+                            if (PrepareAndSendEmail(false))
+                            {
+                                done = true;
+                            }
+                        }
+                        catch (Exception ex)
+                        {
+                            MessageBox.Show(ex.Message);
                         }
 
                     }));
