@@ -1,3 +1,4 @@
+using CloudExport.DBLayer.Repositories;
 using Dapper;
 using Microsoft.Data.Sqlite;
 using MySqlConnector;

@@ -20,7 +20,7 @@ public class SqliteMigration : IDbMigration
 		try
 		{
 			var upgrader = DbUp.DeployChanges.To
-				.SQLiteDatabase(_connectionString)
+				.SqliteDatabase(_connectionString)
 				.WithScriptsFromFileSystem(_scriptsFolder)
 				.LogTo(new UpgradeLog())
 				.Build();
