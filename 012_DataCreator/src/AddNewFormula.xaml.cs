@@ -755,7 +755,7 @@ namespace DataCreator
 			string confId = dmslib.Constants.GENERATED_TABLE_ID;
 			string dataTable = dmslib.DB.GetDataTableName(vehicleId, confId);
 			bool exists = false;
-			if (!db.CheckIfTableExists(dataTable, out exists)) return false;
+			if (!db.CheckIfTableExists(dataTable, ref exists)) return false;
 			if (exists)
 			{
 				List<string> channelNames = db.ReadColumnNames(dataTable);

@@ -231,14 +231,14 @@ namespace WellboreView3D
             if (mode == MainWindow.Modes.BHC)
             {
                 DB db = new DB(DB.GetConnectionString(dbList[selectedDbIndex].ip, mainData), mainData);
-                db.CheckIfTableExists(DB.GetDataTableName(dbList[selectedDbIndex].jobList[selectedJobIndex].identifier, "BHC"), out tableExists);
+                db.CheckIfTableExists(DB.GetDataTableName(dbList[selectedDbIndex].jobList[selectedJobIndex].identifier, "BHC"), ref tableExists);
                 if (tableExists)
                     MessageBox.Show(dictionary.Translate("CalculationsForTheJobAlreadyExist!"), dictionary.Translate("Warning"));
             }
             else if (mode == MainWindow.Modes.BHP)
             {
                 DB db = new DB(DB.GetConnectionString(dbList[selectedDbIndex].ip, mainData), mainData);
-                db.CheckIfTableExists(DB.GetDataTableName(dbList[selectedDbIndex].jobList[selectedJobIndex].identifier, "BHP"), out tableExists);
+                db.CheckIfTableExists(DB.GetDataTableName(dbList[selectedDbIndex].jobList[selectedJobIndex].identifier, "BHP"), ref tableExists);
                 if (tableExists)
                     MessageBox.Show(dictionary.Translate("CalculationsForTheJobAlreadyExist!"), dictionary.Translate("Warning"));
             }
