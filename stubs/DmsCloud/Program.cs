@@ -4,10 +4,12 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace DmsCloud
@@ -135,8 +137,18 @@ namespace DmsCloud
                     return Results.NoContent();
                 }
             });
-            app.MapPost("/api/channels/data", (DataPost post) =>
+            // a post larger than the setting DataPostMaxBytes (when set) is refused as too large (413)
+            var maxBytes = app.Configuration.GetValue<long>("DataPostMaxBytes");
+            app.MapPost("/api/channels/data", async (HttpRequest request) =>
             {
+                using var body = new MemoryStream();
+                await request.Body.CopyToAsync(body);
+                if (maxBytes > 0 && body.Length > maxBytes)
+                {
+                    return Results.StatusCode(StatusCodes.Status413PayloadTooLarge);
+                }
+                body.Position = 0;
+                var post = JsonSerializer.Deserialize<DataPost>(body, new JsonSerializerOptions(JsonSerializerDefaults.Web));
                 lock (store.Lock)
                 {
                     var channels = post.Channels.Select(c => store.FindChannel(c.Id)).ToList();

@@ -1,0 +1,44 @@
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using dmsCloudService.Services.Monitors;
+using dmsCloudService.Services.Responses;
+using Microsoft.AspNetCore.SignalR.Client;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+
+namespace dmsCloudService.Tests
+{
+    public class HostTests
+    {
+        [Fact]
+        public async Task Started_host_pushes_export_status_to_subscribed_SignalR_client()
+        {
+            var app = dmsCloudService.Services.Program.Build(new[]
+            {
+                "--urls", "http://127.0.0.1:0",
+                "--ConnectionStrings:DMS", "Server=127.0.0.1,1;Database=DMS;User Id=dms;Password=dms;Connect Timeout=1",
+                "--DmsCloud:BaseUrl", "http://127.0.0.1:1/",
+                "--DmsAuth:BaseUrl", "http://127.0.0.1:1/auth/"
+            });
+            await app.StartAsync();
+            try
+            {
+                var connection = new HubConnectionBuilder().WithUrl(app.Urls.First() + "/hubs/export").Build();
+                var received = new TaskCompletionSource<ExportResponse>();
+                connection.On<ExportResponse>("ExportStatusUpdated", r => received.TrySetResult(r));
+                await connection.StartAsync();
+                await connection.InvokeAsync("SubscribeToExportUpdates");
+
+                app.Services.GetRequiredService<ExportMonitor>().StartExport(new ExportResponse());
+
+                Assert.NotNull(await received.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+                await connection.DisposeAsync();
+            }
+            finally
+            {
+                await app.StopAsync();
+            }
+        }
+    }
+}

@@ -1,0 +1,226 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using dmsCloudService.ApiClient.Responses;
+using dmsCloudService.Common.Enums;
+using dmsCloudService.DbLayer.Entities;
+using dmsCloudService.Services.Enums;
+using dmsCloudService.Services.Requests;
+using dmsCloudService.Services.Responses;
+using dmsCloudService.Services.Settings;
+using Xunit;
+
+namespace dmsCloudService.Tests
+{
+    public class ServiceTests
+    {
+        private static readonly DateTime Start = new DateTime(2026, 1, 1, 10, 0, 0);
+
+        [Fact]
+        public async Task JobService_reports_started_paused_completed_and_settings_none()
+        {
+            await using var c = await Context.Start();
+            c.Dms.AddJob("J1", Start, null, ("COM1", "Pump 1", new[] { "a" }));
+            c.Dms.AddJob("J2", Start, null, ("COM2", "Pump 2", new[] { "a" }));
+            var j3 = c.Dms.AddJob("J3", Start, Start.AddHours(1), ("COM3", "Pump 3", new[] { "a" }));
+            c.Dms.AddJob("J4", Start, Start.AddHours(1), ("COM4", "Pump 4", new[] { "a" }));
+            c.Settings(Context.All("COM1"), Context.All("COM2"), Context.All("COM3"), Context.None("COM4"));
+            c.ExportMonitor.StartExportBlock("J1", "COM1", null);
+            c.ExportMonitor.StartExportBlock("J2", "COM2", null);
+            c.ExportMonitor.PauseExportBlock("J2", "COM2", null);
+            var cloudJob = await c.CloudClient.CreateJob(j3, c.Dms.Units["J3"], "L1", Guid.NewGuid(), "token", c.ExportMonitor.Headers);
+            await c.CloudClient.UpdateJobById(cloudJob.Id, j3.StartDateTime, j3.StopDateTime, j3.Name, "token", c.ExportMonitor.Headers, true);
+
+            var jobs = c.JobService().GetJobsWithStatuses().ToDictionary(j => j.Identifier);
+
+            Assert.Equal(new[] { "J4", "J3", "J2", "J1" }, jobs.Keys);
+            Assert.True(jobs["J1"].IsStarted && !jobs["J1"].IsPaused && !jobs["J1"].IsCompleted && jobs["J1"].IsLive);
+            Assert.True(jobs["J2"].IsPaused && !jobs["J2"].IsStarted);
+            Assert.True(jobs["J3"].IsCompleted && !jobs["J3"].IsLive && !jobs["J3"].AllSettingsNone);
+            Assert.True(jobs["J4"].AllSettingsNone && !jobs["J4"].IsCompleted);
+        }
+
+        [Fact]
+        public async Task ExportMonitor_starts_pauses_stops_and_completes_the_export()
+        {
+            var monitor = new dmsCloudService.Services.Monitors.ExportMonitor();
+            var statuses = new List<(string, ExportStatus)>();
+            var exportUpdates = 0;
+            monitor.JobStatusChanged += (s, e) => statuses.Add((e.Key, e.Value));
+            monitor.ExportStatusChanged += (s, e) => exportUpdates++;
+            monitor.ExportId = Guid.NewGuid();
+            foreach (var job in new[] { "J1", "J2" })
+            {
+                monitor.Jobs[job] = new ExportJobResponse();
+                monitor.ExportChannels.Add(new ExportChannel { JobIdentifier = job, UnitConnection = "COM1", Channel = new ChannelResponse { Name = "a" } });
+            }
+            var token1 = monitor.GenerateToken("J1");
+            monitor.GenerateToken("J2");
+
+            monitor.StartExport(new ExportResponse());
+            Assert.Equal(new[] { ("J1", ExportStatus.Started), ("J2", ExportStatus.Started) }, statuses);
+            Assert.Equal(1, exportUpdates);
+            monitor.StartExportBlock("J1", "COM1", "2026-01-01 10:00:00.000");
+            monitor.StartExportBlock("J2", "COM1", null);
+            Assert.True(monitor.IsJobStarted("J1") && monitor.IsJobStarted("J2"));
+
+            statuses.Clear();
+            monitor.PauseExport(new ExportResponse());
+            monitor.PauseExportBlock("J2", "COM1", null);
+            Assert.True(monitor.IsPaused && monitor.AllChannelsPaused() && monitor.IsJobPaused("J2") && !monitor.IsJobPaused("J1"));
+            Assert.Equal(new[] { ("J1", ExportStatus.Paused), ("J2", ExportStatus.Paused) }, statuses);
+
+            statuses.Clear();
+            monitor.StopExport("J1");
+            Assert.True(token1.IsCancellationRequested);
+            Assert.Equal(new[] { "J2" }, monitor.GetCurrentExportingJobIdentifiers());
+            Assert.Equal(new[] { ("J1", ExportStatus.Canceled) }, statuses);
+            Assert.True(monitor.IsExportStarted());
+
+            statuses.Clear();
+            monitor.CompleteExportBlock("J2", "COM1", null);
+            Assert.Equal(new[] { ("J2", ExportStatus.Completed) }, statuses);
+            Assert.True(monitor.CompletedJobs["J2"].IsCompleted);
+            Assert.False(monitor.IsExportStarted());
+            Assert.Empty(monitor.Jobs);
+            Assert.Equal(3, exportUpdates);
+        }
+
+        private static async Task<Context> ExportJob(int rows, Func<int, double> value, params string[] cloudArgs)
+        {
+            var c = await Context.Start(cloudArgs);
+            var channels = new[] { "c1", "c2", "c3", "c4" };
+            c.Dms.AddJob("J1", Start, Start.AddHours(2), ("COM1", "Pump 1", channels));
+            for (var i = 0; i < rows; i++)
+            {
+                c.Dms.AddRow("J1", "COM1", Start.AddSeconds(i + 1), channels.ToDictionary(n => n, n => value(i)));
+            }
+            c.Settings(Context.All("COM1"), Context.None("Events"), Context.None("Job Properties"));
+            var exportChannels = (await c.ChannelService().GetExportChannelsByJobIdentifiersAndUnitConnection("J1", "COM1")).ToList();
+            c.ExportMonitor.ExportId = Guid.NewGuid();
+            c.ExportMonitor.Jobs["J1"] = new ExportJobResponse();
+            c.ExportMonitor.ExportChannels.AddRange(exportChannels);
+            var completed = new TaskCompletionSource();
+            c.ExportMonitor.ExportStatusChanged += (s, e) => completed.TrySetResult();
+
+            await c.ExportService().ExportJobChannelData(exportChannels, "L1", Guid.NewGuid());
+            await completed.Task.WaitAsync(TimeSpan.FromSeconds(30));
+            return c;
+        }
+
+        private static void AssertAllRowsSentOnce(Context c, int rows)
+        {
+            var cloudJob = c.Store.Jobs.Single(j => j.Identifier == "J1");
+            var cloudChannels = cloudJob.Units.Single().Channels;
+            Assert.Equal(new[] { "c1", "c2", "c3", "c4" }, cloudChannels.Select(ch => ch.Name));
+            foreach (var channel in cloudChannels)
+            {
+                var points = c.Store.Data[channel.Id];
+                Assert.Equal(rows, points.Count);
+                Assert.Equal(rows, points.Select(p => p.Timestamp).Distinct().Count());
+                Assert.Equal(Start.AddSeconds(rows).ToString("yyyy-MM-dd HH:mm:ss.fff"), channel.LastProcessed);
+            }
+        }
+
+        [Fact]
+        public async Task DataExportService_exports_a_jobs_channel_data_in_blocks()
+        {
+            await using var c = await ExportJob(6000, i => i % 7);
+
+            Assert.Equal(new[] { 2500, 2500, 1000 }, c.Store.DataPosts);
+            AssertAllRowsSentOnce(c, 6000);
+            Assert.True(c.ExportMonitor.CompletedJobs["J1"].IsCompleted);
+            Assert.False(c.ExportMonitor.IsExportStarted());
+        }
+
+        [Fact]
+        public async Task DataExportService_halves_a_block_that_is_too_large_without_resending_rows()
+        {
+            // the second block has long values: its 2500 rows pass the cloud's size limit, 1250 do not
+            await using var c = await ExportJob(5000, i => i < 2500 ? 1 : 0.12345678901234568 + i, "--DataPostMaxBytes=250000");
+
+            Assert.Equal(new[] { 2500, 1250, 1250 }, c.Store.DataPosts);
+            AssertAllRowsSentOnce(c, 5000);
+        }
+
+        [Fact]
+        public async Task ValidateExportRequest_warns_of_units_and_items_without_settings()
+        {
+            await using var c = await Context.Start();
+            c.Dms.AddJob("J1", Start, null, ("COM1", "Pump 1", new[] { "a" }), ("COM2", "Pump 2", new[] { "a" }));
+            var request = new ExportJobDataRequest { JobIdentifiers = new[] { "J1" } };
+            c.Settings(Context.Empty("COM1"), Context.All("COM2"), Context.Empty("Events"), Context.None("WV"));
+
+            var (ok, warnings) = await c.ExportService().ValidateExportRequest(request);
+
+            Assert.False(ok);
+            Assert.Equal(new[] { "Missing settings for unit [Pump 1]", "Missing settings for [Events]" }, warnings);
+
+            var com1 = Context.Empty("COM1");
+            com1.Channels.Add(new ChannelSettings { Name = "a" });
+            c.Settings(com1, Context.All("COM2"), Context.All("Events"), Context.None("WV"));
+            (ok, warnings) = await c.ExportService().ValidateExportRequest(request);
+
+            Assert.True(ok);
+            Assert.Empty(warnings);
+        }
+
+        private static async Task<CloudJobResponse> CloudJob(Context c, string identifier, int rows)
+        {
+            var job = new Job { Identifier = identifier, Name = "Cloud " + identifier, StartDateTime = Start, StopDateTime = Start.AddHours(1), JobType = JobType.Export };
+            var cloudJob = await c.CloudClient.CreateJob(job, new[] { new Unit { Id = 1, Connection = "COM1", Name = "P", NameUser = "Pump 1" } }, "L1", Guid.NewGuid(), "token", null);
+            var unit = cloudJob.Units.Single();
+            unit.Channels = await c.CloudClient.AddChannels(unit.Id, new List<Channel> { new Channel { Id = 1, Name = "p1", Unit = "bar" }, new Channel { Id = 2, Name = "p2", Unit = "bar" } }, "token", null);
+            var data = Enumerable.Range(1, rows).Select(i => (dynamic)new Dictionary<string, object> { ["ID"] = i, ["DateTime"] = Start.AddSeconds(i), ["p1"] = i * 1.5, ["p2"] = -i });
+            var channels = unit.Channels.Select(ch => new ExportChannelRequestApi { Id = ch.Id, Name = ch.Name });
+            await c.CloudClient.PostDynamicChannelData(job, channels, data, "token", null);
+            return cloudJob;
+        }
+
+        [Fact]
+        public async Task DataImportService_imports_a_cloud_job_into_new_tables()
+        {
+            await using var c = await Context.Start();
+            var cloudJob = await CloudJob(c, "J9", 3);
+            var statuses = new List<ImportStatus>();
+            c.ImportMonitor.ImportStatusChanged += (s, e) => statuses.Add(e.Jobs[cloudJob.Id].Status);
+
+            var response = await c.ImportService().ImportJobsFromCloudAsync(new[] { new ImportJobRequest { Id = cloudJob.Id, Identifier = "J9" } });
+            var importId = response.ImportId;
+            await Context.Until(() => response.Jobs[cloudJob.Id].Status == ImportStatus.Completed);
+
+            Assert.NotEqual(Guid.Empty, importId.Value);
+            Assert.Equal(new[] { ImportStatus.Started, ImportStatus.Completed }, statuses);
+            Assert.Equal(100, response.Jobs[cloudJob.Id].ProgressPct);
+            Assert.Empty(response.Jobs[cloudJob.Id].ErrorLogs);
+            var job = c.Dms.Jobs.Single();
+            Assert.Equal(("J9", JobType.Import, "True", (DateTime?)Start.AddHours(1)), (job.Identifier, job.JobType, job.DataTablesExist, job.StopDateTime));
+            Assert.Equal(new[] { "J9_UnitList", "J9_Channels_COM1", "J9_Data_COM1(p1,p2)" }, c.Dms.CreatedTables);
+            Assert.Equal("Pump 1", c.Dms.Units["J9"].Single().NameUser);
+            Assert.Equal(new[] { "p1", "p2" }, c.Dms.Channels["J9|COM1"].Select(ch => ch.Name));
+            var rows = c.Dms.Rows["J9|COM1"];
+            Assert.Equal(new[] { 1.5, 3, 4.5 }, rows.Select(r => (double)r["p1"]));
+            Assert.Equal(new[] { -1.0, -2, -3 }, rows.Select(r => (double)r["p2"]));
+
+            // a second import keeps the running import's id
+            var second = await CloudJob(c, "J10", 1);
+            response = await c.ImportService().ImportJobsFromCloudAsync(new[] { new ImportJobRequest { Id = second.Id, Identifier = "J10" } });
+            Assert.Equal(importId, response.ImportId);
+        }
+
+        [Fact]
+        public async Task DataImportService_reports_a_cancelled_import_as_canceled()
+        {
+            await using var c = await Context.Start();
+            var cloudJob = await CloudJob(c, "J9", 3);
+
+            var response = await c.ImportService().ImportJobsFromCloudAsync(new[] { new ImportJobRequest { Id = cloudJob.Id, Identifier = "J9" } });
+            response.Jobs[cloudJob.Id].CancellationTokenSource.Cancel();
+            await Context.Until(() => response.Jobs[cloudJob.Id].Status == ImportStatus.Canceled);
+
+            Assert.NotEqual(100, response.Jobs[cloudJob.Id].ProgressPct);
+            Assert.Null(c.Dms.Jobs.Single().StopDateTime);
+        }
+    }
+}
