@@ -109,7 +109,7 @@ namespace DataCreator
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
-            if (string.IsNullOrEmpty(primaryServer)) Close();
+            if (string.IsNullOrEmpty(primaryServer)) { Close(); return; }
 
             if (!string.IsNullOrEmpty(dmsConfigFilepath))
             {
@@ -122,7 +122,7 @@ namespace DataCreator
 
                 licensePath = Path.Combine(mainData.mainDirectoryPath, mainData.configFolder, mainData.licenseFilename);
             }
-            else Close();
+            else { Close(); return; }
 
             string dcSaveFilepath = Path.Combine(mainData.mainDirectoryPath, mainData.configFolder, "dc.cfg");
             if (File.Exists(dcSaveFilepath))

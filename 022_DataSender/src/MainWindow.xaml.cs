@@ -170,6 +170,7 @@ namespace DataSender
             else
             {
                 this.Close();
+                return;
             }
             settingsFilepath = Path.Combine(mainData.mainDirectoryPath, mainData.LSTempFolder, "dsr.cfg");
 
@@ -336,8 +337,7 @@ namespace DataSender
 
             EnableDisableButtons();
             RefreshChannelList();
-            if (dsData.channelList == null) Close();
-            if (dsData.channelList.Count == 0) Close();
+            if (dsData.channelList == null || dsData.channelList.Count == 0) { Close(); return; }
 
             if (dataRepeater)
                 dsData.dataSenderSettings.SendOnlyNewData = false;
@@ -438,6 +438,7 @@ namespace DataSender
                 {
                     MessageBox.Show(dictionary.Translate("CannotFindLoadedChannelsInChosenJob!") ?? "", dictionary.Translate("Warning!"));
                     this.Close();
+                    return;
                 }
                 else if (channels.Count != prevChannelCount)
                 {
@@ -752,7 +753,7 @@ namespace DataSender
                     stringBuilder.AppendLine(channel.channelNameUser + ";" + channel.channelUnitNameUser);
                 }
                 File.WriteAllText(saveFileDialog.FileName, stringBuilder.ToString(), Encoding.Unicode);
-                System.Diagnostics.Process.Start(saveFileDialog.FileName);
+                System.Diagnostics.Process.Start(new ProcessStartInfo(saveFileDialog.FileName) { UseShellExecute = true });
             }
         }
 

@@ -41,7 +41,7 @@ namespace DataSender
         {
             // The tab control's SelectedIndex is bound to cbMode, so this also picks the Text or
             // WITS tab.
-            cbMode.SelectedIndex = dss.OutputStreamMode;
+            cbMode.SelectedIndex = dss.OutputStreamMode == 2 ? 1 : 0;
             // This raises Checked and so RefreshExample, which returns at once because the combo
             // boxes are still empty.
             cbSendDateAndTime.IsChecked = dss.SendDateAndTime;
@@ -127,14 +127,15 @@ namespace DataSender
 
         private void btnOK_Click(object sender, RoutedEventArgs e)
         {
-            dss.OutputStreamMode = cbMode.SelectedIndex;
+            // The combo offers Text (item 0, mode 0) and WITS (item 1, mode 2).
+            dss.OutputStreamMode = cbMode.SelectedIndex == 1 ? 2 : 0;
             // Text mode takes the checkbox value, and WITS mode always sends only new data. Any
             // other index leaves SendOnlyNewData unchanged.
             if (dss.OutputStreamMode == 0)
             {
                 dss.SendOnlyNewData = cbBufferingData.IsChecked.Value;
             }
-            else if(dss.OutputStreamMode == 1)
+            else if(dss.OutputStreamMode == 2)
             {
                 dss.SendOnlyNewData = true;
             }
