@@ -698,7 +698,7 @@ namespace PumpingSchedule
 		private bool ReloadDbWithNewJob(dmslib.LDData lddata, string identifier, List<dmslib.DatabaseType> dbList, int selectedDbIndex, out int selectedJobIndex)
 		{
 			//Reaload current database (if multiple databases are in UI, ignore others) and update list of current jobs and find new index for current job
-			string connectionString = dmslib.DB.GetConnectionString(ldData.channelList[0].serverIp, mainData);
+			string connectionString = dmslib.DB.GetConnectionString(dbList[selectedDbIndex].ip, mainData);
 			dmslib.DB db = new dmslib.DB(connectionString, mainData);
 			dbList[selectedDbIndex].jobList = db.ReadJobList();
 

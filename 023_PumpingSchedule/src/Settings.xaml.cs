@@ -105,7 +105,7 @@ namespace PumpingSchedule
     private void btnTabTitleDefault_Click(object sender, RoutedEventArgs e)
     {
       // Restores only the controls; the stored title changes when Apply is pressed.
-      tbWindowTitle.Text = dictionary.Translate("WindowTitleWellboreView");
+      tbWindowTitle.Text = dictionary.Translate("DMSButtonPumpingSchedule");
       cbShowTitle.IsChecked = MyGlobals.defaultShowTitle;
     }
 

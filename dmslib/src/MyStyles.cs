@@ -1,8 +1,10 @@
+// Colour themes of the DMS desktop programs (019 Wireline, 006 BottomHole, 020 WellboreView3D): swaps the
+// style dictionary Resources/<Theme>Style.xaml of the running program (dmslib/Styles, linked into each program).
 using System;
 using System.Linq;
 using System.Windows;
 
-namespace Wireline
+namespace dmslib
 {
     public class MyStyles
     {
