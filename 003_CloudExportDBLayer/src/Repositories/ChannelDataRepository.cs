@@ -91,6 +91,7 @@ public class ChannelDataRepository : Repository, IChannelDataRepository
 	public async Task<IEnumerable<ChannelData>> ReadLastValuesByChannelIds(IEnumerable<int> channelIds)
 	{
 		if (channelIds == null) return null;
+		if (!channelIds.Any()) return Enumerable.Empty<ChannelData>();
 		return await ReadAsync<ChannelData>(ReadLastValuesByChannelIdsQuery(channelIds));
 	}
 

@@ -307,8 +307,8 @@ namespace CloudExport.DBLayer.Repositories
 
 		private const string REMOVE_UNITS_BY_JOB_ID = "DELETE FROM units where JobId = {0}";
 
-		private const string UPSERT_JOB_PROPERTY_MYSQL = @"INSERT INTO jobproperties (JobId, Name, Value, `Key`, Internal, ModificationDateTime)
-			  VALUES (@JobId, @Name, @Value, @Key, @Internal, @ModificationDateTime)
+		private const string UPSERT_JOB_PROPERTY_MYSQL = @"INSERT INTO jobproperties (JobId, Name, Value, `Key`, Internal, IsDeleted, ModificationDateTime)
+			  VALUES (@JobId, @Name, @Value, @Key, @Internal, @IsDeleted, @ModificationDateTime)
 			  ON DUPLICATE KEY UPDATE
 				Value = VALUES(Value),
 				`Key` = VALUES(`Key`),
@@ -316,8 +316,8 @@ namespace CloudExport.DBLayer.Repositories
 				IsDeleted = VALUES(IsDeleted),
 				ModificationDateTime = VALUES(ModificationDateTime);";
 
-		private const string UPSERT_JOB_PROPERTY_SQLITE = @"INSERT INTO jobproperties (JobId, Name, Value, Key, Internal, ModificationDateTime)
-			  VALUES (@JobId, @Name, @Value, @Key, @Internal, @ModificationDateTime)
+		private const string UPSERT_JOB_PROPERTY_SQLITE = @"INSERT INTO jobproperties (JobId, Name, Value, Key, Internal, IsDeleted, ModificationDateTime)
+			  VALUES (@JobId, @Name, @Value, @Key, @Internal, @IsDeleted, @ModificationDateTime)
 			  ON CONFLICT(JobId, Name) DO UPDATE SET
 				Value = excluded.Value,
 				Key = excluded.Key,
@@ -347,7 +347,7 @@ namespace CloudExport.DBLayer.Repositories
 		/// <returns></returns>
 		public async Task RunDBMonitorAsync(Configs configs)
         {
-			RunDBMonitorAsync(configs.HardwareConfig);
+			await RunDBMonitorAsync(configs.HardwareConfig);
 		}
 
 		public async Task RunDBMonitorAsync(HardwareConfig hardwareConfig)
@@ -440,7 +440,7 @@ namespace CloudExport.DBLayer.Repositories
 		/// <returns></returns>
 		public async Task RunDataRemovalAsync(Configs configs)
 		{
-			RunDataRemovalAsync(configs.AppConfig);
+			await RunDataRemovalAsync(configs.AppConfig);
 		}
 
 		/// <summary>
@@ -1108,7 +1108,7 @@ namespace CloudExport.DBLayer.Repositories
 								string.Format(REMOVE_GPS_DATA_OLDER_THAN_SQLITE, limit) :
 								string.Format(REMOVE_GPS_DATA_OLDER_THAN_MYSQL, limit);
 
-							affected = await connection.ExecuteAsync(query, new { dateTime = dateTime  });
+							affected = await connection.ExecuteAsync(query, new { dateTime = dateTime.ToUnixTime() });
 
 							if (affected > 0) logger.Info($"DB.RemoveGPSDataOlderThanAsync. Removed {affected} records from gpsdata");
 
