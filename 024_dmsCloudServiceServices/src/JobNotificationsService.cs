@@ -62,14 +62,21 @@ namespace dmsCloudService.Services
 
         private async Task StartMonitorUpdates(CancellationToken cancellationToken)
         {
-            IEnumerable<Job> jobs = await jobRepository.GetAllJobs();
-            Dictionary<string, Job> jobsMap = jobs.ToDictionary(item => item.Identifier);
+            IEnumerable<Job> jobs = null;
+            Dictionary<string, Job> jobsMap = null;
 
             while (!cancellationToken.IsCancellationRequested)
             {
                 try
                 {
                     await Task.Delay(UpdatesMonitorIntervalMs);
+
+                    if (jobsMap == null)
+                    {
+                        jobs = await jobRepository.GetAllJobs();
+                        jobsMap = jobs.ToDictionary(item => item.Identifier);
+                        continue;
+                    }
 
                     if (exportMonitor.IsExportStarted())
                     {

@@ -20,6 +20,8 @@ namespace dmsCloudService.Tests
         public Dictionary<string, List<Channel>> Channels { get; } = new Dictionary<string, List<Channel>>();
         public Dictionary<string, List<Dictionary<string, object>>> Rows { get; } = new Dictionary<string, List<Dictionary<string, object>>>();
         public List<string> CreatedTables { get; } = new List<string>();
+        public List<Event> Events { get; } = new List<Event>();
+        public List<JobProperty> JobProperties { get; } = new List<JobProperty>();
 
         private static string Key(string job, string unit) => $"{job}|{unit}";
         private static List<T> Of<T>(Dictionary<string, List<T>> map, string key) => map.TryGetValue(key, out var list) ? list : map[key] = new List<T>();
@@ -111,13 +113,13 @@ namespace dmsCloudService.Tests
         public Task<int> GetRecordsCount(string job, string unit) => Task.FromResult(Of(Rows, Key(job, unit)).Count);
 
         public Task<IEnumerable<Event>> GetEventsByJobIdentifier(string job, int lastProcessedId = 0) => Task.FromResult(Enumerable.Empty<Event>());
-        public Task<IEnumerable<Event>> GetNewerEventsByJobIdentifierAndType(string job, EventType type, DateTime after) => Task.FromResult(Enumerable.Empty<Event>());
+        public Task<IEnumerable<Event>> GetNewerEventsByJobIdentifierAndType(string job, EventType type, DateTime after) => Task.FromResult(Events.Where(e => e.TypeOfEvent == (int)type && e.ModificationDateTimeUTC > after).ToList().AsEnumerable());
         public Task<Event> GetEventByJobIdentifierAndId(string job, int id) => Task.FromResult<Event>(null);
         public Task InsertEvent(string job, DateTime dateTime, string text, string parameters, EventType type, string eventState, string messageCode, string senderMessageId, string senderName, string senderUId, DateTime senderUtc, DateTime modificationUtc, bool isDeleted) => Task.CompletedTask;
         public Task UpdateEvent(string job, int id, DateTime dateTime, string text, string parameters, EventType type, string eventState, string messageCode, string senderMessageId, string senderName, string senderUId, DateTime senderUtc, DateTime modificationUtc, bool isDeleted) => Task.CompletedTask;
 
         public Task<IEnumerable<JobProperty>> GetByJobIdentifier(string job, int lastProcessedId = 0) => Task.FromResult(Enumerable.Empty<JobProperty>());
-        public Task<IEnumerable<JobProperty>> GetNewerByJobIdentifier(string job, DateTime after) => Task.FromResult(Enumerable.Empty<JobProperty>());
+        public Task<IEnumerable<JobProperty>> GetNewerByJobIdentifier(string job, DateTime after) => Task.FromResult(JobProperties.Where(p => p.ModificationDateTimeUTC > after).ToList().AsEnumerable());
         public Task<JobProperty> GetJobPropertyByJobIdentifierAndId(string job, int id) => Task.FromResult<JobProperty>(null);
         public Task InsertJobProperty(string job, string name, string value, string key, bool isInternal, bool isDeleted, DateTime modificationUtc) => Task.CompletedTask;
         public Task UpdateJobProperty(string job, int id, string name, string value, string key, bool isInternal, bool isDeleted, DateTime modificationUtc) => Task.CompletedTask;

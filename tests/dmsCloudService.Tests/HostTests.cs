@@ -37,7 +37,9 @@ namespace dmsCloudService.Tests
             }
             finally
             {
+                // the host stops cleanly although the DMS database could not be reached
                 await app.StopAsync();
+                await app.DisposeAsync();
             }
         }
     }

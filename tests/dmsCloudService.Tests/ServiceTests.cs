@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using dmsCloudService.ApiClient.Responses;
 using dmsCloudService.Common.Enums;
@@ -142,6 +143,25 @@ namespace dmsCloudService.Tests
 
             Assert.Equal(new[] { 2500, 1250, 1250 }, c.Store.DataPosts);
             AssertAllRowsSentOnce(c, 5000);
+        }
+
+        [Fact]
+        public async Task DataExportService_exports_events_and_job_properties_to_a_cloud_job_that_has_none()
+        {
+            await using var c = await Context.Start();
+            var job = c.Dms.AddJob("J1", Start, Start.AddHours(1), ("COM1", "Pump 1", new[] { "a" }));
+            c.Dms.Events.Add(new Event { Id = 1, DateTime = Start, EventText = "Pump start", TypeOfEvent = (int)EventType.Event, EventState = 1, ModificationDateTimeUTC = Start });
+            c.Dms.JobProperties.Add(new JobProperty { Id = 1, Property_Name = "Well", Property_Value = "W-1", ModificationDateTimeUTC = Start });
+            c.Settings(Context.All("Events"), Context.All("Job Properties"));
+            var cloudJob = await c.CloudClient.CreateJob(job, c.Dms.Units["J1"], "L1", Guid.NewGuid(), "token", null);
+
+            await c.ExportService().ExportJobProperties("J1", cloudJob.Id, CancellationToken.None);
+            await c.ExportService().ExportEvents("J1", cloudJob.Id, CancellationToken.None);
+            var stored = c.Store.Jobs.Single();
+            await Context.Until(() => stored.Events.Count == 1);
+
+            Assert.Equal(("Pump start", "inactive"), (stored.Events[0].Text, stored.Events[0].EventState));
+            Assert.Equal(("Well", "W-1"), (stored.JobProperties.Single().Name, stored.JobProperties.Single().Value));
         }
 
         [Fact]
