@@ -45,7 +45,6 @@ namespace dmslib
                 }
             }
             if (settingsType == SettingsType.dotForApplication) DecimalSeparator = ".";
-            if (DataSeparator == DecimalSeparator) DataSeparator = DecimalSeparator == "," ? ";" : ",";
         }
 
         public bool Save(MainData mainData)
