@@ -661,6 +661,7 @@ namespace DataCreator
 				{
 					dataCreatorSaves.constants.RemoveAt(ind);
 					RefreshLvConstants();
+					SaveSettings();
 				}
 			}
 		}

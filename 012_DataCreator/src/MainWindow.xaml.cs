@@ -370,6 +370,7 @@ namespace DataCreator
                 lvInstances.Items.Remove(index);
             }
             EnableDisableButtons();
+            SaveSettings();
         }
 
         private void btnEdit_Click(object sender, RoutedEventArgs e)
@@ -381,6 +382,7 @@ namespace DataCreator
                 window.Owner = this;
                 index.newChannel = window.ShowWindow(index.newChannel);
                 index.RefreshUC();
+                SaveSettings();
             }
         }
 
