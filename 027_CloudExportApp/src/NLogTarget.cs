@@ -19,7 +19,7 @@ namespace CloudExport.App
         {
             AddLog(logEvent);
 
-            if (logEvent.Level >= LogLevel.Info)
+            if (logEvent.Level >= NLog.LogLevel.Info)
             {
                 var logMessage = Layout.Render(logEvent);
                 Console.WriteLine(logMessage);

@@ -158,6 +158,9 @@ namespace CloudExport.App
                     services.AddHostedService<LocationHostedService>();
 
                     services.AddSingleton<InMemoryStorage>();
+                    services.AddSingleton(new catalog.Catalog(baseDir));
+                    services.AddSingleton<CatalogHostedService>();
+                    services.AddHostedService(sp => sp.GetRequiredService<CatalogHostedService>());
                     services.AddHostedService<ExportHostedService>();
                     services.AddHostedService<JobScannerHostedService>();
                     services.AddHostedService<ExportCleanerHostedService>();

@@ -203,7 +203,7 @@ namespace CloudExport.App.Controllers
                         if (DockerCommands.TryGetCommand(command, imageOrContainerName, arg, out string? command_pull))
                         {
                             _logger.LogInformation("COMMAND: " + command_pull);
-                            var result = _dockerApiClient.ExecuteDockerCommandAsync(command_pull ?? "", true, 120000);
+                            var result = await _dockerApiClient.ExecuteDockerCommandAsync(command_pull ?? "", true, 120000);
                             return Ok(result);
                         }
                         else
@@ -331,7 +331,7 @@ namespace CloudExport.App.Controllers
                    dbInfo.SdMountPoint = _appSettings.HardwareConfig.SdMountPoint;
                 }
                 long? dbLogInformation = await _dbInfoRepository.GetDbSizeBytesAsync();
-                dbInfo.CurrentDbSizeBytes = (long)dbLogInformation;
+                dbInfo.CurrentDbSizeBytes = dbLogInformation ?? -1;
 
                 int? jobCount = await _jobRepository.JobCount();
                 dbInfo.NumberOfJobs = jobCount.HasValue ? (int)jobCount : -1;
@@ -580,9 +580,9 @@ namespace CloudExport.App.Controllers
         [HttpDelete("db/deletejobs/{ids}")]
         public async Task<IActionResult> DeleteJobs(string ids)
         {
-            int[] idArray = ids.Split(',').Select(int.Parse).ToArray();
             try
             {
+                int[] idArray = ids.Split(',').Select(int.Parse).ToArray();
                 if (idArray.Length > 0)
                 {
                     foreach (int id in idArray)
@@ -599,10 +599,11 @@ namespace CloudExport.App.Controllers
             catch (Exception ex)
             {
                 _logger.LogError(ex, "MarkJobAsToDeleteAsync error!");
-                return BadRequest("MarkJobAsToDeleteAsync error. Jobs to remove " + string.Join(",", idArray));
+                return BadRequest("MarkJobAsToDeleteAsync error. Jobs to remove " + ids);
             }
         }
 
+        [NonAction]
         public IActionResult PackAndGetLogFilesToUpload(string key)
         {
             bool packed = PackDirectoryToZip(key, out string zipFilePath);
@@ -621,6 +622,7 @@ namespace CloudExport.App.Controllers
             return NotFound();
         }
 
+        [NonAction]
         public bool PackDirectoryToZip(string key, out string zipFilePath)
         {
             zipFilePath = "";
@@ -660,6 +662,7 @@ namespace CloudExport.App.Controllers
             return fullPath.StartsWith(logsRoot + Path.DirectorySeparatorChar, StringComparison.Ordinal);
         }
 
+        [NonAction]
         public IActionResult GetFileToUpload(string url)
         {
             try
@@ -682,6 +685,7 @@ namespace CloudExport.App.Controllers
             }
         }
 
+        [NonAction]
         public async Task<IActionResult> UpdateLicenseFile(IFormFile jsonFile)
         {
             var filepath = Path.Combine(_appSettings.BaseDir, "config", "LicenseFile.json");
@@ -718,6 +722,7 @@ namespace CloudExport.App.Controllers
             }
         }
         
+        [NonAction]
         public async Task<IActionResult> UpdateAppConfig(IFormFile jsonFile)
         {
             var filepath = Path.Combine(_appSettings.BaseDir, "config", "AppConfig.json");
@@ -754,6 +759,7 @@ namespace CloudExport.App.Controllers
             }
         }
 
+        [NonAction]
         public async Task<IActionResult> UpdateFile(string filepath, IFormFile jsonFile)
         {
             try

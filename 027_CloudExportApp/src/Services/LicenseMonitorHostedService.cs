@@ -21,7 +21,8 @@ namespace CloudExport.App.Services
         protected override async Task ExecuteAsync(CancellationToken cancellationToken)
         {
             _logger.LogInformation("Reading License ID...");
-            while (Configs.ReadLicenseId(_appSettings.BaseDir) is not string licenseId) // wait until license ID found to get license content
+            string? licenseId;
+            while ((licenseId = Configs.ReadLicenseId(_appSettings.BaseDir)) == null) // wait until license ID found to get license content
             {
                 await Task.Delay(1000);
             }
