@@ -42,28 +42,14 @@ namespace BottomHole
             if (!done) return false;
             ConvertDouble.TryConvertToDouble(tbMinimum.Text, out minimum);
             ConvertDouble.TryConvertToDouble(tbMaximum.Text, out maximum);
-            for (int i = 0; i < 5; i++) TryParseColor(tbColors[i].Text, out colors[i]);
+            for (int i = 0; i < 5; i++) SerializedColor.TryParse(tbColors[i].Text, out colors[i]);
             return true;
-        }
-
-        private static bool TryParseColor(string text, out Color color)
-        {
-            color = Colors.Black;
-            try
-            {
-                color = (Color)ColorConverter.ConvertFromString(text);
-                return true;
-            }
-            catch
-            {
-                return false;
-            }
         }
 
         private void tbColor_TextChanged(object sender, TextChangedEventArgs e)
         {
             int i = System.Array.IndexOf(tbColors, sender);
-            if (TryParseColor(tbColors[i].Text, out Color color))
+            if (SerializedColor.TryParse(tbColors[i].Text, out Color color))
             {
                 rctColors[i].Fill = new SolidColorBrush(color);
                 tbColors[i].Foreground = Brushes.Black;
@@ -85,7 +71,7 @@ namespace BottomHole
             if (!ConvertDouble.TryConvertToDouble(tbMinimum.Text, out double minimum)) return;
             if (!ConvertDouble.TryConvertToDouble(tbMaximum.Text, out double maximum)) return;
             if (minimum >= maximum) return;
-            foreach (TextBox tb in tbColors) if (!TryParseColor(tb.Text, out Color _)) return;
+            foreach (TextBox tb in tbColors) if (!SerializedColor.TryParse(tb.Text, out Color _)) return;
             done = true;
             Close();
         }

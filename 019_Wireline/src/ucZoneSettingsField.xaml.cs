@@ -33,28 +33,14 @@ namespace Wireline
             Color color;
             if (!ConvertDouble.TryConvertToDouble(tbTop.Text, out top)) return false;
             if (!ConvertDouble.TryConvertToDouble(tbBottom.Text, out bottom)) return false;
-            if (!TryParseColor(tbColor.Text, out color)) return false;
+            if (!SerializedColor.TryParse(tbColor.Text, out color)) return false;
             zone = new ZoneType(top, bottom, color);
             return true;
         }
 
-        private static bool TryParseColor(string text, out Color color)
-        {
-            color = Colors.Transparent;
-            try
-            {
-                color = (Color)ColorConverter.ConvertFromString(text);
-                return true;
-            }
-            catch
-            {
-                return false;
-            }
-        }
-
         private void tbColor_TextChanged(object sender, TextChangedEventArgs e)
         {
-            if (TryParseColor(tbColor.Text, out Color color))
+            if (SerializedColor.TryParse(tbColor.Text, out Color color))
             {
                 rctColor.Fill = new SolidColorBrush(color);
                 tbColor.Foreground = Brushes.Black;

@@ -18,5 +18,22 @@ namespace dmslib
         {
             return color == null ? Colors.Transparent : Color.FromArgb(color.A, color.R, color.G, color.B);
         }
+
+        /// <summary>
+        /// A colour typed as text (#AARRGGBB, #RRGGBB or a colour name); false if the text is none
+        /// </summary>
+        public static bool TryParse(string text, out Color color)
+        {
+            color = Colors.Transparent;
+            try
+            {
+                color = (Color)ColorConverter.ConvertFromString(text);
+                return true;
+            }
+            catch
+            {
+                return false;
+            }
+        }
     }
 }
