@@ -8,7 +8,6 @@ using System.Windows.Documents;
 using System.Windows.Media;
 using dmslib;
 using dct;
-using WITSML;
 
 namespace WellboreView3D
 {

@@ -8,7 +8,6 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using dmslib;
 using dct;
-using WITSML;
 using Color = System.Windows.Media.Color;
 using SC = System.Windows.Media.Color;
 

@@ -631,8 +631,6 @@ namespace WellboreView3D
                     doSchedule.slurryDensityAverage = new LiveAverage();
                 if (doSchedule.proppantConcentrationAverage == null)
                     doSchedule.proppantConcentrationAverage = new LiveAverage();
-                if (doSchedule.slurryDensityAverage == null)
-                    doSchedule.slurryDensityAverage = new LiveAverage();
 
                 if (doSchedule.CalculateCurrentStageSlurryTotal() > 0) // ignore data until some pumping has actually occured, most jobs start at stage 2 (base fluid preload)
                 {
@@ -642,7 +640,6 @@ namespace WellboreView3D
                         doSchedule.slurryFlowRateAverage.AddPoint(sqlData.dateTime, inputChannels.flowRate.currentValue);
                         doSchedule.slurryDensityAverage.AddPoint(sqlData.dateTime, inputChannels.slurryDensity.currentValue);
                         doSchedule.proppantConcentrationAverage.AddPoint(sqlData.dateTime, inputChannels.proppantConcentration.currentValue);
-                        doSchedule.slurryDensityAverage.AddPoint(sqlData.dateTime, inputChannels.slurryDensity.currentValue);
                     }
                     else
                     {

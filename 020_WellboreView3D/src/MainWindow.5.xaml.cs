@@ -23,7 +23,6 @@ namespace WellboreView3D
     /// </summary>
     public partial class MainWindow : Window
     {
-        private float[] previousDataToSql;
 
         #region Smooth
         public float FilterValue(float oldValue, float newValue, float filter)
@@ -751,7 +750,7 @@ namespace WellboreView3D
                     PropertyName = dmslib.SpecialBookmarks.PACKER_MD,
                     PropertyKey = dmslib.SpecialBookmarks.PACKER_MD,
                     Internal = true,
-                    PropertyValue = jobData.Constants.BHCInjectionZone.ToString().Replace(",", ".")
+                    PropertyValue = jobData.Constants.PackerMD.ToString().Replace(",", ".")
                 });
                 properties.Add(new JobProperties.PropertyType()
                 {

@@ -12,7 +12,6 @@ using dmslib;
 using System.Windows.Controls;
 using System.Diagnostics;
 using System.Threading;
-using WITSML;
 using Grid = System.Windows.Controls.Grid;
 using Color = System.Windows.Media.Color;
 using Button = System.Windows.Controls.Button;
@@ -346,7 +345,7 @@ namespace WellboreView3D
                                 if (res)
                                 {
                                     var dictionary = this.dictionary;
-                                    dbList[selectedDbIndex].jobList[selectedDbIndex].unitList = db.ReadUnitList(identifier, dictionary);
+                                    dbList[selectedDbIndex].jobList[selectedJobIndex].unitList = db.ReadUnitList(identifier, dictionary);
                                     GenerateData();
                                 }
                             }

@@ -60,7 +60,7 @@ namespace WellboreView3D
                     channelLists.toSaveInDatabase.Add(CreateChannelWithPrefixAndSuffix("SU", i++, suPrefix, "SlurryDensity", "*", ldData.bottomHoleSettings.units.DensityUnit));
                 channelLists.surface.Add(ConvertChannel(channelLists.toSaveInDatabase.Last(), ldData.bottomHoleSettings.units.DensityUnit));
 
-                if (ldData.bottomHoleSettings.ProppantConcFromPumpingSchedule || ldData.bottomHoleSettings.ProppantConcFromPumpingSchedule)
+                if (ldData.bottomHoleSettings.ProppantConcFromPumpingSchedule || ldData.bottomHoleSettings.ProppantConcFromSlurryDensity)
                     channelLists.toSaveInDatabase.Add(CreateChannelWithPrefixAndSuffix("SU", i++, suPrefix, "ProppantConcentration", "*", ldData.bottomHoleSettings.units.ProppantConcentrationUnit));
                 else
                     channelLists.toSaveInDatabase.Add(CreateChannelWithPrefix("SU", i++, suPrefix, "ProppantConcentration", ldData.bottomHoleSettings.units.ProppantConcentrationUnit));

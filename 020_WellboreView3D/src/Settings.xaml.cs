@@ -217,6 +217,7 @@ namespace WellboreView3D
             if (tiWindow.IsLoaded) TabWindowApply();
             if (tiValueBoxes.IsLoaded) TabValueBoxesApply();
             if (tiAdvanced.IsLoaded) TabAdvancedApply();
+            if (tiWellboreView.IsLoaded) btnTabWellboreViewApply_Click(sender, e);
             Close();
         }
         //-----------------------------------------------------------------------------------------

@@ -739,7 +739,7 @@ namespace WellboreView3D
                 double lenghtCurrentToPrevious2B = Lenght(current2, previous1);
 
 
-                if (lenghtCurrentToPrevious1 + lenghtCurrentToPrevious2B > lenghtCurrentToPrevious2B + lenghtCurrentToPrevious1B)
+                if (lenghtCurrentToPrevious1 + lenghtCurrentToPrevious2 > lenghtCurrentToPrevious1B + lenghtCurrentToPrevious2B)
                     Array.Reverse(shifted);
             }
 

@@ -195,5 +195,8 @@ namespace dmslib
     {
         public List<NewChannelType> newChannels = new List<NewChannelType>();
         public DSData dsData = new DSData();
+        /// <summary>A job design of 020 WellboreView3D: its settings and job data</summary>
+        public LDData ldData;
+        public JobData jobData;
     }
 }
