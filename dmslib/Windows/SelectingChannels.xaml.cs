@@ -167,37 +167,8 @@ namespace dmslib
 
         private void lbUnits_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            lbChannels.Items.Clear();
-            UnitType unit = lbUnits.SelectedItem as UnitType;
-            if (unit == null) return;
-
-            foreach (ChannelType channel in unit.channelList)
-            {
-                if (!PassesFilter(channel)) continue;
-                string unitName = string.IsNullOrEmpty(channel.unitUser) ? channel.unit : channel.unitUser;
-                CheckBox checkBox = new CheckBox() { Content = channel + " [" + unitName + "]", IsChecked = channel.isSelected, Tag = channel };
-                checkBox.Checked += Channel_Checked;
-                checkBox.Unchecked += Channel_Unchecked;
-                lbChannels.Items.Add(checkBox);
-            }
-        }
-
-        private void Channel_Checked(object sender, RoutedEventArgs e)
-        {
-            ChannelType channel = (ChannelType)((CheckBox)sender).Tag;
-            if (!multipleChannels)
-            {
-                foreach (UnitType unit in dbList[selectedDbIndex].jobList[selectedJobIndex].unitList)
-                    foreach (ChannelType other in unit.channelList) other.isSelected = false;
-                foreach (CheckBox checkBox in lbChannels.Items)
-                    if (checkBox != sender) checkBox.IsChecked = false;
-            }
-            channel.isSelected = true;
-        }
-
-        private void Channel_Unchecked(object sender, RoutedEventArgs e)
-        {
-            ((ChannelType)((CheckBox)sender).Tag).isSelected = false;
+            ChannelCheckList.Fill(lbChannels, lbUnits.SelectedItem as UnitType, PassesFilter, false,
+                dbList[selectedDbIndex].jobList[selectedJobIndex], multipleChannels);
         }
 
         private void btnOK_Click(object sender, RoutedEventArgs e)
