@@ -22,8 +22,8 @@ namespace Dms.Tests
         static DataSenderPort Port()
         {
             DataSenderPort port = (DataSenderPort)RuntimeHelpers.GetUninitializedObject(typeof(DataSenderPort));
-            port.nrOfImportantDigits = 6;
-            port.nrOfImportantDigitsMode2 = 3;
+            port.nrOfImportantDigits = 6;        // MainWindow.nrOfImportantDigits
+            port.nrOfImportantDigitsMode2 = 5;   // DataExportOptionsType.DigitsPrograms by default
             return port;
         }
 
