@@ -195,5 +195,8 @@ namespace dmslib
     {
         public List<NewChannelType> newChannels = new List<NewChannelType>();
         public DSData dsData = new DSData();
+        /// <summary>Job design of the bottom-hole programs with their settings</summary>
+        public LDData ldData;
+        public JobData jobData;
     }
 }
