@@ -6,7 +6,6 @@ using CloudExport.Common.Models.Configuration;
 using CloudExport.Common.Models.WebServerApi;
 using CloudExport.DataReader.DataPorts;
 using CloudExport.DataReader.Models;
-using CloudExport.DataReader.Ports.Common.Models;
 using CloudExport.DBLayer.Entities;
 using CloudExport.DBLayer.Repositories.Interfaces;
 using dmsl.Models;
@@ -243,7 +242,7 @@ namespace CloudExport.DataReader
                 string jobName = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss");
                 if (!string.IsNullOrWhiteSpace(_jobSettings.JobNamePrefix))
                     jobName = _jobSettings.JobNamePrefix + " " + jobName;
-                Job.JobTypes jobType = _jobSettings.JobType;
+                Job.JobTypes jobType = (Job.JobTypes)_jobSettings.JobType;
                 List<DBLayer.Entities.Unit> units = await ConvertToDbUnitList(Units);
                 Job = new Job(jobName, jobType, units);
                 jobName = null;

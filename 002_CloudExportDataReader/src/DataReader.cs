@@ -32,6 +32,7 @@ namespace CloudExport.DataReader
         private DataStream DataStream2 { get; set; } = null;
         private Location Location { get; set; } = null;
         private namedpipe.NamedPipeServer namedPipeServer;
+        private mivira.MiviRa miviRa;
 
 
         public void Run()
@@ -82,6 +83,10 @@ namespace CloudExport.DataReader
                 logger.Error("App exited due to DB migration error");
                 return;
             }
+
+            //Data ports of both jobs, set up once the licence is known
+            miviRa = new mivira.MiviRa();
+            DataPortsMng = new DataPortsMng();
 
             //Update JobStop-Time in DB
             _ = Task.Run(async () =>
@@ -159,10 +164,12 @@ namespace CloudExport.DataReader
             {
                 var licenseId = 0;
                 if (int.TryParse(Configs.LicenseId, out var tmp)) licenseId = tmp;
-                Location = new Location(Configs.AppConfig.GPSSettings, db, licenseId);
+                Location = new Location(Configs.AppConfig.GPSSettings, db, licenseId, miviRa);
             }
 
             if (Configs.AppConfig == null || LicenseMonitor?.License == null || db == null) return;
+
+            InitDataPortsJobs();
 
             if (LicenseMonitor.IsDataReaderLicenseValid(out var singleUnitLicense) && db.FreeSpaceErrorActive == false)
             {
@@ -172,6 +179,20 @@ namespace CloudExport.DataReader
             {
                 _ = Task.Run(() => Stop());
             }
+        }
+
+        /// <summary>
+        /// Hands the AppConfig's jobs and ports, the licence and the DB to both DataPortsJobs, as the web app's DataReaderHostedService does
+        /// </summary>
+        private void InitDataPortsJobs()
+        {
+            var appSettings = new AppSettingsExtended(null, Configs.HardwareConfig, Configs.AppSettings.BaseDir, Configs.AppSettings.SDir,
+                Configs.HardwareConfig.ConnectionString) { AppConfig = Configs.AppConfig };
+
+            if (!DataPortsMng.DataPortsJob.IsReady)
+                DataPortsMng.DataPortsJob.Init(appSettings, Configs.AppConfig.JobSettings, Configs.AppConfig.DataPorts, LicenseMonitor.License, db, miviRa);
+            if (!DataPortsMng.DataPortsJob2.IsReady)
+                DataPortsMng.DataPortsJob2.Init(appSettings, Configs.AppConfig.JobSettings2, Configs.AppConfig.DataPorts2, LicenseMonitor.License, db, miviRa);
         }
 
         private void Start(bool singleUnit)
@@ -404,7 +425,6 @@ namespace CloudExport.DataReader
                 var allDataPorts = DataPortsMng.DataPortsJob.DataPorts.Concat(DataPortsMng.DataPortsJob2.DataPorts); //DataPorts from DataPortsJob1 & 2
                 foreach (var dataPort in allDataPorts)
                 {
-                    var channelIndex = 0; //index of channel in DataParser.ParsedData
                     foreach (var unit in dataPort.Units)
                     {
                         foreach (var channel in unit.Channels)
@@ -414,7 +434,7 @@ namespace CloudExport.DataReader
                                 if (channel.ChannelConfig.DataType == ChannelDataTypes.VirtualChannel) //Set Software values
                                 {
                                     logger.Info($"Set new value. Channel: {connection}/{channelId}, Value: {newValue}");
-                                    unit.DataPort.DataParser.ParsedData[channelIndex].ResetValue(DateTime.UtcNow, newValue / channel.ChannelConfig.Factor);
+                                    unit.DataPort.DataParser.ParsedData.First(p => p.ChannelConfig == channel.ChannelConfig).ResetValue(DateTime.UtcNow, newValue / channel.ChannelConfig.Factor);
                                 }
                                 else if (unit.DataPort.PortConfig.PortType == DataPortTypes.AsciiFile) //Set Gpio total value
                                 {
@@ -440,7 +460,6 @@ namespace CloudExport.DataReader
                                 }
                                 break;
                             }
-                            channelIndex++;
                         }
                     }
                 }

@@ -67,6 +67,7 @@ namespace CloudExport.DataReader
         public void Stop()
         {
             cancelTokenSource?.Cancel();
+            gpsParser.Stop();
             IsStarted = false;
         }
 

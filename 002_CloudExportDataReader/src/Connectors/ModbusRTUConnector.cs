@@ -1,4 +1,3 @@
-using CloudExport.Common.Exceptions;
 using CloudExport.Common.Models.Configuration;
 using FluentModbus;
 using NLog;

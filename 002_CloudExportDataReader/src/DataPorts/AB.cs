@@ -1,5 +1,4 @@
 using CloudExport.Common.Enums;
-using CloudExport.Common.Helper;
 using CloudExport.Common.Models.Configuration;
 using CloudExport.DataReader.Connectors;
 using CloudExport.DataReader.DataParsers;

@@ -1,5 +1,4 @@
 using CloudExport.Common.Enums;
-using CloudExport.Common.Helper;
 using CloudExport.Common.Models.Configuration;
 using CloudExport.DataReader.Connectors;
 using CloudExport.DataReader.DataParsers;
@@ -39,9 +38,9 @@ namespace CloudExport.DataReader.DataPorts
                 bufferSize = 4096;
 
             if (portConfig.PortType == DataPortTypes.TcpClient)
-                asciiBuffer = new AsciiBuffer(PortConfig.LineTermination, bufferSize, 1);
+                asciiBuffer = new AsciiBuffer((AsciiBuffer.LineTerminations)PortConfig.LineTermination, bufferSize, 1);
             else
-                asciiBuffer = new AsciiBuffer(PortConfig.LineTermination, bufferSize, 100);
+                asciiBuffer = new AsciiBuffer((AsciiBuffer.LineTerminations)PortConfig.LineTermination, bufferSize, 100);
 
             asciiBuffer.PacketReceived += AsciiBuffer_PacketReceived;
 

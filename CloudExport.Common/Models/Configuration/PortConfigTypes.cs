@@ -34,7 +34,7 @@ namespace CloudExport.Common.Models.Configuration
         {
             return portType switch
             {
-                DataPortTypes.Ethernet_ASCII or DataPortTypes.Serial_ASCII or DataPortTypes.File_ASCII => typeof(ChannelConfig_Ascii),
+                DataPortTypes.Ethernet_ASCII or DataPortTypes.Serial_ASCII or DataPortTypes.File_ASCII or DataPortTypes.GOES or DataPortTypes.DMH => typeof(ChannelConfig_Ascii),
                 DataPortTypes.Ethernet_Modbus or DataPortTypes.Serial_Modbus => typeof(ChannelConfig_Modbus),
                 DataPortTypes.AB => typeof(ChannelConfig_AB),
                 DataPortTypes.OWA_Can_Fd => typeof(ChannelConfig_Can),

@@ -132,13 +132,19 @@ namespace CloudExport.Common.Models.Configuration
         public string Folder { get; set; } = string.Empty;
     }
 
-    public class PortConfig_Goes : PortConfig_Base, IEthernetPortSettings
+    /// <summary>
+    /// GOES receiver over TCP, sending delimited text lines
+    /// </summary>
+    public class PortConfig_Goes : PortConfig_AsciiBase, IEthernetPortSettings
     {
         public string IP { get; set; } = "127.0.0.1";
         public int Port { get; set; } = 4001;
     }
 
-    public class PortConfig_Dmh : PortConfig_Base, IEthernetPortSettings
+    /// <summary>
+    /// DMH over TCP, sending delimited text lines; ConfigPort is its configuration port
+    /// </summary>
+    public class PortConfig_Dmh : PortConfig_AsciiBase, IEthernetPortSettings
     {
         public string IP { get; set; } = "127.0.0.1";
         public int Port { get; set; } = 4001;
