@@ -1,0 +1,244 @@
+using CloudExport.Common.Enums;
+using CloudExport.Common.Extensions;
+using CloudExport.Common.Models;
+using CloudExport.Common.Models.Configuration;
+using CloudExport.DataReader;
+using CloudExport.DBLayer.Repositories;
+using dmsl;
+using dmsl.Models;
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using Xunit;
+
+namespace CloudExport.Tests;
+
+/// <summary>
+/// 002 behind the licence check: DataPortsJob started as the program starts it (with the licence that the refusing
+/// licence server leaves: ids, no valid module), recording into SQLite in a temp folder
+/// </summary>
+public class DataReaderTests : IDisposable
+{
+    private readonly TempFolder folder = new();
+    private readonly string connectionString;
+    private readonly DBWriter db;
+    private readonly AppSettingsExtended appSettings;
+    private readonly List<IDisposable> toDispose = new();
+
+    public DataReaderTests()
+    {
+        Directory.CreateDirectory(Path.Combine(folder.Path, "db"));
+        connectionString = $"Data Source={Path.Combine(folder.Path, "db", "cloudexport.db")}";
+        db = new DBWriter(connectionString);
+        Assert.True(db.ApplyMigration());
+        appSettings = new AppSettingsExtended(null, new HardwareConfig(), folder.Path, Path.Combine(folder.Path, "s"), connectionString);
+    }
+
+    public void Dispose()
+    {
+        toDispose.ForEach(d => d.Dispose());
+        folder.Dispose();
+    }
+
+    /// <summary>
+    /// The licence read from a licence file: the app licence APP-1 and the cloud licence CLOUD-1, no module valid
+    /// </summary>
+    private static LicenseType License()
+    {
+        static string B64(string text) => Convert.ToBase64String(Encoding.UTF8.GetBytes(text));
+        var file = "{\"client\":{\"email\":\"" + B64("a@example.com") + "\",\"company_name\":\"ACME\"},\"license_codes\":["
+            + "{\"license_id\":\"APP-1\",\"hardware_code\":\"HW-1\",\"dms_modules\":[]},"
+            + "{\"license_id\":\"CLOUD-1\",\"hardware_code\":\"" + B64("a@example.com") + "\",\"dms_modules\":[{\"dms_module\":\"CloudServer\"}]}],"
+            + "\"generatedDtTm\":\"" + DateTime.UtcNow.AddDays(-1).ToString("yyyy-MM-ddTHH:mm:ssZ") + "\"}";
+        var license = LicenseLibrary.ValidateLicenseAsync("APP-1", "HW-1", file).Result;
+        Assert.False(license.AnyModuleValid);
+        Assert.Equal("CLOUD-1", license.CloudLicenseID);
+        return license;
+    }
+
+    private DataPortsJob StartJob(params PortConfig_Base[] ports)
+    {
+        var jobSettings = new JobSettings { IsEnabled = true, JobNamePrefix = "Test", BaseRecordingPeriodSec = 0.2 };
+        var job = new DataPortsMng().DataPortsJob;
+        job.Init(appSettings, jobSettings, ports.ToList(), License(), db, null);
+        job.Start();
+        return job;
+    }
+
+    private static T AsciiPort<T>(T port, DataPortTypes type) where T : PortConfig_AsciiBase
+    {
+        port.PortType = type;
+        port.UnitNamesSource = UnitNamesSources.FixedName;
+        port.FixedName = "Pump";
+        port.UIDSource = UIDSources.FromConfig;
+        port.UID = "P1";
+        port.ReceiveTimeoutSec = 0;
+        port.ChannelList.Add(new ChannelConfig_Ascii { ChannelUId = "CH1", Name = "Pressure", Position = 1 });
+        port.ChannelList.Add(new ChannelConfig_Ascii { ChannelUId = "CH2", Name = "Rate", Position = 2, Factor = 10 });
+        return port;
+    }
+
+    /// <summary>
+    /// Last values in the DB of the running job's channels, by channel uid
+    /// </summary>
+    private async Task<Dictionary<string, float>> LastValues(DataPortsJob job)
+    {
+        if (job.Job == null || job.Job.Id == 0)
+            return new();
+        var values = await new ChannelDataRepository(connectionString).ReadLastValuesByJobAndUnitIds(job.Job.Id);
+        return values?.ToDictionary(v => v.ChannelUId, v => v.Value) ?? new();
+    }
+
+    private async Task<bool> WaitForValues(DataPortsJob job, float pressure, float rate)
+    {
+        return await TempFolder.WaitUntil(async () =>
+        {
+            var values = await LastValues(job);
+            return values.GetValueOrDefault("CH1") == pressure && values.GetValueOrDefault("CH2") == rate;
+        });
+    }
+
+    [Fact]
+    public async Task SimulatorJobIsRecordedAndClosed()
+    {
+        var job = StartJob(new PortConfig_Simulator { PortType = DataPortTypes.Simulator, NumberOfUnits = 2, FixedName = "Sim" });
+
+        Assert.True(await TempFolder.WaitUntil(async () => (await LastValues(job)).Count == 5));
+        var jobId = job.Job.Id;
+        var units = (await new UnitRepository(connectionString).ReadUnitList(jobId)).ToList();
+        Assert.NotEmpty(units);
+        Assert.StartsWith("Sim-J0P0U", units[0].Name);
+
+        await job.Stop();
+        Assert.False(job.IsStarted);
+        var stored = await new JobRepository(connectionString).ReadJobById(jobId);
+        Assert.StartsWith("Test ", stored.Name);
+        Assert.NotNull(stored.StopTime);
+    }
+
+    [Fact]
+    public async Task EthernetAsciiIsRecordedAndAMalformedLineKeepsTheLastValues()
+    {
+        using var server = new TcpListener(IPAddress.Loopback, 0);
+        server.Start();
+        var port = AsciiPort(new PortConfig_AsciiTCP { IP = "127.0.0.1", Port = ((IPEndPoint)server.LocalEndpoint).Port }, DataPortTypes.Ethernet_ASCII);
+        var job = StartJob(port);
+
+        using var client = await server.AcceptTcpClientAsync().WaitAsync(TimeSpan.FromSeconds(10));
+        var stream = client.GetStream();
+        async Task Send(string line) => await stream.WriteAsync(Encoding.ASCII.GetBytes(line + "\n"));
+
+        await Send("A;1.5;2.5");
+        Assert.True(await WaitForValues(job, 1.5f, 25f));
+
+        await Send("A;x;");
+        await Task.Delay(500);
+        await Send("A;3.5;4.5");
+        Assert.True(await WaitForValues(job, 3.5f, 45f));
+        await Send("A;bad;worse");
+        await Task.Delay(500);
+        Assert.Equal(3.5f, job.Units[0].Channels[0].GetValue());
+        Assert.Equal(45f, job.Units[0].Channels[1].GetValue());
+        await job.Stop();
+    }
+
+    [Fact]
+    public async Task FileAsciiIsRecorded()
+    {
+        var path = Path.Combine(folder.Path, "data.txt");
+        var port = AsciiPort(new PortConfig_AsciiFile { Filepath = path, ReadingIntervalMSec = 100 }, DataPortTypes.File_ASCII);
+        var job = StartJob(port);
+
+        using var cts = new CancellationTokenSource();
+        var writer = Task.Run(async () =>
+        {
+            while (!cts.IsCancellationRequested)
+            {
+                File.WriteAllText(path, DateTime.UtcNow.ToString(port.DateTimeFormat) + ";7.25;0.5\n");
+                await Task.Delay(100);
+            }
+        });
+
+        Assert.True(await WaitForValues(job, 7.25f, 5f));
+        cts.Cancel();
+        await writer;
+        await job.Stop();
+    }
+
+    [Fact]
+    public async Task SerialAsciiIsRecordedFromAPseudoTerminal()
+    {
+        var device = Path.Combine(folder.Path, "ttyDevice");
+        var reader = Path.Combine(folder.Path, "ttyReader");
+        var socat = Process.Start(new ProcessStartInfo("socat", $"pty,raw,echo=0,link={device} pty,raw,echo=0,link={reader}") { UseShellExecute = false });
+        toDispose.Add(new Killer(socat));
+        Assert.True(await TempFolder.WaitUntil(() => Task.FromResult(File.Exists(device) && File.Exists(reader))));
+
+        var port = AsciiPort(new PortConfig_AsciiCOM { PortName = reader, Baudrate = 9600, FieldsCount = 3 }, DataPortTypes.Serial_ASCII);
+        var job = StartJob(port);
+
+        using var cts = new CancellationTokenSource();
+        var writer = Task.Run(async () =>
+        {
+            using var tty = new FileStream(device, FileMode.Open, FileAccess.Write);
+            while (!cts.IsCancellationRequested)
+            {
+                await tty.WriteAsync(Encoding.ASCII.GetBytes("A;12;3\n"));
+                await tty.FlushAsync();
+                await Task.Delay(200);
+            }
+        });
+
+        Assert.True(await WaitForValues(job, 12f, 30f));
+        cts.Cancel();
+        await writer;
+        await job.Stop();
+    }
+
+    [Fact]
+    public async Task WriteLockKeepsTheJobFromWriting()
+    {
+        var job = StartJob(new PortConfig_Simulator { PortType = DataPortTypes.Simulator, NumberOfUnits = 1 });
+        Assert.True(await TempFolder.WaitUntil(async () => (await LastValues(job)).Count == 5));
+
+        db.ManualWriteLock = true;
+        await Task.Delay(300);
+        var lockedAt = DateTime.UtcNow.ToUnixTime();
+        await Task.Delay(1500);
+        var rows = await new ChannelDataRepository(connectionString).ReadChannelDataByChannelIdsAndInterval(
+            job.Job.Units.SelectMany(u => u.Channels).Select(c => c.Id), lockedAt, long.MaxValue);
+        Assert.Empty(rows);
+
+        db.ManualWriteLock = false;
+        Assert.True(await TempFolder.WaitUntil(async () => (await LastValues(job)).Count == 5
+            && (await new ChannelDataRepository(connectionString).ReadMaxTimestampByJobId(job.Job.Id)) > lockedAt.ToUtcDateTime()));
+        await job.Stop();
+    }
+
+    [Fact]
+    public async Task LocationWritesGpsRowsFromTheSimulator()
+    {
+        var location = new Location(new GPSSettings { SaveLocation = true, DataSource = GPSDataSources.Emulator, SaveLocationPeriodSec = 1 }, db);
+        location.Start();
+        var gps = new GPSDataRepository(connectionString);
+        Assert.True(await WaitLong(async () => await gps.ReadLastGPSCoords() != null));
+        location.Stop();
+        Assert.False(location.IsStarted);
+    }
+
+    private static async Task<bool> WaitLong(Func<Task<bool>> condition)
+    {
+        for (int i = 0; i < 3 && !await TempFolder.WaitUntil(condition); i++) { }
+        return await condition();
+    }
+
+    private sealed class Killer(Process process) : IDisposable
+    {
+        public void Dispose()
+        {
+            try { process.Kill(); process.WaitForExit(2000); } catch (InvalidOperationException) { }
+            process.Dispose();
+        }
+    }
+}
