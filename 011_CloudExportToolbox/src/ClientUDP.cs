@@ -143,8 +143,17 @@ namespace CloudExport.Toolbox
             }
             catch (Exception ex)
             {
-                System.Windows.MessageBox.Show(ex.Message);
+                ShowError(ex.Message);
             }
+        }
+
+        /// <summary>
+        /// Kept apart so that AddToList itself refers to no WPF type and runs without WPF loaded
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static void ShowError(string message)
+        {
+            System.Windows.MessageBox.Show(message);
         }
 
         public async Task SendDiscoverRequest()

@@ -27,8 +27,8 @@ namespace CloudExport.Toolbox
         public SSHClient SshClient { get; set; } = null;
         private readonly Logger logger = LogManager.GetCurrentClassLogger();
         /// <summary>
-        /// StopReading cancels this source, and StartReading makes a new one only when it is null,
-        /// so once cancelled the loop does not run again on this instance.
+        /// StopReading cancels this source, and StartReading makes a new one when it is null or
+        /// cancelled, so the loop can be started again.
         /// </summary>
         private CancellationTokenSource cts = new();
         /// <summary>
@@ -52,7 +52,7 @@ namespace CloudExport.Toolbox
 
         public async Task StartReading()
         {
-            if (cts is null)
+            if (cts is null || cts.IsCancellationRequested)
                 cts = new();
             // Each pass ends with a one-second delay, so fields refresh about once a second plus
             // the time the requests take.
@@ -69,16 +69,16 @@ namespace CloudExport.Toolbox
                         if (dbInfo is not null)
                         {//Info about the database, number of jobs and size limit
                             Device.DB.Type = dbInfo.DbType;
-                            // Bytes are divided by 1024 three times, so 5368709120 bytes shows as
-                            // 5.0 GB.
-                            Device.DB.DbSizeUsedGB = dbInfo.CurrentDbSizeBytes / 1024.0 /1024.0 / 1024.0;
-                            Device.DB.DbSizeLimitGB = dbInfo.DbSizeLimitBytes / 1024.0 / 1024.0 / 1024.0;
+                            // Decimal GB, as the device counts its limit (MaxDBSizeMB * 1000 * 1000
+                            // bytes), so 5000000000 bytes shows as 5.0 GB.
+                            Device.DB.DbSizeUsedGB = dbInfo.CurrentDbSizeBytes / 1e9;
+                            Device.DB.DbSizeLimitGB = dbInfo.DbSizeLimitBytes / 1e9;
                             Device.DB.NumberOfJobs = dbInfo.NumberOfJobs;
                             Device.DB.DbStorage = dbInfo.DbStorage;
                             // The SD fields are set only for SD storage and otherwise keep their
                             // old values; SdPartition later decides whether the SD disk is read
                             // over SSH.
-                            if (dbInfo.DbStorage == "sd")
+                            if (string.Equals(dbInfo.DbStorage, "sd", StringComparison.OrdinalIgnoreCase))
                             {//info about sd card
                                 Device.DB.SdPartition = dbInfo.SdPartition;
                                 Device.DB.SdMountPoint = dbInfo.SdMountPoint;

@@ -234,10 +234,10 @@ namespace CloudExport.Toolbox.Views
                 return false;
             }
 
+            bool saved = false;
             if (!newFile && File.Exists(filename))
             {
-                SaveToFile(filename);
-                configUpdated = true;
+                saved = SaveToFile(filename);
             }
             else
             {
@@ -249,11 +249,12 @@ namespace CloudExport.Toolbox.Views
                 if (saveFileDialog.ShowDialog() == true)
                 {
                     filename = saveFileDialog.FileName;
-                    SaveToFile(saveFileDialog.FileName);
+                    saved = SaveToFile(saveFileDialog.FileName);
                 }
             }
 
-            return true;
+            if (saved) configUpdated = true;
+            return saved;
         }
 
         private void BtnUpload_Click(object sender, RoutedEventArgs e)

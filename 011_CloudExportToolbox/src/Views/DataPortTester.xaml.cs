@@ -92,15 +92,29 @@ namespace CloudExport.Toolbox.Views
             TbRawData.Text = string.Empty;
 			TbLog.Text = string.Empty;
 
+            var oldConfig = appConfig;
             appConfig = Configs.ConvertStringToAppConfig(File.ReadAllText(filepath));
 
 			if (appConfig is null)
 				return;
 
-			if (appConfig.DataPorts.Count == 0)
+			if (appConfig.DataPorts.Count == 0 && appConfig.DataPorts2.Count == 0)
 			{
 				MessageBox.Show("No data ports defined!", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
 				return;
+			}
+
+			// On a reload the port is taken again from the file just read, at the place it had
+			if (oldConfig != null)
+			{
+				int i = oldConfig.DataPorts.IndexOf(selectedPort!);
+				int j = oldConfig.DataPorts2.IndexOf(selectedPort!);
+				selectedPort = i >= 0 ? appConfig.DataPorts.ElementAtOrDefault(i) : appConfig.DataPorts2.ElementAtOrDefault(j);
+				if (selectedPort is null)
+				{
+					MessageBox.Show("The data port is no longer in the file!", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+					return;
+				}
 			}
 
 
@@ -150,10 +164,12 @@ namespace CloudExport.Toolbox.Views
 				return;
 
 			int x = 0;
+			// The list is rebuilt from all units when it is empty, otherwise updated row by row
+			bool rebuild = unitData.Count == 0;
 
 			foreach (Unit unit in port.Units)
             {
-                if (unitData.Count == 0)
+                if (rebuild)
                 {
                     foreach (Channel channel in unit.Channels)
                     {

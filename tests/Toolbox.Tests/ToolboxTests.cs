@@ -1,0 +1,148 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json;
+using CloudExport.Common;
+using CloudExport.Common.Enums;
+using CloudExport.Common.Extensions;
+using CloudExport.Common.Models;
+using CloudExport.Common.Models.Configuration;
+using CloudExport.Common.Models.UDP;
+using CloudExport.Toolbox;
+using CloudExport.Toolbox.Models;
+using Xunit;
+
+namespace Toolbox.Tests;
+
+/// <summary>
+/// The toolbox's non-UI classes: discovery replies (ClientUDP), reading a device's web API
+/// (GetDeviceData) and the AppConfig that the Configurator saves
+/// </summary>
+public class ToolboxTests
+{
+    /// <summary>
+    /// Runs posted callbacks at once, as the UI thread's context would run them later
+    /// </summary>
+    private sealed class InlineContext : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object? state) => d(state);
+    }
+
+    private static async Task WaitFor(Func<bool> condition, int timeoutMs = 8000)
+    {
+        var end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+        while (!condition() && DateTime.UtcNow < end)
+            await Task.Delay(50);
+    }
+
+    [Fact]
+    public async Task ClientUdpAddsADeviceFromADiscoverResponseOncePerIp()
+    {
+        var programData = new ProgramData();
+        var previous = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(new InlineContext());
+        var client = new ClientUDP(programData);
+        SynchronizationContext.SetSynchronizationContext(previous);
+        _ = client.ListenAsync();
+        await Task.Delay(200);
+
+        using var device = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        async Task Send(object message)
+        {
+            // as the device (027) sends it: System.Text.Json with default options, enums as numbers
+            var bytes = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(message, message.GetType()));
+            await device.SendAsync(bytes, bytes.Length, new IPEndPoint(IPAddress.Loopback, 7004));
+        }
+
+        await Send(new RequestMessage(MessageTypes.DiscoverRequest));
+        await Send(new DiscoverResponse("Pump 7", "hw-1", "LIC-1", "CloudExport", true));
+        await WaitFor(() => programData.Devices.Count > 0);
+        await Send(new DiscoverResponse("Renamed", "hw-1", "LIC-1", "CloudExport", true));
+        await Task.Delay(300);
+
+        var found = Assert.Single(programData.Devices);
+        Assert.Equal("127.0.0.1", found.IP);
+        Assert.Equal("Pump 7", found.Name);
+        Assert.Equal("hw-1", found.HardwareCode);
+        Assert.Equal("LIC-1", found.LicenseId);
+        Assert.Equal("CloudExport", found.LicenseName);
+        Assert.True(found.AppConfigExists);
+    }
+
+    [Fact]
+    public async Task GetDeviceDataReadsTheDeviceApiAndReadsAgainAfterAStop()
+    {
+        using var api = new DeviceApiStandIn("tester", "secret");
+        HttpClientFactoryWithAuth.Username = "tester";
+        HttpClientFactoryWithAuth.Password = "secret";
+        var device = new Device("127.0.0.1") { WebServerPort = api.Port };
+        var reader = new GetDeviceData(ref device);
+
+        var reading = reader.StartReading();
+        await WaitFor(() => device.DB.NumberOfJobs == 3 && device.CloudExport.RawLog.Contains("started"));
+        reader.StopReading();
+        await reading.WaitAsync(TimeSpan.FromSeconds(5));
+
+        Assert.True(device.CloudExport.IsRunning);
+        Assert.Equal("cloud-export:1.2", device.CloudExport.ImageName);
+        Assert.True(device.DB.IsRunning);
+        Assert.False(device.SshTunnel.IsInstalled);
+        // the device counts its limit in decimal units (MaxDBSizeMB * 1000 * 1000)
+        Assert.Equal(1.0, device.DB.DbSizeLimitGB, 6);
+        Assert.Equal(0.25, device.DB.DbSizeUsedGB, 6);
+        Assert.Equal("/dev/sda1", device.DB.SdPartition);
+        Assert.False(device.SSHConnected);
+
+        api.AppLogMessage = "second run";
+        reading = reader.StartReading();
+        await WaitFor(() => device.CloudExport.RawLog.Contains("second run"), 4000);
+        reader.StopReading();
+        await reading.WaitAsync(TimeSpan.FromSeconds(5));
+        Assert.Contains("second run", device.CloudExport.RawLog);
+        Assert.Contains("started", device.CloudExport.RawLog);
+
+        var info = await reader.ReadDeviceInfo();
+        Assert.Equal("Pump 7", info?.DeviceName);
+        Assert.Equal("Job 1", Assert.Single(await reader.ReadJobListAsync() ?? []).Name);
+    }
+
+    [Fact]
+    public async Task GetDeviceDataGivesNullWhenTheDeviceRefusesTheCredentials()
+    {
+        using var api = new DeviceApiStandIn("someone-else", "other");
+        var device = new Device("127.0.0.1") { WebServerPort = api.Port };
+        var reader = new GetDeviceData(ref device);
+
+        Assert.Null(await reader.ReadDbInfoAsync());
+        Assert.Null(await reader.ReadContainersStates());
+        Assert.Equal("", await reader.ReadLogAsync("cloud-export-db", 50));
+    }
+
+    [Fact]
+    public void TheAppConfigTheConfiguratorSavesReadsBackTheSame()
+    {
+        var appConfig = new AppConfig();
+        var dmh = (PortConfig_Dmh)appConfig.GetDataPort(DataPortTypes.DMH);
+        dmh.IP = "127.0.0.1";
+        dmh.ConfigPort = 4010;
+        appConfig.DataPorts2.Add(dmh);
+        appConfig.DataPorts.Add(appConfig.GetDataPort(DataPortTypes.Simulator));
+        appConfig.RemoteAccessSettings.DMHEndpoint.IsEnabled = true;
+        appConfig.RemoteAccessSettings.DMHEndpoint.IP = dmh.IP;
+        appConfig.RemoteAccessSettings.DMHEndpoint.Port = dmh.ConfigPort;
+        appConfig.ModificationDateTimeUTC = new DateTime(2026, 12, 18, 12, 0, 0, DateTimeKind.Utc);
+        Assert.True(ConfigValidation.CheckAppConfig(appConfig, out var message), message);
+
+        var json = Configs.ConvertAppConfigToString(appConfig);
+        var read = Configs.ConvertStringToAppConfig(json);
+
+        Assert.NotNull(read);
+        Assert.Equal(json, Configs.ConvertAppConfigToString(read));
+        var readDmh = Assert.IsType<PortConfig_Dmh>(Assert.Single(read.DataPorts2));
+        Assert.Equal(4010, readDmh.ConfigPort);
+        Assert.Equal(DataPortTypes.Simulator, Assert.Single(read.DataPorts).PortType);
+        Assert.True(read.RemoteAccessSettings.DMHEndpoint.IsEnabled);
+        Assert.Equal("127.0.0.1", read.RemoteAccessSettings.DMHEndpoint.IP);
+        Assert.Equal(appConfig.ModificationDateTimeUTC, read.ModificationDateTimeUTC.ToUniversalTime());
+    }
+}
