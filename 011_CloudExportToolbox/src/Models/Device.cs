@@ -2,6 +2,8 @@
  * One CloudExport device: what discovery tells of it, how to reach its web API and SSH, and the
  * states that GetDeviceData reads into it.
  */
+using CloudExport.Common.Models.WebServerApi.ApiClient;
+
 namespace CloudExport.Toolbox.Models
 {
     public class Device : NotifyBase
@@ -26,10 +28,7 @@ namespace CloudExport.Toolbox.Models
         public string LicenseName { get => licenseName; set => SetField(ref licenseName, value); }
         public bool AppConfigExists { get => appConfigExists; set => SetField(ref appConfigExists, value); }
 
-        /// <summary>
-        /// Port of the device's web API (027 listens on 5000)
-        /// </summary>
-        public int WebServerPort { get; set; } = 5000;
+        public int WebServerPort { get; set; } = Constants.API_PORT;
         public int SshPort { get; set; } = 22;
         public string SSHUsername { get; set; } = string.Empty;
         public string SSHPassword { get; set; } = string.Empty;
