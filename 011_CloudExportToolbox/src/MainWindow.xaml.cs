@@ -163,8 +163,7 @@ namespace CloudExport.Toolbox
 
         private void BtnDataPortTester_Click(object sender, RoutedEventArgs e)
         {
-            // DataPortTester is out of the build until 002 CloudExport.DataReader is on main
-            // new DataPortTester() { Owner = this }.Show();
+            new DataPortTester() { Owner = this }.Show();
         }
 
         /// <summary>
