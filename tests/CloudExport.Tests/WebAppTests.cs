@@ -51,6 +51,8 @@ public sealed class WebAppFixture : IAsyncLifetime
         Anonymous = new HttpClient { BaseAddress = new Uri(address) };
         Client = new HttpClient { BaseAddress = new Uri(address) };
         Client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("tester:secret")));
+        // the app migrates its database in the background: the tests start once it answers from the database
+        for (int i = 0; i < 3 && !await TempFolder.WaitUntil(async () => (await Client.GetAsync("api/db/joblist")).IsSuccessStatusCode); i++) { }
     }
 
     public async Task DisposeAsync()
