@@ -15,6 +15,7 @@ namespace gpslib
         public Nmea0183_COM(string portName, int baudrate)
         {
             serialPort = SerialPortPlatformSpecific.New(portName, baudrate);
+            serialPort.DataReceived += SerialPort_DataReceived;
         }
 
         public override void Start()
@@ -28,7 +29,6 @@ namespace gpslib
             if (!serialPort.IsOpened)
             {
                 serialPort.Open();
-                serialPort.DataReceived += SerialPort_DataReceived;
                 IsStarted = true;
             }
         }

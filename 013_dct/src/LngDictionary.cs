@@ -359,7 +359,7 @@ namespace dct
 
         /// <summary>
         /// Retries up to 50 times with 100 ms pauses, blocking the calling thread for up to about
-        /// five seconds, and returns null if every try failed.
+        /// five seconds, and returns the caller's dictionary unchanged if every try failed.
         /// </summary>
         public ResourceDictionary SetLanguage(string inFiveCharLang)
         {
@@ -375,7 +375,7 @@ namespace dct
                 }
                 System.Threading.Thread.Sleep(100);
             }
-            return null;
+            return Resources;
         }
 
         /// <summary>

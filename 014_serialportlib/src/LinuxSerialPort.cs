@@ -101,6 +101,7 @@ namespace serialportlib
         public override void Send(byte[] data)
         {
             baseStream?.Write(data, 0, data.Length);
+            baseStream?.Flush();
         }
 
         public override void Dispose()

@@ -13,7 +13,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using static DataPort;
+using static PLCComm.DataPort;
 
 namespace PLCComm
 {

@@ -9,7 +9,7 @@ using dct;
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using static DataPort;
+using static PLCComm.DataPort;
 
 namespace PLCComm
 {

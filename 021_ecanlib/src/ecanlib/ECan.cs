@@ -105,9 +105,14 @@ namespace ecanlib
                     totalBytesReceived += bytesReceived;
                 }
 
-                // Validate and parse packet
-                if (totalBytesReceived % FrameSize != 0)
-                    return new List<EcanFrame>(); // skip partial data
+                // Read the rest of a partial frame, so no frame is lost and the next read stays aligned
+                while (totalBytesReceived % FrameSize != 0)
+                {
+                    bytesReceived = await stream.ReadAsync(buffer.AsMemory(totalBytesReceived, FrameSize - totalBytesReceived % FrameSize), cancellationToken);
+                    if (bytesReceived == 0)
+                        return new List<EcanFrame>();
+                    totalBytesReceived += bytesReceived;
+                }
 
                 var frames = new List<EcanFrame>(totalBytesReceived / FrameSize);
                 for (int offset = 0; offset < totalBytesReceived; offset += FrameSize)
