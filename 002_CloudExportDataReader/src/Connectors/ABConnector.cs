@@ -162,12 +162,12 @@ namespace CloudExport.DataReader.Connectors
         {
             try
             {
-                readTagCts = new CancellationTokenSource();
-                readTagCts.CancelAfter(PortConfig.ResponseTimeoutMSec * 1000);
                 for (int i = 0; i < repetitions + 1; i++)
                 {
                     try
                     {
+                        readTagCts = new CancellationTokenSource();
+                        readTagCts.CancelAfter(PortConfig.ResponseTimeoutMSec);
                         await tag.ReadAsync(readTagCts.Token);
                         return true;
                     }

@@ -168,8 +168,8 @@ public abstract class ModbusConnectorBase : DataConnector
             foreach (var reading in readings)
                 reading.Data = reading.Function switch
                 {
-                    ModbusFunctions.Coil => ConvertToUshortMemory(await ModbusClient.ReadCoilsAsync(reading.ModbusID, reading.StartRegister, reading.NumberOfRegisters, workerCts.Token)),
-                    ModbusFunctions.DiscetteInput => ConvertToUshortMemory(await ModbusClient.ReadDiscreteInputsAsync(reading.ModbusID, reading.StartRegister, reading.NumberOfRegisters, workerCts.Token)),
+                    ModbusFunctions.Coil => ConvertToUshortMemory(await ModbusClient.ReadCoilsAsync(reading.ModbusID, reading.StartRegister, reading.NumberOfRegisters, workerCts.Token), reading.NumberOfRegisters),
+                    ModbusFunctions.DiscetteInput => ConvertToUshortMemory(await ModbusClient.ReadDiscreteInputsAsync(reading.ModbusID, reading.StartRegister, reading.NumberOfRegisters, workerCts.Token), reading.NumberOfRegisters),
                     ModbusFunctions.InputRegister => (await ModbusClient.ReadInputRegistersAsync<ushort>(reading.ModbusID, reading.StartRegister, reading.NumberOfRegisters, workerCts.Token)).ToArray(),
                     ModbusFunctions.Registers => (await ModbusClient.ReadHoldingRegistersAsync<ushort>(reading.ModbusID, reading.StartRegister, reading.NumberOfRegisters, workerCts.Token)).ToArray(),
                     _ => throw new NotSupportedException(),
@@ -283,12 +283,12 @@ public abstract class ModbusConnectorBase : DataConnector
         }
         return data;
     }
-    private ushort[] ConvertToUshortMemory(Memory<byte> data)
+    private ushort[] ConvertToUshortMemory(Memory<byte> data, int count)
     {
-        var shorts = new ushort[data.Length];
-        for (int i = 0; i < data.Length; i++)
+        var shorts = new ushort[count];
+        for (int i = 0; i < count; i++)
         {
-            shorts[i] = data.Span[i];
+            shorts[i] = (ushort)((data.Span[i / 8] >> (i % 8)) & 1);
         }
         return shorts;
     }

@@ -32,8 +32,8 @@ namespace CloudExport.DataReader.Connectors
         public override event ConnectedEvent? Connected;
         public override event RawDataEvent? RawData;
 
-        private long[] previousInterruptCount = new long[10];
-        private DateTime[] previousIterruptReadingTimestamp = new DateTime[10];
+        private Dictionary<int, long> previousInterruptCount = new();
+        private Dictionary<int, DateTime> previousIterruptReadingTimestamp = new();
 
         public OwaIOsConnector(PortConfig_Base port_config, mivira.MiviRa miviRa)
         {
@@ -220,7 +220,7 @@ namespace CloudExport.DataReader.Connectors
                     {
                         var count = await miviRa.ReadNumberOfInterruptsAsync(channelConfig.InputNumber);
 
-                        if (previousIterruptReadingTimestamp[channelConfig.InputNumber] != default)
+                        if (previousIterruptReadingTimestamp.GetValueOrDefault(channelConfig.InputNumber) != default)
                         {
                             var timeDiff = (DateTime.UtcNow -
                                 previousIterruptReadingTimestamp[channelConfig.InputNumber]).TotalSeconds;
@@ -250,7 +250,7 @@ namespace CloudExport.DataReader.Connectors
                         if (pinState)
                             await WriteWorkhoursToFileAsync(channelConfig.InputNumber, ++workhoursInSeconds, token);
 
-                        ret = workhoursInSeconds/3600;
+                        ret = workhoursInSeconds;
                     }
                     else
                     {

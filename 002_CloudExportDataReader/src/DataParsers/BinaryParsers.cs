@@ -86,7 +86,11 @@ namespace CloudExport.DataReader.DataParsers
             {
                 var time = DateTime.UtcNow;
                 for (int i = 0; i < portConfig.ChannelList.Count; i++)
-                    ParsedData[i].SetFloatValue(time, BinaryPrimitives.ReadInt64LittleEndian(data.Span.Slice(i * 8, 8)));
+                {
+                    long value = BinaryPrimitives.ReadInt64LittleEndian(data.Span.Slice(i * 8, 8));
+                    // work hours come as seconds
+                    ParsedData[i].SetFloatValue(time, portConfig.ChannelList[i] is ChannelConfig_OwaIO { InputType: OwaIOsDataTypes.WorkhoursRelative } ? value / 3600f : value);
+                }
                 return true;
             }
             catch (Exception ex)

@@ -236,10 +236,10 @@ namespace CloudExport.DataReader.DataPorts
 
                     if (PortConfig.UIDSource == UIDSources.MacAddressFromIP)
                     {
-                        if (string.IsNullOrWhiteSpace(Units[unitIndex].UId))
+                        foreach (var unit in Units.Where(u => string.IsNullOrWhiteSpace(u.UId)))
                         {
                             var uid = GetUID("", "", "");
-                            Units[unitIndex].UId = uid;
+                            unit.UId = uid;
                         }
                     }
 
