@@ -1,11 +1,19 @@
 /*
- * The job data window (MainWindow.JobSettings). Minimal form: it holds the constructor and ShowWindow
- * that MainWindow.5 calls, and chooses the job (ReadDatabases); the editors of the well, the pumping
- * schedule and the job constants are still to be joined here (issue 19). ShowWindow returns false on
- * Cancel; on OK the job data as it stands, the chosen job and jobSettingsChanged false (the main
- * window then builds the wellbore model anew).
+ * The job data window (MainWindow.JobSettings): the job, the job constants and the wellbore's initial fluid,
+ * the well (tubulars, deviation survey, injection points) and the pumping-schedule design. Well and schedule
+ * are edited as text, one row a line, fields separated by ';', values in the calculation units
+ * (BottomHoleSettings.Units.CALC_*). From here the fluid editor, the proppant editor and table, the pipe-size
+ * table, the additives editor and SaveJobDesign are opened; choosing a job reads its constants from its job
+ * properties (MainWindow.ParseConstantFromProperties).
+ * ShowWindow returns false on Cancel. On OK it returns the edited job data and the chosen job;
+ * jobSettingsChanged is true when only the pumping schedule changed on a running job (the main window then
+ * updates the stages) and false when the wellbore model must be built anew.
  */
+using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
 using System.Windows;
 using System.Windows.Input;
 using dct;
@@ -18,15 +26,22 @@ namespace WellboreView3D
         private MainData mainData;
         private LDData ldData;
         private JobData jobData;
+        private JobData jobDataIn;
         private LngDictionary dictionary;
         private MainWindow.Modes mode;
         private List<DatabaseType> dbList;
         private List<ServerIpAndPortType> serverList;
         private int selectedDbIndex;
         private int selectedJobIndex;
+        private int selectedDbIndexIn;
+        private int selectedJobIndexIn;
         private bool demoMode;
         private int selectedConfiguration;
         private bool done = false;
+        private FluidTableType fluidList = new FluidTableType();
+        private ProppantTableType proppantList = new ProppantTableType();
+        private string proppantListFilepath;
+        private List<PumpingScheduleType.PumpingStageType> designStages;
 
         public JobSettings(MainData mainData, LDData ldData, JobData jobData, LngDictionary dictionary, MainWindow.Modes mode,
             ref List<DatabaseType> dbList, List<ServerIpAndPortType> serverList, int selectedDbIndex, int selectedJobIndex,
@@ -34,39 +49,117 @@ namespace WellboreView3D
         {
             this.mainData = mainData;
             this.ldData = ldData;
-            this.jobData = jobData;
+            this.jobDataIn = jobData;
+            // edited on a copy, so that Cancel leaves the job as it was (the schedule keeps its DB)
+            // the schedule's stages are set on OK only (they keep what a running job pumped in them)
+            this.jobData = new JobData()
+            {
+                PumpingSchedule = jobData.PumpingSchedule,
+                WellParameters = Serialization.CopyObject(jobData.WellParameters) ?? new WellParameters(),
+                Constants = Serialization.CopyObject(jobData.Constants) ?? new JobConstantData(),
+                Additives = Serialization.CopyObject(jobData.Additives) ?? new List<PumpingScheduleType.AdditiveType>()
+            };
             this.dictionary = dictionary;
             this.mode = mode;
             this.dbList = dbList;
             this.serverList = serverList;
-            this.selectedDbIndex = selectedDbIndex;
-            this.selectedJobIndex = selectedJobIndex;
+            this.selectedDbIndex = selectedDbIndexIn = selectedDbIndex;
+            this.selectedJobIndex = selectedJobIndexIn = selectedJobIndex;
             this.demoMode = demoMode;
             this.selectedConfiguration = selectedConfiguration;
+            proppantListFilepath = Path.Combine(mainData.mainDirectoryPath, Globals.WellboreViewDataFolder, Globals.ProppantDataFilename);
             InitializeComponent();
 
-            Title = dictionary.Translate("JobData");
-            lblJob.Content = dictionary.Translate("Job");
-            btnCancel.Content = dictionary.Translate("Cancel");
+            // in demo mode the job is the last one of the first database
+            if (demoMode && dbList != null && dbList.Count > 0 && dbList[0].jobList != null && dbList[0].jobList.Count > 0)
+            {
+                this.selectedDbIndex = 0;
+                this.selectedJobIndex = dbList[0].jobList.Count - 1;
+                tbJob.IsEnabled = false;
+            }
+            Translate();
+            ReadLists();
+            foreach (var pm in Enum.GetNames(typeof(WellboreData.PumpingMode)))
+                cbPumpingMode.Items.Add(dictionary.Translate(pm));
+            foreach (var il in Enum.GetNames(typeof(WellboreData.InjectionLocations)))
+                cbInjectionLocation.Items.Add(dictionary.Translate(il));
+            // BHC has no pumping schedule and one injection zone; BHP and JS use the schedule's zones and the packer
+            bool bhc = mode == MainWindow.Modes.BHC;
+            tiSchedule.Visibility = bhc ? Visibility.Collapsed : Visibility.Visible;
+            foreach (UIElement e in new UIElement[] { lblPackerMD, tbPackerMD, lblAnnulusPressure, tbAnnulusPressure, lblProppantCorrection, cbProppantCorrection,
+                lblPropThreshold, tbPropThreshold, lblPropFactor, tbPropFactor })
+                e.Visibility = bhc ? Visibility.Collapsed : Visibility.Visible;
+            foreach (UIElement e in new UIElement[] { lblInjectionZone, tbInjectionZone, lblProppantSG, tbProppantSG, btnChooseProppant })
+                e.Visibility = bhc ? Visibility.Visible : Visibility.Collapsed;
             ShowJob();
+            ShowConstants();
+            ShowWell();
+            ShowSchedule();
         }
 
         public bool ShowWindow(bool firstStart, int wellboreStage, out JobData jobData, out int selectedDbIndex, out int selectedJobIndex, out bool jobSettingsChanged)
         {
             if (Owner == null) WindowStartupLocation = WindowStartupLocation.CenterScreen;
             ShowDialog();
-            jobData = this.jobData;
-            selectedDbIndex = this.selectedDbIndex;
-            selectedJobIndex = this.selectedJobIndex;
-            jobSettingsChanged = false;
+            jobData = done ? this.jobData : jobDataIn;
+            selectedDbIndex = done ? this.selectedDbIndex : selectedDbIndexIn;
+            selectedJobIndex = done ? this.selectedJobIndex : selectedJobIndexIn;
+            // a running job whose well, constants and job stay: only its stages are updated
+            jobSettingsChanged = done && !firstStart && jobDataIn != null
+                && this.selectedDbIndex == selectedDbIndexIn && this.selectedJobIndex == selectedJobIndexIn
+                && Serialization.CompareObjects(this.jobData.WellParameters, jobDataIn.WellParameters)
+                && Serialization.CompareObjects(this.jobData.Constants, jobDataIn.Constants)
+                && (mode == MainWindow.Modes.BHC || wellboreStage == 0 || this.jobData.PumpingSchedule.Schedule.Exists(x => x.StepNumber == wellboreStage));
             return done;
+        }
+
+        private void Translate()
+        {
+            Title = dictionary.Translate("JobData");
+            btnCancel.Content = dictionary.Translate("Cancel");
+            foreach (var l in new System.Windows.Controls.ContentControl[] { lblJob, lblSurfaceLineVolume, lblClosurePressure, cbControlPointEnabled, lblPackerMD,
+                lblAnnulusPressure, lblInjectionZone, lblProppantSG, lblProppantCorrection, lblPropThreshold, lblPropFactor, lblInitialFluid, lblPumpingMode,
+                lblInjectionLocation, btnAddFluid, btnEditFluid, btnProppantTable, btnAddProppant, btnAdditives, btnPipeSizes, btnSaveJobDesign })
+                l.Content = dictionary.Translate(l.Content.ToString());
+            foreach (var t in new System.Windows.Controls.TabItem[] { tiConstants, tiWell, tiSchedule })
+                t.Header = dictionary.Translate(t.Header.ToString());
+            string u = " [" + BottomHoleSettings.Units.CALC_DEPTH_LEGTH_UNIT + "]";
+            string d = " [" + BottomHoleSettings.Units.CALC_INNER_DIAMETER_UNIT + "]";
+            lblTubulars.Content = dictionary.Translate("Tubulars") + ": " + dictionary.Translate("TopMD") + u + "; " + dictionary.Translate("BottomMD") + u + "; "
+                + dictionary.Translate("InnerDiameter") + d + "; " + dictionary.Translate("OuterDiameter") + d + "; "
+                + dictionary.Translate("CasingInnerDiameter") + d + "; " + dictionary.Translate("CasingOuterDiameter") + d;
+            lblDeviation.Content = dictionary.Translate("Deviation") + ": MD" + u + "; TVD" + u + "; " + dictionary.Translate("Azimuth") + " [°]";
+            lblInjectionPoints.Content = dictionary.Translate("InjectionPoints") + ": " + dictionary.Translate("Zone") + "; " + dictionary.Translate("TopMD") + u + "; "
+                + dictionary.Translate("BottomMD") + u + "; " + dictionary.Translate("NrOfPerforations") + "; " + dictionary.Translate("PerforationDiameter") + d;
+            lblSchedule.Content = dictionary.Translate("PumpingSchedule") + ": " + dictionary.Translate("Name") + "; " + dictionary.Translate("Zone") + "; "
+                + dictionary.Translate("Fluid") + "; " + dictionary.Translate("Proppant") + "; " + dictionary.Translate("SlurryTotal") + " [" + BottomHoleSettings.Units.CALC_VOLUME_UNIT + "]; "
+                + dictionary.Translate("FlowRate") + " [" + BottomHoleSettings.Units.CALC_VOLUME_FLOW_RATE_UNIT + "]; "
+                + dictionary.Translate("ProppantConcentrationStart") + " [" + BottomHoleSettings.Units.CALC_PROPPANT_CONC_UNIT + "]; "
+                + dictionary.Translate("ProppantConcentrationEnd") + " [" + BottomHoleSettings.Units.CALC_PROPPANT_CONC_UNIT + "]";
+            lblSurfaceLineVolume.Content += " [" + BottomHoleSettings.Units.CALC_VOLUME_UNIT + "]";
+            lblClosurePressure.Content += " [" + BottomHoleSettings.Units.CALC_PRESSURE_UNIT + "]";
+            cbControlPointEnabled.Content += u;
+            lblPackerMD.Content += u;
+            lblAnnulusPressure.Content += " [" + BottomHoleSettings.Units.CALC_PRESSURE_UNIT + "]";
+            lblProppantSG.Content += " [kg/l]";
+            lblPropThreshold.Content += " [" + BottomHoleSettings.Units.CALC_PROPPANT_CONC_UNIT + "]";
+        }
+
+        private void ReadLists()
+        {
+            fluidList = new FluidTableType();
+            if (File.Exists(MainWindow.fluidListFilepath))
+                fluidList.ReadFluidList(MainWindow.fluidListFilepath);
+            proppantList = new ProppantTableType();
+            if (File.Exists(proppantListFilepath))
+                proppantList.ReadProppantList(proppantListFilepath);
         }
 
         private bool JobChosen
         {
             get
             {
-                return selectedDbIndex >= 0 && selectedDbIndex < dbList.Count && dbList[selectedDbIndex].jobList != null
+                return dbList != null && selectedDbIndex >= 0 && selectedDbIndex < dbList.Count && dbList[selectedDbIndex].jobList != null
                     && selectedJobIndex >= 0 && selectedJobIndex < dbList[selectedDbIndex].jobList.Count;
             }
         }
@@ -76,21 +169,389 @@ namespace WellboreView3D
             tbJob.Text = JobChosen ? dbList[selectedDbIndex].jobList[selectedJobIndex].name : "";
         }
 
+        private static string D(double value)
+        {
+            return value.ToString(CultureInfo.InvariantCulture);
+        }
+
+        private static double ParseD(string text, string what, List<string> errors)
+        {
+            if (ConvertDouble.TryConvertToDouble(text.Trim(), out double value))
+                return value;
+            errors.Add(what + ": " + text);
+            return 0;
+        }
+
+        private static int ParseI(string text, string what, List<string> errors)
+        {
+            if (int.TryParse(text.Trim(), out int value))
+                return value;
+            errors.Add(what + ": " + text);
+            return 0;
+        }
+
+        private void ShowConstants()
+        {
+            JobConstantData c = jobData.Constants;
+            tbSurfaceLineVolume.Text = D(c.SurfaceLineVolume);
+            tbClosurePressure.Text = D(c.ClossurePressure);
+            cbControlPointEnabled.IsChecked = c.ControlPointEnabled;
+            tbControlPointDepth.Text = D(c.ControlPointDepth);
+            tbPackerMD.Text = D(c.PackerMD);
+            tbAnnulusPressure.Text = D(c.AnnulusPressure);
+            tbInjectionZone.Text = c.BHCInjectionZone.ToString();
+            tbProppantSG.Text = D(c.ProppantSG);
+            cbProppantCorrection.SelectedIndex = Math.Min(Math.Max(c.ProppantCorrection, 1), 5) - 1;
+            tbPropThreshold.Text = D(c.PropFromDensityCalcThreshold);
+            tbPropFactor.Text = D(c.PropFromDensityCalcFactor);
+            cbPumpingMode.SelectedIndex = (int)c.PumpingMode;
+            cbInjectionLocation.SelectedIndex = (int)c.InjectionLocation;
+            ShowFluids(c.WellboreInitialFluid?.Name);
+        }
+
+        private void ShowFluids(string selected)
+        {
+            cbInitialFluid.Items.Clear();
+            foreach (var f in fluidList.Fluids)
+                cbInitialFluid.Items.Add(f.Name);
+            cbInitialFluid.SelectedIndex = fluidList.Fluids.FindIndex(x => x.Name == selected);
+        }
+
+        private void ShowWell()
+        {
+            WellParameters w = jobData.WellParameters;
+            tbTubulars.Text = string.Join(Environment.NewLine, w.WellTubularData.Select(t => string.Join("; ",
+                D(t.topMD), D(t.bottomMD), D(t.innerDiameter), D(t.outerDiameter), D(t.casingInnerDiameter), D(t.casingOuterDiameter))));
+            tbDeviation.Text = string.Join(Environment.NewLine, w.WellDeviationData.Select(p => string.Join("; ", D(p.md), D(p.tvd), D(p.azi))));
+            tbInjectionPoints.Text = string.Join(Environment.NewLine, w.InjectionPoints.Select(p => string.Join("; ",
+                p.Zone, D(p.TopMD), D(p.BottomMD), p.NrOfPerforation, D(p.PerfDiameter))));
+        }
+
+        private void ShowSchedule()
+        {
+            tbSchedule.Text = string.Join(Environment.NewLine, jobData.PumpingSchedule.Schedule.Select(s => string.Join("; ",
+                s.Name, s.Zone, s.Fluid?.Name ?? "", s.Proppant?.Name ?? "", D(s.StepSlurryTotalDesign), D(s.SlurryFlowRateAverageDesign),
+                D(s.ProppantConcentrationStartDesign), D(s.ProppantConcentrationEndDesign))));
+        }
+
+        private static IEnumerable<string[]> Rows(string text)
+        {
+            return text.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries).Where(l => l.Trim().Length > 0).Select(l => l.Split(';'));
+        }
+
+        /// <summary>
+        /// Reads the window's fields into jobData; returns the faults found (none: the data is taken)
+        /// </summary>
+        private List<string> ReadFields()
+        {
+            List<string> errors = new List<string>();
+            JobConstantData c = Serialization.CopyObject(jobData.Constants);
+            c.SurfaceLineVolume = ParseD(tbSurfaceLineVolume.Text, dictionary.Translate("SurfaceLineVolume"), errors);
+            c.ClossurePressure = ParseD(tbClosurePressure.Text, dictionary.Translate("ClosurePressure"), errors);
+            c.ControlPointEnabled = cbControlPointEnabled.IsChecked == true;
+            c.ControlPointDepth = ParseD(tbControlPointDepth.Text, dictionary.Translate("ControlPointMD"), errors);
+            c.PackerMD = ParseD(tbPackerMD.Text, dictionary.Translate("PackerMD"), errors);
+            c.AnnulusPressure = ParseD(tbAnnulusPressure.Text, dictionary.Translate("AnnulusPressure"), errors);
+            c.BHCInjectionZone = ParseI(tbInjectionZone.Text, dictionary.Translate("InjectionZoneBHC"), errors);
+            c.ProppantSG = ParseD(tbProppantSG.Text, dictionary.Translate("ProppantSG"), errors);
+            c.ProppantCorrection = cbProppantCorrection.SelectedIndex + 1;
+            c.PropFromDensityCalcThreshold = ParseD(tbPropThreshold.Text, dictionary.Translate("ProppantConcFromDensityThreshold"), errors);
+            c.PropFromDensityCalcFactor = ParseD(tbPropFactor.Text, dictionary.Translate("ProppantConcFromDensityFactor"), errors);
+            c.PumpingMode = (WellboreData.PumpingMode)Math.Max(cbPumpingMode.SelectedIndex, 0);
+            c.InjectionLocation = (WellboreData.InjectionLocations)Math.Max(cbInjectionLocation.SelectedIndex, 0);
+            c.WellboreInitialFluid = cbInitialFluid.SelectedIndex == -1 ? null : fluidList.Fluids[cbInitialFluid.SelectedIndex];
+
+            WellParameters w = new WellParameters();
+            string tubulars = dictionary.Translate("Tubulars");
+            foreach (var r in Rows(tbTubulars.Text))
+            {
+                if (r.Length != 6) { errors.Add(tubulars + ": " + string.Join(";", r)); continue; }
+                w.WellTubularData.Add(new WellParameters.WellTubularDataPoint()
+                {
+                    id = w.WellTubularData.Count + 1,
+                    topMD = ParseD(r[0], tubulars, errors),
+                    bottomMD = ParseD(r[1], tubulars, errors),
+                    innerDiameter = ParseD(r[2], tubulars, errors),
+                    outerDiameter = ParseD(r[3], tubulars, errors),
+                    casingInnerDiameter = ParseD(r[4], tubulars, errors),
+                    casingOuterDiameter = ParseD(r[5], tubulars, errors)
+                });
+            }
+            string deviation = dictionary.Translate("Deviation");
+            foreach (var r in Rows(tbDeviation.Text))
+            {
+                if (r.Length != 3) { errors.Add(deviation + ": " + string.Join(";", r)); continue; }
+                w.WellDeviationData.Add(new WellParameters.WellDeviationDataPoint()
+                {
+                    md = ParseD(r[0], deviation, errors),
+                    tvd = ParseD(r[1], deviation, errors),
+                    azi = ParseD(r[2], deviation, errors)
+                });
+            }
+            string injectionPoints = dictionary.Translate("InjectionPoints");
+            foreach (var r in Rows(tbInjectionPoints.Text))
+            {
+                if (r.Length != 5) { errors.Add(injectionPoints + ": " + string.Join(";", r)); continue; }
+                w.InjectionPoints.Add(new WellParameters.WellInjectionPoint()
+                {
+                    Zone = ParseI(r[0], injectionPoints, errors),
+                    TopMD = ParseD(r[1], injectionPoints, errors),
+                    BottomMD = ParseD(r[2], injectionPoints, errors),
+                    NrOfPerforation = ParseI(r[3], injectionPoints, errors),
+                    PerfDiameter = ParseD(r[4], injectionPoints, errors)
+                });
+            }
+            if (w.WellTubularData.Count == 0)
+                errors.Add(dictionary.Translate("NoTubulars"));
+
+            List<PumpingScheduleType.PumpingStageType> stages = new List<PumpingScheduleType.PumpingStageType>();
+            if (mode != MainWindow.Modes.BHC)
+            {
+                string schedule = dictionary.Translate("PumpingSchedule");
+                double jobSlurryTotal = 0, jobTime = 0;
+                foreach (var r in Rows(tbSchedule.Text))
+                {
+                    if (r.Length != 8) { errors.Add(schedule + ": " + string.Join(";", r)); continue; }
+                    var s = new PumpingScheduleType.PumpingStageType();
+                    s.StepNumber = stages.Count + 1;
+                    s.Name = r[0].Trim();
+                    s.Zone = ParseI(r[1], schedule, errors);
+                    s.Fluid = fluidList.Fluids.Find(x => x.Name == r[2].Trim());
+                    if (s.Fluid == null) errors.Add(dictionary.Translate("Fluid") + ": " + r[2]);
+                    s.Proppant = r[3].Trim().Length == 0 ? null : proppantList.Proppants.Find(x => x.Name == r[3].Trim());
+                    if (r[3].Trim().Length > 0 && s.Proppant == null) errors.Add(dictionary.Translate("Proppant") + ": " + r[3]);
+                    s.StepSlurryTotalDesign = ParseD(r[4], schedule, errors);
+                    s.SlurryFlowRateAverageDesign = ParseD(r[5], schedule, errors);
+                    s.ProppantConcentrationStartDesign = ParseD(r[6], schedule, errors);
+                    s.ProppantConcentrationEndDesign = ParseD(r[7], schedule, errors);
+                    s.StepTimeMinutesDesign = s.SlurryFlowRateAverageDesign > 0 ? s.StepSlurryTotalDesign / s.SlurryFlowRateAverageDesign : 0;
+                    jobSlurryTotal += s.StepSlurryTotalDesign;
+                    jobTime += s.StepTimeMinutesDesign;
+                    s.JobSlurryTotalDesign = jobSlurryTotal;
+                    s.JobTimeMinutesDesign = jobTime;
+                    stages.Add(s);
+                }
+                if (stages.Count == 0)
+                    errors.Add(dictionary.Translate("NoPumpingStages"));
+                // the zones the stages pump into must be in the well
+                foreach (var s in stages)
+                    if (!w.InjectionPoints.Any(p => p.Zone == s.Zone))
+                        errors.Add(dictionary.Translate("Zone") + " " + s.Zone + ": " + dictionary.Translate("NoInjectionPoint"));
+            }
+            else if (!w.InjectionPoints.Any(p => p.Zone == c.BHCInjectionZone))
+                errors.Add(dictionary.Translate("Zone") + " " + c.BHCInjectionZone + ": " + dictionary.Translate("NoInjectionPoint"));
+
+            if (errors.Count == 0)
+            {
+                jobData.Constants = c;
+                jobData.WellParameters = w;
+                if (mode != MainWindow.Modes.BHC)
+                    designStages = stages;
+            }
+            return errors;
+        }
+
+        /// <summary>
+        /// The schedule with the design stages: a stage that is already there keeps what was pumped in it
+        /// </summary>
+        private static void SetDesign(PumpingScheduleType schedule, List<PumpingScheduleType.PumpingStageType> design)
+        {
+            for (int i = 0; i < design.Count; i++)
+            {
+                if (i >= schedule.Schedule.Count)
+                {
+                    schedule.Schedule.Add(design[i]);
+                    continue;
+                }
+                var s = schedule.Schedule[i];
+                var d = design[i];
+                s.StepNumber = d.StepNumber;
+                s.Name = d.Name;
+                s.Zone = d.Zone;
+                s.Fluid = d.Fluid;
+                s.Proppant = d.Proppant;
+                s.StepSlurryTotalDesign = d.StepSlurryTotalDesign;
+                s.JobSlurryTotalDesign = d.JobSlurryTotalDesign;
+                s.StepTimeMinutesDesign = d.StepTimeMinutesDesign;
+                s.JobTimeMinutesDesign = d.JobTimeMinutesDesign;
+                s.SlurryFlowRateAverageDesign = d.SlurryFlowRateAverageDesign;
+                s.ProppantConcentrationStartDesign = d.ProppantConcentrationStartDesign;
+                s.ProppantConcentrationEndDesign = d.ProppantConcentrationEndDesign;
+            }
+            if (schedule.Schedule.Count > design.Count)
+                schedule.Schedule.RemoveRange(design.Count, schedule.Schedule.Count - design.Count);
+        }
+
         private void tbJob_MouseDown(object sender, MouseButtonEventArgs e)
         {
             ReadDatabases window = new ReadDatabases(dbList, serverList, mainData, dictionary);
             // the window fills and returns the same list
             window.ShowWindow(this, mode != MainWindow.Modes.JobSimulation, mode == MainWindow.Modes.JobSimulation, false, out int dbIndex, out int jobIndex);
-            if (dbIndex != -1 && jobIndex != -1)
+            if (dbIndex != -1 && jobIndex != -1 && (dbIndex != selectedDbIndex || jobIndex != selectedJobIndex))
             {
                 selectedDbIndex = dbIndex;
                 selectedJobIndex = jobIndex;
+                ReadJobConstants();
             }
             ShowJob();
         }
 
+        /// <summary>
+        /// The chosen job's constants, from the job properties the main window wrote for it
+        /// </summary>
+        private void ReadJobConstants()
+        {
+            JobType job = dbList[selectedDbIndex].jobList[selectedJobIndex];
+            JobProperties jobProperties = new JobProperties(job.identifier, mainData, dbList[selectedDbIndex].ip);
+            List<JobProperties.PropertyType> properties = new List<JobProperties.PropertyType>();
+            if (!jobProperties.TryReadJobProperties(ref properties) || properties == null || properties.Count == 0)
+                return;
+            JobConstantData c = MainWindow.ParseConstantFromProperties(properties, mainData, dictionary);
+            // what the job properties do not hold stays as set here
+            c.ControlPointEnabled = c.ControlPointDepth > 0;
+            c.PumpingMode = jobData.Constants.PumpingMode;
+            c.InjectionLocation = jobData.Constants.InjectionLocation;
+            if (c.WellboreInitialFluid == null)
+                c.WellboreInitialFluid = jobData.Constants.WellboreInitialFluid;
+            jobData.Constants = c;
+            ReadLists();
+            ShowConstants();
+        }
+
+        private void btnAddFluid_Click(object sender, RoutedEventArgs e)
+        {
+            FluidTableType.FluidDescriptions description = FluidTableType.FluidDescriptions.Rheology;
+            AddOrEditFluid window = new AddOrEditFluid(new FluidTableType.FluidType() { Description = description }, description, mainData, dictionary, ldData.bottomHoleSettings);
+            window.Owner = this;
+            if (window.ShowWindow(out FluidTableType.FluidType fluid) && fluid != null)
+            {
+                int index = fluidList.Fluids.FindIndex(x => x.Name == fluid.Name);
+                if (index == -1)
+                    fluidList.Fluids.Add(fluid);
+                else
+                    fluidList.Fluids[index] = fluid;
+                SaveFluids(fluid.Name);
+            }
+        }
+
+        private void btnEditFluid_Click(object sender, RoutedEventArgs e)
+        {
+            if (cbInitialFluid.SelectedIndex == -1)
+                return;
+            int index = cbInitialFluid.SelectedIndex;
+            FluidTableType.FluidType fluid = Serialization.CopyObject(fluidList.Fluids[index]);
+            AddOrEditFluid window = new AddOrEditFluid(fluid, fluid.Description, mainData, dictionary, ldData.bottomHoleSettings);
+            window.Owner = this;
+            if (window.ShowWindow(out fluid) && fluid != null)
+            {
+                fluidList.Fluids[index] = fluid;
+                SaveFluids(fluid.Name);
+            }
+        }
+
+        private void SaveFluids(string selected)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(MainWindow.fluidListFilepath));
+            fluidList.WriteToFile(MainWindow.fluidListFilepath);
+            ShowFluids(selected);
+        }
+
+        private void btnProppantTable_Click(object sender, RoutedEventArgs e)
+        {
+            ProppantTable window = new ProppantTable(mainData, dictionary, ldData.bottomHoleSettings);
+            window.Owner = this;
+            window.ShowWindow();
+            ReadLists();
+        }
+
+        private void btnChooseProppant_Click(object sender, RoutedEventArgs e)
+        {
+            ProppantTable window = new ProppantTable(mainData, dictionary, ldData.bottomHoleSettings);
+            window.Owner = this;
+            if (window.ChooseProppant(out ProppantTableType.ProppantType proppant) && proppant != null)
+                tbProppantSG.Text = D(proppant.SpecificGravity);
+            ReadLists();
+        }
+
+        private void btnAddProppant_Click(object sender, RoutedEventArgs e)
+        {
+            AddOrEditProppant window = new AddOrEditProppant(new ProppantTableType.ProppantType(), mainData, dictionary, ldData.bottomHoleSettings);
+            window.Owner = this;
+            if (window.ShowWindow(out ProppantTableType.ProppantType proppant) && proppant != null)
+            {
+                ReadLists();
+                int index = proppantList.Proppants.FindIndex(x => x.Name == proppant.Name);
+                if (index == -1)
+                    proppantList.Proppants.Add(proppant);
+                else
+                    proppantList.Proppants[index] = proppant;
+                Directory.CreateDirectory(Path.GetDirectoryName(proppantListFilepath));
+                proppantList.WriteToFile(proppantListFilepath);
+            }
+        }
+
+        private void btnAdditives_Click(object sender, RoutedEventArgs e)
+        {
+            List<PumpingScheduleType.AdditiveType> additives = Serialization.CopyObject(jobData.Additives);
+            Additives window = new Additives();
+            window.Owner = this;
+            if (window.ShowWindow(additives, dictionary))
+                jobData.Additives = additives;
+        }
+
+        private void btnPipeSizes_Click(object sender, RoutedEventArgs e)
+        {
+            UnitConverter unitConverter = new UnitConverter(DB.GetConnectionString(mainData), mainData.SQLDatabaseName, "UnitConverter");
+            unitConverter.ReadDefaultUnitsAndUpdate(mainData);
+            PipeSizeTable window = new PipeSizeTable(mainData, dictionary, unitConverter);
+            window.Owner = this;
+            if (window.ShowWindow(out PipeSizes.PipeSizeType pipe))
+            {
+                // a new tubular below the last one, with the chosen pipe's diameters (inch to m) inside the last casing
+                var last = Rows(tbTubulars.Text).LastOrDefault();
+                string top = last != null && last.Length > 1 ? last[1].Trim() : "0";
+                string casingId = last != null && last.Length > 5 ? last[4].Trim() : "0";
+                string casingOd = last != null && last.Length > 5 ? last[5].Trim() : "0";
+                string row = string.Join("; ", top, top, D(Math.Round(pipe.ID_inch * 0.0254, 5)), D(Math.Round(pipe.OD_inch * 0.0254, 5)), casingId, casingOd);
+                tbTubulars.Text = tbTubulars.Text.TrimEnd() + (tbTubulars.Text.Trim().Length > 0 ? Environment.NewLine : "") + row;
+            }
+        }
+
+        private void btnSaveJobDesign_Click(object sender, RoutedEventArgs e)
+        {
+            List<string> errors = ReadFields();
+            if (errors.Count > 0)
+            {
+                MessageBox.Show(this, string.Join(Environment.NewLine, errors), dictionary.Translate("Error"));
+                return;
+            }
+            // the design as it stands in the window
+            JobData design = new JobData() { WellParameters = jobData.WellParameters, Constants = jobData.Constants, Additives = jobData.Additives,
+                PumpingSchedule = new PumpingScheduleType(null) };
+            if (designStages != null)
+                design.PumpingSchedule.Schedule = designStages;
+            else
+                design.PumpingSchedule.Schedule = jobData.PumpingSchedule.Schedule;
+            SaveJobDesign window = new SaveJobDesign(mainData, ldData, design, dictionary);
+            window.Owner = this;
+            window.ShowDialog();
+        }
+
         private void btnOK_Click(object sender, RoutedEventArgs e)
         {
+            if (!JobChosen)
+            {
+                MessageBox.Show(this, dictionary.Translate("NoJobSelected"), dictionary.Translate("Error"));
+                return;
+            }
+            List<string> errors = ReadFields();
+            if (errors.Count > 0)
+            {
+                MessageBox.Show(this, string.Join(Environment.NewLine, errors), dictionary.Translate("Error"));
+                return;
+            }
+            if (designStages != null)
+                SetDesign(jobData.PumpingSchedule, designStages);
             done = true;
             Close();
         }

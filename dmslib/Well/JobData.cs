@@ -8,6 +8,8 @@ namespace dmslib
         public PumpingScheduleType PumpingSchedule;
         public WellParameters WellParameters = new WellParameters();
         public JobConstantData Constants = new JobConstantData();
+        /// <summary>Additives of the job (edited in 020's Additives window)</summary>
+        public System.Collections.Generic.List<PumpingScheduleType.AdditiveType> Additives = new System.Collections.Generic.List<PumpingScheduleType.AdditiveType>();
     }
 
     /// <summary>
