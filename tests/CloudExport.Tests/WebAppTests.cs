@@ -51,8 +51,8 @@ public sealed class WebAppFixture : IAsyncLifetime
         Anonymous = new HttpClient { BaseAddress = new Uri(address) };
         Client = new HttpClient { BaseAddress = new Uri(address) };
         Client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("tester:secret")));
-        // the app migrates its database in the background: the tests start once it answers from the database
-        for (int i = 0; i < 3 && !await TempFolder.WaitUntil(async () => (await Client.GetAsync("api/db/joblist")).IsSuccessStatusCode); i++) { }
+        // the app migrates its database in the background: the tests start once it answers from the database (204 while the tables are missing)
+        for (int i = 0; i < 3 && !await TempFolder.WaitUntil(async () => (await Client.GetAsync("api/db/joblist")).StatusCode == HttpStatusCode.OK); i++) { }
     }
 
     public async Task DisposeAsync()
@@ -107,7 +107,7 @@ public class WebAppTests : IClassFixture<WebAppFixture>
         var info = await GetJson("api/device/info");
         Assert.Equal("Test device", info.GetProperty("deviceName").GetString());
 
-        Assert.True(await TempFolder.WaitUntil(async () => (await Client.GetAsync("api/db/joblist")).IsSuccessStatusCode));
+        Assert.True(await TempFolder.WaitUntil(async () => (await Client.GetAsync("api/db/joblist")).StatusCode == HttpStatusCode.OK));
         var db = await GetJson("api/db/info");
         Assert.Equal("SQLite", db.GetProperty("dbType").GetString());
         Assert.Equal(100L * 1000 * 1000, db.GetProperty("dbSizeLimitBytes").GetInt64());
