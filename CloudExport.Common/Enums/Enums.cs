@@ -30,12 +30,12 @@ namespace CloudExport.Common.Enums
         UnitName,
         UnitUID,
         String,
-        Number,
         ComplexTask,
         Virtual,
         Tag,
 
         VirtualChannel = Virtual,
+        Number = Value,
     }
 
     public enum UnitNamesSources
