@@ -139,6 +139,7 @@ namespace CloudExport.DataReader.Connectors
                                     }
                                     position += tag.ElementSize ?? 0;
                                 }
+                                if (!IsConnected) break;
                                 string rawData = Helper.ConvertToHexString(data.Span) + Environment.NewLine;
                                 RawData?.Invoke(this, rawData);
                                 DataReceived?.Invoke(this, data);
