@@ -1,11 +1,15 @@
 using CloudExport.Common.Enums;
 using CloudExport.Common.Extensions;
 using CloudExport.Common.Models;
+using CloudExport.Common;
 using CloudExport.Common.Models.Configuration;
+using CloudExport.Common.Models.NamedPipe;
+using CloudExport.Common.Models.WebServerApi;
 using CloudExport.DataReader;
 using CloudExport.DBLayer.Repositories;
 using dmsl;
 using dmsl.Models;
+using namedpipe;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
@@ -57,11 +61,17 @@ public class DataReaderTests : IDisposable
         return license;
     }
 
-    private DataPortsJob StartJob(params PortConfig_Base[] ports)
+    private DataPortsJob InitJob(params PortConfig_Base[] ports)
     {
         var jobSettings = new JobSettings { IsEnabled = true, JobNamePrefix = "Test", BaseRecordingPeriodSec = 0.2 };
         var job = new DataPortsMng().DataPortsJob;
         job.Init(appSettings, jobSettings, ports.ToList(), License(), db, null);
+        return job;
+    }
+
+    private DataPortsJob StartJob(params PortConfig_Base[] ports)
+    {
+        var job = InitJob(ports);
         job.Start();
         return job;
     }
@@ -141,6 +151,47 @@ public class DataReaderTests : IDisposable
         Assert.Equal(3.5f, job.Units[0].Channels[0].GetValue());
         Assert.Equal(45f, job.Units[0].Channels[1].GetValue());
         await job.Stop();
+    }
+
+    /// <summary>
+    /// DataStream set up as the program sets it up (before the job starts): once the job runs, a TCP client gets one line
+    /// a second with the time and the running job's channel values; stopping the job stops the stream
+    /// </summary>
+    [Fact]
+    public async Task DataStreamSendsTheRunningJobsValuesToATcpClient()
+    {
+        using var server = new TcpListener(IPAddress.Loopback, 0);
+        server.Start();
+        var job = InitJob(AsciiPort(new PortConfig_AsciiTCP { IP = "127.0.0.1", Port = ((IPEndPoint)server.LocalEndpoint).Port }, DataPortTypes.Ethernet_ASCII));
+        var free = new TcpListener(IPAddress.Loopback, 0);
+        free.Start();
+        var settings = new DataStreamSettings { TcpIpIsEnabled = true, Port = ((IPEndPoint)free.LocalEndpoint).Port };
+        free.Stop();
+        var dataStream = new DataStream(settings, job) { LogPrefix = "Job1: " };
+        dataStream.Init();
+        job.Start();
+        Assert.True(dataStream.IsStarted);
+
+        using var device = await server.AcceptTcpClientAsync().WaitAsync(TimeSpan.FromSeconds(10));
+        await device.GetStream().WriteAsync(Encoding.ASCII.GetBytes("A;1.5;2.5\n"));
+
+        TcpClient client = null;
+        Assert.True(await TempFolder.WaitUntil(async () =>
+        {
+            var attempt = new TcpClient();
+            try { await attempt.ConnectAsync(IPAddress.Loopback, settings.Port); client = attempt; return true; }
+            catch (SocketException) { attempt.Dispose(); return false; }
+        }));
+        using var connection = client;
+        using var reader = new StreamReader(client.GetStream(), Encoding.ASCII);
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+        string line;
+        do line = await reader.ReadLineAsync(cts.Token);
+        while (line != null && !line.EndsWith(";1.5;25"));
+        Assert.Matches(@"^\d{4}-\d{2}-\d{2};\d{2}:\d{2}:\d{2};1\.5;25$", line);
+
+        await job.Stop();
+        Assert.False(dataStream.IsStarted);
     }
 
     [Fact]
@@ -240,5 +291,94 @@ public class DataReaderTests : IDisposable
             try { process.Kill(); process.WaitForExit(2000); } catch (InvalidOperationException) { }
             process.Dispose();
         }
+    }
+}
+
+[CollectionDefinition("BASE_DIR", DisableParallelization = true)]
+public class BaseDirCollection { }
+
+/// <summary>
+/// The data reader program as Program.Main runs it (DataReader.Run, on a thread of its own), its base folder a temp
+/// folder named by BASE_DIR. BASE_DIR belongs to the whole process (027's Program sets it too), so these tests run alone.
+/// </summary>
+[Collection("BASE_DIR")]
+public class DataReaderProgramTests : IDisposable
+{
+    private readonly TempFolder folder = new();
+
+    public void Dispose() => folder.Dispose();
+
+    /// <summary>
+    /// The program gets as far as the licence check, which refuses, and sets the jobs up without starting them. Job 1,
+    /// started behind the check as the program starts it, reads the GPIO file; through the program's named pipe
+    /// (028's client) the GPIO totals are listed with their values, and a new total is written to the pin's total file.
+    /// </summary>
+    [Fact]
+    public async Task NamedPipeServerListsTheGpioTotalsAndSetsANewTotal()
+    {
+        var gpioData = Path.Combine(folder.Path, "gpio", "gpio_data");
+        var port = new PortConfig_AsciiFile
+        {
+            PortType = DataPortTypes.File_ASCII, Filepath = gpioData, ReadingIntervalMSec = 100,
+            UnitNamesSource = UnitNamesSources.FixedName, FixedName = "GPIO", UIDSource = UIDSources.FromConfig, UID = "G1",
+        };
+        port.ChannelList.Add(new ChannelConfig_Ascii { ChannelUId = "CH1", Name = "Pin 17", Position = 1 });
+        port.ChannelList.Add(new ChannelConfig_Ascii { ChannelUId = "CH2", Name = "Pin 17 total", Position = 2 });
+        port.ChannelList.Add(new ChannelConfig_Ascii { ChannelUId = "CH3", Name = "Pin 27", Position = 3 });
+        port.ChannelList.Add(new ChannelConfig_Ascii { ChannelUId = "CH4", Name = "Pin 27 total", Position = 4 });
+        var appConfig = new AppConfig();
+        appConfig.JobSettings.IsEnabled = true;
+        appConfig.DataPorts.Add(port);
+        folder.Write("config/AppConfig.json", Configs.ConvertAppConfigToString(appConfig));
+        folder.Write("config/HardwareConfig.txt", "DeviceName=Test device\nDbType=SQLite\n");
+        folder.Write("gpio/gpios", "PINS=\"17 27\"\n");
+        Directory.CreateDirectory(Path.Combine(folder.Path, "db"));
+
+        var previous = Environment.GetEnvironmentVariable("BASE_DIR");
+        Environment.SetEnvironmentVariable("BASE_DIR", folder.Path);
+        var program = new DataReader.DataReader();
+        Environment.SetEnvironmentVariable("BASE_DIR", previous);
+        new Thread(program.Run) { IsBackground = true }.Start();
+
+        // the licence check waits for the licence id; the program's handler of the check runs before this one
+        Assert.True(await TempFolder.WaitUntil(() => Task.FromResult(program.LicenseMonitor != null)));
+        var checkedOnce = new TaskCompletionSource();
+        program.LicenseMonitor.LicenseChecked += sender => checkedOnce.TrySetResult();
+        folder.Write("config/LicenseId.txt", "ABCDEFGH");
+        await checkedOnce.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.False(program.LicenseMonitor.IsDataReaderLicenseValid(out _));
+        var job = program.DataPortsMng.DataPortsJob;
+        Assert.False(job.IsStarted);
+
+        using var cts = new CancellationTokenSource();
+        var writer = Task.Run(async () =>
+        {
+            while (!cts.IsCancellationRequested)
+            {
+                File.WriteAllText(gpioData, DateTime.UtcNow.ToString(port.DateTimeFormat) + ";1;3600;0;120\n");
+                await Task.Delay(100);
+            }
+        });
+        await Task.Delay(300); // the program's own Stop after the refused check runs on the thread pool
+        job.Start();
+
+        var pipe = new NamedPipeClient(folder.Path, 3000);
+        List<TotalChannelResponse> totals = null;
+        Assert.True(await TempFolder.WaitUntil(async () =>
+        {
+            totals = await pipe.SendAsync<List<TotalChannelResponse>>("data-reader", new GetTotalChannelsRequest());
+            return totals?.Find(t => t.ChannelID == "CH2")?.Value == "3600";
+        }));
+        Assert.Equal(["CH2", "CH4"], totals.Select(t => t.ChannelID));
+        Assert.Equal("120", totals[1].Value);
+        Assert.All(totals, t => Assert.Equal("GPIO", t.UnitName));
+
+        var answer = await pipe.SendAsync<ACK>("data-reader", new SetNewValueRequest { Connection = totals[0].Connection, ChannelId = "CH2", Value = 7200 });
+        Assert.NotNull(answer);
+        Assert.Equal("7200", File.ReadAllText(Path.Combine(folder.Path, "gpio", "gpio_17_total")));
+
+        cts.Cancel();
+        await writer;
+        await job.Stop();
     }
 }
