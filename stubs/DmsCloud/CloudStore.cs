@@ -1,8 +1,10 @@
 // Stand-in for the DMS cloud web API and its auth API: the in-memory data they keep (jobs, units, channels,
-// channel data, events, job properties, one-job passwords). Nothing is written to disk.
+// channel data, events, job properties, one-job passwords, GPS rows, catalog tables, companies by user e-mail,
+// cloud messages sent to devices). Nothing is written to disk.
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.Json;
 
 namespace DmsCloud
 {
@@ -82,6 +84,37 @@ namespace DmsCloud
         public bool RequiresSpecialPrivileges { get; set; }
     }
 
+    public record GpsRow(long Timestamp, double Latitude, double Longitude, string LicenseId);
+
+    public class CatalogItem
+    {
+        public string Id { get; set; }
+        public string Name { get; set; }
+        public DateTime UpdatedAt { get; set; }
+        public DateTime? DeletedAt { get; set; }
+        public List<JsonElement> Details { get; set; } = new List<JsonElement>();
+    }
+
+    public class CatalogTable
+    {
+        public string Id { get; set; }
+        public string Name { get; set; }
+        public DateTime UpdatedAt { get; set; }
+        public bool KeepLocalCopy { get; set; }
+        public bool ShowInDms { get; set; }
+        public List<CatalogItem> Items { get; set; } = new List<CatalogItem>();
+    }
+
+    /// <summary>
+    /// A message sent to a device (by licence id); Delivered once the device confirms it
+    /// </summary>
+    public class CloudMessage
+    {
+        public int Id { get; set; }
+        public string LicenseId { get; set; }
+        public bool Delivered { get; set; }
+    }
+
     /// <summary>
     /// One value of a channel at a time (unix milliseconds)
     /// </summary>
@@ -106,6 +139,20 @@ namespace DmsCloud
         public List<int> DataPosts { get; } = new List<int>();
 
         public Dictionary<int, string> OneJobPasswords { get; } = new Dictionary<int, string>();
+
+        public List<GpsRow> Gps { get; } = new List<GpsRow>();
+
+        /// <summary>
+        /// Catalog tables by name
+        /// </summary>
+        public Dictionary<string, CatalogTable> Catalog { get; } = new Dictionary<string, CatalogTable>();
+
+        /// <summary>
+        /// Company of each user, by e-mail
+        /// </summary>
+        public Dictionary<string, Guid> Companies { get; } = new Dictionary<string, Guid>(StringComparer.OrdinalIgnoreCase);
+
+        public Dictionary<int, CloudMessage> Messages { get; } = new Dictionary<int, CloudMessage>();
 
         public int NewId() => ++nextId;
 

@@ -1,14 +1,17 @@
 // Stand-in for the DMS cloud web API and its auth API (no registry serves them): a small ASP.NET minimal-API
 // program on 127.0.0.1 that keeps its data in memory (CloudStore). It serves the routes that the dmsCloudService
-// API clients call. Sign-in is not rebuilt: any client gets a token.
+// API clients call, the device API of 027 under /device (DeviceApi) and the devices hub (DevicesHub). Sign-in is
+// not rebuilt: a client listed in the settings Clients (id: secret) gets a token, and any user's e-mail gets a company.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.SignalR;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -25,9 +28,12 @@ namespace DmsCloud
         {
             var builder = WebApplication.CreateBuilder(args);
             builder.Services.AddSingleton<CloudStore>();
+            builder.Services.AddSignalR();
             var app = builder.Build();
             MapDmsCloudRoutes(app, app.Services.GetRequiredService<CloudStore>());
             MapAuthRoutes(app, app.Services.GetRequiredService<CloudStore>());
+            DeviceApi.Map(app, app.Services.GetRequiredService<CloudStore>());
+            MapDevicesHub(app, app.Services.GetRequiredService<CloudStore>());
             return app;
         }
 
@@ -263,12 +269,47 @@ namespace DmsCloud
 
         private static void MapAuthRoutes(WebApplication app, CloudStore store)
         {
-            app.MapPost("/auth/connect/token", () => Results.Ok(new Dictionary<string, object>
+            // client credentials from the form or from Basic authentication (form-encoded id and secret)
+            app.MapPost("/auth/connect/token", async (HttpRequest request) =>
             {
-                ["access_token"] = Guid.NewGuid().ToString("N"),
-                ["token_type"] = "Bearer",
-                ["expires_in"] = 3600
-            }));
+                var form = await request.ReadFormAsync();
+                string id = form["client_id"], secret = form["client_secret"];
+                var header = request.Headers.Authorization.ToString();
+                if (header.StartsWith("Basic ", StringComparison.OrdinalIgnoreCase))
+                {
+                    var pair = Encoding.UTF8.GetString(Convert.FromBase64String(header.Substring(6).Trim())).Split(':', 2);
+                    id = Uri.UnescapeDataString(pair[0].Replace('+', ' '));
+                    secret = pair.Length > 1 ? Uri.UnescapeDataString(pair[1].Replace('+', ' ')) : "";
+                }
+                if (string.IsNullOrEmpty(id) || app.Configuration[$"Clients:{id}"] is not { } expected || expected != secret)
+                {
+                    return Results.BadRequest(new Dictionary<string, object> { ["error"] = "invalid_client" });
+                }
+                return Results.Ok(new Dictionary<string, object>
+                {
+                    ["access_token"] = Guid.NewGuid().ToString("N"),
+                    ["token_type"] = "Bearer",
+                    ["expires_in"] = 3600
+                });
+            });
+            app.MapGet("/auth/api/users/{email}/companyid", (string email) =>
+            {
+                lock (store.Lock)
+                {
+                    if (!store.Companies.TryGetValue(email, out var companyId))
+                        store.Companies[email] = companyId = Guid.NewGuid();
+                    return Results.Ok(new { IsSuccessful = true, Item = companyId });
+                }
+            });
+            app.MapPut("/auth/api/cloudmessages/{id:int}", (int id) =>
+            {
+                lock (store.Lock)
+                {
+                    if (!store.Messages.TryGetValue(id, out var message)) return Results.NotFound();
+                    message.Delivered = true;
+                    return Results.NoContent();
+                }
+            });
             app.MapPost("/auth/api/onejobpasswords", (OneJobPasswordRequest request) =>
             {
                 lock (store.Lock)
@@ -286,7 +327,25 @@ namespace DmsCloud
                 }
             });
         }
+
+        private static void MapDevicesHub(WebApplication app, CloudStore store)
+        {
+            app.MapHub<DevicesHub>("/hubs/devices");
+            app.MapPost("/api/devices/{licenseId}/sshopentunnel", async (string licenseId, SshTunnelRequest request, IHubContext<DevicesHub> hub) =>
+            {
+                CloudMessage message;
+                lock (store.Lock)
+                {
+                    message = new CloudMessage { Id = store.NewId(), LicenseId = licenseId };
+                    store.Messages[message.Id] = message;
+                }
+                await hub.Clients.Group(licenseId).SendAsync("SshOpenTunnel", new { message.Id, request.Certificate, request.ChannelNumber, request.Endpoints });
+                return Results.Ok(new { message.Id });
+            });
+        }
     }
+
+    public record SshTunnelRequest(string Certificate, int ChannelNumber, List<JsonElement> Endpoints);
 
     public record JobUpdate(DateTime? StartTime, DateTime? StopTime, string Name, bool Notify);
 

@@ -123,6 +123,9 @@ public class ExportHostedService : BaseHostedService
                     _logger.LogInformation($"Initializing data export {exportRequest.Job.Id}/{exportRequest.Job.Name}");
 
                     await Task.Run(() => ExportData(exportRequest, cancellationToken));
+                    // an export that could not start is dropped, so that the job scanner queues it again
+                    if (!exportRequest.IsInitialized)
+                        _inMemoryStorage.CancelExport(exportRequest.JobId);
                 }
 
                 await CheckAndExportNewUnits(cancellationToken);
@@ -297,6 +300,8 @@ public class ExportHostedService : BaseHostedService
     private async Task ExportBlock(ExportBlock exportBlock, Dictionary<int, int> channelMappings, long lastProcessed, CancellationToken cancellationToken)
     {
         _logger.LogInformation($"Task: {exportBlock.Tag}. Start exporting block. Channel mappings count {channelMappings.Count}.");
+        // the block stops with the service or when its export is cancelled (the job is being removed)
+        cancellationToken = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, exportBlock.TokenSource.Token).Token;
 
         var job = await _jobRepository.ReadJobById(exportBlock.JobId);
         var initialStep = channelMappings.Any() ? 10000000 / channelMappings.Count : 100000;
@@ -365,6 +370,8 @@ public class ExportHostedService : BaseHostedService
                 stopwatch.Stop();
                 await Task.Delay(importDelay, cancellationToken);
             }
+            catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+            { break; }
             catch (InvalidDataException ex)
             {
                 refetch = true;

@@ -1,0 +1,221 @@
+using System.Reflection;
+using catalog;
+using CloudExport.App;
+using CloudExport.App.Controllers;
+using CloudExport.App.Helpers;
+using CloudExport.App.Services;
+using CloudExport.Common.ApiClients;
+using CloudExport.Common.Enums;
+using CloudExport.Common.Extensions;
+using CloudExport.Common.Models;
+using CloudExport.Common.Models.Configuration;
+using CloudExport.DataReader;
+using CloudExport.DBLayer.Entities;
+using CloudExport.DBLayer.Repositories;
+using CloudExport.DBLayer.Repositories.Interfaces;
+using DmsCloud;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Xunit;
+
+namespace CloudExport.Tests;
+
+/// <summary>
+/// The DMS cloud stand-in on 127.0.0.1 and 027 built as Program builds it, pointed at the stand-in by its settings.
+/// 027's host is not started: the licence server refuses, so its licence gate stays closed; the tests run the work
+/// that the gate guards (the export, scanner and catalog loops) on the app's own services.
+/// </summary>
+public sealed class CloudExportContext : IAsyncDisposable
+{
+    public TempFolder Folder { get; } = new();
+    public WebApplication Cloud { get; private set; }
+    public CloudStore Store { get; private set; }
+    public IHost App { get; private set; }
+    public AppSettingsExtended Settings { get; private set; }
+    public InMemoryStorage Storage { get; private set; }
+    public DBWriter Db { get; private set; }
+    public LicenseMonitor LicenseMonitor { get; private set; }
+    private readonly CancellationTokenSource stop = new();
+    private readonly List<Task> loops = new();
+
+    public static async Task<CloudExportContext> Start(Action<AppConfig> configure = null)
+    {
+        var context = new CloudExportContext();
+        context.Cloud = DmsCloud.Program.Build(new[] { "--urls", "http://127.0.0.1:0", "--Clients:test-device=device-secret" });
+        await context.Cloud.StartAsync();
+        context.Store = context.Cloud.Services.GetRequiredService<CloudStore>();
+        var cloud = context.Cloud.Urls.First();
+
+        var folder = context.Folder;
+        folder.Write("config/HardwareConfig.txt", "DeviceName=Cloud device\nDbType=SQLite\nMaxDBSizeMB=100\n");
+        Directory.CreateDirectory(Path.Combine(folder.Path, "db"));
+        context.App = CloudExport.App.Program.CreateHostBuilder(new[]
+        {
+            $"--BaseDir={folder.Path}",
+            $"--ConnectionStrings:SQLite=Data Source={Path.Combine(folder.Path, "db", "cloudexport.db")}",
+            $"--DmsCloudApi:BaseUrl={cloud}/device/",
+            $"--DmsAuthApi:BaseUrl={cloud}/auth/",
+            $"--DmsAuthClientConfiguration:Authentication:TokenEndpoint={cloud}/auth/connect/token",
+            "--DmsAuthClientConfiguration:Authentication:ClientId=test-device",
+            "--DmsAuthClientConfiguration:Authentication:ClientSecret=device-secret",
+            $"--SignalR:DevicesHubUrl={cloud}/hubs/devices",
+        }).Build();
+
+        context.Db = (DBWriter)context.Service<IDBWriter>();
+        Assert.True(context.Db.ApplyMigration());
+        context.Settings = context.Service<AppSettingsExtended>();
+        var appConfig = new AppConfig();
+        appConfig.CloudSettings.ExportToCloud = true;
+        appConfig.JobSettings.ExportJobProperties = true;
+        appConfig.GPSSettings.SaveLocation = true;
+        configure?.Invoke(appConfig);
+        context.Settings.AppConfig = appConfig;
+        // the licence id set; the refusing licence server leaves a licence with no valid module
+        context.LicenseMonitor = context.Service<LicenseMonitor>();
+        await context.LicenseMonitor.AssignLicenseIdDownloadAndValidateLicense("ABCDEFGH");
+        Assert.False(context.LicenseMonitor.IsCloudExportLicenseValid());
+        context.Storage = context.Service<InMemoryStorage>();
+        return context;
+    }
+
+    public T Service<T>() => App.Services.GetRequiredService<T>();
+
+    /// <summary>
+    /// The app's hosted service of that type, its loop delays shortened for the tests
+    /// </summary>
+    public T Hosted<T>() where T : BaseHostedService
+    {
+        var service = App.Services.GetServices<IHostedService>().OfType<T>().Single();
+        foreach (var name in new[] { "refreshDelay", "errorDelay", "importDelay", "importJobPropertiesDelay" })
+            typeof(BaseHostedService).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(service, TimeSpan.FromMilliseconds(100));
+        return service;
+    }
+
+    /// <summary>
+    /// The company id, as ExportHostedService asks the auth API for it once the licence gate is passed
+    /// </summary>
+    public async Task SetCompanyId()
+    {
+        var response = await Service<IDmsAuthApiClient>().GetCompanyIdIfRootUserActivated("device@example.com");
+        Assert.True(response.IsSuccessful);
+        Storage.CompanyId = response.Item;
+    }
+
+    /// <summary>
+    /// Runs a loop of a hosted service (the code behind its licence gate) until the end of the test
+    /// </summary>
+    public void Run(object service, string method)
+    {
+        var loop = (Task)service.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, new object[] { stop.Token });
+        loops.Add(loop);
+    }
+
+    public void Export()
+    {
+        var export = Hosted<ExportHostedService>();
+        Run(export, "InitializeExport");
+        Run(export, "InitializeExportGpsData");
+        Run(Hosted<JobScannerHostedService>(), "AddLiveJobsToExport");
+    }
+
+    /// <summary>
+    /// Job 1 of the app's DataPortsMng set up and started as DataReaderHostedService does, recording a simulator unit
+    /// </summary>
+    public DataPortsJob Record()
+    {
+        var job = Service<DataPortsMng>().DataPortsJob;
+        var jobSettings = new JobSettings { IsEnabled = true, JobNamePrefix = "Cloud", BaseRecordingPeriodSec = 0.2 };
+        var port = new PortConfig_Simulator { PortType = DataPortTypes.Simulator, IsEnabled = true, NumberOfUnits = 1, FixedName = "Sim" };
+        job.Init(Settings, jobSettings, new List<PortConfig_Base> { port }, LicenseMonitor.License, Db, null);
+        job.Start();
+        return job;
+    }
+
+    public async Task<Job> RecordedJob(DataPortsJob job)
+    {
+        Assert.True(await TempFolder.WaitUntil(async () => job.Job?.Id > 0 && (await Service<IChannelDataRepository>().ReadLastValuesByJobAndUnitIds(job.Job.Id))?.Any() == true));
+        return job.Job;
+    }
+
+    public async Task<List<ChannelData>> LocalData(int jobId)
+    {
+        var channelIds = await Service<IChannelDataRepository>().ReadChannelIdsByJobAndUnitIds(jobId);
+        return (await Service<IChannelDataRepository>().ReadChannelDataByChannelIdsAndInterval(channelIds, -1, long.MaxValue)).ToList();
+    }
+
+    public CloudJob CloudJob(Job job)
+    {
+        lock (Store.Lock)
+            return Store.Jobs.SingleOrDefault(j => j.Identifier == job.JobId);
+    }
+
+    public int CloudRowCount(CloudJob job)
+    {
+        lock (Store.Lock)
+            return job.Units.SelectMany(u => u.Channels).Sum(c => Store.Data[c.Id].Count);
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        stop.Cancel();
+        await Service<DataPortsMng>().DataPortsJob.Stop();
+        try { await Task.WhenAll(loops).WaitAsync(TimeSpan.FromSeconds(5)); } catch (Exception) { }
+        App.Dispose();
+        await Cloud.StopAsync();
+        await Cloud.DisposeAsync();
+        Folder.Dispose();
+    }
+}
+
+public class CloudExportTests
+{
+    /// <summary>
+    /// A job recorded while the export runs is queued by the job scanner and arrives whole in the cloud: job, unit,
+    /// channels, every channel-data row once, its job property and the GPS rows
+    /// </summary>
+    [Fact]
+    public async Task RecordedJobIsExportedToTheCloud()
+    {
+        await using var context = await CloudExportContext.Start();
+        await context.SetCompanyId();
+        await context.Db.WriteGPSDataAsync(new GPSData { Timestamp = DateTime.UtcNow.ToUnixTime(), Latitude = 48.2, Longitude = 16.37 });
+        context.Export();
+        var recording = context.Record();
+        var job = await context.RecordedJob(recording);
+        Assert.True(await context.Db.UpsertJobPropertyAsync(new JobProperty(job.Id, "Well", "A-1", "well") { ModificationDateTime = DateTime.UtcNow.ToUnixTime() }));
+
+        Assert.True(await TempFolder.WaitUntil(() => Task.FromResult(context.CloudJob(job) != null && context.Storage.GetActiveExports().Any())));
+        await Task.Delay(500);
+        await recording.Stop();
+        var local = await context.LocalData(job.Id);
+        var cloudJob = context.CloudJob(job);
+        Assert.True(await TempFolder.WaitUntil(() => Task.FromResult(context.CloudRowCount(cloudJob) == local.Count)));
+
+        Assert.Equal(job.Name, cloudJob.Name);
+        var units = (await context.Service<IUnitRepository>().ReadUnitList(job.Id)).ToList();
+        Assert.Equal(units.Select(u => u.Id).OrderBy(i => i), cloudJob.Units.Select(u => u.DmsId).OrderBy(i => i));
+        var channels = new List<Channel>();
+        foreach (var unit in units)
+            channels.AddRange(await context.Service<IChannelRepository>().ReadChannelList(unit.Id));
+        Assert.Equal(channels.Select(c => c.Id).OrderBy(i => i), cloudJob.Units.SelectMany(u => u.Channels).Select(c => c.DmsId).OrderBy(i => i));
+        lock (context.Store.Lock)
+        {
+            foreach (var channel in cloudJob.Units.SelectMany(u => u.Channels))
+                Assert.Equal(local.Where(d => d.ChannelId == channel.DmsId).Select(d => d.Timestamp).OrderBy(t => t), context.Store.Data[channel.Id].Select(p => p.Timestamp));
+        }
+
+        Assert.True(await TempFolder.WaitUntil(() => Task.FromResult(cloudJob.JobProperties.Any(p => p.Name == "Well"))));
+        Assert.Equal("A-1", cloudJob.JobProperties.Single(p => p.Name == "Well").Value);
+        Assert.True(await TempFolder.WaitUntil(() => Task.FromResult(context.Store.Gps.Count == 1)));
+        Assert.Equal("ABCDEFGH", context.Store.Gps[0].LicenseId);
+
+        // the blocks end once the stopped job is exported, and the cleaner drops the export
+        Assert.True(await TempFolder.WaitUntil(async () =>
+        {
+            await context.Storage.CleanUpExports();
+            return !context.Storage.GetExportingJobIds().Any();
+        }));
+    }
+}
