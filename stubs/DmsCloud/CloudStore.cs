@@ -169,6 +169,23 @@ namespace DmsCloud
             Data[channel.Id] = new List<DataPoint>();
         }
 
+        /// <summary>
+        /// Adds a new job with its units and channels (new ids; no events or job properties yet)
+        /// </summary>
+        public void AddJob(CloudJob job)
+        {
+            var units = job.Units ?? new List<CloudUnit>();
+            job.Id = NewId();
+            job.Units = new List<CloudUnit>();
+            job.Events = new List<CloudEvent>();
+            job.JobProperties = new List<CloudJobProperty>();
+            Jobs.Add(job);
+            foreach (var unit in units)
+            {
+                AddUnit(job, unit);
+            }
+        }
+
         public void AddUnit(CloudJob job, CloudUnit unit)
         {
             unit.Id = NewId();

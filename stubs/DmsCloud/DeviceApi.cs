@@ -49,13 +49,7 @@ namespace DmsCloud
                 lock (store.Lock)
                 {
                     if (store.Jobs.Any(j => j.Identifier == job.Identifier)) return Results.Conflict();
-                    var units = job.Units ?? new List<CloudUnit>();
-                    job.Id = store.NewId();
-                    job.Units = new List<CloudUnit>();
-                    job.Events = new List<CloudEvent>();
-                    job.JobProperties = new List<CloudJobProperty>();
-                    store.Jobs.Add(job);
-                    units.ForEach(unit => store.AddUnit(job, unit));
+                    store.AddJob(job);
                     return Results.Ok(JobForm(job));
                 }
             });

@@ -82,13 +82,7 @@ namespace DmsCloud
                 lock (store.Lock)
                 {
                     if (ByIdentifier(job.Identifier) != null) return Results.Conflict();
-                    var units = job.Units ?? new List<CloudUnit>();
-                    job.Id = store.NewId();
-                    job.Units = new List<CloudUnit>();
-                    job.Events = new List<CloudEvent>();
-                    job.JobProperties = new List<CloudJobProperty>();
-                    store.Jobs.Add(job);
-                    foreach (var unit in units) store.AddUnit(job, unit);
+                    store.AddJob(job);
                     return Results.Ok(job);
                 }
             });
