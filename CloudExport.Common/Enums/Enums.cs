@@ -32,10 +32,10 @@ namespace CloudExport.Common.Enums
         String,
         ComplexTask,
         Virtual,
-        Tag,
 
         VirtualChannel = Virtual,
         Number = Value,
+        Tag = Value,
     }
 
     public enum UnitNamesSources

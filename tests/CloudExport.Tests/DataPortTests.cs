@@ -322,6 +322,7 @@ public class DataPortTests : IDisposable
         var config = new PortConfig_AB { PortType = DataPortTypes.AB, FixedName = "PLC", UIDSource = UIDSources.FromConfig, UID = "P1", ReceiveTimeoutSec = 0, ReadingIntervalMSec = 100 };
         config.ChannelList.Add(new ChannelConfig_AB { ChannelUId = "T1", DataType = ChannelDataTypes.Tag, Tag = "Pressure", TagDataType = AbTagDataTypes.REAL });
         var port = DataPortBase.New("J0P0", config, "CLOUD-1", null);
+        Assert.Equal("T1", Assert.Single(Assert.Single(port.Units).Channels).ChannelConfig.ChannelUId);
         var connected = new TaskCompletionSource();
         int parsed = 0;
         port.DataConnector.Connected += _ => connected.TrySetResult();
