@@ -10,6 +10,7 @@ using CloudExport.Common.Models.Configuration;
 using CloudExport.Common.Models.UDP;
 using CloudExport.Toolbox;
 using CloudExport.Toolbox.Models;
+using NLog;
 using Xunit;
 
 namespace Toolbox.Tests;
@@ -18,8 +19,15 @@ namespace Toolbox.Tests;
 /// The toolbox's non-UI classes: discovery replies (ClientUDP), reading a device's web API
 /// (GetDeviceData) and the AppConfig that the Configurator saves
 /// </summary>
-public class ToolboxTests
+public class ToolboxTests : IClassFixture<DeviceAppFixture>
 {
+    private readonly DeviceAppFixture app;
+
+    public ToolboxTests(DeviceAppFixture app)
+    {
+        this.app = app;
+    }
+
     /// <summary>
     /// Runs posted callbacks at once, as the UI thread's context would run them later
     /// </summary>
@@ -69,37 +77,38 @@ public class ToolboxTests
         Assert.True(found.AppConfigExists);
     }
 
+    /// <summary>
+    /// GetDeviceData against the device web app (027): database summary (decimal size limit, SD storage), job count
+    /// and job list, device info and the app's log; after a stop it reads again
+    /// </summary>
     [Fact]
-    public async Task GetDeviceDataReadsTheDeviceApiAndReadsAgainAfterAStop()
+    public async Task GetDeviceDataReadsTheDeviceAppAndReadsAgainAfterAStop()
     {
-        using var api = new DeviceApiStandIn("tester", "secret");
-        HttpClientFactoryWithAuth.Username = "tester";
-        HttpClientFactoryWithAuth.Password = "secret";
-        var device = new Device("127.0.0.1") { WebServerPort = api.Port };
+        HttpClientFactoryWithAuth.Username = DeviceAppFixture.Username;
+        HttpClientFactoryWithAuth.Password = DeviceAppFixture.Password;
+        var device = new Device("127.0.0.1") { WebServerPort = app.Port };
         var reader = new GetDeviceData(ref device);
 
         var reading = reader.StartReading();
-        await WaitFor(() => device.DB.NumberOfJobs == 3 && device.CloudExport.RawLog.Contains("started"));
+        await WaitFor(() => device.DB.NumberOfJobs == 1 && device.CloudExport.RawLog.Contains("CloudExport program start"));
         reader.StopReading();
         await reading.WaitAsync(TimeSpan.FromSeconds(5));
 
-        Assert.True(device.CloudExport.IsRunning);
-        Assert.Equal("cloud-export:1.2", device.CloudExport.ImageName);
-        Assert.True(device.DB.IsRunning);
-        Assert.False(device.SshTunnel.IsInstalled);
+        Assert.Equal("SQLite", device.DB.Type);
         // the device counts its limit in decimal units (MaxDBSizeMB * 1000 * 1000)
         Assert.Equal(1.0, device.DB.DbSizeLimitGB, 6);
-        Assert.Equal(0.25, device.DB.DbSizeUsedGB, 6);
+        Assert.True(device.DB.DbSizeUsedGB > 0);
         Assert.Equal("/dev/sda1", device.DB.SdPartition);
+        Assert.Equal("/mnt/sd", device.DB.SdMountPoint);
         Assert.False(device.SSHConnected);
 
-        api.AppLogMessage = "second run";
+        LogManager.GetLogger("CloudExport.App.Program").Info("second run");
         reading = reader.StartReading();
         await WaitFor(() => device.CloudExport.RawLog.Contains("second run"), 4000);
         reader.StopReading();
         await reading.WaitAsync(TimeSpan.FromSeconds(5));
         Assert.Contains("second run", device.CloudExport.RawLog);
-        Assert.Contains("started", device.CloudExport.RawLog);
+        Assert.Contains("CloudExport program start", device.CloudExport.RawLog);
 
         var info = await reader.ReadDeviceInfo();
         Assert.Equal("Pump 7", info?.DeviceName);
@@ -109,8 +118,9 @@ public class ToolboxTests
     [Fact]
     public async Task GetDeviceDataGivesNullWhenTheDeviceRefusesTheCredentials()
     {
-        using var api = new DeviceApiStandIn("someone-else", "other");
-        var device = new Device("127.0.0.1") { WebServerPort = api.Port };
+        HttpClientFactoryWithAuth.Username = DeviceAppFixture.Username;
+        HttpClientFactoryWithAuth.Password = "wrong";
+        var device = new Device("127.0.0.1") { WebServerPort = app.Port };
         var reader = new GetDeviceData(ref device);
 
         Assert.Null(await reader.ReadDbInfoAsync());
