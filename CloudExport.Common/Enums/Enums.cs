@@ -34,7 +34,7 @@ namespace CloudExport.Common.Enums
         Virtual,
 
         VirtualChannel = Virtual,
-        Number = Value,
+        Number = Virtual,
         Tag = Value,
     }
 
