@@ -376,6 +376,9 @@ public class DataReaderProgramTests : IDisposable
         var answer = await pipe.SendAsync<ACK>("data-reader", new SetNewValueRequest { Connection = totals[0].Connection, ChannelId = "CH2", Value = 7200 });
         Assert.NotNull(answer);
         Assert.Equal("7200", File.ReadAllText(Path.Combine(folder.Path, "gpio", "gpio_17_total")));
+        // the web app's path (DataPortsMng) sets a GPIO total as well
+        Assert.True(program.DataPortsMng.SetNewValue(totals[1].Connection, "CH4", 240));
+        Assert.Equal("240", File.ReadAllText(Path.Combine(folder.Path, "gpio", "gpio_27_total")));
 
         cts.Cancel();
         await writer;
