@@ -69,11 +69,11 @@ namespace DmsCloud
                     return Results.Ok(ids.Select(store.FindChannel).Where(c => c != null).Select(ChannelForm).ToList());
                 }
             });
-            // a post larger than the setting DataPostMaxBytes (read at each post; unset: no limit) is refused as too large (413)
-            device.MapPost("/channels/data", (HttpRequest request, List<ChannelValue> values) =>
+            // a post larger than the setting DataPostMaxBytes is refused as too large (413)
+            device.MapPost("/channels/data", async (HttpRequest request) =>
             {
-                var maxBytes = app.Configuration.GetValue<long>("DataPostMaxBytes");
-                if (maxBytes > 0 && request.ContentLength > maxBytes)
+                var values = await Program.ReadDataPost<List<ChannelValue>>(app, request);
+                if (values == null)
                     return Results.StatusCode(StatusCodes.Status413PayloadTooLarge);
                 lock (store.Lock)
                 {

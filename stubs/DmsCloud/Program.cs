@@ -9,6 +9,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.Json;
+using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.SignalR;
@@ -137,18 +138,14 @@ namespace DmsCloud
                     return Results.NoContent();
                 }
             });
-            // a post larger than the setting DataPostMaxBytes (when set) is refused as too large (413)
-            var maxBytes = app.Configuration.GetValue<long>("DataPostMaxBytes");
+            // a post larger than the setting DataPostMaxBytes is refused as too large (413)
             app.MapPost("/api/channels/data", async (HttpRequest request) =>
             {
-                using var body = new MemoryStream();
-                await request.Body.CopyToAsync(body);
-                if (maxBytes > 0 && body.Length > maxBytes)
+                var post = await ReadDataPost<DataPost>(app, request);
+                if (post == null)
                 {
                     return Results.StatusCode(StatusCodes.Status413PayloadTooLarge);
                 }
-                body.Position = 0;
-                var post = JsonSerializer.Deserialize<DataPost>(body, new JsonSerializerOptions(JsonSerializerDefaults.Web));
                 lock (store.Lock)
                 {
                     var channels = post.Channels.Select(c => store.FindChannel(c.Id)).ToList();
@@ -259,6 +256,22 @@ namespace DmsCloud
             {
                 lock (store.Lock) { return Results.Ok(new { JobsCount = store.Jobs.Count }); }
             });
+        }
+
+        /// <summary>
+        /// Body of a channel-data post, or null when it is larger than the setting DataPostMaxBytes (read at each post; unset: no limit)
+        /// </summary>
+        internal static async Task<T> ReadDataPost<T>(WebApplication app, HttpRequest request)
+        {
+            using var body = new MemoryStream();
+            await request.Body.CopyToAsync(body);
+            var maxBytes = app.Configuration.GetValue<long>("DataPostMaxBytes");
+            if (maxBytes > 0 && body.Length > maxBytes)
+            {
+                return default;
+            }
+            body.Position = 0;
+            return JsonSerializer.Deserialize<T>(body, new JsonSerializerOptions(JsonSerializerDefaults.Web));
         }
 
         private static void MapAuthRoutes(WebApplication app, CloudStore store)

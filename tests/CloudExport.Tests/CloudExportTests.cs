@@ -1,4 +1,6 @@
+using System.Net.Http.Json;
 using System.Reflection;
+using System.Text.Json;
 using catalog;
 using CloudExport.App;
 using CloudExport.App.Controllers;
@@ -217,5 +219,142 @@ public class CloudExportTests
             await context.Storage.CleanUpExports();
             return !context.Storage.GetExportingJobIds().Any();
         }));
+    }
+
+    /// <summary>
+    /// With ExportOfflineJobs the job scanner queues the completed jobs that the cloud does not hold complete
+    /// </summary>
+    [Fact]
+    public async Task CompletedOfflineJobIsQueuedByTheJobScanner()
+    {
+        await using var context = await CloudExportContext.Start(c => c.CloudSettings.ExportOfflineJobs = true);
+        await context.SetCompanyId();
+        var recording = context.Record();
+        var complete = await context.RecordedJob(recording);
+        await recording.Stop();
+        recording.Start();
+        var offline = await context.RecordedJob(recording);
+        await recording.Stop();
+        Assert.NotEqual(complete.Id, offline.Id);
+        lock (context.Store.Lock)
+            context.Store.AddJob(new CloudJob { Identifier = complete.JobId, StartTime = complete.StartTime, StopTime = DateTime.UtcNow });
+
+        context.Run(context.Hosted<JobScannerHostedService>(), "AddOfflineJobsToExport");
+        Assert.True(await TempFolder.WaitUntil(() => Task.FromResult(context.Storage.GetExportingJobIds().Any())));
+        Assert.Equal(offline.Id, Assert.Single(context.Storage.GetExportingJobIds()));
+    }
+
+    /// <summary>
+    /// The catalog refresh (api/catalog/update) keeps the tables marked KeepLocalCopy, api/catalog serves their items,
+    /// and a table updated in the cloud brings its new items
+    /// </summary>
+    [Fact]
+    public async Task CatalogRefreshKeepsTheLocalTablesThatApiCatalogServes()
+    {
+        await using var context = await CloudExportContext.Start();
+        await context.SetCompanyId();
+        var updated = DateTime.UtcNow.AddDays(-1);
+        lock (context.Store.Lock)
+        {
+            context.Store.Catalog["wells"] = new CatalogTable { Id = "1", Name = "wells", UpdatedAt = updated, KeepLocalCopy = true,
+                Items = { new CatalogItem { Id = "w1", Name = "Well A", UpdatedAt = updated } } };
+            context.Store.Catalog["pumps"] = new CatalogTable { Id = "2", Name = "pumps", UpdatedAt = updated,
+                Items = { new CatalogItem { Id = "p1", Name = "Pump A", UpdatedAt = updated } } };
+        }
+        var controller = ActivatorUtilities.CreateInstance<CatalogController>(context.App.Services);
+        async Task<List<string>> Names(string table) =>
+            ((List<string>)Assert.IsType<OkObjectResult>(await controller.CatalogGetItemsShort(table)).Value).OrderBy(n => n).ToList();
+
+        Assert.IsType<OkResult>(await controller.UpdateCatalogAsync());
+        Assert.Equal(new[] { "Well A" }, await Names("wells"));
+        Assert.False(context.Service<Catalog>().TableExists("pumps"));
+
+        lock (context.Store.Lock)
+        {
+            var wells = context.Store.Catalog["wells"];
+            wells.UpdatedAt = DateTime.UtcNow;
+            wells.Items.Add(new CatalogItem { Id = "w2", Name = "Well B", UpdatedAt = DateTime.UtcNow });
+        }
+        Assert.IsType<OkResult>(await controller.UpdateCatalogAsync());
+        Assert.Equal(new[] { "Well A", "Well B" }, await Names("wells"));
+    }
+
+    /// <summary>
+    /// A job that the DB writer removes (marked for deletion) has its running export cancelled: its blocks end and it is dropped
+    /// </summary>
+    [Fact]
+    public async Task RemovedJobHasItsExportCancelled()
+    {
+        await using var context = await CloudExportContext.Start();
+        await context.SetCompanyId();
+        context.Hosted<ExportCleanerHostedService>();
+        context.Export();
+        var job = await context.RecordedJob(context.Record());
+        Assert.True(await TempFolder.WaitUntil(() => Task.FromResult(context.CloudJob(job) != null && context.CloudRowCount(context.CloudJob(job)) > 0)));
+        var export = context.Storage.GetActiveExports().Single().Value;
+        Assert.Contains(export.Blocks, b => !b.IsCompleted);
+
+        Assert.True(await context.Db.MarkJobAsToDeleteAsync(job.Id));
+        _ = context.Db.RunDataRemovalAsync(context.Settings.AppConfig);
+        Assert.True(await TempFolder.WaitUntil(() => Task.FromResult(export.Blocks.All(b => b.IsCompleted))));
+        Assert.DoesNotContain(job.Id, context.Storage.GetExportingJobIds());
+    }
+
+    /// <summary>
+    /// The cloud refuses the export's start (unknown company, 403) and then its data (413): the export is queued
+    /// again, retries the data, and every row arrives once when the cloud takes them
+    /// </summary>
+    [Fact]
+    public async Task CloudErrorAnswersLeaveTheExportToRetry()
+    {
+        await using var context = await CloudExportContext.Start();
+        context.Storage.CompanyId = Guid.NewGuid();
+        context.Cloud.Configuration["DataPostMaxBytes"] = "1";
+        context.Export();
+        var recording = context.Record();
+        var job = await context.RecordedJob(recording);
+        await Task.Delay(1000);
+        Assert.Null(context.CloudJob(job));
+
+        await context.SetCompanyId();
+        Assert.True(await TempFolder.WaitUntil(() => Task.FromResult(context.CloudJob(job) != null)));
+        await Task.Delay(1000);
+        Assert.Equal(0, context.CloudRowCount(context.CloudJob(job)));
+
+        context.Cloud.Configuration["DataPostMaxBytes"] = "0";
+        await recording.Stop();
+        var local = await context.LocalData(job.Id);
+        var cloudJob = context.CloudJob(job);
+        Assert.True(await TempFolder.WaitUntil(() => Task.FromResult(context.CloudRowCount(cloudJob) == local.Count)));
+        lock (context.Store.Lock)
+        {
+            foreach (var channel in cloudJob.Units.SelectMany(u => u.Channels))
+                Assert.Equal(local.Where(d => d.ChannelId == channel.DmsId).Select(d => d.Timestamp).OrderBy(t => t), context.Store.Data[channel.Id].Select(p => p.Timestamp));
+        }
+    }
+
+    /// <summary>
+    /// The device subscribes to the cloud's devices hub with its client-credentials token; an SshOpenTunnel message is
+    /// confirmed to the cloud, and the tunnel takes its error path (no docker engine). A client the token server does
+    /// not know gets no token and no connection.
+    /// </summary>
+    [Fact]
+    public async Task DevicesHubSshOpenTunnelIsConfirmedToTheCloud()
+    {
+        await using var context = await CloudExportContext.Start();
+        var listener = context.Hosted<WebSocketListenerService>();
+        var connect = typeof(WebSocketListenerService).GetMethod("ConnectToHubAsync", BindingFlags.NonPublic | BindingFlags.Instance);
+        await (Task)connect.Invoke(listener, new object[] { CancellationToken.None });
+
+        using var cloud = new HttpClient { BaseAddress = new Uri(context.Cloud.Urls.First()) };
+        var answer = await cloud.PostAsJsonAsync("/api/devices/ABCDEFGH/sshopentunnel",
+            new { Certificate = "ssh-ed25519-cert-v01@openssh.com AAAA", ChannelNumber = 1, Endpoints = new[] { new { Id = "web", IsEnabled = true, IP = "127.0.0.1", Port = 80 } } });
+        var id = (await answer.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetInt32();
+        Assert.True(await TempFolder.WaitUntil(() => Task.FromResult(context.Store.Messages[id].Delivered)));
+
+        await using var stranger = await CloudExportContext.Start();
+        stranger.Service<Microsoft.Extensions.Configuration.IConfiguration>()["DmsAuthClientConfiguration:Authentication:ClientSecret"] = "wrong";
+        var refused = stranger.Hosted<WebSocketListenerService>();
+        await Assert.ThrowsAnyAsync<Exception>(() => (Task)connect.Invoke(refused, new object[] { CancellationToken.None }));
     }
 }

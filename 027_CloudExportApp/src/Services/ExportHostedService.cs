@@ -317,7 +317,9 @@ public class ExportHostedService : BaseHostedService
                     var channels = await _dmsCloudApiClient.GetChannelsWithLastProcessedByIdsAsync(channelMappings.Values, _inMemoryStorage.GetHeaders());
                     if (channels != null)
                     {
-                        lastProcessed = channels.Max(b => b.LastProcessed);
+                        // 0: the cloud holds no value of these channels yet, so the block starts again at the job's start
+                        var cloudLastProcessed = channels.Max(b => b.LastProcessed);
+                        lastProcessed = cloudLastProcessed == 0 ? job.StartTime.ToUnixTime() - 1 : cloudLastProcessed;
                         _logger.LogInformation($"Task: {exportBlock.Tag}. LastProcessed: {lastProcessed} refetched from cloud for block {JsonSerializer.Serialize(exportBlock)}");
                     }
 
