@@ -1,5 +1,8 @@
+using System.Net;
 using System.Net.Http.Json;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
 using System.Text.Json;
 using catalog;
 using CloudExport.App;
@@ -42,7 +45,7 @@ public sealed class CloudExportContext : IAsyncDisposable
     private readonly CancellationTokenSource stop = new();
     private readonly List<Task> loops = new();
 
-    public static async Task<CloudExportContext> Start(Action<AppConfig> configure = null)
+    public static async Task<CloudExportContext> Start(Action<AppConfig> configure = null, params string[] appArgs)
     {
         var context = new CloudExportContext();
         context.Cloud = DmsCloud.Program.Build(new[] { "--urls", "http://127.0.0.1:0", "--Clients:test-device=device-secret" });
@@ -63,7 +66,7 @@ public sealed class CloudExportContext : IAsyncDisposable
             "--DmsAuthClientConfiguration:Authentication:ClientId=test-device",
             "--DmsAuthClientConfiguration:Authentication:ClientSecret=device-secret",
             $"--SignalR:DevicesHubUrl={cloud}/hubs/devices",
-        }).Build();
+        }.Concat(appArgs).ToArray()).Build();
 
         context.Db = (DBWriter)context.Service<IDBWriter>();
         Assert.True(context.Db.ApplyMigration());
@@ -356,5 +359,38 @@ public class CloudExportTests
         stranger.Service<Microsoft.Extensions.Configuration.IConfiguration>()["DmsAuthClientConfiguration:Authentication:ClientSecret"] = "wrong";
         var refused = stranger.Hosted<WebSocketListenerService>();
         await Assert.ThrowsAnyAsync<Exception>(() => (Task)connect.Invoke(refused, new object[] { CancellationToken.None }));
+    }
+
+    /// <summary>
+    /// The export's cloud client repeats a call that a passing fault (503) fails; the catalog's NoRetry client does not
+    /// </summary>
+    [Fact]
+    public async Task RetryClientRepeatsAPassingFaultAndTheNoRetryClientDoesNot()
+    {
+        using var server = new TcpListener(IPAddress.Loopback, 0);
+        server.Start();
+        var statuses = new[] { "503 Service Unavailable", "404 Not Found", "503 Service Unavailable", "503 Service Unavailable" };
+        int requests = 0;
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                using var client = await server.AcceptTcpClientAsync();
+                var stream = client.GetStream();
+                var head = new StringBuilder();
+                var buffer = new byte[4096];
+                while (!head.ToString().Contains("\r\n\r\n"))
+                    head.Append(Encoding.ASCII.GetString(buffer, 0, await stream.ReadAsync(buffer)));
+                var status = statuses[Math.Min(Interlocked.Increment(ref requests) - 1, statuses.Length - 1)];
+                await stream.WriteAsync(Encoding.ASCII.GetBytes($"HTTP/1.1 {status}\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"));
+            }
+        });
+        await using var context = await CloudExportContext.Start(null, $"--DmsCloudApi:BaseUrl=http://127.0.0.1:{((IPEndPoint)server.LocalEndpoint).Port}/device/");
+        await context.SetCompanyId();
+
+        Assert.Null(await context.Service<IDmsCloudApiClient>().GetJobByIdentifierAsync("J-1", context.Storage.GetHeaders()));
+        Assert.Equal(2, requests);
+        await Assert.ThrowsAsync<HttpRequestException>(() => context.Service<IDmsCloudApiClientNoRetry>().GetTablesMetadataFromCatalogAsync(context.Storage.GetHeaders()));
+        Assert.Equal(3, requests);
     }
 }

@@ -1,6 +1,7 @@
 using CloudExport.App.Mapping;
 using CloudExport.Common.ApiClients;
 using Duende.AccessTokenManagement;
+using Polly;
 
 namespace CloudExport.App.Extensions
 {
@@ -36,8 +37,10 @@ namespace CloudExport.App.Extensions
 
             var cloudUrl = new Uri(configuration["DmsCloudApi:BaseUrl"]);
             var authUrl = new Uri(configuration["DmsAuthApi:BaseUrl"]);
+            // the export's client repeats a call that fails for a passing reason (network, 5xx, 408) three times; the catalog's does not
             services.AddHttpClient<IDmsCloudApiClient, DmsCloudApiClient>(client => client.BaseAddress = cloudUrl)
-                .AddClientCredentialsTokenHandler(clientName);
+                .AddClientCredentialsTokenHandler(clientName)
+                .AddTransientHttpErrorPolicy(policy => policy.WaitAndRetryAsync(3, attempt => TimeSpan.FromSeconds(attempt)));
             services.AddHttpClient<IDmsCloudApiClientNoRetry, DmsCloudApiClient>(client => client.BaseAddress = cloudUrl)
                 .AddClientCredentialsTokenHandler(clientName);
             services.AddHttpClient<IDmsAuthApiClient, DmsAuthApiClient>(client => client.BaseAddress = authUrl)
