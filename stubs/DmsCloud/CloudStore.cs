@@ -154,7 +154,16 @@ namespace DmsCloud
 
         public Dictionary<int, CloudMessage> Messages { get; } = new Dictionary<int, CloudMessage>();
 
+        /// <summary>
+        /// The text form of a channel's LastProcessed time (UTC)
+        /// </summary>
+        public const string TimeFormat = "yyyy-MM-dd HH:mm:ss.fff";
+
         public int NewId() => ++nextId;
+
+        public CloudJob FindJob(int jobId) => Jobs.FirstOrDefault(j => j.Id == jobId);
+
+        public CloudJob FindJob(string identifier) => Jobs.FirstOrDefault(j => j.Identifier == identifier);
 
         public CloudUnit FindUnit(int unitId) => Jobs.SelectMany(j => j.Units).FirstOrDefault(u => u.Id == unitId);
 

@@ -18,8 +18,6 @@ namespace DmsCloud
 {
     public static class DeviceApi
     {
-        private const string TimeFormat = "yyyy-MM-dd HH:mm:ss.fff";
-
         public static void Map(WebApplication app, CloudStore store)
         {
             var device = app.MapGroup("/device/api");
@@ -34,13 +32,11 @@ namespace DmsCloud
                 return await next(context);
             });
 
-            CloudJob ById(int id) => store.Jobs.FirstOrDefault(j => j.Id == id);
-
             device.MapGet("/jobs/identifier/{identifier}", (string identifier) =>
             {
                 lock (store.Lock)
                 {
-                    var job = store.Jobs.FirstOrDefault(j => j.Identifier == identifier);
+                    var job = store.FindJob(identifier);
                     return job != null ? Results.Ok(JobForm(job)) : Results.NotFound();
                 }
             });
@@ -48,7 +44,7 @@ namespace DmsCloud
             {
                 lock (store.Lock)
                 {
-                    if (store.Jobs.Any(j => j.Identifier == job.Identifier)) return Results.Conflict();
+                    if (store.FindJob(job.Identifier) != null) return Results.Conflict();
                     store.AddJob(job);
                     return Results.Ok(JobForm(job));
                 }
@@ -57,7 +53,7 @@ namespace DmsCloud
             {
                 lock (store.Lock)
                 {
-                    if (ById(jobId) is not { } job) return Results.NotFound();
+                    if (store.FindJob(jobId) is not { } job) return Results.NotFound();
                     post.Units.ForEach(unit => store.AddUnit(job, unit));
                     return Results.Ok(post.Units.Select(UnitForm).ToList());
                 }
@@ -109,7 +105,7 @@ namespace DmsCloud
             {
                 lock (store.Lock)
                 {
-                    if (ById(jobId) is not { } job) return Results.NotFound();
+                    if (store.FindJob(jobId) is not { } job) return Results.NotFound();
                     var properties = job.JobProperties.Select(p => new DeviceJobProperty(p.DmsId, jobId, p.Name, p.Value, p.Key,
                         p.ModificationDateTimeUtc, p.Internal, p.IsDeleted, p.RequiresSpecialPrivileges)).ToList();
                     return Results.Ok(new
@@ -123,7 +119,7 @@ namespace DmsCloud
             {
                 lock (store.Lock)
                 {
-                    if (ById(jobId) is not { } job) return Results.NotFound();
+                    if (store.FindJob(jobId) is not { } job) return Results.NotFound();
                     foreach (var p in post.JobProperties)
                     {
                         job.JobProperties.RemoveAll(c => c.DmsId == p.DmsId);
@@ -167,9 +163,9 @@ namespace DmsCloud
         /// Unix milliseconds of the cloud's text time (UTC); no time gives 0
         /// </summary>
         public static long ToUnixMs(string time) => string.IsNullOrEmpty(time) ? 0
-            : new DateTimeOffset(DateTime.SpecifyKind(DateTime.ParseExact(time, TimeFormat, CultureInfo.InvariantCulture), DateTimeKind.Utc)).ToUnixTimeMilliseconds();
+            : new DateTimeOffset(DateTime.SpecifyKind(DateTime.ParseExact(time, CloudStore.TimeFormat, CultureInfo.InvariantCulture), DateTimeKind.Utc)).ToUnixTimeMilliseconds();
 
-        private static string ToText(long unixMs) => DateTimeOffset.FromUnixTimeMilliseconds(unixMs).UtcDateTime.ToString(TimeFormat, CultureInfo.InvariantCulture);
+        private static string ToText(long unixMs) => DateTimeOffset.FromUnixTimeMilliseconds(unixMs).UtcDateTime.ToString(CloudStore.TimeFormat, CultureInfo.InvariantCulture);
     }
 
     public record UnitsPost(int JobId, List<CloudUnit> Units);

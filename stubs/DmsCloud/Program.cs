@@ -40,26 +40,24 @@ namespace DmsCloud
 
         private static void MapDmsCloudRoutes(WebApplication app, CloudStore store)
         {
-            CloudJob ByIdentifier(string identifier) => store.Jobs.FirstOrDefault(j => j.Identifier == identifier);
-            CloudJob ById(int id) => store.Jobs.FirstOrDefault(j => j.Id == id);
 
             app.MapGet("/api/jobs/identifier/{identifier}/short", (string identifier) =>
             {
-                lock (store.Lock) { return ByIdentifier(identifier) is { } job ? Results.Ok(job.Short()) : Results.NotFound(); }
+                lock (store.Lock) { return store.FindJob(identifier) is { } job ? Results.Ok(job.Short()) : Results.NotFound(); }
             });
             app.MapGet("/api/jobs/identifier/{identifier}", (string identifier) =>
             {
-                lock (store.Lock) { return ByIdentifier(identifier) is { } job ? Results.Ok(job) : Results.NotFound(); }
+                lock (store.Lock) { return store.FindJob(identifier) is { } job ? Results.Ok(job) : Results.NotFound(); }
             });
             app.MapGet("/api/jobs/{id:int}", (int id) =>
             {
-                lock (store.Lock) { return ById(id) is { } job ? Results.Ok(job) : Results.NotFound(); }
+                lock (store.Lock) { return store.FindJob(id) is { } job ? Results.Ok(job) : Results.NotFound(); }
             });
             app.MapPut("/api/jobs/{id:int}", (int id, JobUpdate update) =>
             {
                 lock (store.Lock)
                 {
-                    if (ById(id) is not { } job) return Results.NotFound();
+                    if (store.FindJob(id) is not { } job) return Results.NotFound();
                     job.StartTime = update.StartTime;
                     job.StopTime = update.StopTime;
                     job.Name = update.Name;
@@ -82,7 +80,7 @@ namespace DmsCloud
             {
                 lock (store.Lock)
                 {
-                    if (ByIdentifier(job.Identifier) != null) return Results.Conflict();
+                    if (store.FindJob(job.Identifier) != null) return Results.Conflict();
                     store.AddJob(job);
                     return Results.Ok(job);
                 }
@@ -91,7 +89,7 @@ namespace DmsCloud
             {
                 lock (store.Lock)
                 {
-                    if (ById(jobId) is not { } job) return Results.NotFound();
+                    if (store.FindJob(jobId) is not { } job) return Results.NotFound();
                     store.AddUnit(job, unit);
                     return Results.Ok(unit);
                 }
@@ -167,7 +165,7 @@ namespace DmsCloud
                         }
                         last = time > last ? time : last;
                     }
-                    var lastProcessed = last.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture);
+                    var lastProcessed = last.ToString(CloudStore.TimeFormat, CultureInfo.InvariantCulture);
                     channels.ForEach(c => c.LastProcessed = lastProcessed);
                     store.DataPosts.Add(post.Rows.Count);
                     return Results.Ok(new { IsSuccessful = true, Item = lastProcessed });
@@ -175,13 +173,13 @@ namespace DmsCloud
             });
             app.MapPost("/api/jobs/identifier/{identifier}/refresh", (string identifier) =>
             {
-                lock (store.Lock) { return ByIdentifier(identifier) != null ? Results.NoContent() : Results.NotFound(); }
+                lock (store.Lock) { return store.FindJob(identifier) != null ? Results.NoContent() : Results.NotFound(); }
             });
             app.MapGet("/api/jobs/{jobId:int}/data", (int jobId, Guid importId, long lastProcessed) =>
             {
                 lock (store.Lock)
                 {
-                    if (ById(jobId) is not { } job) return Results.NotFound();
+                    if (store.FindJob(jobId) is not { } job) return Results.NotFound();
                     var points = job.Units.SelectMany(u => u.Channels.SelectMany(c => store.Data[c.Id]
                         .Where(p => p.Timestamp > lastProcessed)
                         .Select(p => new { UnitCode = u.Connection, c.Name, p.Timestamp, p.Value }))).ToList();
@@ -200,7 +198,7 @@ namespace DmsCloud
             {
                 lock (store.Lock)
                 {
-                    if (ById(jobId) is not { } job) return Results.NotFound();
+                    if (store.FindJob(jobId) is not { } job) return Results.NotFound();
                     var events = job.Events.Where(e => (type == null || e.Type == type) && e.ModificationDateTimeUtc > (lastModification ?? -1))
                         .OrderBy(e => e.ModificationDateTimeUtc).Skip(skip ?? 0).Take(take ?? int.MaxValue).ToList();
                     return Results.Ok(new
@@ -214,7 +212,7 @@ namespace DmsCloud
             {
                 lock (store.Lock)
                 {
-                    if (ById(jobId) is not { } job) return Results.NotFound();
+                    if (store.FindJob(jobId) is not { } job) return Results.NotFound();
                     foreach (var e in post.Events)
                     {
                         e.RequiresSpecialPrivileges = post.RequiresSpecialPrivileges;
@@ -228,7 +226,7 @@ namespace DmsCloud
             {
                 lock (store.Lock)
                 {
-                    if (ById(jobId) is not { } job) return Results.NotFound();
+                    if (store.FindJob(jobId) is not { } job) return Results.NotFound();
                     var properties = job.JobProperties.Where(p => p.ModificationDateTimeUtc > (lastModification ?? -1))
                         .OrderBy(p => p.ModificationDateTimeUtc).Skip(skip ?? 0).Take(take ?? int.MaxValue).ToList();
                     return Results.Ok(new
@@ -242,7 +240,7 @@ namespace DmsCloud
             {
                 lock (store.Lock)
                 {
-                    if (ById(jobId) is not { } job) return Results.NotFound();
+                    if (store.FindJob(jobId) is not { } job) return Results.NotFound();
                     foreach (var p in post.JobProperties)
                     {
                         p.RequiresSpecialPrivileges = post.RequiresSpecialPrivileges;
