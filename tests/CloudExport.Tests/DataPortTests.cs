@@ -4,8 +4,6 @@ using CloudExport.Common.Models.Configuration;
 using CloudExport.DataReader;
 using CloudExport.DataReader.DataPorts;
 using CloudExport.DBLayer.Repositories;
-using dmsl;
-using dmsl.Models;
 using Libraries.Tests;
 using mivira;
 using System.Buffers.Binary;
@@ -43,21 +41,15 @@ public class DataPortTests : IDisposable
         folder.Dispose();
     }
 
-    private async Task<DataPortsJob> StartJob(PortConfig_Base port, DataPortTypes type, MiviRa miviRa = null)
+    private DataPortsJob StartJob(PortConfig_Base port, DataPortTypes type, MiviRa miviRa = null)
     {
         port.PortType = type;
         port.FixedName = "Pump";
         port.UIDSource = UIDSources.FromConfig;
         port.UID = "P1";
         port.ReceiveTimeoutSec = 0;
-        static string B64(string text) => Convert.ToBase64String(Encoding.UTF8.GetBytes(text));
-        var file = "{\"client\":{\"email\":\"" + B64("a@example.com") + "\",\"company_name\":\"ACME\"},\"license_codes\":["
-            + "{\"license_id\":\"APP-1\",\"hardware_code\":\"HW-1\",\"dms_modules\":[]},"
-            + "{\"license_id\":\"CLOUD-1\",\"hardware_code\":\"" + B64("a@example.com") + "\",\"dms_modules\":[{\"dms_module\":\"CloudServer\"}]}],"
-            + "\"generatedDtTm\":\"" + DateTime.UtcNow.AddDays(-1).ToString("yyyy-MM-ddTHH:mm:ssZ") + "\"}";
-        LicenseType license = await LicenseLibrary.ValidateLicenseAsync("APP-1", "HW-1", file);
         var job = new DataPortsMng().DataPortsJob;
-        job.Init(appSettings, new JobSettings { IsEnabled = true, BaseRecordingPeriodSec = 0.2 }, [port], license, db, miviRa);
+        job.Init(appSettings, new JobSettings { IsEnabled = true, BaseRecordingPeriodSec = 0.2 }, [port], DataReaderTests.License(), db, miviRa);
         job.Start();
         return job;
     }
@@ -70,10 +62,7 @@ public class DataPortTests : IDisposable
         Dictionary<string, float> values = new();
         await TempFolder.WaitUntil(async () =>
         {
-            if (job.Job == null || job.Job.Id == 0)
-                return false;
-            var rows = await new ChannelDataRepository(connectionString).ReadLastValuesByJobAndUnitIds(job.Job.Id);
-            values = rows?.ToDictionary(v => v.ChannelUId, v => v.Value) ?? new();
+            values = await DataReaderTests.LastValues(connectionString, job);
             return expected.All(e => values.TryGetValue(e.Key, out var v) && v == e.Value);
         });
         Assert.Equal(expected.OrderBy(e => e.Key), values.Where(v => expected.ContainsKey(v.Key)).OrderBy(v => v.Key));
@@ -200,7 +189,7 @@ public class DataPortTests : IDisposable
             }
         });
 
-        var job = await StartJob(port, DataPortTypes.Ethernet_Modbus);
+        var job = StartJob(port, DataPortTypes.Ethernet_Modbus);
         await AssertRecorded(job, expected);
         AssertModbusString(job);
         await job.Stop();
@@ -241,7 +230,7 @@ public class DataPortTests : IDisposable
             }
         }, TaskCreationOptions.LongRunning);
 
-        var job = await StartJob(port, DataPortTypes.Serial_Modbus);
+        var job = StartJob(port, DataPortTypes.Serial_Modbus);
         await AssertRecorded(job, expected);
         AssertModbusString(job);
         await job.Stop();
@@ -272,7 +261,7 @@ public class DataPortTests : IDisposable
         port.ChannelList.Add(new ChannelConfig_OwaIO { ChannelUId = "W3", InputType = OwaIOsDataTypes.WorkhoursRelative, InputNumber = 3 });
         port.ChannelList.Add(new ChannelConfig_OwaIO { ChannelUId = "W4", InputType = OwaIOsDataTypes.WorkhoursRelative, InputNumber = 4 });
 
-        var job = await StartJob(port, DataPortTypes.OWA_IOs, new MiviRa());
+        var job = StartJob(port, DataPortTypes.OWA_IOs, new MiviRa());
         // work hours are kept in seconds in the files w{n}: input 4 is off and stays at half an hour
         await AssertRecorded(job, new() { ["A1"] = 1200, ["D3"] = 1, ["C2"] = 17, ["W4"] = 0.5f });
         Assert.Equal(["W3", "W4"], job.GetOwaIOWorkhoursChannels().Select(c => c.ChannelID));
@@ -308,7 +297,7 @@ public class DataPortTests : IDisposable
             : new PortConfig_Dmh { IP = "127.0.0.1", Port = tcpPort };
         port.ChannelList.Add(new ChannelConfig_Ascii { ChannelUId = "CH1", Position = 1 });
         port.ChannelList.Add(new ChannelConfig_Ascii { ChannelUId = "CH2", Position = 3 });
-        var job = await StartJob(port, type);
+        var job = StartJob(port, type);
 
         using var client = await server.AcceptTcpClientAsync().WaitAsync(TimeSpan.FromSeconds(10));
         await client.GetStream().WriteAsync(Encoding.ASCII.GetBytes("ST1;12.5;x;-3\r\n"));

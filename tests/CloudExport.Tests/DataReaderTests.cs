@@ -48,7 +48,7 @@ public class DataReaderTests : IDisposable
     /// <summary>
     /// The licence read from a licence file: the app licence APP-1 and the cloud licence CLOUD-1, no module valid
     /// </summary>
-    private static LicenseType License()
+    internal static LicenseType License()
     {
         static string B64(string text) => Convert.ToBase64String(Encoding.UTF8.GetBytes(text));
         var file = "{\"client\":{\"email\":\"" + B64("a@example.com") + "\",\"company_name\":\"ACME\"},\"license_codes\":["
@@ -92,7 +92,7 @@ public class DataReaderTests : IDisposable
     /// <summary>
     /// Last values in the DB of the running job's channels, by channel uid
     /// </summary>
-    private async Task<Dictionary<string, float>> LastValues(DataPortsJob job)
+    internal static async Task<Dictionary<string, float>> LastValues(string connectionString, DataPortsJob job)
     {
         if (job.Job == null || job.Job.Id == 0)
             return new();
@@ -104,7 +104,7 @@ public class DataReaderTests : IDisposable
     {
         return await TempFolder.WaitUntil(async () =>
         {
-            var values = await LastValues(job);
+            var values = await LastValues(connectionString, job);
             return values.GetValueOrDefault("CH1") == pressure && values.GetValueOrDefault("CH2") == rate;
         });
     }
@@ -114,7 +114,7 @@ public class DataReaderTests : IDisposable
     {
         var job = StartJob(new PortConfig_Simulator { PortType = DataPortTypes.Simulator, NumberOfUnits = 2, FixedName = "Sim" });
 
-        Assert.True(await TempFolder.WaitUntil(async () => (await LastValues(job)).Count == 5));
+        Assert.True(await TempFolder.WaitUntil(async () => (await LastValues(connectionString, job)).Count == 5));
         var jobId = job.Job.Id;
         var units = (await new UnitRepository(connectionString).ReadUnitList(jobId)).ToList();
         Assert.NotEmpty(units);
@@ -251,7 +251,7 @@ public class DataReaderTests : IDisposable
     public async Task WriteLockKeepsTheJobFromWriting()
     {
         var job = StartJob(new PortConfig_Simulator { PortType = DataPortTypes.Simulator, NumberOfUnits = 1 });
-        Assert.True(await TempFolder.WaitUntil(async () => (await LastValues(job)).Count == 5));
+        Assert.True(await TempFolder.WaitUntil(async () => (await LastValues(connectionString, job)).Count == 5));
 
         db.ManualWriteLock = true;
         await Task.Delay(300);
@@ -262,7 +262,7 @@ public class DataReaderTests : IDisposable
         Assert.Empty(rows);
 
         db.ManualWriteLock = false;
-        Assert.True(await TempFolder.WaitUntil(async () => (await LastValues(job)).Count == 5
+        Assert.True(await TempFolder.WaitUntil(async () => (await LastValues(connectionString, job)).Count == 5
             && (await new ChannelDataRepository(connectionString).ReadMaxTimestampByJobId(job.Job.Id)) > lockedAt.ToUtcDateTime()));
         await job.Stop();
     }
