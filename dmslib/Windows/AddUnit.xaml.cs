@@ -149,26 +149,16 @@ namespace dmslib
 
         private void WriteUnit(UnitConverter.unitType u)
         {
-            string table = "[" + databaseName + "].[dbo].[" + TableName + "]";
+            string table = UnitConverter.TableName(databaseName, TableName);
             string sql = mode == AddUnitMode.UPDATE
                 ? "UPDATE " + table + " SET [NameUser]=@NameUser,[Factor]=@Factor,[Offset]=@Offset WHERE [Name]=@Name AND [PhysicalSize]=@PhysicalSize"
-                : "INSERT INTO " + table + " ([PhysicalSize],[Name],[Factor],[Offset],[PhysicalSizeUser],[NameUser],[Parameters]) " +
-                  "VALUES (@PhysicalSize,@Name,@Factor,@Offset,@PhysicalSizeUser,@NameUser,@Parameters)";
+                : UnitConverter.InsertSql(table);
 
             using (SqlConnection connection = new SqlConnection(connectionString))
             {
                 connection.Open();
-                using (SqlCommand command = new SqlCommand(sql, connection))
-                {
-                    command.Parameters.AddWithValue("@PhysicalSize", u.physicalSize);
-                    command.Parameters.AddWithValue("@Name", u.name);
-                    command.Parameters.AddWithValue("@Factor", u.factor);
-                    command.Parameters.AddWithValue("@Offset", u.offset);
-                    command.Parameters.AddWithValue("@PhysicalSizeUser", u.physicalSizeUser ?? "");
-                    command.Parameters.AddWithValue("@NameUser", u.nameUser ?? "");
-                    command.Parameters.AddWithValue("@Parameters", (u.readOnly ? "ReadOnly," : "") + (u.isDefault ? "DefaultUnit" : ""));
+                using (SqlCommand command = UnitConverter.UnitCommand(sql, connection, null, u))
                     command.ExecuteNonQuery();
-                }
             }
         }
     }

@@ -97,9 +97,31 @@ namespace dmslib
             }
         }
 
-        private static string TableName(string databaseName, string tableName)
+        internal static string TableName(string databaseName, string tableName)
         {
             return "[" + databaseName + "].[dbo].[" + tableName + "]";
+        }
+
+        internal static string InsertSql(string table)
+        {
+            return "INSERT INTO " + table + " ([PhysicalSize],[Name],[Factor],[Offset],[PhysicalSizeUser],[NameUser],[Parameters]) " +
+                "VALUES (@PhysicalSize,@Name,@Factor,@Offset,@PhysicalSizeUser,@NameUser,@Parameters)";
+        }
+
+        /// <summary>
+        /// The command with the unit's row as its parameters
+        /// </summary>
+        internal static SqlCommand UnitCommand(string sql, SqlConnection connection, SqlTransaction transaction, unitType u)
+        {
+            SqlCommand command = new SqlCommand(sql, connection, transaction);
+            command.Parameters.AddWithValue("@PhysicalSize", u.physicalSize);
+            command.Parameters.AddWithValue("@Name", u.name);
+            command.Parameters.AddWithValue("@Factor", u.factor);
+            command.Parameters.AddWithValue("@Offset", u.offset);
+            command.Parameters.AddWithValue("@PhysicalSizeUser", u.physicalSizeUser ?? "");
+            command.Parameters.AddWithValue("@NameUser", u.nameUser ?? "");
+            command.Parameters.AddWithValue("@Parameters", (u.readOnly ? "ReadOnly," : "") + (u.isDefault ? "DefaultUnit" : ""));
+            return command;
         }
 
         public List<unitType> GetUnitList()
@@ -123,21 +145,10 @@ namespace dmslib
                         "[Factor] float NOT NULL, [Offset] float NOT NULL, [PhysicalSizeUser] nvarchar(max) NULL, [NameUser] nvarchar(max) NULL, [Parameters] nvarchar(100) NULL)";
                     using (SqlCommand command = new SqlCommand(create, connection, transaction)) command.ExecuteNonQuery();
 
-                    string insert = "INSERT INTO " + table + " ([PhysicalSize],[Name],[Factor],[Offset],[PhysicalSizeUser],[NameUser],[Parameters]) " +
-                        "VALUES (@PhysicalSize,@Name,@Factor,@Offset,@PhysicalSizeUser,@NameUser,@Parameters)";
                     foreach (unitType u in unitList)
                     {
-                        using (SqlCommand command = new SqlCommand(insert, connection, transaction))
-                        {
-                            command.Parameters.AddWithValue("@PhysicalSize", u.physicalSize);
-                            command.Parameters.AddWithValue("@Name", u.name);
-                            command.Parameters.AddWithValue("@Factor", u.factor);
-                            command.Parameters.AddWithValue("@Offset", u.offset);
-                            command.Parameters.AddWithValue("@PhysicalSizeUser", u.physicalSizeUser ?? "");
-                            command.Parameters.AddWithValue("@NameUser", u.nameUser ?? "");
-                            command.Parameters.AddWithValue("@Parameters", (u.readOnly ? "ReadOnly," : "") + (u.isDefault ? "DefaultUnit" : ""));
+                        using (SqlCommand command = UnitCommand(InsertSql(table), connection, transaction, u))
                             command.ExecuteNonQuery();
-                        }
                     }
                     transaction.Commit();
                 }
