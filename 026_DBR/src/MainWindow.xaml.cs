@@ -173,7 +173,7 @@ namespace DBR
 						if (oneUnitExist)
 						{
 							if (!db.InsertIntoJobListTable(idJob, jobName
-								, dmslib.RoleInSystem.PrimaryServer, connectionsNumber, 0))
+								, "PrimaryServer", connectionsNumber, 0))
 								AddMessage(idJob + " Insert into job list false");
 							if (!db.UpdateJobListTable(idJob, startJob))
 								AddMessage(idJob + " Update job list (start) false");

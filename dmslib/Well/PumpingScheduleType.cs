@@ -180,6 +180,7 @@ namespace dmslib
                     IsInGroupBase = d.Groups.Contains('B'),
                     IsInGroupFluid = d.Groups.Contains('F'),
                     IsInGroupProppant = d.Groups.Contains('P'),
+                    IsInGroupAdditives = d.Groups.Contains('X'),
                     IsInGroupJobSimulation = d.Groups.Contains('J'),
                     value = ""
                 };
@@ -373,7 +374,7 @@ namespace dmslib
         const string STEP_NUMBER = "StepNumber";
 
         /// <summary>
-        /// A channel of the pumping schedule; Groups: A all, B base, F fluid, P proppant, J job simulation, C current, D design
+        /// A channel of the pumping schedule; Groups (023's pages): A all (a recorded job's channels), B base, F fluid, P proppant, X additives, J job simulation, C current, D design
         /// </summary>
         class ChannelDefinition
         {
@@ -396,50 +397,50 @@ namespace dmslib
 
         static readonly List<ChannelDefinition> Channels = new List<ChannelDefinition>()
         {
-            new ChannelDefinition() { Name = STEP_NUMBER, Unit = "-", DataType = ChannelIntType.DataTypes.intType, Groups = "ABFPJCD", Get = s => s.StepNumber, Set = (s, v) => s.StepNumber = (int)v },
-            new ChannelDefinition() { Name = "Name", Unit = "-", DataType = ChannelIntType.DataTypes.stringType, Groups = "ABJCD", Get = s => s.Name ?? "", Set = (s, v) => s.Name = (string)v },
+            new ChannelDefinition() { Name = STEP_NUMBER, Unit = "-", DataType = ChannelIntType.DataTypes.intType, Groups = "AXBFPJCD", Get = s => s.StepNumber, Set = (s, v) => s.StepNumber = (int)v },
+            new ChannelDefinition() { Name = "Name", Unit = "-", DataType = ChannelIntType.DataTypes.stringType, Groups = "AXBJCD", Get = s => s.Name ?? "", Set = (s, v) => s.Name = (string)v },
             new ChannelDefinition() { Name = "Zone", Unit = "-", DataType = ChannelIntType.DataTypes.intType, Groups = "ABJCD", Get = s => s.Zone, Set = (s, v) => s.Zone = (int)v },
-            new ChannelDefinition() { Name = "StartDateTime", Unit = "-", DataType = ChannelIntType.DataTypes.boolType, Groups = "ABFPJCD", Get = s => s.StartDateTime, Set = (s, v) => s.StartDateTime = (DateTime)v },
+            new ChannelDefinition() { Name = "StartDateTime", Unit = "-", DataType = ChannelIntType.DataTypes.boolType, Groups = "AXBFPJCD", Get = s => s.StartDateTime, Set = (s, v) => s.StartDateTime = (DateTime)v },
             new ChannelDefinition() { Name = "EndDateTime", Unit = "-", DataType = ChannelIntType.DataTypes.boolType, Groups = "ABJC", Get = s => s.EndDateTime, Set = (s, v) => s.EndDateTime = (DateTime)v },
-            new ChannelDefinition() { Name = "Fluid", Unit = "-", DataType = ChannelIntType.DataTypes.stringType, Groups = "AFJCD", Get = s => s.Fluid?.Name ?? "", Set = (s, v) => s.Fluid = new FluidTableType.FluidType() { Name = (string)v } },
-            Float("FluidDensity", DENSITY, "FD", s => s.Fluid?.FluidDensity ?? 0, (s, v) => { if (s.Fluid == null) s.Fluid = new FluidTableType.FluidType(); s.Fluid.FluidDensity = v; }),
+            new ChannelDefinition() { Name = "Fluid", Unit = "-", DataType = ChannelIntType.DataTypes.stringType, Groups = "AXFJCD", Get = s => s.Fluid?.Name ?? "", Set = (s, v) => s.Fluid = new FluidTableType.FluidType() { Name = (string)v } },
+            Float("FluidDensity", DENSITY, "AFD", s => s.Fluid?.FluidDensity ?? 0, (s, v) => { if (s.Fluid == null) s.Fluid = new FluidTableType.FluidType(); s.Fluid.FluidDensity = v; }),
             new ChannelDefinition() { Name = "Proppant", Unit = "-", DataType = ChannelIntType.DataTypes.stringType, Groups = "APJCD", Get = s => s.Proppant?.Name ?? "", Set = (s, v) => s.Proppant = new ProppantTableType.ProppantType() { Name = (string)v } },
-            Float("ProppantSpecificGravity", BottomHoleSettings.Units.CALC_SPECIFIC_GRAVITY, "PD", s => s.Proppant?.SpecificGravity ?? 0, (s, v) => { if (s.Proppant == null) s.Proppant = new ProppantTableType.ProppantType(); s.Proppant.SpecificGravity = v; }),
+            Float("ProppantSpecificGravity", BottomHoleSettings.Units.CALC_SPECIFIC_GRAVITY, "APD", s => s.Proppant?.SpecificGravity ?? 0, (s, v) => { if (s.Proppant == null) s.Proppant = new ProppantTableType.ProppantType(); s.Proppant.SpecificGravity = v; }),
             Float("StepSlurryTotalDesign", M3, "ABJD", s => s.StepSlurryTotalDesign, (s, v) => s.StepSlurryTotalDesign = v),
             Float("StepSlurryTotal", M3, "ABJC", s => s.StepSlurryTotal, (s, v) => s.StepSlurryTotal = v),
-            Float("JobSlurryTotalDesign", M3, "BJD", s => s.JobSlurryTotalDesign, (s, v) => s.JobSlurryTotalDesign = v),
-            Float("JobSlurryTotal", M3, "BJC", s => s.JobSlurryTotal, (s, v) => s.JobSlurryTotal = v),
+            Float("JobSlurryTotalDesign", M3, "ABJD", s => s.JobSlurryTotalDesign, (s, v) => s.JobSlurryTotalDesign = v),
+            Float("JobSlurryTotal", M3, "ABJC", s => s.JobSlurryTotal, (s, v) => s.JobSlurryTotal = v),
             Float("StepTimeMinutesDesign", MIN, "ABJD", s => s.StepTimeMinutesDesign, (s, v) => s.StepTimeMinutesDesign = v),
             Float("StepTimeMinutes", MIN, "ABJC", s => s.StepTimeMinutes, (s, v) => s.StepTimeMinutes = v),
-            Float("JobTimeMinutesDesign", MIN, "BJD", s => s.JobTimeMinutesDesign, (s, v) => s.JobTimeMinutesDesign = v),
-            Float("JobTimeMinutes", MIN, "BJC", s => s.JobTimeMinutes, (s, v) => s.JobTimeMinutes = v),
+            Float("JobTimeMinutesDesign", MIN, "ABJD", s => s.JobTimeMinutesDesign, (s, v) => s.JobTimeMinutesDesign = v),
+            Float("JobTimeMinutes", MIN, "ABJC", s => s.JobTimeMinutes, (s, v) => s.JobTimeMinutes = v),
             Float("SlurryFlowRateAverageDesign", RATE, "ABJD", s => s.SlurryFlowRateAverageDesign, (s, v) => s.SlurryFlowRateAverageDesign = v),
             Float("SlurryFlowRateAverage", RATE, "ABJC", s => s.SlurryFlowRateAverage, (s, v) => s.SlurryFlowRateAverage = v),
-            Float("SlurryFlowRateMax", RATE, "BC", s => s.SlurryFlowRateMax, (s, v) => s.SlurryFlowRateMax = v),
-            Float("SlurryDensityAverage", DENSITY, "BJC", s => s.SlurryDensityAverage, (s, v) => s.SlurryDensityAverage = v),
+            Float("SlurryFlowRateMax", RATE, "ABC", s => s.SlurryFlowRateMax, (s, v) => s.SlurryFlowRateMax = v),
+            Float("SlurryDensityAverage", DENSITY, "ABJC", s => s.SlurryDensityAverage, (s, v) => s.SlurryDensityAverage = v),
             Float("ProppantConcentrationStartDesign", CONC, "APJD", s => s.ProppantConcentrationStartDesign, (s, v) => s.ProppantConcentrationStartDesign = v),
             Float("ProppantConcentrationEndDesign", CONC, "APJD", s => s.ProppantConcentrationEndDesign, (s, v) => s.ProppantConcentrationEndDesign = v),
             Float("ProppantConcentrationAverage", CONC, "APJC", s => s.ProppantConcentrationAverage, (s, v) => s.ProppantConcentrationAverage = v),
-            Float("ProppantConcentrationMax", CONC, "PC", s => s.ProppantConcentrationMax, (s, v) => s.ProppantConcentrationMax = v),
-            Float("BHProppantConcentrationAverage", CONC, "PJC", s => s.BHProppantConcentrationAverage, (s, v) => s.BHProppantConcentrationAverage = v),
+            Float("ProppantConcentrationMax", CONC, "APC", s => s.ProppantConcentrationMax, (s, v) => s.ProppantConcentrationMax = v),
+            Float("BHProppantConcentrationAverage", CONC, "APJC", s => s.BHProppantConcentrationAverage, (s, v) => s.BHProppantConcentrationAverage = v),
             Float("StepProppantTotal", KG, "APJC", s => s.StepProppantTotal, (s, v) => s.StepProppantTotal = v),
-            Float("JobProppantTotal", KG, "PJC", s => s.JobProppantTotal, (s, v) => s.JobProppantTotal = v),
-            Float("StepProppantTotalInPerforation", KG, "PJC", s => s.StepProppantTotalInPerforation, (s, v) => s.StepProppantTotalInPerforation = v),
-            Float("JobProppantTotalInPerforation", KG, "PJC", s => s.JobProppantTotalInPerforation, (s, v) => s.JobProppantTotalInPerforation = v),
-            Float("ProppantRateAverage", KG + "/" + MIN, "PC", s => s.ProppantRateAverage, (s, v) => s.ProppantRateAverage = v),
-            Float("StepFluidTotal", M3, "FJC", s => s.StepFluidTotal, (s, v) => s.StepFluidTotal = v),
-            Float("JobFluidTotal", M3, "FJC", s => s.JobFluidTotal, (s, v) => s.JobFluidTotal = v),
-            Float("FluidRateAverage", RATE, "FC", s => s.FluidRateAverage, (s, v) => s.FluidRateAverage = v),
-            Float("TubingPressureAverage", BAR, "BJC", s => s.TubingPressureAverage, (s, v) => s.TubingPressureAverage = v),
-            Float("TubingPressureMin", BAR, "BC", s => s.TubingPressureMin, (s, v) => s.TubingPressureMin = v),
-            Float("TubingPressureMax", BAR, "BC", s => s.TubingPressureMax, (s, v) => s.TubingPressureMax = v),
-            Float("AnnulusPressureAverage", BAR, "BC", s => s.AnnulusPressureAverage, (s, v) => s.AnnulusPressureAverage = v),
-            Float("AnnulusPressureMin", BAR, "BC", s => s.AnnulusPressureMin, (s, v) => s.AnnulusPressureMin = v),
-            Float("AnnulusPressureMax", BAR, "BC", s => s.AnnulusPressureMax, (s, v) => s.AnnulusPressureMax = v),
+            Float("JobProppantTotal", KG, "APJC", s => s.JobProppantTotal, (s, v) => s.JobProppantTotal = v),
+            Float("StepProppantTotalInPerforation", KG, "APJC", s => s.StepProppantTotalInPerforation, (s, v) => s.StepProppantTotalInPerforation = v),
+            Float("JobProppantTotalInPerforation", KG, "APJC", s => s.JobProppantTotalInPerforation, (s, v) => s.JobProppantTotalInPerforation = v),
+            Float("ProppantRateAverage", KG + "/" + MIN, "APC", s => s.ProppantRateAverage, (s, v) => s.ProppantRateAverage = v),
+            Float("StepFluidTotal", M3, "AXFJC", s => s.StepFluidTotal, (s, v) => s.StepFluidTotal = v),
+            Float("JobFluidTotal", M3, "AXFJC", s => s.JobFluidTotal, (s, v) => s.JobFluidTotal = v),
+            Float("FluidRateAverage", RATE, "AXFC", s => s.FluidRateAverage, (s, v) => s.FluidRateAverage = v),
+            Float("TubingPressureAverage", BAR, "ABJC", s => s.TubingPressureAverage, (s, v) => s.TubingPressureAverage = v),
+            Float("TubingPressureMin", BAR, "ABC", s => s.TubingPressureMin, (s, v) => s.TubingPressureMin = v),
+            Float("TubingPressureMax", BAR, "ABC", s => s.TubingPressureMax, (s, v) => s.TubingPressureMax = v),
+            Float("AnnulusPressureAverage", BAR, "ABC", s => s.AnnulusPressureAverage, (s, v) => s.AnnulusPressureAverage = v),
+            Float("AnnulusPressureMin", BAR, "ABC", s => s.AnnulusPressureMin, (s, v) => s.AnnulusPressureMin = v),
+            Float("AnnulusPressureMax", BAR, "ABC", s => s.AnnulusPressureMax, (s, v) => s.AnnulusPressureMax = v),
             Float("BHPDesign", BAR, "ABJD", s => s.BHPDesign, (s, v) => s.BHPDesign = v),
             Float("BHPAverage", BAR, "ABJC", s => s.BHPAverage, (s, v) => s.BHPAverage = v),
-            Float("BHPMin", BAR, "BC", s => s.BHPMin, (s, v) => s.BHPMin = v),
-            Float("BHPMax", BAR, "BC", s => s.BHPMax, (s, v) => s.BHPMax = v),
+            Float("BHPMin", BAR, "ABC", s => s.BHPMin, (s, v) => s.BHPMin = v),
+            Float("BHPMax", BAR, "ABC", s => s.BHPMax, (s, v) => s.BHPMax = v),
         };
 
         #endregion

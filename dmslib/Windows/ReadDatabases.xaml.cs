@@ -1,6 +1,6 @@
 /*
- * Chooses a job on one of the DMS servers. The servers are the given databases or, when there
- * are none, the given server list; the job lists that are still empty are read from the servers
+ * Chooses a job on one of the DMS servers. The servers are the given databases and each server
+ * of the given server list that is not among them; the job lists that are still empty are read from the servers
  * when the window opens, and all of them again on Refresh. ShowWindow returns the database list
  * (with the jobs read) and the indices of the chosen database and job, -1 when none was chosen.
  */
@@ -41,10 +41,11 @@ namespace dmslib
             this.mainData = mainData;
             this.dictionary = dictionary;
             this.databases = databases ?? new List<DatabaseType>();
-            if (this.databases.Count == 0 && serverList != null)
+            if (serverList != null)
             {
                 foreach (ServerIpAndPortType server in serverList)
-                    this.databases.Add(new DatabaseType() { ip = server.ip, port = server.port });
+                    if (!this.databases.Exists(d => d.ip == server.ip))
+                        this.databases.Add(new DatabaseType() { ip = server.ip, port = server.port });
             }
             InitializeComponent();
 

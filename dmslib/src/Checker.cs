@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading.Tasks;
 using dmsl;
 using dmsl.Extensions;
 using dmsl.Models;
@@ -118,7 +119,8 @@ namespace dmslib
 
                 foreach (string licenseId in file.GetLicenseIds())
                 {
-                    LicenseType license = LicenseLibrary.ValidateLicenseAsync(licenseId, hardwareCode, content).GetAwaiter().GetResult();
+                    // validated off the caller's (UI) thread: 004 continues on the context it was called from
+                    LicenseType license = Task.Run(() => LicenseLibrary.ValidateLicenseAsync(licenseId, hardwareCode, content)).GetAwaiter().GetResult();
                     List<ModuleType> found = required.ConvertAll(m => license.Module(m));
                     if (!found.TrueForAll(m => m.IsValid)) continue;
 

@@ -311,11 +311,11 @@ namespace dmslib
         }
 
         /// <summary>
-        /// Adds a channel column (real) to a data table
+        /// Adds a channel's columns (real) to a data table: the value and its modified value, as CreateDataTable makes them
         /// </summary>
         public bool AddColumnInTable(string table, string column)
         {
-            return Execute("AddColumnInTable", "ALTER TABLE " + Q(table) + " ADD " + Q(column) + " real NULL");
+            return Execute("AddColumnInTable", "ALTER TABLE " + Q(table) + " ADD " + Q(column) + " real NULL, " + Q(column + ModifiedSuffix) + " real NULL");
         }
 
         /// <summary>
@@ -395,9 +395,17 @@ namespace dmslib
 
         public bool InsertIntoJobListTable(string identifier, string jobName, RoleInSystem roleInSystem, int connectedUnits, int jobType)
         {
+            return InsertIntoJobListTable(identifier, jobName, roleInSystem.ToString(), connectedUnits, jobType);
+        }
+
+        /// <summary>
+        /// The role as the [RoleInSystem] column holds it (the name of a RoleInSystem)
+        /// </summary>
+        public bool InsertIntoJobListTable(string identifier, string jobName, string roleInSystem, int connectedUnits, int jobType)
+        {
             return Execute("InsertIntoJobListTable", "INSERT INTO " + Q(JobListTable) + " ([Identifier],[Name],[RoleInSystem],[ConnectedUnits],[DataSize_kB],[DataTablesExist],[JobType]) " +
                 "VALUES (@identifier, @name, @role, @units, 0, 'True', @jobType)",
-                "@identifier", identifier, "@name", jobName, "@role", roleInSystem.ToString(), "@units", connectedUnits.ToString(CultureInfo.InvariantCulture), "@jobType", jobType);
+                "@identifier", identifier, "@name", jobName, "@role", roleInSystem, "@units", connectedUnits.ToString(CultureInfo.InvariantCulture), "@jobType", jobType);
         }
 
         /// <summary>Start of the job</summary>
@@ -463,11 +471,11 @@ namespace dmslib
         }
 
         /// <summary>
-        /// All jobs, oldest first (units not read)
+        /// All jobs, newest first (units not read)
         /// </summary>
         public List<JobType> ReadJobList()
         {
-            return ReadJobs("SELECT " + JobColumns + " FROM " + Q(JobListTable) + " ORDER BY [ID]");
+            return ReadJobs("SELECT " + JobColumns + " FROM " + Q(JobListTable) + " ORDER BY [ID] DESC");
         }
 
         /// <summary>

@@ -115,7 +115,7 @@ namespace dmslib
 
         public override string ToString()
         {
-            return string.IsNullOrEmpty(channelTranslations) ? name : channelTranslations;
+            return string.IsNullOrEmpty(nameUser) ? name : nameUser;
         }
     }
 

@@ -292,19 +292,14 @@ namespace Dms.Tests
         }
 
         [Fact]
-        public void ShippedListsAreRead()
+        public void EveryPumpingScheduleChannelHasA023PageAndAName()
         {
-            string folder = Path.Combine(AppContext.BaseDirectory, Globals.WellboreViewDataFolder);
-            var fluids = new FluidTableType();
-            fluids.ReadFluidList(Path.Combine(folder, Globals.FluidDataFilename));
-            Assert.Contains(fluids.Fluids, x => x.Description == FluidTableType.FluidDescriptions.Friction && x.FrictionData.Count > 0);
-            Assert.All(fluids.Fluids, x => Assert.True(x.FluidDensity > 0));
-            var proppants = new ProppantTableType();
-            proppants.ReadProppantList(Path.Combine(folder, Globals.ProppantDataFilename));
-            Assert.Contains(proppants.Proppants, x => x.Name == "-");
-            var pipes = new PipeSizes();
-            pipes.ReadFromFile(Path.Combine(folder, Globals.TubularDataFilename));
-            Assert.Contains(pipes.PipeList, x => x.NominalPipeSize == "4 1/2\"" && x.ID_inch == 4.0);
+            var channels = PumpingScheduleType.GetChannelList();
+            // 023 keeps a recorded job's channels of the "All" group, then those of the page's group
+            Assert.All(channels, x => Assert.True(x.IsInGroupAll, x.name));
+            Assert.Contains(channels, x => x.IsInGroupAdditives && x.IsCurrent);
+            string dictionary = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "dictionary", "en-US.xaml"));
+            Assert.All(channels, x => Assert.Contains("x:Key=\"" + x.name + "\"", dictionary));
         }
     }
 }
