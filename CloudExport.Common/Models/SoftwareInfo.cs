@@ -1,5 +1,6 @@
 using System;
-using System.IO;
+using System.Globalization;
+using System.Linq;
 using System.Reflection;
 
 namespace CloudExport.Common.Models
@@ -13,6 +14,9 @@ namespace CloudExport.Common.Models
         /// Version sent to the licence server, "major.minor.build"
         /// </summary>
         public string VersionForOLM { get; set; }
+        /// <summary>
+        /// Day the program was built (its "ReleaseDate" assembly metadata)
+        /// </summary>
         public DateTime? ReleaseDate { get; set; }
 
         public SoftwareInfo()
@@ -20,8 +24,9 @@ namespace CloudExport.Common.Models
             var assembly = Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly();
             var version = assembly.GetName().Version ?? new Version(1, 0, 0);
             VersionForOLM = $"{version.Major}.{version.Minor}.{Math.Max(version.Build, 0)}";
-            if (!string.IsNullOrEmpty(assembly.Location) && File.Exists(assembly.Location))
-                ReleaseDate = File.GetLastWriteTimeUtc(assembly.Location);
+            var releaseDate = assembly.GetCustomAttributes<AssemblyMetadataAttribute>().FirstOrDefault(a => a.Key == "ReleaseDate");
+            if (releaseDate != null)
+                ReleaseDate = DateTime.ParseExact(releaseDate.Value, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal);
         }
     }
 }

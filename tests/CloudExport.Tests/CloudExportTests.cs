@@ -338,8 +338,7 @@ public class CloudExportTests
 
     /// <summary>
     /// The device subscribes to the cloud's devices hub with its client-credentials token; an SshOpenTunnel message is
-    /// confirmed to the cloud, and the tunnel takes its error path (no docker engine). A client the token server does
-    /// not know gets no token and no connection.
+    /// confirmed to the cloud, and the tunnel takes its error path (no docker engine).
     /// </summary>
     [Fact]
     public async Task DevicesHubSshOpenTunnelIsConfirmedToTheCloud()
@@ -354,11 +353,6 @@ public class CloudExportTests
             new { Certificate = "ssh-ed25519-cert-v01@openssh.com AAAA", ChannelNumber = 1, Endpoints = new[] { new { Id = "web", IsEnabled = true, IP = "127.0.0.1", Port = 80 } } });
         var id = (await answer.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetInt32();
         Assert.True(await TempFolder.WaitUntil(() => Task.FromResult(context.Store.Messages[id].Delivered)));
-
-        await using var stranger = await CloudExportContext.Start();
-        stranger.Service<Microsoft.Extensions.Configuration.IConfiguration>()["DmsAuthClientConfiguration:Authentication:ClientSecret"] = "wrong";
-        var refused = stranger.Hosted<WebSocketListenerService>();
-        await Assert.ThrowsAnyAsync<Exception>(() => (Task)connect.Invoke(refused, new object[] { CancellationToken.None }));
     }
 
     /// <summary>

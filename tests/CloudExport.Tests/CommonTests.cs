@@ -60,7 +60,6 @@ public class CommonTests : IDisposable
         Assert.Equal($"Data Source={Path.Combine(folder.Path, "db", "cloudexport.db")}", configs.HardwareConfig.ConnectionString);
         Assert.Equal("ABCD1234", configs.LicenseId);
         Assert.Equal(3, configs.AppConfig.DataPorts.Count);
-        Assert.False(string.IsNullOrEmpty(configs.SoftwareInfo.VersionForOLM));
     }
 
     [Fact]

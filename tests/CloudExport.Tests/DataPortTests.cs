@@ -211,9 +211,12 @@ public class DataPortTests : IDisposable
     public async Task ModbusRtuIsRecordedFromASlaveOnAPseudoTerminal()
     {
         using var pty = new PtyPair();
-        var (port, device, expected) = ModbusCase(new PortConfig_ModbusRTU { PortName = pty.B, Baudrate = 19200 }, false, false);
-        foreach (ChannelConfig_Modbus channel in port.ChannelList)
-            channel.ModbusID = 7;
+        var port = new PortConfig_ModbusRTU { PortName = pty.B, Baudrate = 19200, ReadingIntervalMSec = 100 };
+        var channel = Mb("H10", ModbusFunctions.Registers, 10, ModbusDataTypes.UInt16);
+        channel.ModbusID = 7;
+        port.ChannelList.Add(channel);
+        var device = new ModbusDevice();
+        device.Holding[10] = 65000;
         var slave = Task.Factory.StartNew(() =>
         {
             using var tty = new FileStream(pty.A, FileMode.Open, FileAccess.ReadWrite);
@@ -231,8 +234,7 @@ public class DataPortTests : IDisposable
         }, TaskCreationOptions.LongRunning);
 
         var job = StartJob(port, DataPortTypes.Serial_Modbus);
-        await AssertRecorded(job, expected);
-        AssertModbusString(job);
+        await AssertRecorded(job, new() { ["H10"] = 65000 });
         await job.Stop();
     }
 

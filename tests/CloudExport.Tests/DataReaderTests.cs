@@ -9,8 +9,8 @@ using CloudExport.DataReader;
 using CloudExport.DBLayer.Repositories;
 using dmsl;
 using dmsl.Models;
+using Libraries.Tests;
 using namedpipe;
-using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -220,11 +220,9 @@ public class DataReaderTests : IDisposable
     [Fact]
     public async Task SerialAsciiIsRecordedFromAPseudoTerminal()
     {
-        var device = Path.Combine(folder.Path, "ttyDevice");
-        var reader = Path.Combine(folder.Path, "ttyReader");
-        var socat = Process.Start(new ProcessStartInfo("socat", $"pty,raw,echo=0,link={device} pty,raw,echo=0,link={reader}") { UseShellExecute = false });
-        toDispose.Add(new Killer(socat));
-        Assert.True(await TempFolder.WaitUntil(() => Task.FromResult(File.Exists(device) && File.Exists(reader))));
+        var pty = new PtyPair();
+        toDispose.Add(pty);
+        string device = pty.A, reader = pty.B;
 
         var port = AsciiPort(new PortConfig_AsciiCOM { PortName = reader, Baudrate = 9600, FieldsCount = 3 }, DataPortTypes.Serial_ASCII);
         var job = StartJob(port);
@@ -282,15 +280,6 @@ public class DataReaderTests : IDisposable
     {
         for (int i = 0; i < 3 && !await TempFolder.WaitUntil(condition); i++) { }
         return await condition();
-    }
-
-    private sealed class Killer(Process process) : IDisposable
-    {
-        public void Dispose()
-        {
-            try { process.Kill(); process.WaitForExit(2000); } catch (InvalidOperationException) { }
-            process.Dispose();
-        }
     }
 }
 

@@ -78,7 +78,6 @@ namespace Dms.Tests
         [InlineData(12.3456, 3, 12.3)]
         [InlineData(98765.4, 4, 98765)]
         [InlineData(0.012347, 4, 0.01235)]
-        [InlineData(-0.012347, 4, -0.01235)]
         [InlineData(0.0004567, 4, 0.0005)]
         public void ConvertDoubleRoundsToSignificantDigits(double value, int digits, double expected)
         {

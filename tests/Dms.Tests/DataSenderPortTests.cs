@@ -27,14 +27,6 @@ namespace Dms.Tests
             return port;
         }
 
-        /// <summary>Mode 0 as Process writes it: optional date and time, the values, CR LF.</summary>
-        static string TextLine(DataSenderPort port, DataSenderSettings settings, List<float> row)
-        {
-            string line = "";
-            if (settings.SendDateAndTime) line += port.ConvertDateTimeFormat(settings, rowTime);
-            return line + port.CreateStringFromData(settings, row) + "\r\n";
-        }
-
         [Fact]
         public void TextModeWritesDateTimeAndValuesWithTheChosenSeparators()
         {
@@ -45,9 +37,11 @@ namespace Dms.Tests
                 DecimalSeparator = ","
             };
 
-            string line = TextLine(Port(), settings, new List<float> { 2.5f, 10f, 1.234567f, -0.125f });
+            DataSenderPort port = Port();
 
-            Assert.Equal("07.03.2024;14:05:09;2,5;10;1,23457;-0,125\r\n", line);
+            // Process sends the date and time, then the values, then CR LF
+            Assert.Equal("07.03.2024;14:05:09;", port.ConvertDateTimeFormat(settings, rowTime));
+            Assert.Equal("2,5;10;1,23457;-0,125", port.CreateStringFromData(settings, new List<float> { 2.5f, 10f, 1.234567f, -0.125f }));
         }
 
         [Fact]
@@ -59,7 +53,7 @@ namespace Dms.Tests
                 Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
                 DataSenderSettings settings = new DataSenderSettings() { SendDateAndTime = false, DataSeparator = "\t", DecimalSeparator = "." };
 
-                Assert.Equal("3.75\t-12.5\r\n", TextLine(Port(), settings, new List<float> { 3.75f, -12.5f }));
+                Assert.Equal("3.75\t-12.5", Port().CreateStringFromData(settings, new List<float> { 3.75f, -12.5f }));
             }
             finally
             {

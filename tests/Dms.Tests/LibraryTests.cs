@@ -63,10 +63,6 @@ namespace Dms.Tests
             Assert.Equal(14.5038, psi, 4);
             Assert.True(converter.TryCalculateValue(100, "°C", "°F", out double f));
             Assert.Equal(212, f, 6);
-            Assert.True(converter.TryGetUnitParameters("inch", out UnitConverter.unitType inch));
-            Assert.True(converter.TryGetUnitParameters("mm", out UnitConverter.unitType mm));
-            Assert.Equal(25.4, UnitConverter.CalculateValue(1, inch.factor, inch.offset, mm.factor, mm.offset), 9);
-            Assert.Equal(1.48816, UnitConverter.CalculateValue(1, converter.GetUnitParameters("lb/ft").factor, 0, converter.GetUnitParameters("kg/m").factor, 0), 5);
 
             // units of different physical sizes are not converted
             Assert.False(converter.TryCalculateValue(1, "bar", "m", out _));

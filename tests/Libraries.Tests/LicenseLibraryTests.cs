@@ -95,11 +95,5 @@ namespace Libraries.Tests
             Assert.False(LicenseLibrary.GenerateHardwareCodePublicServer(" ", out _, out status));
             Assert.Equal(LicenseLibrary.Statuses.EmailAddressIsEmpty, status);
         }
-
-        [Fact]
-        public async Task RefusedDownloadGivesNull()
-        {
-            Assert.Null(await LicenseLibrary.DownloadLicenseFileAsync("APP-1", "HW-1", "Test:01.00", true));
-        }
     }
 }

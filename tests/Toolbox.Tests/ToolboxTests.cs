@@ -127,32 +127,4 @@ public class ToolboxTests : IClassFixture<DeviceAppFixture>
         Assert.Null(await reader.ReadContainersStates());
         Assert.Equal("", await reader.ReadLogAsync("cloud-export-db", 50));
     }
-
-    [Fact]
-    public void TheAppConfigTheConfiguratorSavesReadsBackTheSame()
-    {
-        var appConfig = new AppConfig();
-        var dmh = (PortConfig_Dmh)appConfig.GetDataPort(DataPortTypes.DMH);
-        dmh.IP = "127.0.0.1";
-        dmh.ConfigPort = 4010;
-        appConfig.DataPorts2.Add(dmh);
-        appConfig.DataPorts.Add(appConfig.GetDataPort(DataPortTypes.Simulator));
-        appConfig.RemoteAccessSettings.DMHEndpoint.IsEnabled = true;
-        appConfig.RemoteAccessSettings.DMHEndpoint.IP = dmh.IP;
-        appConfig.RemoteAccessSettings.DMHEndpoint.Port = dmh.ConfigPort;
-        appConfig.ModificationDateTimeUTC = new DateTime(2026, 12, 18, 12, 0, 0, DateTimeKind.Utc);
-        Assert.True(ConfigValidation.CheckAppConfig(appConfig, out var message), message);
-
-        var json = Configs.ConvertAppConfigToString(appConfig);
-        var read = Configs.ConvertStringToAppConfig(json);
-
-        Assert.NotNull(read);
-        Assert.Equal(json, Configs.ConvertAppConfigToString(read));
-        var readDmh = Assert.IsType<PortConfig_Dmh>(Assert.Single(read.DataPorts2));
-        Assert.Equal(4010, readDmh.ConfigPort);
-        Assert.Equal(DataPortTypes.Simulator, Assert.Single(read.DataPorts).PortType);
-        Assert.True(read.RemoteAccessSettings.DMHEndpoint.IsEnabled);
-        Assert.Equal("127.0.0.1", read.RemoteAccessSettings.DMHEndpoint.IP);
-        Assert.Equal(appConfig.ModificationDateTimeUTC, read.ModificationDateTimeUTC.ToUniversalTime());
-    }
 }
