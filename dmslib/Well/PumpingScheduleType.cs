@@ -24,6 +24,9 @@ namespace dmslib
         public double SlurryTotalOffset;
         double lastSlurryTotal;
         double holdStartSlurryTotal;
+        /// <summary>The channels and the number of stages the table was last written with</summary>
+        List<ChannelIntType> savedChannels;
+        int savedStageCount;
 
         public PumpingScheduleType(DB db)
         {
@@ -43,12 +46,13 @@ namespace dmslib
 
         /// <summary>
         /// Index of the stage at a slurry total: the first stage whose designed job slurry total is not reached yet
-        /// (shifted by the holds and manual changes), never going back; held stages stay
+        /// (shifted by the holds and manual changes), never going back while stages run; held stages stay
         /// </summary>
         public int GetStage(double slurryTotal)
         {
             lastSlurryTotal = slurryTotal;
             if (Schedule.Count == 0) return 0;
+            ResetIfNotStarted();
             int index = CurrentStageIndex;
             if (!HoldStage)
             {
@@ -66,10 +70,22 @@ namespace dmslib
         public void SetStage(int stage, double slurryTotal, string logPrefix)
         {
             lastSlurryTotal = slurryTotal;
+            ResetIfNotStarted();
             int index = Schedule.FindIndex(x => x.StepNumber == stage);
             if (index == -1) index = CurrentStageIndex;
             if (index != CurrentStageIndex && db != null) db.WriteLog(logPrefix + ": pumping stage " + stage);
             ChangeStage(index, slurryTotal, false);
+        }
+
+        /// <summary>
+        /// A schedule none of whose stages has started (a new pass over the job) starts again at its first stage, unheld
+        /// </summary>
+        void ResetIfNotStarted()
+        {
+            if (Schedule.Exists(x => x.stageStarted)) return;
+            CurrentStageIndex = 0;
+            SlurryTotalOffset = 0;
+            HoldStage = false;
         }
 
         /// <summary>
@@ -138,13 +154,16 @@ namespace dmslib
         }
 
         /// <summary>
-        /// After the schedule was edited: keeps the stage being pumped and writes the stages
+        /// After the schedule was edited: keeps the stage being pumped and writes the stages (the whole table when stages were added or removed)
         /// </summary>
         public void UpdateStages(int actualStage, string jobId)
         {
             int index = Schedule.FindIndex(x => x.StepNumber == actualStage);
             if (index != -1) CurrentStageIndex = index;
-            WriteStages(jobId, Schedule.ToArray());
+            if (savedChannels != null && Schedule.Count != savedStageCount)
+                SaveOrOverwritePumpingSchedule(jobId, savedChannels);
+            else
+                WriteStages(jobId, Schedule.ToArray());
         }
 
         /// <summary>
@@ -247,6 +266,8 @@ namespace dmslib
         public void SaveOrOverwritePumpingSchedule(string jobId, List<ChannelIntType> channels)
         {
             if (db == null) return;
+            savedChannels = channels;
+            savedStageCount = Schedule.Count;
             List<ChannelDefinition> columns = Channels.Where(d => d.Name == STEP_NUMBER || channels.Exists(c => c.name == d.Name)).ToList();
             string table = TableName(jobId);
             try

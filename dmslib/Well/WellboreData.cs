@@ -134,21 +134,19 @@ namespace dmslib
 
         /// <summary>
         /// Pumps into another zone: the well is active down to the bottom of that zone's injection point
-        /// (down to the bottom of the well if the zone has none)
+        /// (down to the bottom of the well if the zone has none). Takes no lock: the caller that pumps holds the well's
+        /// lock and has the UI thread change the zone while it waits
         /// </summary>
         public void ChangeZone(int zone)
         {
-            lock (this)
-            {
-                InjectionZone = zone;
-                CurrentInjectionPoint = GetInjectionPoint(zone);
-                CurrentInjectionPointTopMD = CurrentInjectionPoint.TopMD;
-                CurrentInjectionPointBottomMD = CurrentInjectionPoint.BottomMD;
-                int last = GetIndex(AllSegments, CurrentInjectionPoint.BottomMD);
-                ActiveSegments = AllSegments.Take(last + 1).ToList();
-                WellboreVolume = ActiveSegments.Last().totalVolume;
-                foreach (var s in AllSegments) s.isUpdated = true;
-            }
+            InjectionZone = zone;
+            CurrentInjectionPoint = GetInjectionPoint(zone);
+            CurrentInjectionPointTopMD = CurrentInjectionPoint.TopMD;
+            CurrentInjectionPointBottomMD = CurrentInjectionPoint.BottomMD;
+            int last = GetIndex(AllSegments, CurrentInjectionPoint.BottomMD);
+            ActiveSegments = AllSegments.Take(last + 1).ToList();
+            WellboreVolume = ActiveSegments.Last().totalVolume;
+            foreach (var s in AllSegments) s.isUpdated = true;
         }
 
         WellInjectionPoint GetInjectionPoint(int zone)

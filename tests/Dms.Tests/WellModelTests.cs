@@ -201,7 +201,13 @@ namespace Dms.Tests
             Assert.Equal(Math.Asin(0.6), well.ActiveSegments[well.ActiveSegments.Count - 1].verticalAngle, 6);
             Assert.Equal(Math.PI / 2, well.ActiveSegments[well.ActiveSegments.Count - 1].horizontalAngle, 6);
 
-            well.ChangeZone(2);
+            // the pumping thread holds the well's lock while the UI thread changes the zone
+            lock (well)
+            {
+                var ui = new System.Threading.Thread(() => well.ChangeZone(2));
+                ui.Start();
+                Assert.True(ui.Join(5000));
+            }
             Assert.Equal(2, well.CurrentInjectionPoint.Zone);
             Assert.Equal(500, well.ActiveSegments[well.ActiveSegments.Count - 1].totalLength, 6);
             Assert.Equal(Math.PI / 4 * 0.01 * 500, well.WellboreVolume, 6);
@@ -253,6 +259,13 @@ namespace Dms.Tests
             Assert.False(schedule.HoldStage);
             Assert.Equal(0, schedule.GetStage(16.9));
             Assert.Equal(1, schedule.GetStage(17.1));
+
+            // a second pass over the job (the stages cleared, as at a restart): stage 1 again, unheld, on its design
+            schedule.HoldOrReleaseStage("J");
+            schedule.Schedule.ForEach(x => x.ClearCurrentData());
+            Assert.Equal(0, schedule.GetStage(5));
+            Assert.False(schedule.HoldStage);
+            Assert.Equal(1, schedule.GetStage(10.5));
 
             // the stage from a channel
             schedule = Schedule();
