@@ -689,7 +689,7 @@ namespace WellboreView3D
 
             if (mode != Modes.BHP)
             {
-                if (stopDateTime > jobData.PumpingSchedule.Schedule.Last().StartDateTime)
+                if (jobData.PumpingSchedule.Schedule.Count == 0 || stopDateTime > jobData.PumpingSchedule.Schedule.Last().StartDateTime)
                 {
                     DateTime stopTimeSfromSchedule = stopDateTime;
                     string description = dictionary.Translate("JobEnd") + ".";
