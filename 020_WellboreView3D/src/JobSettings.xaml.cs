@@ -3,9 +3,9 @@
  * the well (tubulars, deviation survey, injection points) and the pumping-schedule design. Well and schedule
  * are edited as text, one row a line, fields separated by ';', values in the calculation units
  * (BottomHoleSettings.Units.CALC_*). From here the fluid editor, the proppant editor and table, the pipe-size
- * table, the additives editor and SaveJobDesign are opened; choosing a job reads its constants from its job
- * properties (MainWindow.ParseConstantFromProperties).
- * ShowWindow returns false on Cancel. On OK it returns the edited job data and the chosen job;
+ * table, the additives editor and SaveJobDesign are opened, and a saved job design is loaded (LoadSaveWindow2);
+ * choosing a job reads its constants from its job properties (MainWindow.ParseConstantFromProperties).
+ * ShowWindow returns false on Cancel. On OK it returns the edited job data and the chosen job (none is needed in JobSimulation mode);
  * jobSettingsChanged is true when only the pumping schedule changed on a running job (the main window then
  * updates the stages) and false when the wellbore model must be built anew.
  */
@@ -70,13 +70,15 @@ namespace WellboreView3D
             proppantListFilepath = Path.Combine(mainData.mainDirectoryPath, Globals.WellboreViewDataFolder, Globals.ProppantDataFilename);
             InitializeComponent();
 
-            // in demo mode the job is the last one of the first database
-            if (demoMode && dbList != null && dbList.Count > 0 && dbList[0].jobList != null && dbList[0].jobList.Count > 0)
+            // in demo mode the job is the last one of the first database (read here at the first start) and stays so
+            if (demoMode && dbList.Count == 0)
+                dbList.Add(new DatabaseType() { ip = Environment.MachineName, port = mainData.SQLServerName, jobList = new DB(mainData).ReadJobList() });
+            if (demoMode && dbList[0].jobList != null && dbList[0].jobList.Count > 0)
             {
                 this.selectedDbIndex = 0;
                 this.selectedJobIndex = dbList[0].jobList.Count - 1;
-                tbJob.IsEnabled = false;
             }
+            tbJob.IsEnabled = !demoMode;
             Translate();
             ReadLists();
             foreach (var pm in Enum.GetNames(typeof(WellboreData.PumpingMode)))
@@ -105,7 +107,7 @@ namespace WellboreView3D
             selectedDbIndex = done ? this.selectedDbIndex : selectedDbIndexIn;
             selectedJobIndex = done ? this.selectedJobIndex : selectedJobIndexIn;
             // a running job whose well, constants and job stay: only its stages are updated
-            jobSettingsChanged = done && !firstStart && jobDataIn != null
+            jobSettingsChanged = done && !firstStart && jobDataIn != null && JobChosen
                 && this.selectedDbIndex == selectedDbIndexIn && this.selectedJobIndex == selectedJobIndexIn
                 && Serialization.CompareObjects(this.jobData.WellParameters, jobDataIn.WellParameters)
                 && Serialization.CompareObjects(this.jobData.Constants, jobDataIn.Constants)
@@ -119,7 +121,7 @@ namespace WellboreView3D
             btnCancel.Content = dictionary.Translate("Cancel");
             foreach (var l in new System.Windows.Controls.ContentControl[] { lblJob, lblSurfaceLineVolume, lblClosurePressure, cbControlPointEnabled, lblPackerMD,
                 lblAnnulusPressure, lblInjectionZone, lblProppantSG, lblProppantCorrection, lblPropThreshold, lblPropFactor, lblInitialFluid, lblPumpingMode,
-                lblInjectionLocation, btnAddFluid, btnEditFluid, btnProppantTable, btnAddProppant, btnAdditives, btnPipeSizes, btnSaveJobDesign })
+                lblInjectionLocation, btnAddFluid, btnEditFluid, btnProppantTable, btnAddProppant, btnAdditives, btnPipeSizes, btnLoadJobDesign, btnSaveJobDesign })
                 l.Content = dictionary.Translate(l.Content.ToString());
             foreach (var t in new System.Windows.Controls.TabItem[] { tiConstants, tiWell, tiSchedule })
                 t.Header = dictionary.Translate(t.Header.ToString());
@@ -135,7 +137,8 @@ namespace WellboreView3D
                 + dictionary.Translate("Fluid") + "; " + dictionary.Translate("Proppant") + "; " + dictionary.Translate("SlurryTotal") + " [" + BottomHoleSettings.Units.CALC_VOLUME_UNIT + "]; "
                 + dictionary.Translate("FlowRate") + " [" + BottomHoleSettings.Units.CALC_VOLUME_FLOW_RATE_UNIT + "]; "
                 + dictionary.Translate("ProppantConcentrationStart") + " [" + BottomHoleSettings.Units.CALC_PROPPANT_CONC_UNIT + "]; "
-                + dictionary.Translate("ProppantConcentrationEnd") + " [" + BottomHoleSettings.Units.CALC_PROPPANT_CONC_UNIT + "]";
+                + dictionary.Translate("ProppantConcentrationEnd") + " [" + BottomHoleSettings.Units.CALC_PROPPANT_CONC_UNIT + "]; "
+                + dictionary.Translate("BHPDesign") + " [" + BottomHoleSettings.Units.CALC_PRESSURE_UNIT + "]";
             lblSurfaceLineVolume.Content += " [" + BottomHoleSettings.Units.CALC_VOLUME_UNIT + "]";
             lblClosurePressure.Content += " [" + BottomHoleSettings.Units.CALC_PRESSURE_UNIT + "]";
             cbControlPointEnabled.Content += u;
@@ -229,9 +232,9 @@ namespace WellboreView3D
 
         private void ShowSchedule()
         {
-            tbSchedule.Text = string.Join(Environment.NewLine, jobData.PumpingSchedule.Schedule.Select(s => string.Join("; ",
+            tbSchedule.Text = string.Join(Environment.NewLine, (designStages ?? jobData.PumpingSchedule.Schedule).Select(s => string.Join("; ",
                 s.Name, s.Zone, s.Fluid?.Name ?? "", s.Proppant?.Name ?? "", D(s.StepSlurryTotalDesign), D(s.SlurryFlowRateAverageDesign),
-                D(s.ProppantConcentrationStartDesign), D(s.ProppantConcentrationEndDesign))));
+                D(s.ProppantConcentrationStartDesign), D(s.ProppantConcentrationEndDesign), D(s.BHPDesign))));
         }
 
         private static IEnumerable<string[]> Rows(string text)
@@ -311,19 +314,21 @@ namespace WellboreView3D
                 double jobSlurryTotal = 0, jobTime = 0;
                 foreach (var r in Rows(tbSchedule.Text))
                 {
-                    if (r.Length != 8) { errors.Add(schedule + ": " + string.Join(";", r)); continue; }
+                    if (r.Length != 9) { errors.Add(schedule + ": " + string.Join(";", r)); continue; }
                     var s = new PumpingScheduleType.PumpingStageType();
                     s.StepNumber = stages.Count + 1;
                     s.Name = r[0].Trim();
                     s.Zone = ParseI(r[1], schedule, errors);
                     s.Fluid = fluidList.Fluids.Find(x => x.Name == r[2].Trim());
                     if (s.Fluid == null) errors.Add(dictionary.Translate("Fluid") + ": " + r[2]);
-                    s.Proppant = r[3].Trim().Length == 0 ? null : proppantList.Proppants.Find(x => x.Name == r[3].Trim());
+                    // an empty field is the program's "no proppant", the "-" proppant
+                    s.Proppant = r[3].Trim().Length == 0 ? new ProppantTableType.ProppantType() { Name = "-" } : proppantList.Proppants.Find(x => x.Name == r[3].Trim());
                     if (r[3].Trim().Length > 0 && s.Proppant == null) errors.Add(dictionary.Translate("Proppant") + ": " + r[3]);
                     s.StepSlurryTotalDesign = ParseD(r[4], schedule, errors);
                     s.SlurryFlowRateAverageDesign = ParseD(r[5], schedule, errors);
                     s.ProppantConcentrationStartDesign = ParseD(r[6], schedule, errors);
                     s.ProppantConcentrationEndDesign = ParseD(r[7], schedule, errors);
+                    s.BHPDesign = ParseD(r[8], schedule, errors);
                     s.StepTimeMinutesDesign = s.SlurryFlowRateAverageDesign > 0 ? s.StepSlurryTotalDesign / s.SlurryFlowRateAverageDesign : 0;
                     jobSlurryTotal += s.StepSlurryTotalDesign;
                     jobTime += s.StepTimeMinutesDesign;
@@ -377,6 +382,7 @@ namespace WellboreView3D
                 s.SlurryFlowRateAverageDesign = d.SlurryFlowRateAverageDesign;
                 s.ProppantConcentrationStartDesign = d.ProppantConcentrationStartDesign;
                 s.ProppantConcentrationEndDesign = d.ProppantConcentrationEndDesign;
+                s.BHPDesign = d.BHPDesign;
             }
             if (schedule.Schedule.Count > design.Count)
                 schedule.Schedule.RemoveRange(design.Count, schedule.Schedule.Count - design.Count);
@@ -517,6 +523,26 @@ namespace WellboreView3D
             }
         }
 
+        /// <summary>
+        /// A job design saved by SaveJobDesign: its well, constants, additives and stages stand in the window as if edited
+        /// </summary>
+        private void btnLoadJobDesign_Click(object sender, RoutedEventArgs e)
+        {
+            LoadSaveWindow2 window = new LoadSaveWindow2(LoadSaveWindow2.LsOption.Load, new DMSSaves(), dictionary, Path.Combine(mainData.mainDirectoryPath, Globals.JobSettingsFolder));
+            window.Owner = this;
+            JobData design = window.ShowWindow().jobData;
+            if (design == null)
+                return;
+            jobData.WellParameters = design.WellParameters ?? new WellParameters();
+            jobData.Constants = design.Constants ?? new JobConstantData();
+            jobData.Additives = design.Additives ?? new List<PumpingScheduleType.AdditiveType>();
+            if (mode != MainWindow.Modes.BHC)
+                designStages = design.PumpingSchedule?.Schedule;
+            ShowConstants();
+            ShowWell();
+            ShowSchedule();
+        }
+
         private void btnSaveJobDesign_Click(object sender, RoutedEventArgs e)
         {
             List<string> errors = ReadFields();
@@ -539,7 +565,8 @@ namespace WellboreView3D
 
         private void btnOK_Click(object sender, RoutedEventArgs e)
         {
-            if (!JobChosen)
+            // a job simulation makes its own job
+            if (!JobChosen && mode != MainWindow.Modes.JobSimulation)
             {
                 MessageBox.Show(this, dictionary.Translate("NoJobSelected"), dictionary.Translate("Error"));
                 return;
