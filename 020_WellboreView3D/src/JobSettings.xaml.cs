@@ -172,12 +172,12 @@ namespace WellboreView3D
             tbJob.Text = JobChosen ? dbList[selectedDbIndex].jobList[selectedJobIndex].name : "";
         }
 
-        private static string D(double value)
+        private static string ConvertToString(double value)
         {
             return value.ToString(CultureInfo.InvariantCulture);
         }
 
-        private static double ParseD(string text, string what, List<string> errors)
+        private static double ConvertToDouble(string text, string what, List<string> errors)
         {
             if (ConvertDouble.TryConvertToDouble(text.Trim(), out double value))
                 return value;
@@ -185,7 +185,7 @@ namespace WellboreView3D
             return 0;
         }
 
-        private static int ParseI(string text, string what, List<string> errors)
+        private static int ConvertToInt(string text, string what, List<string> errors)
         {
             if (int.TryParse(text.Trim(), out int value))
                 return value;
@@ -196,17 +196,17 @@ namespace WellboreView3D
         private void ShowConstants()
         {
             JobConstantData c = jobData.Constants;
-            tbSurfaceLineVolume.Text = D(c.SurfaceLineVolume);
-            tbClosurePressure.Text = D(c.ClossurePressure);
+            tbSurfaceLineVolume.Text = ConvertToString(c.SurfaceLineVolume);
+            tbClosurePressure.Text = ConvertToString(c.ClossurePressure);
             cbControlPointEnabled.IsChecked = c.ControlPointEnabled;
-            tbControlPointDepth.Text = D(c.ControlPointDepth);
-            tbPackerMD.Text = D(c.PackerMD);
-            tbAnnulusPressure.Text = D(c.AnnulusPressure);
+            tbControlPointDepth.Text = ConvertToString(c.ControlPointDepth);
+            tbPackerMD.Text = ConvertToString(c.PackerMD);
+            tbAnnulusPressure.Text = ConvertToString(c.AnnulusPressure);
             tbInjectionZone.Text = c.BHCInjectionZone.ToString();
-            tbProppantSG.Text = D(c.ProppantSG);
+            tbProppantSG.Text = ConvertToString(c.ProppantSG);
             cbProppantCorrection.SelectedIndex = Math.Min(Math.Max(c.ProppantCorrection, 1), 5) - 1;
-            tbPropThreshold.Text = D(c.PropFromDensityCalcThreshold);
-            tbPropFactor.Text = D(c.PropFromDensityCalcFactor);
+            tbPropThreshold.Text = ConvertToString(c.PropFromDensityCalcThreshold);
+            tbPropFactor.Text = ConvertToString(c.PropFromDensityCalcFactor);
             cbPumpingMode.SelectedIndex = (int)c.PumpingMode;
             cbInjectionLocation.SelectedIndex = (int)c.InjectionLocation;
             ShowFluids(c.WellboreInitialFluid?.Name);
@@ -224,20 +224,20 @@ namespace WellboreView3D
         {
             WellParameters w = jobData.WellParameters;
             tbTubulars.Text = string.Join(Environment.NewLine, w.WellTubularData.Select(t => string.Join("; ",
-                D(t.topMD), D(t.bottomMD), D(t.innerDiameter), D(t.outerDiameter), D(t.casingInnerDiameter), D(t.casingOuterDiameter))));
-            tbDeviation.Text = string.Join(Environment.NewLine, w.WellDeviationData.Select(p => string.Join("; ", D(p.md), D(p.tvd), D(p.azi))));
+                ConvertToString(t.topMD), ConvertToString(t.bottomMD), ConvertToString(t.innerDiameter), ConvertToString(t.outerDiameter), ConvertToString(t.casingInnerDiameter), ConvertToString(t.casingOuterDiameter))));
+            tbDeviation.Text = string.Join(Environment.NewLine, w.WellDeviationData.Select(p => string.Join("; ", ConvertToString(p.md), ConvertToString(p.tvd), ConvertToString(p.azi))));
             tbInjectionPoints.Text = string.Join(Environment.NewLine, w.InjectionPoints.Select(p => string.Join("; ",
-                p.Zone, D(p.TopMD), D(p.BottomMD), p.NrOfPerforation, D(p.PerfDiameter))));
+                p.Zone, ConvertToString(p.TopMD), ConvertToString(p.BottomMD), p.NrOfPerforation, ConvertToString(p.PerfDiameter))));
         }
 
         private void ShowSchedule()
         {
             tbSchedule.Text = string.Join(Environment.NewLine, (designStages ?? jobData.PumpingSchedule.Schedule).Select(s => string.Join("; ",
-                s.Name, s.Zone, s.Fluid?.Name ?? "", s.Proppant?.Name ?? "", D(s.StepSlurryTotalDesign), D(s.SlurryFlowRateAverageDesign),
-                D(s.ProppantConcentrationStartDesign), D(s.ProppantConcentrationEndDesign), D(s.BHPDesign))));
+                s.Name, s.Zone, s.Fluid?.Name ?? "", s.Proppant?.Name ?? "", ConvertToString(s.StepSlurryTotalDesign), ConvertToString(s.SlurryFlowRateAverageDesign),
+                ConvertToString(s.ProppantConcentrationStartDesign), ConvertToString(s.ProppantConcentrationEndDesign), ConvertToString(s.BHPDesign))));
         }
 
-        private static IEnumerable<string[]> Rows(string text)
+        private static IEnumerable<string[]> GetRows(string text)
         {
             return text.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries).Where(l => l.Trim().Length > 0).Select(l => l.Split(';'));
         }
@@ -249,59 +249,59 @@ namespace WellboreView3D
         {
             List<string> errors = new List<string>();
             JobConstantData c = Serialization.CopyObject(jobData.Constants);
-            c.SurfaceLineVolume = ParseD(tbSurfaceLineVolume.Text, dictionary.Translate("SurfaceLineVolume"), errors);
-            c.ClossurePressure = ParseD(tbClosurePressure.Text, dictionary.Translate("ClosurePressure"), errors);
+            c.SurfaceLineVolume = ConvertToDouble(tbSurfaceLineVolume.Text, dictionary.Translate("SurfaceLineVolume"), errors);
+            c.ClossurePressure = ConvertToDouble(tbClosurePressure.Text, dictionary.Translate("ClosurePressure"), errors);
             c.ControlPointEnabled = cbControlPointEnabled.IsChecked == true;
-            c.ControlPointDepth = ParseD(tbControlPointDepth.Text, dictionary.Translate("ControlPointMD"), errors);
-            c.PackerMD = ParseD(tbPackerMD.Text, dictionary.Translate("PackerMD"), errors);
-            c.AnnulusPressure = ParseD(tbAnnulusPressure.Text, dictionary.Translate("AnnulusPressure"), errors);
-            c.BHCInjectionZone = ParseI(tbInjectionZone.Text, dictionary.Translate("InjectionZoneBHC"), errors);
-            c.ProppantSG = ParseD(tbProppantSG.Text, dictionary.Translate("ProppantSG"), errors);
+            c.ControlPointDepth = ConvertToDouble(tbControlPointDepth.Text, dictionary.Translate("ControlPointMD"), errors);
+            c.PackerMD = ConvertToDouble(tbPackerMD.Text, dictionary.Translate("PackerMD"), errors);
+            c.AnnulusPressure = ConvertToDouble(tbAnnulusPressure.Text, dictionary.Translate("AnnulusPressure"), errors);
+            c.BHCInjectionZone = ConvertToInt(tbInjectionZone.Text, dictionary.Translate("InjectionZoneBHC"), errors);
+            c.ProppantSG = ConvertToDouble(tbProppantSG.Text, dictionary.Translate("ProppantSG"), errors);
             c.ProppantCorrection = cbProppantCorrection.SelectedIndex + 1;
-            c.PropFromDensityCalcThreshold = ParseD(tbPropThreshold.Text, dictionary.Translate("ProppantConcFromDensityThreshold"), errors);
-            c.PropFromDensityCalcFactor = ParseD(tbPropFactor.Text, dictionary.Translate("ProppantConcFromDensityFactor"), errors);
+            c.PropFromDensityCalcThreshold = ConvertToDouble(tbPropThreshold.Text, dictionary.Translate("ProppantConcFromDensityThreshold"), errors);
+            c.PropFromDensityCalcFactor = ConvertToDouble(tbPropFactor.Text, dictionary.Translate("ProppantConcFromDensityFactor"), errors);
             c.PumpingMode = (WellboreData.PumpingMode)Math.Max(cbPumpingMode.SelectedIndex, 0);
             c.InjectionLocation = (WellboreData.InjectionLocations)Math.Max(cbInjectionLocation.SelectedIndex, 0);
             c.WellboreInitialFluid = cbInitialFluid.SelectedIndex == -1 ? null : fluidList.Fluids[cbInitialFluid.SelectedIndex];
 
             WellParameters w = new WellParameters();
             string tubulars = dictionary.Translate("Tubulars");
-            foreach (var r in Rows(tbTubulars.Text))
+            foreach (var r in GetRows(tbTubulars.Text))
             {
                 if (r.Length != 6) { errors.Add(tubulars + ": " + string.Join(";", r)); continue; }
                 w.WellTubularData.Add(new WellParameters.WellTubularDataPoint()
                 {
                     id = w.WellTubularData.Count + 1,
-                    topMD = ParseD(r[0], tubulars, errors),
-                    bottomMD = ParseD(r[1], tubulars, errors),
-                    innerDiameter = ParseD(r[2], tubulars, errors),
-                    outerDiameter = ParseD(r[3], tubulars, errors),
-                    casingInnerDiameter = ParseD(r[4], tubulars, errors),
-                    casingOuterDiameter = ParseD(r[5], tubulars, errors)
+                    topMD = ConvertToDouble(r[0], tubulars, errors),
+                    bottomMD = ConvertToDouble(r[1], tubulars, errors),
+                    innerDiameter = ConvertToDouble(r[2], tubulars, errors),
+                    outerDiameter = ConvertToDouble(r[3], tubulars, errors),
+                    casingInnerDiameter = ConvertToDouble(r[4], tubulars, errors),
+                    casingOuterDiameter = ConvertToDouble(r[5], tubulars, errors)
                 });
             }
             string deviation = dictionary.Translate("Deviation");
-            foreach (var r in Rows(tbDeviation.Text))
+            foreach (var r in GetRows(tbDeviation.Text))
             {
                 if (r.Length != 3) { errors.Add(deviation + ": " + string.Join(";", r)); continue; }
                 w.WellDeviationData.Add(new WellParameters.WellDeviationDataPoint()
                 {
-                    md = ParseD(r[0], deviation, errors),
-                    tvd = ParseD(r[1], deviation, errors),
-                    azi = ParseD(r[2], deviation, errors)
+                    md = ConvertToDouble(r[0], deviation, errors),
+                    tvd = ConvertToDouble(r[1], deviation, errors),
+                    azi = ConvertToDouble(r[2], deviation, errors)
                 });
             }
             string injectionPoints = dictionary.Translate("InjectionPoints");
-            foreach (var r in Rows(tbInjectionPoints.Text))
+            foreach (var r in GetRows(tbInjectionPoints.Text))
             {
                 if (r.Length != 5) { errors.Add(injectionPoints + ": " + string.Join(";", r)); continue; }
                 w.InjectionPoints.Add(new WellParameters.WellInjectionPoint()
                 {
-                    Zone = ParseI(r[0], injectionPoints, errors),
-                    TopMD = ParseD(r[1], injectionPoints, errors),
-                    BottomMD = ParseD(r[2], injectionPoints, errors),
-                    NrOfPerforation = ParseI(r[3], injectionPoints, errors),
-                    PerfDiameter = ParseD(r[4], injectionPoints, errors)
+                    Zone = ConvertToInt(r[0], injectionPoints, errors),
+                    TopMD = ConvertToDouble(r[1], injectionPoints, errors),
+                    BottomMD = ConvertToDouble(r[2], injectionPoints, errors),
+                    NrOfPerforation = ConvertToInt(r[3], injectionPoints, errors),
+                    PerfDiameter = ConvertToDouble(r[4], injectionPoints, errors)
                 });
             }
             if (w.WellTubularData.Count == 0)
@@ -312,23 +312,23 @@ namespace WellboreView3D
             {
                 string schedule = dictionary.Translate("PumpingSchedule");
                 double jobSlurryTotal = 0, jobTime = 0;
-                foreach (var r in Rows(tbSchedule.Text))
+                foreach (var r in GetRows(tbSchedule.Text))
                 {
                     if (r.Length != 9) { errors.Add(schedule + ": " + string.Join(";", r)); continue; }
                     var s = new PumpingScheduleType.PumpingStageType();
                     s.StepNumber = stages.Count + 1;
                     s.Name = r[0].Trim();
-                    s.Zone = ParseI(r[1], schedule, errors);
+                    s.Zone = ConvertToInt(r[1], schedule, errors);
                     s.Fluid = fluidList.Fluids.Find(x => x.Name == r[2].Trim());
                     if (s.Fluid == null) errors.Add(dictionary.Translate("Fluid") + ": " + r[2]);
                     // an empty field is the program's "no proppant", the "-" proppant
                     s.Proppant = r[3].Trim().Length == 0 ? new ProppantTableType.ProppantType() { Name = "-" } : proppantList.Proppants.Find(x => x.Name == r[3].Trim());
                     if (r[3].Trim().Length > 0 && s.Proppant == null) errors.Add(dictionary.Translate("Proppant") + ": " + r[3]);
-                    s.StepSlurryTotalDesign = ParseD(r[4], schedule, errors);
-                    s.SlurryFlowRateAverageDesign = ParseD(r[5], schedule, errors);
-                    s.ProppantConcentrationStartDesign = ParseD(r[6], schedule, errors);
-                    s.ProppantConcentrationEndDesign = ParseD(r[7], schedule, errors);
-                    s.BHPDesign = ParseD(r[8], schedule, errors);
+                    s.StepSlurryTotalDesign = ConvertToDouble(r[4], schedule, errors);
+                    s.SlurryFlowRateAverageDesign = ConvertToDouble(r[5], schedule, errors);
+                    s.ProppantConcentrationStartDesign = ConvertToDouble(r[6], schedule, errors);
+                    s.ProppantConcentrationEndDesign = ConvertToDouble(r[7], schedule, errors);
+                    s.BHPDesign = ConvertToDouble(r[8], schedule, errors);
                     s.StepTimeMinutesDesign = s.SlurryFlowRateAverageDesign > 0 ? s.StepSlurryTotalDesign / s.SlurryFlowRateAverageDesign : 0;
                     jobSlurryTotal += s.StepSlurryTotalDesign;
                     jobTime += s.StepTimeMinutesDesign;
@@ -475,7 +475,7 @@ namespace WellboreView3D
             ProppantTable window = new ProppantTable(mainData, dictionary, ldData.bottomHoleSettings);
             window.Owner = this;
             if (window.ChooseProppant(out ProppantTableType.ProppantType proppant) && proppant != null)
-                tbProppantSG.Text = D(proppant.SpecificGravity);
+                tbProppantSG.Text = ConvertToString(proppant.SpecificGravity);
             ReadLists();
         }
 
@@ -514,11 +514,11 @@ namespace WellboreView3D
             if (window.ShowWindow(out PipeSizes.PipeSizeType pipe))
             {
                 // a new tubular below the last one, with the chosen pipe's diameters (inch to m) inside the last casing
-                var last = Rows(tbTubulars.Text).LastOrDefault();
+                var last = GetRows(tbTubulars.Text).LastOrDefault();
                 string top = last != null && last.Length > 1 ? last[1].Trim() : "0";
                 string casingId = last != null && last.Length > 5 ? last[4].Trim() : "0";
                 string casingOd = last != null && last.Length > 5 ? last[5].Trim() : "0";
-                string row = string.Join("; ", top, top, D(Math.Round(pipe.ID_inch * 0.0254, 5)), D(Math.Round(pipe.OD_inch * 0.0254, 5)), casingId, casingOd);
+                string row = string.Join("; ", top, top, ConvertToString(Math.Round(pipe.ID_inch * 0.0254, 5)), ConvertToString(Math.Round(pipe.OD_inch * 0.0254, 5)), casingId, casingOd);
                 tbTubulars.Text = tbTubulars.Text.TrimEnd() + (tbTubulars.Text.Trim().Length > 0 ? Environment.NewLine : "") + row;
             }
         }
