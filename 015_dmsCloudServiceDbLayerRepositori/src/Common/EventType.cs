@@ -6,6 +6,8 @@ namespace dmsCloudService.Common.Enums
     /// </summary>
     public enum EventType
     {
-        Event = 0
+        Event = 0,
+        Warning = 1,
+        Alarm = 2
     }
 }
