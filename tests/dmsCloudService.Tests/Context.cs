@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
@@ -7,6 +8,7 @@ using AutoMapper;
 using DmsCloud;
 using dmsCloudService.ApiClient;
 using dmsCloudService.Caches;
+using dmsCloudService.DbLayer.Repositories.Interfaces;
 using dmsCloudService.Services;
 using dmsCloudService.Services.Mappings;
 using dmsCloudService.Services.Monitors;
@@ -23,9 +25,10 @@ namespace dmsCloudService.Tests
     public sealed class Context : IAsyncDisposable
     {
         public FakeDms Dms { get; } = new FakeDms();
-        public ExportMonitor ExportMonitor { get; } = new ExportMonitor();
+        public ExportMonitor ExportMonitor { get; private set; } = new ExportMonitor();
         public ImportMonitor ImportMonitor { get; } = new ImportMonitor();
         public WebApplication Cloud { get; private set; }
+        public WebApplication Service { get; private set; }
         public CloudStore Store { get; private set; }
         public DmsCloudApiClient CloudClient { get; private set; }
         public IMapper Mapper { get; } = new MapperConfiguration(c => c.AddProfile<MappingProfile>()).CreateMapper();
@@ -33,7 +36,7 @@ namespace dmsCloudService.Tests
         public static async Task<Context> Start(params string[] cloudArgs)
         {
             var context = new Context();
-            context.Cloud = DmsCloud.Program.Build(new[] { "--urls", "http://127.0.0.1:0" }.Concat(cloudArgs).ToArray());
+            context.Cloud = DmsCloud.Program.Build(new[] { "--urls", "http://127.0.0.1:0", "--contentRoot", Folder("stubs/DmsCloud") }.Concat(cloudArgs).ToArray());
             await context.Cloud.StartAsync();
             context.Store = context.Cloud.Services.GetRequiredService<CloudStore>();
             var baseUrl = context.Cloud.Urls.First() + "/";
@@ -44,6 +47,31 @@ namespace dmsCloudService.Tests
         }
 
         public AuthApiClient Auth { get; private set; }
+
+        /// <summary>
+        /// 024's program with its shipped settings over the DMS double; its ExportMonitor becomes this context's
+        /// </summary>
+        public async Task<HttpClient> StartService()
+        {
+            var cloudUrl = Cloud.Urls.First() + "/";
+            Service = dmsCloudService.Services.Program.Build(new[] { "--contentRoot", Folder("024_dmsCloudServiceServices"), "--urls", "http://127.0.0.1:0",
+                "--DmsCloud:BaseUrl", cloudUrl, "--DmsAuth:BaseUrl", cloudUrl + "auth/" }, services =>
+            {
+                services.AddSingleton<IJobRepository>(Dms).AddSingleton<IUnitRepository>(Dms).AddSingleton<IChannelRepository>(Dms)
+                    .AddSingleton<IChannelDataRepository>(Dms).AddSingleton<IEventRepository>(Dms).AddSingleton<IJobPropertyRepository>(Dms)
+                    .AddSingleton<IImportRepository>(Dms).AddSingleton<IAggregationRepository>(Dms);
+            });
+            await Service.StartAsync();
+            ExportMonitor = Service.Services.GetRequiredService<ExportMonitor>();
+            return new HttpClient { BaseAddress = new Uri(Service.Urls.First()) };
+        }
+
+        private static string Folder(string name)
+        {
+            var directory = AppContext.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(directory, name))) directory = Path.GetDirectoryName(directory.TrimEnd('/'));
+            return Path.Combine(directory, name);
+        }
 
         /// <summary>
         /// Cloud export settings: units and "Events"/"Job Properties" by connection
@@ -81,6 +109,11 @@ namespace dmsCloudService.Tests
         {
             ExportMonitor.CompleteExport(true);
             foreach (var job in ImportMonitor.ImportResponse.Jobs.Values) job.CancellationTokenSource?.Cancel();
+            if (Service != null)
+            {
+                await Service.StopAsync();
+                await Service.DisposeAsync();
+            }
             await Cloud.StopAsync();
             await Cloud.DisposeAsync();
         }

@@ -1,10 +1,11 @@
 using System;
 using System.Linq;
+using System.Net.Http;
+using System.Net.Http.Json;
 using System.Threading.Tasks;
-using dmsCloudService.Services.Monitors;
+using dmsCloudService.Services.Requests;
 using dmsCloudService.Services.Responses;
 using Microsoft.AspNetCore.SignalR.Client;
-using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace dmsCloudService.Tests
@@ -30,7 +31,7 @@ namespace dmsCloudService.Tests
                 await connection.StartAsync();
                 await connection.InvokeAsync("SubscribeToExportUpdates");
 
-                app.Services.GetRequiredService<ExportMonitor>().StartExport(new ExportResponse());
+                await new HttpClient().PostAsJsonAsync(app.Urls.First() + "/api/export/start", new ExportJobDataRequest { JobIdentifiers = new string[0] });
 
                 Assert.NotNull(await received.Task.WaitAsync(TimeSpan.FromSeconds(10)));
                 await connection.DisposeAsync();

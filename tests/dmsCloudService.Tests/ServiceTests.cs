@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net.Http.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using dmsCloudService.ApiClient.Responses;
@@ -97,16 +98,15 @@ namespace dmsCloudService.Tests
             {
                 c.Dms.AddRow("J1", "COM1", Start.AddSeconds(i + 1), channels.ToDictionary(n => n, n => value(i)));
             }
-            c.Settings(Context.All("COM1"), Context.None("Events"), Context.None("Job Properties"));
-            var exportChannels = (await c.ChannelService().GetExportChannelsByJobIdentifiersAndUnitConnection("J1", "COM1")).ToList();
-            c.ExportMonitor.ExportId = Guid.NewGuid();
-            c.ExportMonitor.Jobs["J1"] = new ExportJobResponse();
-            c.ExportMonitor.ExportChannels.AddRange(exportChannels);
+            var service = await c.StartService();
             var completed = new TaskCompletionSource();
-            c.ExportMonitor.ExportStatusChanged += (s, e) => completed.TrySetResult();
+            c.ExportMonitor.ExportStatusChanged += (s, e) => { if (!c.ExportMonitor.IsExportStarted()) completed.TrySetResult(); };
 
-            await c.ExportService().ExportJobChannelData(exportChannels, "L1", Guid.NewGuid());
+            // the export start route with the shipped settings and the cloud login of the program's start
+            (await service.PostAsJsonAsync("/api/export/start", new ExportJobDataRequest { JobIdentifiers = new[] { "J1" } })).EnsureSuccessStatusCode();
             await completed.Task.WaitAsync(TimeSpan.FromSeconds(30));
+            Assert.True(c.ExportMonitor.IsInitialized());
+            Assert.Equal(("dmsCloudService", Guid.Parse("00000000-0000-0000-0000-000000000001")), (c.Store.Jobs.Single().LicenseId, c.Store.Jobs.Single().CompanyId));
             return c;
         }
 
@@ -150,7 +150,10 @@ namespace dmsCloudService.Tests
         {
             await using var c = await Context.Start();
             var job = c.Dms.AddJob("J1", Start, Start.AddHours(1), ("COM1", "Pump 1", new[] { "a" }));
-            c.Dms.Events.Add(new Event { Id = 1, DateTime = Start, EventText = "Pump start", TypeOfEvent = (int)EventType.Event, EventState = 1, ModificationDateTimeUTC = Start });
+            foreach (var type in new[] { EventType.Event, EventType.Warning, EventType.Alarm })
+            {
+                c.Dms.Events.Add(new Event { Id = (int)type + 1, DateTime = Start, EventText = "Pump " + type, TypeOfEvent = (int)type, EventState = 1, ModificationDateTimeUTC = Start });
+            }
             c.Dms.JobProperties.Add(new JobProperty { Id = 1, Property_Name = "Well", Property_Value = "W-1", ModificationDateTimeUTC = Start });
             c.Settings(Context.All("Events"), Context.All("Job Properties"));
             var cloudJob = await c.CloudClient.CreateJob(job, c.Dms.Units["J1"], "L1", Guid.NewGuid(), "token", null);
@@ -158,9 +161,11 @@ namespace dmsCloudService.Tests
             await c.ExportService().ExportJobProperties("J1", cloudJob.Id, CancellationToken.None);
             await c.ExportService().ExportEvents("J1", cloudJob.Id, CancellationToken.None);
             var stored = c.Store.Jobs.Single();
-            await Context.Until(() => stored.Events.Count == 1);
+            await Context.Until(() => stored.Events.Count == 3);
 
-            Assert.Equal(("Pump start", "inactive"), (stored.Events[0].Text, stored.Events[0].EventState));
+            // dmslib's EventLogger writes warnings and alarms as types 1 and 2
+            Assert.Equal(new[] { ("Pump Alarm", "inactive"), ("Pump Event", "inactive"), ("Pump Warning", "inactive") },
+                stored.Events.Select(e => (e.Text, e.EventState)).OrderBy(e => e.Text));
             Assert.Equal(("Well", "W-1"), (stored.JobProperties.Single().Name, stored.JobProperties.Single().Value));
         }
 
