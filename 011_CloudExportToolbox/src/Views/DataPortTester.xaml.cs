@@ -64,6 +64,7 @@ namespace CloudExport.Toolbox.Views
             {
                 filepath = selFile;
                 selectedPort = selPort;
+                appConfig = loadConfig.AppConfig;
                 ReloadView();
             }
             else

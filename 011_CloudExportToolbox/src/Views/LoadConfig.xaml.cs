@@ -3,6 +3,7 @@
  * (job 1) or DataPorts2 (job 2).
  */
 using CloudExport.Common;
+using CloudExport.Common.Models;
 using CloudExport.Common.Models.Configuration;
 using System.Windows;
 
@@ -11,6 +12,9 @@ namespace CloudExport.Toolbox.Views
     public partial class LoadConfig : Window
     {
         private bool result = false;
+
+        /// <summary>The file as read here; the selected port is one of its ports</summary>
+        public AppConfig? AppConfig { get; private set; }
 
         public LoadConfig()
         {
@@ -37,6 +41,7 @@ namespace CloudExport.Toolbox.Views
                 return;
             }
             TbFile.Text = dialog.FileName;
+            AppConfig = appConfig;
             LvPorts.ItemsSource = appConfig.DataPorts.Select(x => new PortItem(1, x))
                 .Concat(appConfig.DataPorts2.Select(x => new PortItem(2, x))).ToList();
             LvPorts.SelectedIndex = 0;
