@@ -199,9 +199,10 @@ namespace CloudExport.Toolbox
         public void StopReading()
         {
             // Cancelling ends the loop at its next check or during a delay; the SSH client is
-            // disposed, but the property still refers to it.
+            // disposed and dropped, so a new start reads without SSH until SSHClientConnect.
             cts?.Cancel();
             SshClient?.Dispose();
+            SshClient = null;
         }
 
         public async Task<List<ContainerStateResponse>?> ReadContainersStates()

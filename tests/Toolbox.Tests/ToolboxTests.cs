@@ -87,7 +87,8 @@ public class ToolboxTests : IClassFixture<DeviceAppFixture>
         HttpClientFactoryWithAuth.Username = DeviceAppFixture.Username;
         HttpClientFactoryWithAuth.Password = DeviceAppFixture.Password;
         var device = new Device("127.0.0.1") { WebServerPort = app.Port };
-        var reader = new GetDeviceData(ref device);
+        // an SSH session the first stop ends: the second run reads on without it
+        var reader = new GetDeviceData(ref device) { SshClient = new SSHClient("127.0.0.1", 22, "user", "password", 1000) };
 
         var reading = reader.StartReading();
         await WaitFor(() => device.DB.NumberOfJobs == 1 && device.CloudExport.RawLog.Contains("CloudExport program start"));
@@ -108,6 +109,7 @@ public class ToolboxTests : IClassFixture<DeviceAppFixture>
         reader.StopReading();
         await reading.WaitAsync(TimeSpan.FromSeconds(5));
         Assert.Contains("second run", device.CloudExport.RawLog);
+        Assert.DoesNotContain("ObjectDisposedException", device.CloudExport.RawLog);
         Assert.Contains("CloudExport program start", device.CloudExport.RawLog);
 
         var info = await reader.ReadDeviceInfo();
