@@ -14,6 +14,8 @@ namespace CloudExport.Toolbox.Views
         {
             this.appConfig = appConfig;
             InitializeComponent();
+            // Enum.GetValues gives a value once per name, and DataPortTypes gives some values second names (TcpClient, COM, ...)
+            CbPortType.ItemsSource = Enum.GetValues<DataPortTypes>().Distinct();
             DataContext = appConfig;
         }
 
