@@ -177,7 +177,7 @@ namespace TorqueTesting
             var item = (TestingAndReportData)LvJobs.SelectedItem;
             if (item.PdfExists)
             {
-                Process.Start(item.PdfFilepath);
+                Process.Start(new ProcessStartInfo(item.PdfFilepath) { UseShellExecute = true });
             }
         }
 
@@ -186,7 +186,7 @@ namespace TorqueTesting
             var item = (TestingAndReportData)LvJobs.SelectedItem;
             if (item.DocExists)
             {
-                Process.Start(item.DocFilepath);
+                Process.Start(new ProcessStartInfo(item.DocFilepath) { UseShellExecute = true });
             }
         }
 

@@ -51,7 +51,7 @@ namespace TorqueTesting.usercontrols
         private void Draw()
         {
             canvas.Children.Clear();
-            double size = Math.Max(Math.Min(ActualWidth, ActualHeight), Math.Max(Width, MinWidth));
+            double size = Math.Max(Math.Min(ActualWidth, ActualHeight), MinWidth);
             if (double.IsNaN(size) || size <= 0) return;
             canvas.Width = canvas.Height = size;
             double center = size / 2, flangeRadius = size * 0.45, boltRadius = size * 0.36, innerRadius = size * 0.22;
