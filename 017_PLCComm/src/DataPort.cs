@@ -596,7 +596,7 @@ namespace PLCComm
             var serialPort = sender as SerialPort;
             if (serialPort.BytesToRead > 0)
             {
-                for (int i = 0; i < serialPort.BytesToRead; i++)
+                for (int i = 0, count = serialPort.BytesToRead; i < count; i++)
                 {
                     byte incomingByte = (byte)serialPort.ReadByte();
                     dataPortObject.fifoBuffer.WriteByte(incomingByte);
@@ -2408,9 +2408,9 @@ namespace PLCComm
             return SendData_WaitForACK(sendData, timeout);
         }
 
-        public bool Send_OutputsState(OutputChannelConfig dataToSend, int timeout)
+        public bool Send_OutputsState(int protocolNumber, OutputsState dataToSend, int timeout)
         {
-            byte[] sendData = PreparePacket(Commands.SEND_OUTPUTS_STATE, dataToSend.ChannelNumber, dataToSend);
+            byte[] sendData = PreparePacket(Commands.SEND_OUTPUTS_STATE, protocolNumber, dataToSend);
             return SendData_WaitForACK(sendData, timeout);
         }
 
