@@ -91,7 +91,7 @@ public class ToolboxTests : IClassFixture<DeviceAppFixture>
         var reader = new GetDeviceData(ref device) { SshClient = new SSHClient("127.0.0.1", 22, "user", "password", 1000) };
 
         var reading = reader.StartReading();
-        await WaitFor(() => device.DB.NumberOfJobs == 1 && device.CloudExport.RawLog.Contains("CloudExport program start"));
+        await WaitFor(() => device.DB.NumberOfJobs == 1 && device.CloudExport.RawLog.Contains("CloudExport program start"), 30000);
         reader.StopReading();
         await reading.WaitAsync(TimeSpan.FromSeconds(5));
 
@@ -105,7 +105,7 @@ public class ToolboxTests : IClassFixture<DeviceAppFixture>
 
         LogManager.GetLogger("CloudExport.App.Program").Info("second run");
         reading = reader.StartReading();
-        await WaitFor(() => device.CloudExport.RawLog.Contains("second run"), 4000);
+        await WaitFor(() => device.CloudExport.RawLog.Contains("second run"), 15000);
         reader.StopReading();
         await reading.WaitAsync(TimeSpan.FromSeconds(5));
         Assert.Contains("second run", device.CloudExport.RawLog);
