@@ -32,6 +32,16 @@ namespace dmslib
             }
         }
 
+        /// <summary>
+        /// A channel passes a unit filter when there is none, when it has the filter's unit, or a unit of the filter's physical size
+        /// </summary>
+        public static bool PassesUnitFilter(ChannelType channel, string unitFilter, UnitConverter unitConverter)
+        {
+            if (unitFilter.Length == 0 || channel.unit == unitFilter) return true;
+            UnitConverter.unitType unit;
+            return unitConverter != null && unitConverter.TryGetUnitParameters(channel.unit, out unit) && unit.physicalSize == unitFilter;
+        }
+
         private static void Channel_Checked(ListBox lbChannels, CheckBox sender, JobType job, bool multipleChannels)
         {
             ChannelType channel = (ChannelType)sender.Tag;

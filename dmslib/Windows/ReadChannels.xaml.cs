@@ -103,9 +103,7 @@ namespace dmslib
 
         private bool PassesFilter(ChannelType channel)
         {
-            if (!unitDisabled || unitFilter.Length == 0 || channel.unit == unitFilter) return true;
-            UnitConverter.unitType unit;
-            return unitConverter != null && unitConverter.TryGetUnitParameters(channel.unit, out unit) && unit.physicalSize == unitFilter;
+            return !unitDisabled || ChannelCheckList.PassesUnitFilter(channel, unitFilter, unitConverter);
         }
 
         private void lbUnits_SelectionChanged(object sender, SelectionChangedEventArgs e)

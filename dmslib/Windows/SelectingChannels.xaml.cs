@@ -160,9 +160,7 @@ namespace dmslib
 
         private bool PassesFilter(ChannelType channel)
         {
-            if (unitFilter.Length == 0 || channel.unit == unitFilter) return true;
-            UnitConverter.unitType unit;
-            return unitConverter != null && unitConverter.TryGetUnitParameters(channel.unit, out unit) && unit.physicalSize == unitFilter;
+            return ChannelCheckList.PassesUnitFilter(channel, unitFilter, unitConverter);
         }
 
         private void lbUnits_SelectionChanged(object sender, SelectionChangedEventArgs e)
