@@ -34,7 +34,7 @@ namespace dmslib
 
         public DB(string connectionString, MainData mainData)
         {
-            this.connectionString = connectionString;
+            this.connectionString = WithCertificateSettings(connectionString);
             this.mainData = mainData;
         }
 
@@ -53,6 +53,19 @@ namespace dmslib
             builder.TrustServerCertificate = true;
             builder.Encrypt = SqlConnectionEncryptOption.Optional;
             builder.ConnectTimeout = 5;
+            return builder.ConnectionString;
+        }
+
+        /// <summary>
+        /// A connection string handed in, with the certificate and encryption settings of CreateConnectionString
+        /// where it names neither
+        /// </summary>
+        public static string WithCertificateSettings(string connectionString)
+        {
+            SqlConnectionStringBuilder builder = new SqlConnectionStringBuilder(connectionString);
+            if (builder.ShouldSerialize("Encrypt") || builder.ShouldSerialize("TrustServerCertificate")) return connectionString;
+            builder.TrustServerCertificate = true;
+            builder.Encrypt = SqlConnectionEncryptOption.Optional;
             return builder.ConnectionString;
         }
 

@@ -46,11 +46,6 @@ namespace dmslib
             }
             if (settingsType == SettingsType.dotForApplication) DecimalSeparator = ".";
         }
-
-        public bool Save(MainData mainData)
-        {
-            return Serialization.SerializeObject(Path.Combine(mainData.mainDirectoryPath, mainData.configFolder, SettingsFilename), this);
-        }
     }
 
     /// <summary>

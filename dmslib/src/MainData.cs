@@ -59,22 +59,5 @@ namespace dmslib
                 return new MainData();
             }
         }
-
-        public bool Save(string path, MainData mainData)
-        {
-            try
-            {
-                XmlSerializer serializer = new XmlSerializer(typeof(MainData));
-                using (FileStream fs = new FileStream(path, FileMode.Create))
-                {
-                    serializer.Serialize(fs, mainData);
-                }
-                return true;
-            }
-            catch (Exception)
-            {
-                return false;
-            }
-        }
     }
 }

@@ -135,7 +135,7 @@ namespace dmslib
         public bool CreateTableInSQL(string connectionString, string databaseName, string tableName)
         {
             string table = TableName(databaseName, tableName);
-            using (SqlConnection connection = new SqlConnection(connectionString))
+            using (SqlConnection connection = new SqlConnection(DB.WithCertificateSettings(connectionString)))
             {
                 connection.Open();
                 using (SqlTransaction transaction = connection.BeginTransaction())
