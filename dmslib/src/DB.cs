@@ -60,7 +60,7 @@ namespace dmslib
         /// A connection string handed in, with the certificate and encryption settings of CreateConnectionString
         /// where it names neither
         /// </summary>
-        public static string WithCertificateSettings(string connectionString)
+        internal static string WithCertificateSettings(string connectionString)
         {
             SqlConnectionStringBuilder builder = new SqlConnectionStringBuilder(connectionString);
             if (builder.ShouldSerialize("Encrypt") || builder.ShouldSerialize("TrustServerCertificate")) return connectionString;

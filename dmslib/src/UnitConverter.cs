@@ -145,9 +145,10 @@ namespace dmslib
                         "[Factor] float NOT NULL, [Offset] float NOT NULL, [PhysicalSizeUser] nvarchar(max) NULL, [NameUser] nvarchar(max) NULL, [Parameters] nvarchar(100) NULL)";
                     using (SqlCommand command = new SqlCommand(create, connection, transaction)) command.ExecuteNonQuery();
 
+                    string insert = InsertSql(table);
                     foreach (unitType u in unitList)
                     {
-                        using (SqlCommand command = UnitCommand(InsertSql(table), connection, transaction, u))
+                        using (SqlCommand command = UnitCommand(insert, connection, transaction, u))
                             command.ExecuteNonQuery();
                     }
                     transaction.Commit();
