@@ -26,6 +26,7 @@ namespace catalog
         /// here; it orders access only within this instance.
         /// </summary>
         private readonly SemaphoreSlim _lock = new SemaphoreSlim(1, 1);
+        private readonly SemaphoreSlim _updateLock = new SemaphoreSlim(1, 1);
         /// <summary>
         /// Writes use camelCase names, and reads need no settings because Newtonsoft matches
         /// property names case-insensitively by default.
@@ -133,27 +134,35 @@ namespace catalog
 
         public async Task UpdateTableAsync(string tableName, Table newData)
         {
-            // The read and the save each take the lock themselves, so this method holds none; with
-            // no incoming items nothing is written.
-            var tableToUpdate = await ReadTableAsync(tableName);
-
-            // Update the items in the table
-            if (newData.Items.Count > 0)
+            // The read and the save each take the lock themselves, so this method holds only the
+            // separate update lock around them; with no incoming items nothing is written.
+            await _updateLock.WaitAsync();
+            try
             {
-                var items = newData.Items;
-                foreach (var item in items)
-                {
-                    // Example: stored ids A, B and incoming ids A, C give the new A, the old B,
-                    // then C appended; stored items are never removed.
-                    int index = tableToUpdate.Items.FindIndex(x => x.Id == item.Id);
+                var tableToUpdate = await ReadTableAsync(tableName);
 
-                    if (index != -1)
-                        tableToUpdate.Items[index] = item;
-                    else
-                        tableToUpdate.Items.Add(item);
+                // Update the items in the table
+                if (newData.Items.Count > 0)
+                {
+                    var items = newData.Items;
+                    foreach (var item in items)
+                    {
+                        // Example: stored ids A, B and incoming ids A, C give the new A, the old B,
+                        // then C appended; stored items are never removed.
+                        int index = tableToUpdate.Items.FindIndex(x => x.Id == item.Id);
+
+                        if (index != -1)
+                            tableToUpdate.Items[index] = item;
+                        else
+                            tableToUpdate.Items.Add(item);
+                    }
+                    // Save the updated table
+                    await SaveTableAsync(tableName, tableToUpdate);
                 }
-                // Save the updated table
-                await SaveTableAsync(tableName, tableToUpdate);
+            }
+            finally
+            {
+                _updateLock.Release();
             }
         }
         #endregion Table

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using catalog;
 using catalog.dto;
@@ -48,6 +49,17 @@ namespace Libraries.Tests
             Assert.Equal(new[] { "New A", "B", "C" }, stored.Items.ConvertAll(x => x.Name));
             Assert.Equal(new[] { "New A", "B" }, await catalog.GetItemsShortAsync("units"));
             Assert.Equal(2, (await catalog.GetItemsAsync("units")).Count);
+        }
+
+        [Fact]
+        public async Task ConcurrentUpdatesKeepEveryItem()
+        {
+            var catalog = new Catalog(folder);
+            var ids = Enumerable.Range(0, 20).Select(i => "u" + i).ToList();
+
+            await Task.WhenAll(ids.Select(id => Task.Run(() => catalog.UpdateTableAsync("units", new Table { Items = { Item(id, id) } }))));
+
+            Assert.Equal(ids.OrderBy(x => x), (await catalog.ReadTableAsync("units")).Items.Select(x => x.Id).OrderBy(x => x));
         }
     }
 }
