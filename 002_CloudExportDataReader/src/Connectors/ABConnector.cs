@@ -15,7 +15,6 @@ namespace CloudExport.DataReader.Connectors
     public class ABConnector : DataConnector
     {
         CancellationTokenSource? workerCts;
-        CancellationTokenSource? readTagCts;
         Task? worker;
 
         public override event DataReceivedEvent? DataReceived;
@@ -42,6 +41,10 @@ namespace CloudExport.DataReader.Connectors
         {
             logger.Info($"{LoggerPrefix}Connecting");
             System.Diagnostics.Debug.WriteLine($"{LoggerPrefix}Connecting");
+            foreach (var oldTag in tags)
+            {
+                oldTag.Dispose();
+            }
             tags.Clear();
             dataLength = 0;
 
@@ -167,7 +170,7 @@ namespace CloudExport.DataReader.Connectors
                 {
                     try
                     {
-                        readTagCts = new CancellationTokenSource();
+                        using var readTagCts = CancellationTokenSource.CreateLinkedTokenSource(workerCts!.Token);
                         readTagCts.CancelAfter(PortConfig.ResponseTimeoutMSec);
                         await tag.ReadAsync(readTagCts.Token);
                         return true;
@@ -194,7 +197,6 @@ namespace CloudExport.DataReader.Connectors
         public async Task StopAsync()
         {
             workerCts?.Cancel();
-            readTagCts?.Cancel();
             if (worker != null)
             {
                 await worker;
