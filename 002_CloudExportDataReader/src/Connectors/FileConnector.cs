@@ -35,7 +35,7 @@ internal class FileConnector : DataConnector
     {
         get
         {
-            return (IsStarted && tcpClient?.Connected == true);
+            return (IsStarted && File.Exists(Filepath));
         }
         protected set
         {
@@ -55,7 +55,7 @@ internal class FileConnector : DataConnector
             worker = Task.Run(() => WorkerTask(workerCts));
         }
     }
-    private async void WorkerTask(CancellationTokenSource workerCts)
+    private async Task WorkerTask(CancellationTokenSource workerCts)
     {
         while (!workerCts.IsCancellationRequested)
         {
@@ -100,7 +100,7 @@ internal class FileConnector : DataConnector
             else
             {
                 logger.Info($"{LoggerPrefix}File not exist");
-                return true;
+                return false;
             }
         }
         catch (Exception ex)
