@@ -25,6 +25,9 @@ namespace CloudExport.DataReader.Connectors
         [DllImport("libc", SetLastError = true)]
         private static extern int read(int fd, nint buf, nint count);
 
+        [DllImport("libc", SetLastError = true)]
+        private static extern int poll(ref PollFd fds, nuint nfds, int timeout);
+
 
 
         [DllImport("libc", SetLastError = true)]
@@ -50,6 +53,8 @@ namespace CloudExport.DataReader.Connectors
         private const int CAN_RAW_FILTER = 1;
 
         private const uint SIOCGIFINDEX = 0x8933;
+
+        private const short POLLIN = 0x0001;
 
         private const uint CAN_EFF_FLAG = 0x80000000;
         private const uint CAN_EFF_MASK = 0x1FFFFFFF;
@@ -226,6 +231,7 @@ namespace CloudExport.DataReader.Connectors
             public byte[] addr;
         }
 
+        [StructLayout(LayoutKind.Sequential, Size = 40)]
         struct Ifreq
         {
             [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 16)]
@@ -241,7 +247,14 @@ namespace CloudExport.DataReader.Connectors
             public byte[]? data;
         }
 
-        private async void WorkerTask(CancellationTokenSource workerCts)
+        struct PollFd
+        {
+            public int fd;
+            public short events;
+            public short revents;
+        }
+
+        private async Task WorkerTask(CancellationTokenSource workerCts)
         {
             while (!workerCts.IsCancellationRequested)
             {
@@ -364,6 +377,7 @@ namespace CloudExport.DataReader.Connectors
 
                         if (setsockopt(_socketFd, SOL_CAN_RAW, CAN_RAW_FILTER, filterPtr, (uint)size) < 0)
                         {
+                            Marshal.FreeHGlobal(filterPtr);
                             Marshal.FreeHGlobal(addrPtr);
                             Marshal.FreeHGlobal(ifreqPtr);
                             close(_socketFd);
@@ -410,7 +424,23 @@ namespace CloudExport.DataReader.Connectors
         {
             try
             {
-                var bytesRead = read(_socketFd, buffer, frameSize);
+                var fd = _socketFd;
+                var pollFd = new PollFd { fd = fd, events = POLLIN };
+                if (poll(ref pollFd, 1, 1000) <= 0)
+                {
+                    data = null!;
+                    return false;
+                }
+
+                var bytesRead = read(fd, buffer, frameSize);
+
+                if (bytesRead < 0)
+                {
+                    if (fd >= 0 && Interlocked.CompareExchange(ref _socketFd, -1, fd) == fd)
+                        close(fd);
+                    data = null!;
+                    return false;
+                }
 
                 if (bytesRead>=13)
                 {
@@ -455,17 +485,18 @@ namespace CloudExport.DataReader.Connectors
         {
             workerCts?.Cancel();
 
-            if (!(_socketFd<0))
-            {
-                close(_socketFd);
-                _socketFd = -1;
-            }
+            if (worker != null)
+                await worker;
+
+            var fd = Interlocked.Exchange(ref _socketFd, -1);
 
             if (readerTask != null)
                 await readerTask;
 
-            if (worker != null)
-                await worker;
+            if (!(fd<0))
+            {
+                close(fd);
+            }
 
             IsStarted = false;
         }
