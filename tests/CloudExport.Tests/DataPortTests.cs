@@ -2,6 +2,7 @@ using CloudExport.Common.Enums;
 using CloudExport.Common.Models;
 using CloudExport.Common.Models.Configuration;
 using CloudExport.DataReader;
+using CloudExport.DataReader.Connectors;
 using CloudExport.DataReader.DataPorts;
 using CloudExport.DBLayer.Repositories;
 using Libraries.Tests;
@@ -305,6 +306,21 @@ public class DataPortTests : IDisposable
         await client.GetStream().WriteAsync(Encoding.ASCII.GetBytes("ST1;12.5;x;-3\r\n"));
         await AssertRecorded(job, new() { ["CH1"] = 12.5f, ["CH2"] = -3 });
         await job.Stop();
+    }
+
+    [Fact]
+    public async Task TcpPortReconnectsWhenThePeerCloses()
+    {
+        using var server = new TcpListener(IPAddress.Loopback, 0);
+        server.Start();
+        var config = new PortConfig_Goes { PortType = DataPortTypes.GOES, IP = "127.0.0.1", Port = ((IPEndPoint)server.LocalEndpoint).Port, FixedName = "Pump", UIDSource = UIDSources.FromConfig, UID = "P1", ReceiveTimeoutSec = 0 };
+        var port = DataPortBase.New("J0P0", config, "CLOUD-1", null);
+        port.Start();
+
+        using (await server.AcceptTcpClientAsync().WaitAsync(TimeSpan.FromSeconds(10))) { }
+        using var again = await server.AcceptTcpClientAsync().WaitAsync(TimeSpan.FromSeconds(15));
+        await ((TcpConnector)port.DataConnector).StopAsync();
+        Assert.False(port.DataConnector.IsStarted);
     }
 
     [Fact]

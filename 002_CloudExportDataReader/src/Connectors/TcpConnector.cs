@@ -42,7 +42,7 @@ namespace CloudExport.DataReader.Connectors
             }
         }
 
-        private async void WorkerTask(CancellationTokenSource workerCts)
+        private async Task WorkerTask(CancellationTokenSource workerCts)
         {
             while (!workerCts.IsCancellationRequested)
             {
@@ -108,10 +108,12 @@ namespace CloudExport.DataReader.Connectors
                 if (tcpClient?.Connected == true)
                 {
                     var stream = tcpClient.GetStream();
+                    using var timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(token);
                     if (this.ReceiveTimeoutSec > 0)
-                        stream.ReadTimeout = this.ReceiveTimeoutSec * 1000;
+                        timeoutCts.CancelAfter(TimeSpan.FromSeconds(this.ReceiveTimeoutSec));
 
-                    return await stream.ReadAsync(buffer, token);
+                    var read = await stream.ReadAsync(buffer, timeoutCts.Token);
+                    return read > 0 ? read : -1;
                 }
 
                 return 0;
