@@ -94,12 +94,12 @@ namespace CloudExport.DataReader.DataParsers
                 // StartByte is 1-based from payload offset 5, so StartByte 1 copies starting at
                 // data[5].
                 Array.Copy(data, index + (config.StartByte - 1), go, 0, config.Length); 
-                uint num = 0U;
+                ulong num = 0UL;
                 for (int index2 = 0; index2 < config.Length; ++index2)
                 {
                     // The first byte is the least significant: bytes [0x34, 0x12] give 0x1234,
                     // which is 4660.
-                    num |= (uint)go[index2] << (8 * index2); 
+                    num |= (ulong)go[index2] << (8 * index2); 
                 }
                 floatValue = num;
                 return true;
