@@ -6,6 +6,7 @@ using CloudExport.Common.Models.Configuration;
 using CloudExport.Common.Models.NamedPipe;
 using CloudExport.Common.Models.WebServerApi;
 using CloudExport.DataReader;
+using CloudExport.DataReader.DataPorts;
 using CloudExport.DBLayer.Repositories;
 using dmsl;
 using dmsl.Models;
@@ -151,6 +152,16 @@ public class DataReaderTests : IDisposable
         Assert.Equal(3.5f, job.Units[0].Channels[0].GetValue());
         Assert.Equal(45f, job.Units[0].Channels[1].GetValue());
         await job.Stop();
+    }
+
+    [Fact]
+    public void AsciiBufferDeliversEachLineOfAChunk()
+    {
+        var buffer = new AsciiBuffer(AsciiBuffer.LineTerminations.LineEnd, 4096, 100);
+        var lines = new List<string>();
+        buffer.PacketReceived += lines.Add;
+        buffer.Add(Encoding.ASCII.GetBytes("A;1.5;2.5\r\nB;3.5;4.5\n"));
+        Assert.Equal(["A;1.5;2.5", "B;3.5;4.5"], lines);
     }
 
     /// <summary>

@@ -43,7 +43,7 @@ namespace CloudExport.DataReader.DataPorts
 
         public void Add(byte[] data)
         {
-            string result = "";
+            List<string> results = new();
             lock (threadLock)
             {
                 string newRead = Encoding.ASCII.GetString(data);
@@ -70,7 +70,7 @@ namespace CloudExport.DataReader.DataPorts
                         {
                             if (outputString.Length > 0)
                             {
-                                result = GetString();
+                                results.Add(GetString());
                             }
                         }
                         else
@@ -81,9 +81,12 @@ namespace CloudExport.DataReader.DataPorts
                 }
             }
 
-            if (!string.IsNullOrEmpty(result))
+            foreach (string result in results)
             {
-                PacketReceived?.Invoke(result);
+                if (!string.IsNullOrEmpty(result))
+                {
+                    PacketReceived?.Invoke(result);
+                }
             }
         }
 
