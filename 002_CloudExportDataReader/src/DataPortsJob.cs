@@ -235,7 +235,6 @@ namespace CloudExport.DataReader
         }
         private async Task StartTaskAsync()
         {
-            cts = new CancellationTokenSource();
             CancellationToken ct = cts.Token;
             while (!ct.IsCancellationRequested)
             {
@@ -378,6 +377,7 @@ namespace CloudExport.DataReader
             {
                 _ = Task.Run(() => port.Start());
             }
+            cts = new CancellationTokenSource();
             currentTask = Task.Run(() => StartTaskAsync());
             IsReady = true;
             JobStarted?.Invoke(this);
@@ -393,9 +393,9 @@ namespace CloudExport.DataReader
                 // Signal cancellation to the task
                 cts?.Cancel();
                 await currentTask; // Wait task completion
-                Job = null;
-                IsStarted = false;
             }
+            Job = null;
+            IsStarted = false;
 
             if (DataPorts != null)
             {
@@ -547,9 +547,10 @@ namespace CloudExport.DataReader
                                             string counterFilepath = Path.Combine(_appSettings.BaseDir, "gpio", $"gpio_{pins[pinIndex]}_total");
                                             int newFileValue = (int)Math.Round(newValue / channel.ChannelConfig.Factor, 0);
                                             File.WriteAllText(counterFilepath, newFileValue.ToString().Replace(',', '.'));
+                                            return true;
                                         }
                                     }
-                                    return true;
+                                    return false;
                                 }
                                 else if (unit.DataPort.PortConfig.PortType == DataPortTypes.OWAIOs)
                                 {

@@ -129,6 +129,19 @@ public class DataReaderTests : IDisposable
     }
 
     [Fact]
+    public async Task StopRightAfterStartEndsTheJobAndItStartsAgain()
+    {
+        var job = StartJob(new PortConfig_Simulator { PortType = DataPortTypes.Simulator, NumberOfUnits = 1 });
+        await job.Stop().WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.False(job.IsStarted);
+
+        job.Start();
+        Assert.True(job.IsStarted);
+        await job.Stop().WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.False(job.IsStarted);
+    }
+
+    [Fact]
     public async Task EthernetAsciiIsRecordedAndAMalformedLineKeepsTheLastValues()
     {
         using var server = new TcpListener(IPAddress.Loopback, 0);
