@@ -274,6 +274,7 @@ namespace CloudExport.DataReader
                 string hardwareConfigFilepath = Path.Combine(Configs.AppSettings.BaseDir, "config", "HardwareConfig.txt");
                 if (!File.Exists(hardwareConfigFilepath))
                 {
+                    Directory.CreateDirectory(Path.GetDirectoryName(hardwareConfigFilepath)!);
                     string baseDir = AppContext.BaseDirectory;
                     string sourceFilepath = Path.Combine(baseDir, "Data", "HardwareConfig.txt");
                     File.Copy(sourceFilepath, hardwareConfigFilepath);
