@@ -23,6 +23,7 @@ namespace CloudExport.DataReader
 
         private Timer sendTimer;
         private List<TcpClient> tcpClients = new();
+        private readonly object sendLock = new();
 
         private TcpListener tcpListener;
 
@@ -76,6 +77,11 @@ namespace CloudExport.DataReader
             tcpListener.Stop();
             sendTimer?.Dispose();
             cancelTokenSource?.Cancel();
+            lock (tcpClients)
+            {
+                foreach (var tcpClient in tcpClients) tcpClient.Close();
+                tcpClients.Clear();
+            }
             IsStarted = false;
         }
 
@@ -98,15 +104,18 @@ namespace CloudExport.DataReader
                             var socket = client.Client;
                             var endPoint = socket.RemoteEndPoint as IPEndPoint;
 
-                            if(tcpClients.Count < 10)
+                            lock (tcpClients)
                             {
-                                tcpClients.Add(client);
-                                logger.Info($"{LogPrefix}DataStream. {endPoint?.Address}:{endPoint?.Port} connected.");
-                            }
-                            else
-                            {
-                                logger.Info($"{LogPrefix}DataStream. {endPoint?.Address}:{endPoint?.Port} disconnected. Max connections exceeded");
-                                client.Close();
+                                if(tcpClients.Count < 10)
+                                {
+                                    tcpClients.Add(client);
+                                    logger.Info($"{LogPrefix}DataStream. {endPoint?.Address}:{endPoint?.Port} connected.");
+                                }
+                                else
+                                {
+                                    logger.Info($"{LogPrefix}DataStream. {endPoint?.Address}:{endPoint?.Port} disconnected. Max connections exceeded");
+                                    client.Close();
+                                }
                             }
                         }
                     }
@@ -128,17 +137,24 @@ namespace CloudExport.DataReader
             var str = GetDataString();
 
             var data = Encoding.ASCII.GetBytes(str);
-            if (tcpClients.Count > 0)
+            if (!Monitor.TryEnter(sendLock)) return;
+            try
             {
-                for (int i = tcpClients.Count - 1; i >= 0; i--)
+                TcpClient[] clients;
+                lock (tcpClients) clients = tcpClients.ToArray();
+                for (int i = clients.Length - 1; i >= 0; i--)
                 {
-                    SendData(tcpClients[i], data, out var clientDisconnected);
+                    SendData(clients[i], data, out var clientDisconnected);
                     if (clientDisconnected)
                     {
-                        tcpClients[i].Close();
-                        tcpClients.Remove(tcpClients[i]);
+                        clients[i].Close();
+                        lock (tcpClients) tcpClients.Remove(clients[i]);
                     }
                 }
+            }
+            finally
+            {
+                Monitor.Exit(sendLock);
             }
         }
 

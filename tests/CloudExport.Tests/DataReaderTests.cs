@@ -199,14 +199,7 @@ public class DataReaderTests : IDisposable
         using var device = await server.AcceptTcpClientAsync().WaitAsync(TimeSpan.FromSeconds(10));
         await device.GetStream().WriteAsync(Encoding.ASCII.GetBytes("A;1.5;2.5\n"));
 
-        TcpClient client = null;
-        Assert.True(await TempFolder.WaitUntil(async () =>
-        {
-            var attempt = new TcpClient();
-            try { await attempt.ConnectAsync(IPAddress.Loopback, settings.Port); client = attempt; return true; }
-            catch (SocketException) { attempt.Dispose(); return false; }
-        }));
-        using var connection = client;
+        using var client = await ConnectWhenListening(settings.Port);
         using var reader = new StreamReader(client.GetStream(), Encoding.ASCII);
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
         string line;
@@ -216,6 +209,38 @@ public class DataReaderTests : IDisposable
 
         await job.Stop();
         Assert.False(dataStream.IsStarted);
+    }
+
+    static async Task<TcpClient> ConnectWhenListening(int port)
+    {
+        TcpClient client = null;
+        Assert.True(await TempFolder.WaitUntil(async () =>
+        {
+            var attempt = new TcpClient();
+            try { await attempt.ConnectAsync(IPAddress.Loopback, port); client = attempt; return true; }
+            catch (SocketException) { attempt.Dispose(); return false; }
+        }));
+        return client;
+    }
+
+    [Fact]
+    public async Task DataStreamClosesItsClientsWhenTheJobStops()
+    {
+        var job = InitJob(new PortConfig_Simulator { PortType = DataPortTypes.Simulator, NumberOfUnits = 1 });
+        var free = new TcpListener(IPAddress.Loopback, 0);
+        free.Start();
+        var settings = new DataStreamSettings { TcpIpIsEnabled = true, Port = ((IPEndPoint)free.LocalEndpoint).Port };
+        free.Stop();
+        new DataStream(settings, job).Init();
+        job.Start();
+
+        using var client = await ConnectWhenListening(settings.Port);
+        using var reader = new StreamReader(client.GetStream(), Encoding.ASCII);
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+        Assert.NotNull(await reader.ReadLineAsync(cts.Token));
+
+        await job.Stop();
+        while (await reader.ReadLineAsync(cts.Token) != null) { }
     }
 
     [Fact]
