@@ -21,7 +21,7 @@ namespace CloudExport.DataReader
                 var ping = network.Network.PingAsync(ip).Result;
                 if (!ping)
                     return "";
-                var pInfo = new system.Diagnostics.Process
+                using var pInfo = new system.Diagnostics.Process
                 {
                     StartInfo =
             {
@@ -38,6 +38,7 @@ namespace CloudExport.DataReader
                 };
                 pInfo.Start();
                 var output = pInfo.StandardOutput.ReadToEnd();
+                pInfo.WaitForExit();
 
                 var x = @"(?<mac>([a-f0-9]{2}[:-]){5}[a-f0-9]{2})";
 
