@@ -157,7 +157,7 @@ namespace CloudExport.DBLayer.Repositories
 
             if (endOfPathIndex == -1)
             {
-                throw new ArgumentException("Invalid connection string format. Missing ';' after 'Data Source='.");
+                endOfPathIndex = pathStart.Length;
             }
 
             string filePath = pathStart.Substring(0, endOfPathIndex);
