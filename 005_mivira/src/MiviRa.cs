@@ -202,7 +202,7 @@ public class MiviRa
         if (input is < 0 or > 9) return -1;
         byte val = 0;
         int rc = -2;
-        int attempts = ReadRetries;
+        int attempts = ReadRetries > 0 ? ReadRetries : 1;
         while (attempts > 0 && rc != 0)
         {
             attempts--;
@@ -217,7 +217,7 @@ public class MiviRa
         if (input is < 0 or > 9) return -1L;
         ulong count = 0;
         int rc = -2;
-        int attempts = ReadRetries;
+        int attempts = ReadRetries > 0 ? ReadRetries : 1;
         while (attempts > 0 && rc != 0)
         {
             attempts--;
