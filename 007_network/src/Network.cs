@@ -41,9 +41,12 @@ namespace network
                 {
                     try
                     {
-                        var pingReply = await new System.Net.NetworkInformation.Ping().SendPingAsync(url, 500).ConfigureAwait(false);
+                        using (var ping = new System.Net.NetworkInformation.Ping())
+                        {
+                            var pingReply = await ping.SendPingAsync(url, 500).ConfigureAwait(false);
 
-                        return pingReply.Status == System.Net.NetworkInformation.IPStatus.Success;
+                            return pingReply.Status == System.Net.NetworkInformation.IPStatus.Success;
+                        }
                     }
                     catch
                     {
