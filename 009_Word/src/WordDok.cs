@@ -296,17 +296,10 @@ namespace Word
         }
         public void ExportAsPDF(string filepath, bool openAfterExport)
         {
-            try
-            {
-                Document.ExportAsFixedFormat(filepath, Microsoft.Office.Interop.Word.WdExportFormat.wdExportFormatPDF, openAfterExport,
-                    Microsoft.Office.Interop.Word.WdExportOptimizeFor.wdExportOptimizeForPrint, Microsoft.Office.Interop.Word.WdExportRange.wdExportAllDocument, 1, 1,
-                    Microsoft.Office.Interop.Word.WdExportItem.wdExportDocumentContent, false, true, Microsoft.Office.Interop.Word.WdExportCreateBookmarks.wdExportCreateNoBookmarks,
-                    true, true, false, System.Type.Missing);
-            }
-            catch
-            {
-
-            }            
+            Document.ExportAsFixedFormat(filepath, Microsoft.Office.Interop.Word.WdExportFormat.wdExportFormatPDF, openAfterExport,
+                Microsoft.Office.Interop.Word.WdExportOptimizeFor.wdExportOptimizeForPrint, Microsoft.Office.Interop.Word.WdExportRange.wdExportAllDocument, 1, 1,
+                Microsoft.Office.Interop.Word.WdExportItem.wdExportDocumentContent, false, true, Microsoft.Office.Interop.Word.WdExportCreateBookmarks.wdExportCreateNoBookmarks,
+                true, true, false, System.Type.Missing);
         }
         public void SaveFile()
         {
@@ -349,9 +342,10 @@ namespace Word
                 {
                     try
                     {
-                        Process wordProcess = Process.GetProcessById(wordProcessId);
-
-                        await Task.Run(() => wordProcess.WaitForExit());
+                        using (Process wordProcess = Process.GetProcessById(wordProcessId))
+                        {
+                            await Task.Run(() => wordProcess.WaitForExit());
+                        }
                     }
                     catch (Exception ex)
                     {
