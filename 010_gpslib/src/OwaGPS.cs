@@ -8,6 +8,7 @@ namespace gpslib
         private MiviRa miviRa;
         private string LoggerPrefix = "OwaGPS";
         private bool isInitialized = false;
+        private volatile int runId = 0;
 
         public OwaGPS(MiviRa miviRa)
         {
@@ -42,10 +43,22 @@ namespace gpslib
             if (!IsStarted)
             {
                 IsStarted = true;
+                int run = runId;
 
                 Task.Run(async () =>
                 {
-                    isInitialized = await InitializeGpsAsync();
+                    try
+                    {
+                        isInitialized = await InitializeGpsAsync();
+                    }
+                    catch (Exception ex)
+                    {
+                        logger.Error(ex, $"{LoggerPrefix}Initializing GPS error");
+                        isInitialized = false;
+                    }
+
+                    if (run != runId)
+                        return;
 
                     if (isInitialized)
                     {
@@ -59,7 +72,8 @@ namespace gpslib
 
         public async Task ReadDataAsync()
         {
-            while (IsStarted)
+            int run = runId;
+            while (IsStarted && run == runId)
             {
                 try
                 {
@@ -82,6 +96,7 @@ namespace gpslib
         public override void Stop()
         {
             IsStarted = false;
+            runId++;
         }
 
         static readonly Logger logger = LogManager.GetCurrentClassLogger();
