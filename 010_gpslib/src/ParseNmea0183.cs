@@ -63,7 +63,7 @@ namespace gpslib
             // ZDA has time in parts[1] and date in parts[2], parts[3], parts[4]
             if (!string.IsNullOrEmpty(parts[1]) && parts[1].Length >= 6)
             {
-                Time = DateTime.ParseExact(parts[1], "HHmmss.fff", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal);
+                Time = DateTime.ParseExact(parts[1], new[] { "HHmmss", "HHmmss.f", "HHmmss.ff", "HHmmss.fff" }, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal);
             }
             if (!string.IsNullOrEmpty(parts[2]) && !string.IsNullOrEmpty(parts[3]) && !string.IsNullOrEmpty(parts[4]))
             {

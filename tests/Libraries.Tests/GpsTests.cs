@@ -41,6 +41,15 @@ namespace Libraries.Tests
         }
 
         [Fact]
+        public void ZdaWithTwoFractionalDigitsGivesTheUtcTimeAsWritten()
+        {
+            var parser = new ParseNmea0183();
+            Assert.True(parser.TryParse("$GPZDA,201530.25,04,07,2002,00,00*67", out _));
+            Assert.Equal(new DateTime(2002, 7, 4, 20, 15, 30), parser.DateAndTime);
+            Assert.Equal(new TimeSpan(0, 20, 15, 30, 250), parser.Time.Value.TimeOfDay);
+        }
+
+        [Fact]
         public void SimulatorRaisesPositionsOnItsRoute()
         {
             var simulator = new GPSSimulator(0);
