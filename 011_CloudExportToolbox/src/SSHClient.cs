@@ -96,7 +96,7 @@ namespace CloudExport.Toolbox
             {
                 if (!_client.IsConnected)
                     throw new InvalidOperationException("SSH client is not connected.");
-                var cmd = _client.CreateCommand(command);
+                using var cmd = _client.CreateCommand(command);
                 ResetDisconnectTimer();
                 var result = await Task.Run(() => cmd.Execute());
                 // Only newline characters are trimmed, from both ends; for example, "42\n" becomes
