@@ -41,6 +41,9 @@ namespace DataCreator
 			this.dataCreatorSaves = dataCreatorSaves;
 			this.newChannels = newChannels;
 			InitializeComponent();
+			tbAddValue.PreviewKeyDown += tbAddValue_PreviewKeyUp;
+			tbPointX.PreviewKeyDown += tbAddValue_PreviewKeyUp;
+			tbPointY.PreviewKeyDown += tbAddValue_PreviewKeyUp;
 		}
 
 		public dmslib.NewChannelType ShowWindow()
@@ -846,7 +849,7 @@ namespace DataCreator
 
 		private void tbAddValue_PreviewKeyUp(object sender, KeyEventArgs e)
 		{
-			Key[] allowedKeysWhenRestrict = new Key[] { Key.Back, Key.Delete, Key.Left, Key.Right, Key.Space, Key.OemPeriod, Key.OemComma, Key.Decimal };
+			Key[] allowedKeysWhenRestrict = new Key[] { Key.Back, Key.Delete, Key.Left, Key.Right, Key.Space, Key.OemPeriod, Key.OemComma, Key.Decimal, Key.OemMinus, Key.Subtract, Key.Tab };
 			foreach (Key key in allowedKeysWhenRestrict)
 			{
 				if (key == e.Key)
