@@ -80,7 +80,7 @@ namespace DataCreator
             foreach (var item in dataCreatorSaves.constants)
             {
                 if (formula.Contains(item.name))
-                    mp.Parameters.Add(item.name, (float)item.value);
+                    mp.Parameters.Add(item.name, item.value);
             }
 
             Calculate();
