@@ -268,7 +268,10 @@ namespace DataCreator
                     cbUnit.SelectedIndex = index;
                 }
                 else
+                {
                     cbUnitPhysicalSize.SelectedIndex = lastPhysicalSizeSelectedIndex;
+                    cbUnit.SelectedIndex = lastUnitSelectedIndex;
+                }
             }
             else
             {
@@ -292,7 +295,7 @@ namespace DataCreator
                 {
                     FillComboBoxUnit();
 
-                    int index = unitNames.FindIndex(x => x[0] == unit.name);
+                    int index = unitNames == null ? -1 : unitNames.FindIndex(x => x[0] == unit.name);
                     if (index != -1)
                         cbUnit.SelectedIndex = index;
                 }
@@ -507,17 +510,18 @@ namespace DataCreator
             int index = physicalSizeNames.FindIndex(x => x[0] == unit.physicalSize);
             if (index != -1)
             {
-                // FillComboBoxPhysicalSize has just cleared the physical size selection, so this
-                // call finds index -1 and leaves the unit list as it was. The list for the new
-                // size is rebuilt by the SelectionChanged handler once cbUnitPhysicalSize_Loaded
-                // has attached it.
-                FillComboBoxUnit();
+                // Selecting the physical size first lets FillComboBoxUnit build the unit list for
+                // it, also before cbUnitPhysicalSize_Loaded has attached the SelectionChanged
+                // handler.
                 cbUnitPhysicalSize.SelectedIndex = index;
+                FillComboBoxUnit();
 
                 int index2 = unitNames.FindIndex(x => x[0] == unit.name);
                 if(index2!=-1)
                     cbUnit.SelectedIndex = index2;
             }
+            else
+                cbUnit.SelectedIndex = -1;
         }
 
         /// <summary>
