@@ -513,11 +513,14 @@ namespace dct
                 // merged yet, for example before SetLanguage has run.
                 if (File.Exists(filePath))
                 {
-                    FileStream fs = new FileStream(filePath, FileMode.Open, FileAccess.Read);
-                    // A file that does not load as a ResourceDictionary ends in the empty catch,
-                    // so the key itself is returned.
-                    ResourceDictionary dictionary = XamlReader.Load(fs) as ResourceDictionary;
-                    fs.Close();
+                    ResourceDictionary dictionary;
+                    using (FileStream fs = new FileStream(filePath, FileMode.Open, FileAccess.Read))
+                    {
+                        // A file that does not load as a ResourceDictionary ends in the empty catch,
+                        // so the key itself is returned.
+                        dictionary = XamlReader.Load(fs) as ResourceDictionary;
+                        fs.Close();
+                    }
 
                     if (dictionary.Contains(toTranslate))
                         return dictionary[toTranslate].ToString();
@@ -591,11 +594,12 @@ namespace dct
                     string filePath = Path.Combine(exeLocation, "dictionary", lng + ".xaml");
                     if (File.Exists(filePath))
                     {
-                        FileStream fs = new FileStream(filePath, FileMode.Open, FileAccess.Read);
-
-                        
-                        ResourceDictionary dictionary = XamlReader.Load(fs) as ResourceDictionary;
-                        fs.Close();
+                        ResourceDictionary dictionary;
+                        using (FileStream fs = new FileStream(filePath, FileMode.Open, FileAccess.Read))
+                        {
+                            dictionary = XamlReader.Load(fs) as ResourceDictionary;
+                            fs.Close();
+                        }
 
                         ResourcesType resobject = new ResourcesType();
                         resobject.name = lng;
@@ -756,7 +760,7 @@ namespace dct
 
                                 string outString = "";
 
-                                foreach (var item in parts)
+                                foreach (var item in parts.Take(parts[parts.Length - 1] == "" ? parts.Length - 1 : parts.Length))
                                     outString += item + ",";
 
                                 return outString;
