@@ -30,7 +30,7 @@ namespace serialportlib
                 UseShellExecute = false
             };
 
-            var process = Process.Start(psi);
+            using var process = Process.Start(psi);
             process?.WaitForExit();
 
             baseStream = new FileStream(Port, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 4096, FileOptions.Asynchronous);
@@ -81,7 +81,7 @@ namespace serialportlib
                 UseShellExecute = false
             };
 
-            var process = Process.Start(psi);
+            using var process = Process.Start(psi);
             process?.WaitForExit();
 
             baseStream = new FileStream(Port, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 4096, FileOptions.Asynchronous);
