@@ -23,16 +23,18 @@ namespace serialportlib
         }
 
         private Timer? timer;
+        private readonly object readLock = new object();
+        private DateTime lastOpenAttempt = DateTime.MinValue;
         private void SerialPort_DataReceived(object sender, System.IO.Ports.SerialDataReceivedEventArgs e)
         {
             timer?.Change(50, 50);
 
-            ReadData();
+            lock (readLock) ReadData();
         }
 
         private void TimerCallback(object? state)
         {
-            ReadData();
+            lock (readLock) ReadData();
         }
 
         private void ReadData()
@@ -52,7 +54,11 @@ namespace serialportlib
                 }
                 else
                 {
-                    if (DateTime.Now.Second % 30 == 0 && DateTime.Now.Millisecond < 10) serialPort.Open();
+                    if (DateTime.Now - lastOpenAttempt >= TimeSpan.FromSeconds(30))
+                    {
+                        lastOpenAttempt = DateTime.Now;
+                        serialPort.Open();
+                    }
                 }
             }
             catch(Exception)
