@@ -3,6 +3,7 @@ using dmslib;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Threading;
 using System.Threading.Tasks;
 using TorqueTesting.models;
 
@@ -35,6 +36,9 @@ namespace TorqueTesting
         ChannelViewType ToolFactorChannel;
         ChannelViewType TorqueSetpointChannel;
         ChannelViewType TorqueOvertightChannel;
+        private int _toolFactorRequest;
+        private int _torqueSetpointRequest;
+        private int _torqueOvertightRequest;
 
 
         #region Properties
@@ -103,6 +107,7 @@ namespace TorqueTesting
                 {
                     _torqueSetpoint = value;
                     OnPropertyChanged("TorqueSetpoint");
+                    OnPropertyChanged("TorquePercent");
                 }
             }
         }
@@ -230,8 +235,9 @@ namespace TorqueTesting
                         int currentSecond = DateTime.Now.Second;
                         if ((previousSecond != currentSecond) && currentSecond % 5 == 0)
                         {
-                            var jobInfo = db.ReadJobInfo(Job.identifier);
-                            Job.name = jobInfo.name;
+                            var job = Job;
+                            var jobInfo = job != null ? db.ReadJobInfo(job.identifier) : null;
+                            if (jobInfo != null) job.name = jobInfo.name;
                         }
                         previousSecond = currentSecond;
 
@@ -244,6 +250,7 @@ namespace TorqueTesting
         public void ClearJob()
         {
             Job = null;
+            JobRunning = false;
         }
         public bool ReadData(int lastId, List<ChannelViewType> allChannels, out List<float> data, out DateTime dateTime, out int theHighestId)
         {
@@ -329,9 +336,10 @@ namespace TorqueTesting
         {
             if (ToolFactorChannel == null) return;
 
+            int request = Interlocked.Increment(ref _toolFactorRequest);
             Task.Run(() =>
             {
-                while (Math.Round(ToolFactor, 2) != Math.Round(newValue, 2))
+                while (request == Volatile.Read(ref _toolFactorRequest) && Math.Round(ToolFactor, 2) != Math.Round(newValue, 2))
                 {
                     Debug.WriteLine($"SetToolFactor {newValue}");
                     SetValue(ToolFactorChannel, (float)newValue);
@@ -344,9 +352,10 @@ namespace TorqueTesting
         public void SetTorqueSetpoint(float newValue)
         {
             if (TorqueSetpointChannel == null) return;
+            int request = Interlocked.Increment(ref _torqueSetpointRequest);
             Task.Run(() =>
             {
-                while (Math.Round(TorqueSetpoint, 2) != Math.Round(newValue, 2))
+                while (request == Volatile.Read(ref _torqueSetpointRequest) && Math.Round(TorqueSetpoint, 2) != Math.Round(newValue, 2))
                 {
                     Debug.WriteLine($"SetTorqueSetpoint {newValue}");
                     SetValue(TorqueSetpointChannel, newValue);
@@ -360,9 +369,10 @@ namespace TorqueTesting
         {
             if (TorqueOvertightChannel == null) return;
 
+            int request = Interlocked.Increment(ref _torqueOvertightRequest);
             Task.Run(() =>
             {
-                while (Math.Round(TorqueOvertight, 2) != Math.Round(newValue, 2))
+                while (request == Volatile.Read(ref _torqueOvertightRequest) && Math.Round(TorqueOvertight, 2) != Math.Round(newValue, 2))
                 {
                     Debug.WriteLine($"SetTorqueOvertight {newValue}");
                     SetValue(TorqueOvertightChannel, newValue);

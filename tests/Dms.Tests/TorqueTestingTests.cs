@@ -78,5 +78,18 @@ namespace Dms.Tests
             }
             Assert.Null(TestingData.Load(file));
         }
+
+        [Fact]
+        public void ClearingTheJobEndsTheRunningJob()
+        {
+            var dmsDB = new DmsDB(new dmslib.MainData { myIp = "127.0.0.1" }, null, new Settings());
+            dmsDB.Job = new dmslib.JobType { identifier = "1" };
+            dmsDB.JobRunning = true;
+
+            dmsDB.ClearJob();
+
+            Assert.Null(dmsDB.Job);
+            Assert.False(dmsDB.JobRunning);
+        }
     }
 }
