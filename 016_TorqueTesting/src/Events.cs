@@ -25,14 +25,9 @@ namespace TorqueTesting
                     {
                         if (ev.ModificationDateTimeUTC > previousReadEventsTimeStamp)
                             previousReadEventsTimeStamp = ev.ModificationDateTimeUTC;
-                        if (ev.databaseID <= eventList.Count)
-                        {
-                            int index = eventList.FindIndex(x => x.databaseID == ev.databaseID);
-                            if (index != -1)
-                                eventList[index] = ev;
-                            else
-                                eventList.Add(ev);
-                        }
+                        int index = eventList.FindIndex(x => x.databaseID == ev.databaseID);
+                        if (index != -1)
+                            eventList[index] = ev;
                         else
                             eventList.Add(ev);
                     }
