@@ -314,7 +314,12 @@ namespace TorqueTesting
         {
             Task.Run(async () =>
             {
-                cancellationToken.ThrowIfCancellationRequested();
+                if (cancellationToken.IsCancellationRequested)
+                {
+                    DeleteTempFiles();
+                    ReportCompleted?.Invoke(this, false);
+                    return;
+                }
                 TasksCount = 0;
 
                 foreach (var flange in TestingData.Flanges)
@@ -334,6 +339,7 @@ namespace TorqueTesting
                     {
                         dmslib.MyLog.Write(mainData, "Cannot open template! " + Environment.NewLine);
                         MessageBox.Show(error, dictionary.Translate("Error"));
+                        return;
                     }
                     else
                     {
@@ -345,7 +351,7 @@ namespace TorqueTesting
                             var task = AddFlangeReport(wd, flangeId, TestingData.Flanges[flangeId]);
                             await task;
                             if (!task.Result)
-                                break;
+                                return;
                         }
                     }
 
@@ -570,7 +576,18 @@ namespace TorqueTesting
 
             dataViewer.Start();
 
-            await Task.Run(() => dataViewer.WaitForExit(), cancellationToken);
+            try
+            {
+                await Task.Run(() =>
+                {
+                    while (!dataViewer.WaitForExit(100))
+                        cancellationToken.ThrowIfCancellationRequested();
+                }, cancellationToken);
+            }
+            finally
+            {
+                dataViewer.Dispose();
+            }
         }
         private async Task RunEventLoggerAsync(DateTime jobStart, DateTime jobEnd, bool quick)
         {
@@ -612,7 +629,18 @@ namespace TorqueTesting
 
             ev.Start();
 
-            await Task.Run(() => ev.WaitForExit(), cancellationToken);
+            try
+            {
+                await Task.Run(() =>
+                {
+                    while (!ev.WaitForExit(100))
+                        cancellationToken.ThrowIfCancellationRequested();
+                }, cancellationToken);
+            }
+            finally
+            {
+                ev.Dispose();
+            }
         }
         private string GetBookmarkValueFromProperties(string bookmark)
         {
