@@ -129,6 +129,13 @@ namespace PLCComm
                 catch (Exception ex)
                 {
                     MessageBox.Show(ex.Message);
+                    this.Dispatcher.Invoke(new Action(() =>
+                    {
+                        pbProgress.Visibility = Visibility.Hidden;
+                        bdAll.IsEnabled = true;
+                        if (cbUnits.Items.Count > 0)
+                            cbUnits.SelectedIndex = 0;
+                    }));
                 }
             });
             task.Start();
@@ -248,6 +255,11 @@ namespace PLCComm
                 catch (Exception ex)
                 {
                     MessageBox.Show(ex.Message);
+                    this.Dispatcher.Invoke(new Action(() =>
+                    {
+                        pbProgress.Visibility = Visibility.Hidden;
+                        bdAll.IsEnabled = true;
+                    }));
                 }
             });
             task.Start();
