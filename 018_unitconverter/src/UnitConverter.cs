@@ -100,7 +100,7 @@ namespace unitconverter
             }
             else
             {
-                return 0.0;
+                throw new FormatException("Invalid numeric value: " + value);
             }
         }
 

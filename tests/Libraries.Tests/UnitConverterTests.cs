@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using unitconverter;
 using Xunit;
 
@@ -45,6 +46,21 @@ namespace Libraries.Tests
             Assert.Equal("°F", degF.NameUser);
             Assert.False(converter.GetUnitParameters("line", out _));
             Assert.False(converter.GetUnitParameters("PSI", out _));
+        }
+
+        [Fact]
+        public void ALineWhoseFactorDoesNotParseIsLeftOut()
+        {
+            string file = Path.GetTempFileName();
+            File.WriteAllLines(file, new[] { "Pressure;psi;6,894.757;0;Pressure;psi", "Pressure;bar;100000;0;Pressure;bar" });
+            try
+            {
+                Assert.Equal(new[] { "bar" }, new UnitConverter().GetUnitListFromFile(file).Select(u => u.Name));
+            }
+            finally
+            {
+                File.Delete(file);
+            }
         }
     }
 }
