@@ -66,7 +66,10 @@ namespace Wireline
         {
             ServerList = DB.GetServerList(System.Environment.MachineName, primaryServer, secondaryServer, serverIpList, mainData.SQLServerName);
             if (ServerList.Count == 0)
+            {
+                LoadChannelList();
                 return;
+            }
 
             if (selectedDbIndex != -1 && selectedJobIndex != -1)
             {
@@ -113,7 +116,8 @@ namespace Wireline
 
             foreach (ucChannelField iChannelField in icChannels.Items)
             {
-                iChannelField.Channel = null;
+                if (selectedDbIndex != currSelectedDbIndex || selectedJobIndex != currSelectedJobIndex)
+                    iChannelField.Channel = null;
                 iChannelField.SelectedDbIndex = selectedDbIndex;
                 iChannelField.SelectedJobIndex = selectedJobIndex;
             }
@@ -218,6 +222,7 @@ namespace Wireline
                     else
                     {
                         cbUseModifiedData.IsChecked = false;
+                        cbUseModifiedData.IsEnabled = false;
                     }
                 }
             }
