@@ -47,8 +47,6 @@ namespace Wireline
             ldData.colorTheme = cbColorTheme.SelectedIndex;
             MainWindow.Instance.UpdateWindow();
             MainWindow.Instance.ChangeWindowStyle();
-
-            TabWellboreApply();
         }
 
         private void btnTabWindowApply_Click(object sender, RoutedEventArgs e)
@@ -86,12 +84,12 @@ namespace Wireline
 
         private void cbIncMode_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            ldData.wirelineSettings.IncrementalMode = cbIncMode.SelectedIndex == 1;
         }
 
         private void TabGaugesApply()
         {
             ldData.wirelineSettings.InnerGaugeVisible = cbInnerGaugeVisible.IsChecked.Value;
+            ldData.wirelineSettings.IncrementalMode = cbIncMode.SelectedIndex == 1;
 
             double value;
             if (ConvertDouble.TryConvertToDouble(tbDiffTimeBase.Text, out value))
