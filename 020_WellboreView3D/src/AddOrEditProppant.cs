@@ -57,7 +57,7 @@ namespace WellboreView3D
 					cbSGUnit.SelectedIndex = (cbSGUnit.Items.Count) - 1;
 				}
 			}
-			if(cbSGUnit.Items.Count==0) this.Close();
+			if(cbSGUnit.Items.Count==0) { this.Close(); return; }
 			if (cbSGUnit.SelectedIndex == -1) cbSGUnit.SelectedIndex = 0;
 			tbSGValue.Text = "1";
 			sgUnit = densityUnits[cbSGUnit.SelectedIndex][0];
