@@ -52,10 +52,17 @@ namespace WellboreView3D
 
 		private void RefreshView()
 		{
-			tbMin.Text = barColorSettingsTemp[cbChannel.SelectedIndex].Minimum.ToString();
-			tbMin.CaretIndex = tbMin.Text.Length;
-			tbMax.Text = barColorSettingsTemp[cbChannel.SelectedIndex].Maximum.ToString();
-			tbMax.CaretIndex = tbMax.Text.Length;
+			Double shown;
+			if (!ConvertDouble.TryConvertToDouble(tbMin.Text, out shown) || shown != barColorSettingsTemp[cbChannel.SelectedIndex].Minimum)
+			{
+				tbMin.Text = barColorSettingsTemp[cbChannel.SelectedIndex].Minimum.ToString();
+				tbMin.CaretIndex = tbMin.Text.Length;
+			}
+			if (!ConvertDouble.TryConvertToDouble(tbMax.Text, out shown) || shown != barColorSettingsTemp[cbChannel.SelectedIndex].Maximum)
+			{
+				tbMax.Text = barColorSettingsTemp[cbChannel.SelectedIndex].Maximum.ToString();
+				tbMax.CaretIndex = tbMax.Text.Length;
+			}
 			rct1.Fill = new SolidColorBrush(barColorSettingsTemp[cbChannel.SelectedIndex].BarBolors[0]);
 			rct2.Fill = new SolidColorBrush(barColorSettingsTemp[cbChannel.SelectedIndex].BarBolors[1]);
 			rct3.Fill = new SolidColorBrush(barColorSettingsTemp[cbChannel.SelectedIndex].BarBolors[2]);
