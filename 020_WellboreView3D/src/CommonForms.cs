@@ -222,6 +222,7 @@ namespace WellboreView3D
 								psAll.PipeList.RemoveAt(i);
 					}
 					RefreshList1();
+					listChanged = true;
                 }
             }
         }
@@ -306,6 +307,7 @@ namespace WellboreView3D
 					}
 					RefreshList1();
                     RefreshList2();
+                    listChanged = true;
                 }
             }
         }
@@ -478,6 +480,7 @@ namespace WellboreView3D
             {
                 ProppantTableType.ProppantType proppant = dgProppants.SelectedItem as ProppantTableType.ProppantType;
 				proppantTable.Proppants.Remove(proppant);
+				listChanged = true;
                 dgProppants.Items.Refresh();
                 RefreshButtons();
             }
