@@ -19,8 +19,7 @@ namespace WellboreView3D
             float timeBetweenCalculations = 0;
 
             if (previousTimestamp != null)
-                timeBetweenCalculations = (float)(currentTimestamp - previousTimestamp).Value.TotalSeconds /
-                                          ldData.bottomHoleSettings.RecalculationResolution;
+                timeBetweenCalculations = (float)(currentTimestamp - previousTimestamp).Value.TotalSeconds;
 
             float[] values = null;
             float volumeChange = 0;
@@ -94,7 +93,7 @@ namespace WellboreView3D
                     float derPressureInj = 0f;
 
                     if (timeBetweenCalculations > 0)
-                        derPressureInj = (currentTubingPressure - previousTubingPressure) * (timeBetweenCalculations * 60);
+                        derPressureInj = (currentTubingPressure - previousTubingPressure) / timeBetweenCalculations * 60;
 
                     dataTypes[k++].value = derPressureInj;
                     dataTypes[k - 1].value = FilterValue(previousDataToSql, k - 1, ConvertValue(dataTypes[k - 1].value,
@@ -489,10 +488,10 @@ float bhpSlurryNoCO = ConvertValue(dataTypes[k - 1].value,
 
                     if (timeBetweenCalculations > 0)
                     {
-                        derivativePressureNoProppCorrBHP = (bhpSlurryNoProppCorr - previousPressureNoProppCorr) * (timeBetweenCalculations * 60);
-                        derivativePressureProppCorrBHP = (bhpSlurry - previousPressureProppCorr) * (timeBetweenCalculations * 60);
-                        derivativeBHPnoCO = (bhpSlurryNoCO - previousBHPnoCO) * (timeBetweenCalculations * 60);
-                        derivativeBHPCorrNoCO = (bhpSlurryCorrNoCOfiltered - previousBHPCorrNoCO) * (timeBetweenCalculations * 60);
+                        derivativePressureNoProppCorrBHP = (bhpSlurryNoProppCorr - previousPressureNoProppCorr) / timeBetweenCalculations * 60;
+                        derivativePressureProppCorrBHP = (bhpSlurry - previousPressureProppCorr) / timeBetweenCalculations * 60;
+                        derivativeBHPnoCO = (bhpSlurryNoCO - previousBHPnoCO) / timeBetweenCalculations * 60;
+                        derivativeBHPCorrNoCO = (bhpSlurryCorrNoCOfiltered - previousBHPCorrNoCO) / timeBetweenCalculations * 60;
                     }
                     
                     dataTypes[k++].value = derivativePressureNoProppCorrBHP; // BHP (perf) deriv.
