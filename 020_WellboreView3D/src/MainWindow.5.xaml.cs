@@ -199,8 +199,12 @@ namespace WellboreView3D
                     if (!PrepareDatabase(out dataTableName))
                     {
                         MyLog.Write(mainData, "Prepare database error");
+                        channelLists.listsChanged = false;
+                        overwriteData = false;
                         MessageBox.Show("Prepare database error", "Error");
-                        return;
+                        while (!programClosed && !channelLists.listsChanged && !overwriteData)
+                            Thread.Sleep(500);
+                        continue;
                     }
                     channelLists.listsChanged = false;
                     overwriteData = false;
@@ -234,6 +238,11 @@ namespace WellboreView3D
                             }
 
 
+                            if (tempIds == null || tempIds.Count == 0)
+                            {
+                                Thread.Sleep(10);
+                                continue;
+                            }
                             int minId = GetTheLowestValue(tempIds);
                             if (maxId > 0)
                             {
@@ -442,7 +451,7 @@ namespace WellboreView3D
                 temp[0] = currentRecord[0];
                 for (int j = 1; j < previousRecord.Length; j++)
                 {
-                    temp[j] = previousRecord[j] + ((float)i / (float)numberOfRecords) * (currentRecord[j] - previousRecord[j]);
+                    temp[j] = previousRecord[j] + ((float)(i + 1) / (float)numberOfRecords) * (currentRecord[j] - previousRecord[j]);
                 }
                 ret.Add(temp);
             }
@@ -560,7 +569,7 @@ namespace WellboreView3D
                 if (jobSettingsChanged)
                 {
                     string jobIdentifier = dbList[selectedDbIndex].jobList[selectedJobIndex].identifier;
-                    jobData.PumpingSchedule.UpdateStages(wellboreData.actualStage, jobIdentifier);
+                    jobData.PumpingSchedule.UpdateStages(wellboreStage, jobIdentifier);
                     LoadPumpingSchedule();
                 }
                 else
