@@ -456,6 +456,13 @@ namespace WellboreView3D
                     LoadPumpingSchedule();
                 }));
 
+                if (jobData.PumpingSchedule.Schedule.Count == 0)
+                {
+                    MyLog.Write(mainData, "Pumping schedule is empty");
+                    MessageBox.Show("Pumping schedule is empty", "Error");
+                    return;
+                }
+
                 var startDateTime = DB.DateTimeFromIdentifier(dbList[selectedDbIndex].jobList[selectedJobIndex].identifier);
                 var lengthInSeconds = (int)(jobData.PumpingSchedule.Schedule.Last().JobTimeMinutesDesign * 60);
                 var numBytes = (double)(8 + channelLists.toSaveInDatabase.Count * 8) * lengthInSeconds;
