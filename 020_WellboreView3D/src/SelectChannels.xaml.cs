@@ -340,53 +340,51 @@ namespace WellboreView3D
         {
             // Matches each stored channel to the selected job, first by unit connection and then
             // by channel name, and stamps the server IP, job identifier and job name onto every
-            // match. It works only while the job's unit list is still empty, so a job whose units
-            // are already loaded is never checked again. The units, and each unit's channels, are
-            // read from the database on first use and cached in dbList. Whenever
-            // ldData.channelList is non-empty, this relies on valid selected indices.
+            // match. It checks every job, whether or not its units are already loaded. The units,
+            // and each unit's channels, are read from the database on first use and cached in
+            // dbList. Whenever ldData.channelList is non-empty, this relies on valid selected
+            // indices.
             if (ldData.channelList.Count > 0)
             {
                 DB db = new DB(DB.GetConnectionString(dbList[selectedDbIndex].ip, mainData), mainData);
                 if (dbList[selectedDbIndex].jobList[selectedJobIndex].unitList.Count == 0)
-                {
                     dbList[selectedDbIndex].jobList[selectedJobIndex].unitList = db.ReadUnitList(dbList[selectedDbIndex].jobList[selectedJobIndex].identifier, dictionary);
-                    // Stored channels are checked in order. Earlier matches keep their new stamps
-                    // even if a later channel fails.
-                    for (int i = 0; i < ldData.channelList.Count; i++)
+                // Stored channels are checked in order. Earlier matches keep their new stamps
+                // even if a later channel fails.
+                for (int i = 0; i < ldData.channelList.Count; i++)
+                {
+                    int unitIndex = dbList[selectedDbIndex].jobList[selectedJobIndex].unitList.FindIndex(delegate(UnitType x)
                     {
-                        int unitIndex = dbList[selectedDbIndex].jobList[selectedJobIndex].unitList.FindIndex(delegate(UnitType x)
-                        {
-                            return x.connection == ldData.channelList[i].unitConnection;
-                        });
-                        int channelIndex = -1;
-                        if (unitIndex != -1)
-                        {
-                            // Only this unit's channels are read, and only when they are not
-                            // cached yet.
-                            if (dbList[selectedDbIndex].jobList[selectedJobIndex].unitList[unitIndex].channelList.Count == 0)
-                                dbList[selectedDbIndex].jobList[selectedJobIndex].unitList[unitIndex].channelList = db.ReadChannelList(
-                                 dbList[selectedDbIndex].jobList[selectedJobIndex].identifier, dbList[selectedDbIndex].jobList[selectedJobIndex].unitList[unitIndex].connection, dictionary);
+                        return x.connection == ldData.channelList[i].unitConnection;
+                    });
+                    int channelIndex = -1;
+                    if (unitIndex != -1)
+                    {
+                        // Only this unit's channels are read, and only when they are not
+                        // cached yet.
+                        if (dbList[selectedDbIndex].jobList[selectedJobIndex].unitList[unitIndex].channelList.Count == 0)
+                            dbList[selectedDbIndex].jobList[selectedJobIndex].unitList[unitIndex].channelList = db.ReadChannelList(
+                             dbList[selectedDbIndex].jobList[selectedJobIndex].identifier, dbList[selectedDbIndex].jobList[selectedJobIndex].unitList[unitIndex].connection, dictionary);
 
-                            channelIndex = dbList[selectedDbIndex].jobList[selectedJobIndex].unitList[unitIndex].channelList.FindIndex(delegate(ChannelType x)
-                            {
-                                return x.name == ldData.channelList[i].channelName;
-                            });
-                            if (channelIndex != -1)
-                            {
-                                ldData.channelList[i].serverIp = dbList[selectedDbIndex].ip;
-                                ldData.channelList[i].identifier = dbList[selectedDbIndex].jobList[selectedJobIndex].identifier;
-                                ldData.channelList[i].jobName = dbList[selectedDbIndex].jobList[selectedJobIndex].name;
-                            }
-                        }
-                        // One unresolved channel throws away the whole stored mapping. Example: of
-                        // three stored channels, the second names a unit connection that is not in
-                        // the job. The first channel is stamped, then the list is cleared and the
-                        // loop stops, so every field starts empty.
-                        if (unitIndex == -1 || channelIndex == -1)
+                        channelIndex = dbList[selectedDbIndex].jobList[selectedJobIndex].unitList[unitIndex].channelList.FindIndex(delegate(ChannelType x)
                         {
-                            ldData.channelList.Clear();
-                            break;
+                            return x.name == ldData.channelList[i].channelName;
+                        });
+                        if (channelIndex != -1)
+                        {
+                            ldData.channelList[i].serverIp = dbList[selectedDbIndex].ip;
+                            ldData.channelList[i].identifier = dbList[selectedDbIndex].jobList[selectedJobIndex].identifier;
+                            ldData.channelList[i].jobName = dbList[selectedDbIndex].jobList[selectedJobIndex].name;
                         }
+                    }
+                    // One unresolved channel throws away the whole stored mapping. Example: of
+                    // three stored channels, the second names a unit connection that is not in
+                    // the job. The first channel is stamped, then the list is cleared and the
+                    // loop stops, so every field starts empty.
+                    if (unitIndex == -1 || channelIndex == -1)
+                    {
+                        ldData.channelList.Clear();
+                        break;
                     }
                 }
             }
@@ -655,11 +653,11 @@ namespace WellboreView3D
             channelField.EnableAlternativeOption = false;
             channelField.UnitDisabled = false;
             // The number is computed before the field is added. In BHC, with three fixed fields,
-            // the first extra gets 3 - 2 = 1; in BHP, with eight, it gets 8 - 6 = 2.
+            // the first extra gets 3 - 2 = 1; in BHP, with eight, it gets 8 - 7 = 1.
             if (!advancedMode)
                 channelField.ChannelName = dictionary.Translate("ConcentrationChannel") + " " + (icChannels.Items.Count - 2).ToString();
             else
-                channelField.ChannelName = dictionary.Translate("ConcentrationChannel") + " " + (icChannels.Items.Count - 6).ToString();
+                channelField.ChannelName = dictionary.Translate("ConcentrationChannel") + " " + (icChannels.Items.Count - 7).ToString();
             AddChannel(channelField);
         }
         /// <summary>
@@ -670,14 +668,17 @@ namespace WellboreView3D
             if (cbUseModifiedData != null)
             {
                 // With a complete selection, a job whose stopJob is still the default DateTime has
-                // its modified-data box cleared, and a job with a stop time has the box enabled.
-                // The box is never disabled here.
+                // its modified-data box cleared and disabled, and a job with a stop time has the
+                // box enabled.
                 if (selectedDbIndex != -1 && selectedJobIndex != -1)
                 {
                     if (dbList[selectedDbIndex].jobList[selectedJobIndex].stopJob != new DateTime())
                         cbUseModifiedData.IsEnabled = true;
                     else
+                    {
                         cbUseModifiedData.IsChecked = false;
+                        cbUseModifiedData.IsEnabled = false;
+                    }
                 }
             }
 
