@@ -118,8 +118,10 @@ namespace WellboreView3D
         private void tbAdditiveName_TextChanged(object sender, TextChangedEventArgs e)
         {
             if (tbAdditiveName.Text.Length > 30) {
-                tbAdditiveName.Text = tbAdditiveName.Text.Remove(tbAdditiveName.Text.Length - 1);
-                tbAdditiveName.CaretIndex = tbAdditiveName.Text.Length;
+                int excess = tbAdditiveName.Text.Length - 30;
+                int start = tbAdditiveName.CaretIndex >= excess ? tbAdditiveName.CaretIndex - excess : 30;
+                tbAdditiveName.Text = tbAdditiveName.Text.Remove(start, excess);
+                tbAdditiveName.CaretIndex = start;
                 e.Handled = true;
             }
             additive.Name = tbAdditiveName.Text;
