@@ -299,7 +299,7 @@ namespace WellboreView3D
         {
             valueIn = RecalculateValue(valueIn, nrOfSteps);
 
-            double proc = (valueIn - value1) / (value2 - value1);
+            double proc = System.Math.Min(1, System.Math.Max(0, (valueIn - value1) / (value2 - value1)));
             double R = color1.R + proc * (color2.R - color1.R);
             double G = color1.G + proc * (color2.G - color1.G);
             double B = color1.B + proc * (color2.B - color1.B);
