@@ -73,8 +73,8 @@ namespace DataSender
         private DSData dsData = null;
 
         /// <summary>
-        /// Process leaves its loop only on closed or programClosed. Each name is passed through the
-        /// dictionary to form the status text.
+        /// Process leaves its loop on closed or programClosed, or when a newer Process thread has
+        /// replaced it. Each name is passed through the dictionary to form the status text.
         /// </summary>
         public enum State
         {
@@ -95,6 +95,13 @@ namespace DataSender
         private Window owner = null;
 
         private SerialPort serialPort = null;
+
+        /// <summary>
+        /// The Process thread that currently owns the loop. An older thread leaves its loop once
+        /// this changes.
+        /// </summary>
+        private Thread processThread = null;
+        private readonly object stateLock = new object();
 
 
         public event DataCnt dataCnt;
@@ -192,8 +199,17 @@ namespace DataSender
                     parameters = $"{serialPort.PortName}, {serialPort.BaudRate}, {serialPort.DataBits}, {serialPort.Parity}, {serialPort.StopBits}";
 
                     // Throws to the caller if the port cannot be opened. In that case serialPort
-                    // stays assigned but closed.
-                    serialPort.Open();
+                    // is released, so the next call creates and opens it again.
+                    try
+                    {
+                        serialPort.Open();
+                    }
+                    catch
+                    {
+                        serialPort.Dispose();
+                        serialPort = null;
+                        throw;
+                    }
                 }
             }
             else
@@ -289,6 +305,7 @@ namespace DataSender
             Thread thread = new Thread(Process);
             // A background thread, so it does not keep the application alive when it exits.
             thread.IsBackground = true;
+            processThread = thread;
             thread.Start();
         }
 
@@ -468,8 +485,11 @@ namespace DataSender
         {              
             if (state != State.paused)
             {
-                SenderInit(dataRepeater, period);
-                SenderStart();
+                lock (stateLock)
+                {
+                    SenderInit(dataRepeater, period);
+                    SenderStart();
+                }
             }
 
             // Needed for the resume path, which skips SenderStart.
@@ -537,7 +557,7 @@ namespace DataSender
             
             dataSenderStatus(dictionary.Translate(state.ToString()));
 
-            while ((state != State.programClosed) && (state != State.closed))
+            while ((state != State.programClosed) && (state != State.closed) && (Thread.CurrentThread == processThread))
             {                              
                 switch (state)
                 {
@@ -567,8 +587,8 @@ namespace DataSender
                                     listener.Start();
                                     dataSenderStatus(dictionary.Translate(state.ToString()));
                                     socket = listener.AcceptSocket();
-                                    socket.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.KeepAlive, true);
-                                    if (state == State.paused)
+                                    socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.KeepAlive, true);
+                                    if (state != State.notConnected)
                                     {
                                         break;
                                     };
@@ -707,31 +727,38 @@ namespace DataSender
                                 {
                                     // On serial, lastId moves on before the write.
                                     lastId = startId;
-                                    if (dsData.dataSenderSettings.OutputStreamMode == 0)
+                                    try
                                     {
-                                        if (dsData.dataSenderSettings.SendDateAndTime) buff += ConvertDateTimeFormat(dsData.dataSenderSettings, datetime);
-                                        buff += CreateStringFromData(dsData.dataSenderSettings, tmpData);
-                                        buff += "\r" + "\n"; // CR/LF
-                                        serialPort.Write(buff);
-                                    }
-                                    else if (dsData.dataSenderSettings.OutputStreamMode == 1)
-                                    {
-                                        // Each display is written on its own, with 20 ms between
-                                        // writes.
-                                        for (int i = 0; i < 4; i++)
+                                        if (dsData.dataSenderSettings.OutputStreamMode == 0)
                                         {
-                                            buff = CreateStringFromDataMode1(i, dsData.dataSenderSettings, tmpData);
+                                            if (dsData.dataSenderSettings.SendDateAndTime) buff += ConvertDateTimeFormat(dsData.dataSenderSettings, datetime);
+                                            buff += CreateStringFromData(dsData.dataSenderSettings, tmpData);
+                                            buff += "\r" + "\n"; // CR/LF
                                             serialPort.Write(buff);
-                                            Thread.Sleep(20);
                                         }
-                                    }
-                                    else if (dsData.dataSenderSettings.OutputStreamMode == 2)
-                                    {
-                                        buff += CreateStringFromDataMode2(dsData.dataSenderSettings, datetime, tmpData);
-                                        serialPort.Write(buff);
-                                    }
+                                        else if (dsData.dataSenderSettings.OutputStreamMode == 1)
+                                        {
+                                            // Each display is written on its own, with 20 ms between
+                                            // writes.
+                                            for (int i = 0; i < 4; i++)
+                                            {
+                                                buff = CreateStringFromDataMode1(i, dsData.dataSenderSettings, tmpData);
+                                                serialPort.Write(buff);
+                                                Thread.Sleep(20);
+                                            }
+                                        }
+                                        else if (dsData.dataSenderSettings.OutputStreamMode == 2)
+                                        {
+                                            buff += CreateStringFromDataMode2(dsData.dataSenderSettings, datetime, tmpData);
+                                            serialPort.Write(buff);
+                                        }
 
-                                    dataSent();
+                                        dataSent();
+                                    }
+                                    catch (Exception e)
+                                    {
+                                        MyLog.Write(mainData, $"Send data error:{Environment.NewLine}{e.Message}");
+                                    }
                                 }
 
                                 // Without SendOnlyNewData the counter shows the row id, not a
@@ -779,20 +806,25 @@ namespace DataSender
                     case State.stopped:
                         {
                             dataSenderStatus(dictionary.Translate(state.ToString()));
-                            state = State.closed;
-                            lastId = 0;
+                            lock (stateLock)
+                            {
+                                // A Start that came first has already handed over to a new thread.
+                                if (state != State.stopped || Thread.CurrentThread != processThread) break;
+                                state = State.closed;
+                                lastId = 0;
 
-                            if (dst.connection == DataSenderType.Connections.Ethernet)
-                            {
-                                socket?.Close();
-                                socket?.Dispose();
-                                socket = null;
-                            }
-                            else
-                            {
-                                serialPort?.Close();
-                                serialPort?.Dispose();
-                                serialPort = null;
+                                if (dst.connection == DataSenderType.Connections.Ethernet)
+                                {
+                                    socket?.Close();
+                                    socket?.Dispose();
+                                    socket = null;
+                                }
+                                else
+                                {
+                                    serialPort?.Close();
+                                    serialPort?.Dispose();
+                                    serialPort = null;
+                                }
                             }
 
                         }
