@@ -143,7 +143,8 @@ namespace DataSender
             dss.DataSeparator = DataSenderSettings.DataSeparators[cbDataSeparator.SelectedIndex, 1];
             dss.DateAndTimeFormat = (string)cbDateTimeFormat.SelectedItem;
             dss.DataSeparator = DataSenderSettings.DataSeparators[cbDataSeparator.SelectedIndex, 1];
-            dss.DecimalSeparator = DataSenderSettings.DecimalSeparators[cbDecimalSeparator.SelectedIndex, 1];
+            if (cbDecimalSeparator.SelectedIndex != -1)
+                dss.DecimalSeparator = DataSenderSettings.DecimalSeparators[cbDecimalSeparator.SelectedIndex, 1];
             // Both lists are rebuilt from the rows. Each ends with one entry per channel, and the
             // DisplayedName getter caps each entry at 10 characters.
             dss.channelNames = new List<string>();
