@@ -163,7 +163,7 @@ namespace PumpingSchedule
         // Each row holds the same channel object that sits in ChannelListSettings, so == finds its
         // position; a row whose channel is no longer in the list is skipped.
         int idx = allSettings.pumpingScheduleSettings.ChannelListSettings.FindIndex(x => x == ucChannelField.channel);
-        if (idx != -1)
+        if (idx != -1 && !String.IsNullOrWhiteSpace(ucChannelField.SelectedUnit))
         {
           allSettings.pumpingScheduleSettings.ChannelListSettings[idx].selectedUnit = ucChannelField.SelectedUnit;
         }
