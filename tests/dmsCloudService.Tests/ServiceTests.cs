@@ -89,6 +89,21 @@ namespace dmsCloudService.Tests
             Assert.Equal(3, exportUpdates);
         }
 
+        [Fact]
+        public void ExportMonitor_stops_a_job_that_has_no_token_yet()
+        {
+            var monitor = new dmsCloudService.Services.Monitors.ExportMonitor();
+            var statuses = new List<(string, ExportStatus)>();
+            monitor.JobStatusChanged += (s, e) => statuses.Add((e.Key, e.Value));
+            monitor.Jobs["J1"] = new ExportJobResponse();
+            monitor.ExportChannels.Add(new ExportChannel { JobIdentifier = "J1", UnitConnection = "COM1", Channel = new ChannelResponse { Name = "a" } });
+
+            monitor.StopExport("J1");
+            Assert.Empty(monitor.Jobs);
+            Assert.Empty(monitor.ExportChannels);
+            Assert.Equal(new[] { ("J1", ExportStatus.Canceled) }, statuses);
+        }
+
         private static async Task<Context> ExportJob(int rows, Func<int, double> value, params string[] cloudArgs)
         {
             var c = await Context.Start(cloudArgs);

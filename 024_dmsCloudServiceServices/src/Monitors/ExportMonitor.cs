@@ -546,7 +546,7 @@ namespace dmsCloudService.Services.Monitors
             {
                 if (Jobs.ContainsKey(jobIdentifier))
                 {
-                    Jobs[jobIdentifier].TokenSource.Cancel();
+                    Jobs[jobIdentifier].TokenSource?.Cancel();
                 }
                 Jobs.TryRemove(jobIdentifier, out var response);
 
