@@ -228,9 +228,9 @@ namespace CloudExport.App
 
                 
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // ignored
+                LogManager.GetCurrentClassLogger().Error(ex, "Failed to create directories or copy default HardwareConfig");
             }
         }
     }
