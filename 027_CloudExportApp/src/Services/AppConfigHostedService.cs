@@ -23,7 +23,7 @@ namespace CloudExport.App.Services
             _logger.LogInformation($"Reading AppConfig...");
             while ((_appSettings.AppConfig = Configs.ReadAppConfig(_appSettings.BaseDir)) == null)
             {
-                await Task.Delay(TimeSpan.FromSeconds(1));
+                await Task.Delay(TimeSpan.FromSeconds(1), cancellationToken);
             }
 
             _logger.LogInformation($"Reading AppConfig... OK");
