@@ -37,10 +37,14 @@ namespace CloudExport.App.Services
                     await _inMemoryStorage.CleanUpExports();
                     await Task.Delay(refreshDelay, cancellationToken);
                 }
+                catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+                {
+                    break;
+                }
                 catch (Exception ex)
                 {
                     _logger.LogError($"An error has occurred in ExportCleanerHostedService. Message: {ex.Message} \n Stack: {ex.StackTrace}");
-                    Task.Delay(errorDelay, cancellationToken).Wait(cancellationToken);
+                    await Task.Delay(errorDelay, cancellationToken);
                 }
             }
         }
