@@ -225,6 +225,31 @@ public class CloudExportTests
     }
 
     /// <summary>
+    /// A stopped job whose data has a gap longer than the export's read window is exported whole, the rows after the gap too
+    /// </summary>
+    [Fact]
+    public async Task StoppedJobIsExportedWholeAcrossAGapInItsData()
+    {
+        await using var context = await CloudExportContext.Start(c => c.CloudSettings.ExportOfflineJobs = true);
+        await context.SetCompanyId();
+        var recording = context.Record();
+        var job = await context.RecordedJob(recording);
+        await recording.Stop();
+        var recorded = await context.LocalData(job.Id);
+        var channelIds = recorded.Select(d => d.ChannelId).Distinct().ToList();
+        // past the export's first read window (10,000,000 ms shared by the channels) but within its second
+        var afterGap = recorded.Max(d => d.Timestamp) + 15000000 / channelIds.Count;
+        Assert.True(await context.Db.WriteChannelsDataAsync(channelIds.Select(id => new ChannelData(id, afterGap, 1)).ToList(), job));
+        job.StopTime = afterGap.ToUtcDateTime();
+        Assert.True(await context.Db.UpdateJobAsync(job));
+
+        context.Run(context.Hosted<ExportHostedService>(), "InitializeExport");
+        context.Run(context.Hosted<JobScannerHostedService>(), "AddOfflineJobsToExport");
+        var local = await context.LocalData(job.Id);
+        Assert.True(await TempFolder.WaitUntil(() => Task.FromResult(context.CloudJob(job) != null && context.CloudRowCount(context.CloudJob(job)) == local.Count)));
+    }
+
+    /// <summary>
     /// With ExportOfflineJobs the job scanner queues the completed jobs that the cloud does not hold complete
     /// </summary>
     [Fact]

@@ -327,7 +327,8 @@ public class ExportHostedService : BaseHostedService
                 }
 
                 var stopwatch = Stopwatch.StartNew();
-                var channelData = await _channelDataRepository.ReadChannelDataByChannelIdsAndInterval(channelMappings.Keys, lastProcessed, lastProcessed + step);
+                var intervalEnd = lastProcessed + step;
+                var channelData = await _channelDataRepository.ReadChannelDataByChannelIdsAndInterval(channelMappings.Keys, lastProcessed, intervalEnd);
                 if (channelData != null)
                 {
                     if (channelData.Any())
@@ -362,7 +363,7 @@ public class ExportHostedService : BaseHostedService
                 else
                 {
                     job = await _jobRepository.ReadJobById(exportBlock.JobId);
-                    if (job.StopTime.HasValue)
+                    if (job.StopTime.HasValue && intervalEnd >= job.StopTime.Value.ToUnixTime())
                     {
                         _logger.LogInformation($"Task: {exportBlock.Tag}. Job stopped, task exit");
                         break;
