@@ -119,15 +119,23 @@ namespace CloudExport.App.Services
             {
                 foreach (var job in jobs)
                 {
-                    var headers = _inMemoryStorage.GetHeaders();
-                    CloudJobResponse? job_from_cloud = await _dmsCloudApiClient.GetJobByIdentifierAsync(job.JobId, headers);
-                    if (job_from_cloud?.StopTime != null)
-                        continue;
-                    
-                    var units = await _unitRepository.ReadUnitList(job.Id);
-                    if (units is null || !units.Any())
+                    try
                     {
-                        _logger.LogWarning($"Offline job {job.Name} with Id {job.Id} skipped due to no units");
+                        var headers = _inMemoryStorage.GetHeaders();
+                        CloudJobResponse? job_from_cloud = await _dmsCloudApiClient.GetJobByIdentifierAsync(job.JobId, headers);
+                        if (job_from_cloud?.StopTime != null)
+                            continue;
+                        
+                        var units = await _unitRepository.ReadUnitList(job.Id);
+                        if (units is null || !units.Any())
+                        {
+                            _logger.LogWarning($"Offline job {job.Name} with Id {job.Id} skipped due to no units");
+                            continue;
+                        }
+                    }
+                    catch (Exception ex) when (ex is not OperationCanceledException)
+                    {
+                        _logger.LogError($"Offline job {job.Name} with Id {job.Id} skipped due to an error. Message: " + ex.Message + " \n Stack: " + ex.StackTrace);
                         continue;
                     }
                         
