@@ -24,7 +24,7 @@ namespace CloudExport.App.Services
             string? licenseId;
             while ((licenseId = Configs.ReadLicenseId(_appSettings.BaseDir)) == null) // wait until license ID found to get license content
             {
-                await Task.Delay(1000);
+                await Task.Delay(1000, cancellationToken);
             }
 
             licenseMonitor.LicenseId = licenseId;
