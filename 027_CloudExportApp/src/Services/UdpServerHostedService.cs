@@ -19,6 +19,7 @@ namespace CloudExport.App.Services
         public DataPortsMng dataPortsMng;
         private readonly int port = 7003;
         private UdpClient? udpServer;
+        private CancellationToken _stoppingToken = CancellationToken.None;
 
 
         public UdpServerHostedService(DataPortsMng dataPortsMng, AppSettingsExtended appSettings, LicenseMonitor licenseMonitor, IDBWriter dbWriter, ILogger<UdpServerHostedService> _logger) :base(_logger)
@@ -33,6 +34,7 @@ namespace CloudExport.App.Services
         protected override async Task ExecuteAsync(CancellationToken cancellationToken)
         {
             cancellationToken.Register(() => _logger.LogInformation("UdpServerHostedService hosted service is stopping."));
+            _stoppingToken = cancellationToken;
             await ListenAsync();
         }
 
@@ -45,9 +47,9 @@ namespace CloudExport.App.Services
                 {
                     udpServer.EnableBroadcast = true;
 
-                    while (true)
+                    while (!_stoppingToken.IsCancellationRequested)
                     {
-                        UdpReceiveResult response = await udpServer.ReceiveAsync();
+                        UdpReceiveResult response = await udpServer.ReceiveAsync(_stoppingToken);
 
                         if (response.Buffer != null && response.Buffer.Length > 0)
                         {
@@ -56,6 +58,10 @@ namespace CloudExport.App.Services
                         }
                     }
                 }
+            }
+            catch (OperationCanceledException)
+            {
+                _logger.LogInformation("Stop UDP Server");
             }
             catch (Exception ex)
             {
