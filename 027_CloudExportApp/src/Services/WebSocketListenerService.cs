@@ -51,7 +51,8 @@ namespace CloudExport.App.Services
                 {
                     await ConnectToHubAsync(cancellationToken);
                     while (!cancellationToken.IsCancellationRequested &&
-                           _hubConnection?.State == HubConnectionState.Connected)
+                           (_hubConnection?.State == HubConnectionState.Connected ||
+                            _hubConnection?.State == HubConnectionState.Reconnecting))
                     {
                         await Task.Delay(TimeSpan.FromSeconds(30), cancellationToken);
                     }
@@ -90,13 +91,21 @@ namespace CloudExport.App.Services
                     throw new Exception("Failed to get access token: " + tokenResponse.Error);
                 }
                 var authToken = tokenResponse.AccessToken;
+                if (_hubConnection != null)
+                {
+                    await _hubConnection.DisposeAsync();
+                }
                 _hubConnection = new HubConnectionBuilder()
                     .WithUrl(_hubUrl, options =>
                     {
 
                         if (!string.IsNullOrEmpty(authToken))
                         {
-                            options.AccessTokenProvider = () => Task.FromResult(authToken);
+                            options.AccessTokenProvider = async () =>
+                            {
+                                var refreshed = await _tokenManagementService.GetAccessTokenAsync(clientId!);
+                                return refreshed.IsError ? authToken : refreshed.AccessToken;
+                            };
                         }
                     })
                     .WithAutomaticReconnect(new CustomRetryPolicy())
