@@ -58,7 +58,7 @@ public class NamedPipeClient
         catch (Exception ex)
         {
             Console.WriteLine("Unexpected error occurred: " + ex.Message);
-            return default(T);
+            throw;
         }
     }
 
