@@ -128,7 +128,7 @@ namespace CloudExport.DataReader.Connectors
             return true;
         }
 
-        private async void WorkerTask(CancellationTokenSource workerCts)
+        private async Task WorkerTask(CancellationTokenSource workerCts)
         {
             while (!workerCts.IsCancellationRequested)
             {
