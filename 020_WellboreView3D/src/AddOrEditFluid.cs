@@ -542,8 +542,10 @@ namespace WellboreView3D
         {
             if (tbFluidName.Text.Length > 30)
             {
-                tbFluidName.Text = tbFluidName.Text.Remove(30);
-                tbFluidName.CaretIndex = tbFluidName.Text.Length;
+                int excess = tbFluidName.Text.Length - 30;
+                int start = tbFluidName.CaretIndex >= excess ? tbFluidName.CaretIndex - excess : 30;
+                tbFluidName.Text = tbFluidName.Text.Remove(start, excess);
+                tbFluidName.CaretIndex = start;
             }
         }
 

@@ -158,8 +158,10 @@ namespace WellboreView3D
 		{
 			if (tbProppantName.Text.Length > 30)
 			{
-				tbProppantName.Text = tbProppantName.Text.Remove(30);
-				tbProppantName.CaretIndex = tbProppantName.Text.Length;
+				int excess = tbProppantName.Text.Length - 30;
+				int start = tbProppantName.CaretIndex >= excess ? tbProppantName.CaretIndex - excess : 30;
+				tbProppantName.Text = tbProppantName.Text.Remove(start, excess);
+				tbProppantName.CaretIndex = start;
 			}
 		}
 
