@@ -101,10 +101,14 @@ namespace CloudExport.App.Services
                     // wait for next
                     await Task.Delay(refreshDelay, cancellationToken);
                 }
+                catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+                {
+                    break;
+                }
                 catch (Exception ex)
                 {
                     _logger.LogError("An error has occurred in JobScannerHostedService. Message: " + ex.Message + " \n Stack: " + ex.StackTrace);
-                    Task.Delay(errorDelay, cancellationToken).Wait(cancellationToken);
+                    await Task.Delay(errorDelay, cancellationToken);
                 }
             }
         }
