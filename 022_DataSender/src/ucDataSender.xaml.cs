@@ -21,7 +21,7 @@ namespace DataSender
         /// <summary>
         /// Direction of the animation: false while the bar grows and true while it shrinks.
         /// </summary>
-        bool bb = false;
+        bool shrinking = false;
         public DataSenderPort dataSenderPort;
         double rectangleWidth = 0;
         bool dataRepeater=false;
@@ -94,7 +94,7 @@ namespace DataSender
         private void Timer_Tick(object sender, EventArgs e)
         {
             try { 
-            if (!bb)
+            if (!shrinking)
             {
                 if (rectangleWidth < 60)
                 {
@@ -102,7 +102,7 @@ namespace DataSender
                 }
                 else
                 {
-                    bb = true;
+                    shrinking = true;
                     rcStatus.HorizontalAlignment = HorizontalAlignment.Right;
                 }
             }
@@ -114,7 +114,7 @@ namespace DataSender
                 }
                 else
                 {
-                    bb = false;
+                    shrinking = false;
                     rcStatus.HorizontalAlignment = HorizontalAlignment.Left;
                     lblStatus.Visibility = Visibility.Visible;
                     rcStatus.Visibility = Visibility.Hidden;
