@@ -344,7 +344,6 @@ namespace WellboreView3D
                                 res = db.CreateTableUnitList(identifier);
                                 if (res)
                                 {
-                                    var dictionary = this.dictionary;
                                     dbList[selectedDbIndex].jobList[selectedJobIndex].unitList = db.ReadUnitList(identifier, dictionary);
                                     GenerateData();
                                 }
