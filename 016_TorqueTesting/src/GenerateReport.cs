@@ -343,8 +343,7 @@ namespace TorqueTesting
                     }
                     else
                     {
-                        var a = ReplaceBookmarks(wd, -1);
-                        await a;
+                        await ReplaceBookmarks(wd, -1);
 
                         for (int flangeId = 0; flangeId < TestingData.Flanges.Count; flangeId++)
                         {
