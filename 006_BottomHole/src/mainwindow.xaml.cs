@@ -339,7 +339,7 @@ namespace BottomHole
                         string ip = "";
                         string identifier = "";
 
-                        char[] splitTab = { (char)';' };
+                        char[] splitTab = { ';' };
                         string[] tmpStr = selectedJob.Split(splitTab);
                         if (tmpStr.Length == 2)
                         {
