@@ -142,7 +142,7 @@ namespace WellboreView3D
 
             if (dgPipeSizes1.SelectedIndex != -1)
             {
-                PipeSizes.PipeSizeType ps = psMain.PipeList[(int)dgPipeSizes1.SelectedIndex];
+                PipeSizes.PipeSizeType ps = psMain.PipeList[dgPipeSizes1.SelectedIndex];
                 if (ps != null)
                 {
                     if (psAll.PipeList.Count > 0)

@@ -175,7 +175,7 @@ namespace WellboreView3D
                         {
                             var shearRate = (float)WellboreCalc.ShearRate_1_s(wellboreData.dischargeFlowRate, rheologyDataContrPoint.Np, controlSegment.wellTubularDataPoint, wellboreData.pumpingMode);
 
-                            dataTypes[k++].value = (float)shearRate;
+                            dataTypes[k++].value = shearRate;
                             dataTypes[k - 1].value = ConvertValue(dataTypes[k - 1].value,
                                 BottomHoleSettings.Units.CALC_SHEAR_RATE,
                                 channelLists.toSaveInDatabase[k - 1].unit);
@@ -309,7 +309,7 @@ namespace WellboreView3D
                     {
                         var shearRate = (float)WellboreCalc.ShearRate_1_s(wellboreData.dischargeFlowRate, rheologyDataBottomHole.Np, injectionSegment.wellTubularDataPoint, wellboreData.pumpingMode);
 
-                        dataTypes[k++].value = (float)shearRate;
+                        dataTypes[k++].value = shearRate;
                         dataTypes[k - 1].value = ConvertValue(dataTypes[k - 1].value,
                             BottomHoleSettings.Units.CALC_SHEAR_RATE,
                             channelLists.toSaveInDatabase[k - 1].unit);

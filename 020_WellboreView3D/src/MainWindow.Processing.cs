@@ -557,7 +557,7 @@ namespace WellboreView3D
                 jobData.PumpingSchedule = new PumpingScheduleType(db);
             }
             serverList = DB.GetServerList(Environment.MachineName, primaryServer, secondaryServer, serverIpList, mainData.SQLServerName);
-            JobSettings modal = new JobSettings(mainData, ldData, jobData, dictionary, mode, ref dbList, serverList, selectedDbIndex, selectedJobIndex, !licStatus.valid, (int)selectedConfiguration);
+            JobSettings modal = new JobSettings(mainData, ldData, jobData, dictionary, mode, ref dbList, serverList, selectedDbIndex, selectedJobIndex, !licStatus.valid, selectedConfiguration);
             if (IsLoaded)
                 modal.Owner = this;
             inSettings = true;

@@ -686,7 +686,7 @@ namespace WellboreView3D
                 double lineA = -ez / ex;
                 double lineB = -ey / ex;
  
-                int pointCount = (int)((Settings.pointsOnCircle + 1)/2);
+                int pointCount = (Settings.pointsOnCircle + 1)/2;
 
                 double interval = length / (pointCount - 1);
                 double currentY = Min;
