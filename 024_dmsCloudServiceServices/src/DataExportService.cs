@@ -648,7 +648,7 @@ namespace dmsCloudService.Services
                         var request = await this.BuildExportApiRequestExistingJob(exportChannels, job);
                         if (request != null && request is ExportJobDataRequestApi)
                         {
-                            this.StartExportNewUnits((ExportJobDataRequestApi)request, token);
+                            this.StartExportNewUnits(request, token);
                         }
                     }
                 }

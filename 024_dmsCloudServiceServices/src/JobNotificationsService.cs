@@ -136,8 +136,7 @@ namespace dmsCloudService.Services
             JobResponse job = jobResponses.FirstOrDefault(c => c.Identifier == exportJob.Key);
             if (job == null)
             {
-                JobResponse jobResponse = await jobService.GetByIdentifier(exportJob.Key);
-                job = jobResponse;
+                job = await jobService.GetByIdentifier(exportJob.Key);
             }
             if (job != null)
             {

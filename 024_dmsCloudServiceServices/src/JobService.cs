@@ -56,9 +56,7 @@ namespace dmsCloudService.Services
 
         public async Task<IEnumerable<JobResponse>> GetJobs()
         {
-            var dbJobs = await jobRepository.GetAllJobsDescendingOrder();
-
-            var jobs = dbJobs;
+            var jobs = await jobRepository.GetAllJobsDescendingOrder();
 
             if (jobs == null || jobs.Count() == 0)
                 return Enumerable.Empty<JobResponse>();
@@ -89,8 +87,7 @@ namespace dmsCloudService.Services
             
             var j = await jobRepository.GetJobByIdentifier(jobIdentifier);
 
-            var request = mapper.Map<JobResponse>(j);
-            return request;
+            return mapper.Map<JobResponse>(j);
         }
 
         public async Task<JobResponse> GetByIdentifierWithStatuses(string jobIdentifier)
@@ -144,9 +141,7 @@ namespace dmsCloudService.Services
         {
             var jobs = await jobRepository.GetJobsByIdentifiersDescendingOrder(jobIdentifiers);
 
-            var request = mapper.Map<IEnumerable<JobResponse>>(jobs);
-
-            return request;
+            return mapper.Map<IEnumerable<JobResponse>>(jobs);
         }
 
         public async Task<bool> UpdateCloudJobStopTimeOnCompletion(string identifier, string accessToken)
