@@ -593,7 +593,7 @@ namespace dmsCloudService.Services
                 jobUnitDictionary.Add(jobIdentifier, new Dictionary<string, List<string>>());
                 foreach (var unitConnection in this.exportMonitor.GetCurrentExportingUnitConnectionsByJobIdentifier(jobIdentifier))
                 {
-                    jobUnitDictionary[jobIdentifier].Add(unitConnection, this.exportMonitor.GetCurrentExportingChannelNamesByJobIdentifierndUnitConnection(jobIdentifier, unitConnection));
+                    jobUnitDictionary[jobIdentifier].Add(unitConnection, this.exportMonitor.GetCurrentExportingChannelNamesByJobIdentifierAndUnitConnection(jobIdentifier, unitConnection));
                 }
             }
 
@@ -609,7 +609,7 @@ namespace dmsCloudService.Services
                     List<ExportChannel> exportChannels = new List<ExportChannel>();
                     foreach (var unit in jobUnitDictionary[jobIdentifier].Keys)
                     {
-                        var channelsToExport = (await this.channelService.GetExportChannelsByJobIdentifiersAndUnitConnection(jobIdentifier, unit)).Where(_=>jobUnitDictionary[jobIdentifier][unit].FirstOrDefault(c=> _.Channel.Name == c) == null);
+                        var channelsToExport = (await this.channelService.GetExportChannelsByJobIdentifiersAndUnitConnection(jobIdentifier, unit)).Where(exportChannel=>jobUnitDictionary[jobIdentifier][unit].FirstOrDefault(c=> exportChannel.Channel.Name == c) == null);
                         
                         if (channelsToExport.Any())
                         {

@@ -84,7 +84,7 @@ namespace dmsCloudService.Services
                     importMonitor.ImportResponse.ImportId = Guid.NewGuid();
                 }
 
-                foreach (var importJob in importMonitor.ImportResponse.Jobs.Where(_ => jobsToImport.Any(j => j.Id == _.Key)))
+                foreach (var importJob in importMonitor.ImportResponse.Jobs.Where(entry => jobsToImport.Any(j => j.Id == entry.Key)))
                 {
                     _ = Task.Factory.StartNew(async () => { await ImportData(importJob.Value); });
                     _ = Task.Factory.StartNew(async () => { await ImportEvents(importJob.Value); });
@@ -281,13 +281,13 @@ namespace dmsCloudService.Services
                 log.LogInformation($"Import job {importJob.Identifier} completed, lastProcessed {lastProcessed}");
 
                 var cloudJob = await dmsCloudApiClient.GetJobById(importJob.Id, exportMonitor.AccessToken, exportMonitor.Headers);
-                var jobSizeMb = await CalculateJobSize(importJob.Identifier);
+                var jobSizeKb = await CalculateJobSize(importJob.Identifier);
                 log.LogInformation($"Updating job: {importJob.Identifier} with StopTime {cloudJob.StopTime}");
                 await jobRepository.UpdateJob(cloudJob.StandardIdentifier,
                     cloudJob.StopTime == null ? null 
                             : DateTimeProvider.ApplyTimeZone(DateTimeProvider.ApplyTimeZoneInverted(cloudJob.StopTime.GetValueOrDefault(), cloudJob.TimeZone), DateTimeProvider.GetRegionName(TimeZoneInfo.Local)),
                     true,
-                    jobSizeMb);
+                    jobSizeKb);
             }
 
             importMonitor.UpdateJobImportStatus(importJob.Id, importJob.CancellationTokenSource.Token.IsCancellationRequested

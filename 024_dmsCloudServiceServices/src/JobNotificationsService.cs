@@ -145,12 +145,12 @@ namespace dmsCloudService.Services
                     case ExportStatus.Started:
                         if (!job.IsStarted)
                         {
-                            await SendJobStatusUpdate(job, l =>
+                            await SendJobStatusUpdate(job, jobToUpdate =>
                             {
-                                l.IsStarted = true;
-                                l.IsPaused = false;
-                                l.IsFailed = false;
-                                l.IsCompleted = false;
+                                jobToUpdate.IsStarted = true;
+                                jobToUpdate.IsPaused = false;
+                                jobToUpdate.IsFailed = false;
+                                jobToUpdate.IsCompleted = false;
                             });
                         }
                         break;
@@ -158,12 +158,12 @@ namespace dmsCloudService.Services
                     case ExportStatus.Paused:
                         if (!job.IsPaused && !job.IsCompleted && !job.IsFailed)
                         {
-                            await SendJobStatusUpdate(job, s =>
+                            await SendJobStatusUpdate(job, jobToUpdate =>
                             {
-                                s.IsStarted = false;
-                                s.IsPaused = true;
-                                s.IsFailed = false;
-                                s.IsCompleted = false;
+                                jobToUpdate.IsStarted = false;
+                                jobToUpdate.IsPaused = true;
+                                jobToUpdate.IsFailed = false;
+                                jobToUpdate.IsCompleted = false;
                             });
                         }
                         break;
@@ -229,20 +229,20 @@ namespace dmsCloudService.Services
             try
             {
                 statusUpdateAction.Invoke(job);
-                JobResponse jobResponseIndex = jobResponses.FirstOrDefault(c => c.Identifier == job.Identifier);
-                if (jobResponseIndex != null)
+                JobResponse cachedJob = jobResponses.FirstOrDefault(c => c.Identifier == job.Identifier);
+                if (cachedJob != null)
                 {
-                    jobResponseIndex.Identifier = job.Identifier;
-                    jobResponseIndex.Name = job.Name;
-                    jobResponseIndex.StartTime = job.StartTime;
-                    jobResponseIndex.StopTime = job.StopTime;
-                    jobResponseIndex.IsLive = job.IsLive;
-                    jobResponseIndex.IsStarted = job.IsStarted;
-                    jobResponseIndex.IsPaused = job.IsPaused;
-                    jobResponseIndex.IsFailed = job.IsFailed;
-                    jobResponseIndex.IsCompleted = job.IsCompleted;
-                    jobResponseIndex.IsDisabled = job.IsDisabled;
-                    jobResponseIndex.AllSettingsNone = job.AllSettingsNone;
+                    cachedJob.Identifier = job.Identifier;
+                    cachedJob.Name = job.Name;
+                    cachedJob.StartTime = job.StartTime;
+                    cachedJob.StopTime = job.StopTime;
+                    cachedJob.IsLive = job.IsLive;
+                    cachedJob.IsStarted = job.IsStarted;
+                    cachedJob.IsPaused = job.IsPaused;
+                    cachedJob.IsFailed = job.IsFailed;
+                    cachedJob.IsCompleted = job.IsCompleted;
+                    cachedJob.IsDisabled = job.IsDisabled;
+                    cachedJob.AllSettingsNone = job.AllSettingsNone;
                 }
                 await hubContext.Clients.Group(JobNotificationsGroupName).JobStatusUpdated(job);
             }

@@ -61,42 +61,42 @@ namespace dmsCloudService.Services
             if (jobs == null || jobs.Count() == 0)
                 return Enumerable.Empty<JobResponse>();
 
-            var request = mapper.Map<IEnumerable<JobResponse>>(jobs);
+            var jobResponses = mapper.Map<IEnumerable<JobResponse>>(jobs);
 
             _ = Task.Run(() =>
                 JobsListStatusesRequested?.Invoke(this, jobs.Select(c => c.Identifier)));
 
-            return request;
+            return jobResponses;
         }
 
         public IEnumerable<JobResponse> GetJobsWithStatuses(IEnumerable<string> jobIdentifiers = null)
         {
             var jobs = jobIdentifiers != null ? (jobIdentifiers.Count() == 0 ? Enumerable.Empty<Job>() : jobRepository.GetJobsByIdentifiersDescendingOrder(jobIdentifiers).Result) : jobRepository.GetAllJobsDescendingOrder().Result;
 
-            var request = mapper.Map<IEnumerable<JobResponse>>(jobs);
+            var jobResponses = mapper.Map<IEnumerable<JobResponse>>(jobs);
 
             exportMonitor.GetCurrentExportSetting();
-            foreach (var j in request)
+            foreach (var jobResponse in jobResponses)
             {
-                yield return GetJobWithStatuses(j);
+                yield return GetJobWithStatuses(jobResponse);
             }
         }
 
         public async Task<JobResponse> GetByIdentifier(string jobIdentifier)
         {
             
-            var j = await jobRepository.GetJobByIdentifier(jobIdentifier);
+            var job = await jobRepository.GetJobByIdentifier(jobIdentifier);
 
-            return mapper.Map<JobResponse>(j);
+            return mapper.Map<JobResponse>(job);
         }
 
         public async Task<JobResponse> GetByIdentifierWithStatuses(string jobIdentifier)
         {
-            var j = await jobRepository.GetJobByIdentifier(jobIdentifier);
+            var job = await jobRepository.GetJobByIdentifier(jobIdentifier);
 
-            var request = mapper.Map<JobResponse>(j);
+            var jobResponse = mapper.Map<JobResponse>(job);
 
-            return GetJobWithStatuses(request);
+            return GetJobWithStatuses(jobResponse);
         }
 
         private JobResponse GetJobWithStatuses(JobResponse job)
@@ -127,11 +127,11 @@ namespace dmsCloudService.Services
                     allUnitsSettingsNone = false;
             }
 
-            var isCloudCompleted = dmsCloudApiClient.GetJobByIdentifierShort(job.Identifier, exportMonitor.AccessToken, exportMonitor.Headers).Result;
+            var cloudJob = dmsCloudApiClient.GetJobByIdentifierShort(job.Identifier, exportMonitor.AccessToken, exportMonitor.Headers).Result;
 
             job.AllSettingsNone = allUnitsSettingsNone;
 
-            job.IsCompleted = allChannelsSelected && isCloudCompleted != null && isCloudCompleted.StopTime != null && !job.IsStarted ? true : false;
+            job.IsCompleted = allChannelsSelected && cloudJob != null && cloudJob.StopTime != null && !job.IsStarted ? true : false;
 
             job.IsDisabled = false;
             return job;

@@ -617,7 +617,7 @@ namespace dmsCloudService.Services.Monitors
             return ExportChannels.Where(c => c.JobIdentifier == jobIdentifier).Select(c => c.UnitConnection).Distinct().ToList();
         }
 
-        public List<string> GetCurrentExportingChannelNamesByJobIdentifierndUnitConnection(string jobIdentifier, string unitConnection)
+        public List<string> GetCurrentExportingChannelNamesByJobIdentifierAndUnitConnection(string jobIdentifier, string unitConnection)
         {
             return ExportChannels.Where(c => c.JobIdentifier == jobIdentifier && c.UnitConnection == unitConnection).Select(c => c.Channel.Name).Distinct().ToList();
         }
