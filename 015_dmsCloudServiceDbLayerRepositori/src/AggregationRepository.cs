@@ -19,7 +19,7 @@ namespace dmsCloudService.DbLayer.Repositories
             return await LoadSingleAsync<int>(sql);
         }
 
-        public async Task<DateTime?> GetLatestTimestampByChannel(string jobIdentifier, string unitConnection)
+        public async Task<DateTime?> GetLatestTimestampByUnit(string jobIdentifier, string unitConnection)
         {
             var sql = "select max(DateTime) " +
                       $"from [{EscapeIdentifier(jobIdentifier)}_Data_{EscapeIdentifier(unitConnection)}]";

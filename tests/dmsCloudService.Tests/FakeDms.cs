@@ -131,6 +131,6 @@ namespace dmsCloudService.Tests
         public Task DropJobRelatedTables(string job) { CreatedTables.RemoveAll(t => t.StartsWith(job + "_")); return Task.CompletedTask; }
 
         public Task<int> GetRecordCountByUnit(string job, string unit) => GetRecordsCount(job, unit);
-        public Task<DateTime?> GetLatestTimestampByChannel(string job, string unit) => Task.FromResult(Of(Rows, Key(job, unit)).Select(r => (DateTime?)r["DateTime"]).Max());
+        public Task<DateTime?> GetLatestTimestampByUnit(string job, string unit) => Task.FromResult(Of(Rows, Key(job, unit)).Select(r => (DateTime?)r["DateTime"]).Max());
     }
 }

@@ -7,6 +7,6 @@ namespace dmsCloudService.DbLayer.Repositories.Interfaces
     {
         Task<int> GetRecordCountByUnit(string jobIdentifier, string unitConnection);
 
-        Task<DateTime?> GetLatestTimestampByChannel(string jobIdentifier, string unitConnection);
+        Task<DateTime?> GetLatestTimestampByUnit(string jobIdentifier, string unitConnection);
     }
 }
