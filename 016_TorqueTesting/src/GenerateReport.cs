@@ -537,7 +537,7 @@ namespace TorqueTesting
         private async Task RunDataViewerAsync(string mode, string settingsFile, string outputFileName, DateTime jobStart, DateTime jobEnd, string title = "", bool quick = true)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            Process dataViewer = new Process();
+            using Process dataViewer = new Process();
             string arguments = dmslib.Constants.DMSCONFIG + Path.Combine(mainData.mainDirectoryPath, mainData.configFolder, mainData.dmsConfigFileName);
             if (quick)
                 arguments += " " + dmslib.Constants.AP_QUICK_JOBREPORT;
@@ -575,22 +575,11 @@ namespace TorqueTesting
 
             dataViewer.Start();
 
-            try
-            {
-                await Task.Run(() =>
-                {
-                    while (!dataViewer.WaitForExit(100))
-                        cancellationToken.ThrowIfCancellationRequested();
-                }, cancellationToken);
-            }
-            finally
-            {
-                dataViewer.Dispose();
-            }
+            await dataViewer.WaitForExitAsync(cancellationToken);
         }
         private async Task RunEventLoggerAsync(DateTime jobStart, DateTime jobEnd, bool quick)
         {
-            Process ev = new Process();
+            using Process ev = new Process();
             string arguments = dmslib.Constants.DMSCONFIG + Path.Combine(mainData.mainDirectoryPath, mainData.configFolder, mainData.dmsConfigFileName);
             if (quick)
                 arguments += " " + dmslib.Constants.AP_QUICK_JOBREPORT;
@@ -628,18 +617,7 @@ namespace TorqueTesting
 
             ev.Start();
 
-            try
-            {
-                await Task.Run(() =>
-                {
-                    while (!ev.WaitForExit(100))
-                        cancellationToken.ThrowIfCancellationRequested();
-                }, cancellationToken);
-            }
-            finally
-            {
-                ev.Dispose();
-            }
+            await ev.WaitForExitAsync(cancellationToken);
         }
         private string GetBookmarkValueFromProperties(string bookmark)
         {
