@@ -105,12 +105,11 @@ namespace PLCComm
         /// <returns></returns>
         public byte[] ReadBytes(int count)
         {
-            // If fewer than count bytes are queued, the loop throws partway through, and the bytes
-            // read so far are already consumed.
+            // If fewer than count bytes are queued, the loop throws before it consumes any of them.
             byte[] bts = new byte[count];
             for (int i = 0; i < count; i++)
             {
-                if (Count() > 0)
+                if (Count() >= count - i)
                 {
                     byte b = buffer[readPointer];
                     IncrementReadPointer();

@@ -60,7 +60,7 @@ namespace RingBuffer
             byte[] result = new byte[count];
             for(int i=0; i<count; i++)
             {
-                if(Count > 0)
+                if(Count >= count - i)
                 {
                     byte b = buffer[readPointer];
                     IncrementReadPointer();

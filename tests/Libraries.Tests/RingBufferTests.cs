@@ -25,6 +25,7 @@ namespace Libraries.Tests
             var buffer = new FIFOBuffer(3);
             buffer.WriteBytes(new byte[] { 7, 8 });
             Assert.ThrowsAny<Exception>(() => buffer.WriteByte(9));
+            Assert.ThrowsAny<Exception>(() => buffer.ReadBytes(3));
             Assert.Equal(new byte[] { 7, 8 }, buffer.ReadBytes(2));
             Assert.ThrowsAny<Exception>(() => buffer.ReadByte());
             Assert.ThrowsAny<Exception>(() => buffer.ReadBytes(1));
