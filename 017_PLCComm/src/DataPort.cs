@@ -467,7 +467,8 @@ namespace PLCComm
 
             dataPortObject = new DataPortObject(serialPortName);
             dataPortObject.fifoBuffer.Clear();
-            dataPortObject.serialPort.DiscardInBuffer();
+            if (dataPortObject.serialPort.IsOpen)
+                dataPortObject.serialPort.DiscardInBuffer();
             AddEvents();
         }
 
