@@ -658,7 +658,14 @@ namespace dmsCloudService.Services
 
         private async Task NotifyRefreshItemsByJobIdentifier(object sender, string jobIdentifier)
         {
-            await this.dmsCloudApiClient.NotifyRefreshItemsByJobIdentifier(jobIdentifier, this.exportMonitor.AccessToken, this.exportMonitor.Headers);
+            try
+            {
+                await this.dmsCloudApiClient.NotifyRefreshItemsByJobIdentifier(jobIdentifier, this.exportMonitor.AccessToken, this.exportMonitor.Headers);
+            }
+            catch (Exception e)
+            {
+                log.LogWarning($"Error while sending NotifyRefreshItemsByJobIdentifier for job " + jobIdentifier + ": " + e.Message + "\n" + e.StackTrace);
+            }
         }
 
         private int GetBlockSizeByChannelsCount(int channelsCount)

@@ -1,16 +1,22 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net.Http;
 using System.Net.Http.Json;
 using System.Threading;
 using System.Threading.Tasks;
+using dmsCloudService.ApiClient;
 using dmsCloudService.ApiClient.Responses;
+using dmsCloudService.Caches;
 using dmsCloudService.Common.Enums;
 using dmsCloudService.DbLayer.Entities;
+using dmsCloudService.Services;
 using dmsCloudService.Services.Enums;
+using dmsCloudService.Services.Monitors;
 using dmsCloudService.Services.Requests;
 using dmsCloudService.Services.Responses;
 using dmsCloudService.Services.Settings;
+using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 
 namespace dmsCloudService.Tests
@@ -158,6 +164,21 @@ namespace dmsCloudService.Tests
 
             Assert.Equal(new[] { 2500, 1250, 1250 }, c.Store.DataPosts);
             AssertAllRowsSentOnce(c, 5000);
+        }
+
+        [Fact]
+        public void DataExportService_survives_a_failed_refresh_notice_when_a_jobs_data_is_cleared()
+        {
+            // no cloud on port 1; an exception leaving the cleared-data handler would end the service's process,
+            // here xunit's synchronization context catches it and fails the test
+            var dms = new FakeDms();
+            var monitor = new ExportMonitor();
+            var cloud = new DmsCloudApiClient(new HttpClient { BaseAddress = new Uri("http://127.0.0.1:1/") });
+            new DataExportService(NullLogger<DataExportService>.Instance, dms, dms, dms, dms, dms, dms, null, cloud, monitor, new UnitsCache(dms, dms),
+                new ChannelService(dms, monitor), null, null);
+            monitor.StartExportBlock("J1", "COM1", null);
+
+            monitor.ClearExportBlock("J1", "COM1", null);
         }
 
         [Fact]
