@@ -199,7 +199,7 @@ namespace dmsCloudService.Services
         private async Task ImportData(ImportJobResponse importJob)
         {
             long lastProcessed = 0;
-            var jobChannelDataResponse = new ApiClient.Responses.FullJobChannelDataResponse();
+            ApiClient.Responses.FullJobChannelDataResponse jobChannelDataResponse = null;
 
             do
             {

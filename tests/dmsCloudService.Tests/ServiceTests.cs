@@ -270,6 +270,36 @@ namespace dmsCloudService.Tests
             Assert.Equal(importId, response.ImportId);
         }
 
+        /// <summary>
+        /// Sends to the cloud stand-in; the first channel data request fails as on a dropped connection
+        /// </summary>
+        private sealed class FirstDataRequestFails : DelegatingHandler
+        {
+            private int dataRequests;
+
+            public FirstDataRequestFails() : base(new HttpClientHandler()) { }
+
+            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken token)
+                => request.RequestUri.AbsolutePath.EndsWith("/data") && Interlocked.Increment(ref dataRequests) == 1
+                    ? throw new HttpRequestException("connection reset") : base.SendAsync(request, token);
+        }
+
+        [Fact]
+        public async Task DataImportService_imports_the_data_after_a_failed_first_data_request()
+        {
+            await using var c = await Context.Start();
+            var cloudJob = await CloudJob(c, "J9", 3);
+            var cloud = new DmsCloudApiClient(new HttpClient(new FirstDataRequestFails()) { BaseAddress = new Uri(c.CloudClient.BaseUrl) });
+            var service = new DataImportService(c.ExportMonitor, c.ImportMonitor, c.Dms, c.Dms, c.Dms, c.Dms, c.Dms, c.Dms, c.Dms, cloud, null, c.Mapper,
+                NullLogger<DataImportService>.Instance);
+
+            var response = await service.ImportJobsFromCloudAsync(new[] { new ImportJobRequest { Id = cloudJob.Id, Identifier = "J9" } });
+            await Context.Until(() => response.Jobs[cloudJob.Id].Status == ImportStatus.Completed);
+
+            Assert.Equal("Import data error", response.Jobs[cloudJob.Id].ErrorLogs.Single().Header);
+            Assert.Equal(new[] { 1.5, 3, 4.5 }, c.Dms.Rows["J9|COM1"].Select(r => (double)r["p1"]));
+        }
+
         [Fact]
         public async Task DataImportService_reports_a_cancelled_import_as_canceled()
         {
