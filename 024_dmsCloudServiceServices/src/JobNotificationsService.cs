@@ -98,7 +98,11 @@ namespace dmsCloudService.Services
                             }
                             else if (!AreJobsEqual(newJob, jobsMap[newJob.Identifier]))
                             {
-                                JobResponse jobResponse = jobResponses.FirstOrDefault(c => c.Identifier == newJob.Identifier);
+                                JobResponse jobResponse;
+                                lock (jobResponses)
+                                {
+                                    jobResponse = jobResponses.FirstOrDefault(c => c.Identifier == newJob.Identifier);
+                                }
 
                                 if (jobResponse != null)
                                 {
@@ -133,7 +137,11 @@ namespace dmsCloudService.Services
 
         private async Task UpdateJobStatus(object sender, KeyValuePair<string, ExportStatus> exportJob)
         {
-            JobResponse job = jobResponses.FirstOrDefault(c => c.Identifier == exportJob.Key);
+            JobResponse job;
+            lock (jobResponses)
+            {
+                job = jobResponses.FirstOrDefault(c => c.Identifier == exportJob.Key);
+            }
             if (job == null)
             {
                 job = await jobService.GetByIdentifier(exportJob.Key);
@@ -229,7 +237,11 @@ namespace dmsCloudService.Services
             try
             {
                 statusUpdateAction.Invoke(job);
-                JobResponse cachedJob = jobResponses.FirstOrDefault(c => c.Identifier == job.Identifier);
+                JobResponse cachedJob;
+                lock (jobResponses)
+                {
+                    cachedJob = jobResponses.FirstOrDefault(c => c.Identifier == job.Identifier);
+                }
                 if (cachedJob != null)
                 {
                     cachedJob.Identifier = job.Identifier;
@@ -284,19 +296,26 @@ namespace dmsCloudService.Services
             foreach (JobResponse job in jobs)
             {
                 await hubContext.Clients.Group(JobNotificationsGroupName).JobStatusUpdated(job);
-                JobResponse jobToDelete = jobResponses.FirstOrDefault(c => c.Identifier == job.Identifier);
-                if (jobToDelete != null)
+                lock (jobResponses)
                 {
-                    jobResponses.Remove(jobToDelete);
+                    JobResponse jobToDelete = jobResponses.FirstOrDefault(c => c.Identifier == job.Identifier);
+                    if (jobToDelete != null)
+                    {
+                        jobResponses.Remove(jobToDelete);
+                    }
+                    jobResponses.Add(job);
                 }
-                jobResponses.Add(job);
             }
         }
 
         public async Task UpdateJob(object sender, string jobIdentifier)
         {
             JobResponse job = await jobService.GetByIdentifier(jobIdentifier);
-            JobResponse jobResponseToUpdate = jobResponses.FirstOrDefault(c => c.Identifier == jobIdentifier);
+            JobResponse jobResponseToUpdate;
+            lock (jobResponses)
+            {
+                jobResponseToUpdate = jobResponses.FirstOrDefault(c => c.Identifier == jobIdentifier);
+            }
             if(jobResponseToUpdate != null)
             {
                 jobResponseToUpdate.StartTime = job.StartTime;
