@@ -97,7 +97,8 @@ namespace Outlook
             Microsoft.Office.Interop.Outlook.Accounts accounts = application.Session.Accounts;
             foreach (Microsoft.Office.Interop.Outlook.Account account in accounts)
             {
-                return account;
+                if (string.Equals(account.SmtpAddress, smtpAddress, StringComparison.OrdinalIgnoreCase))
+                    return account;
             }
             throw new System.Exception(string.Format("No Account with SmtpAddress: {0} exists!", smtpAddress));
         }

@@ -24,7 +24,7 @@ namespace Microsoft.Office.Interop.Outlook
         public NameSpace GetNamespace(string Type) => Session;
     }
 
-    public class Account { }
+    public class Account { public string SmtpAddress { get; set; } }
     public class Accounts : IEnumerable
     {
         private readonly List<Account> items = new List<Account>();
