@@ -315,7 +315,7 @@ namespace Outlook
             if (string.IsNullOrWhiteSpace(newContact.emailAddress))
                 return false;
 
-            if (CheckIfContactExists(mainData, newContact))
+            if (!CheckIfContactExists(mainData, newContact))
                 return false;
 
             Microsoft.Office.Interop.Outlook.ContactItem contactItem = null;
