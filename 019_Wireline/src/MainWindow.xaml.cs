@@ -364,7 +364,7 @@ namespace Wireline
 
         private void timer2_Timer(object sender, EventArgs e)
         {
-            RefreshData();
+            lock (data) RefreshData();
         }
 
         void NamedPipe_StartListen(string namedPipe, int maxNumberOfServerInstances)
@@ -1024,7 +1024,7 @@ namespace Wireline
                         for (int j = 0; j < ch.Count; j++) lastNums.Add(0);
                     }
                     int num = 0;
-                    data.Clear();
+                    lock (data) data.Clear();
                     channelListChanged = false;
                     while (!programClosed)
                     {
@@ -1061,7 +1061,7 @@ namespace Wireline
                                         {
                                             datarow[j] = rows[j][i].value;
                                         }
-                                        data.Add(new RecordDataType { dateTime = rows[0][i].dateTime, data = datarow });
+                                        lock (data) data.Add(new RecordDataType { dateTime = rows[0][i].dateTime, data = datarow });
                                     }
                                 }
                             }
@@ -1085,8 +1085,11 @@ namespace Wireline
 
         private void btnResetIncTension_Click(object sender, RoutedEventArgs e)
         {
-            if (data.Count > 0) incTensionOffset = data.Last().data[1];
-            else incTensionOffset = 0;
+            lock (data)
+            {
+                if (data.Count > 0) incTensionOffset = data.Last().data[1];
+                else incTensionOffset = 0;
+            }
         }
 
         private void Window_SizeChanged(object sender, SizeChangedEventArgs e)
