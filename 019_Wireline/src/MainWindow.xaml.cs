@@ -1042,6 +1042,11 @@ namespace Wireline
                                 break;
                             }
                         }
+                        else
+                        {
+                            Thread.Sleep(200);
+                            continue;
+                        }
 
                         int num2 = GetTheLowestValue(nums);
 
