@@ -1284,6 +1284,7 @@ namespace WellboreView3D
 
             annotation.Text = GetPerforarationAnnotationText();
 
+            if (!chart.View3D.Annotations.Contains(annotation))
                 ((System.Collections.Generic.List<LightningChartLib.WPF.Charting.Annotations.Annotation3D>)chart.View3D.Annotations).Add(annotation);
 
         }
