@@ -175,6 +175,7 @@ namespace TorqueTesting
         private void LblPdf_MouseUp(object sender, MouseButtonEventArgs e)
         {
             var item = (TestingAndReportData)LvJobs.SelectedItem;
+            if (item == null) return;
             if (item.PdfExists)
             {
                 Process.Start(new ProcessStartInfo(item.PdfFilepath) { UseShellExecute = true });
@@ -184,6 +185,7 @@ namespace TorqueTesting
         private void LblDoc_MouseUp(object sender, MouseButtonEventArgs e)
         {
             var item = (TestingAndReportData)LvJobs.SelectedItem;
+            if (item == null) return;
             if (item.DocExists)
             {
                 Process.Start(new ProcessStartInfo(item.DocFilepath) { UseShellExecute = true });
