@@ -248,6 +248,7 @@ namespace TorqueTesting
         }
 
         private void Window_Closing(object sender, CancelEventArgs e) {
+            if (Data == null) return;
             var res = false;
             if (Data.JobInfo != null && DmsDB.JobRunning) {
                 SaveProgress();                
