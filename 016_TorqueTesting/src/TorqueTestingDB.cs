@@ -128,7 +128,7 @@ namespace TorqueTesting {
             torqueTestingDB.Bolts.Add( new Bolt() { Size = "1-3/4\"", SizeInch = 1.75, LoadLbs = 131109, NutSize = "2-3/4\"" } );
             torqueTestingDB.Bolts.Add( new Bolt() { Size = "1-7/8\"", SizeInch = 1.875, LoadLbs = 152013, NutSize = "2-15/16\"" } );
             torqueTestingDB.Bolts.Add( new Bolt() { Size = "2\"", SizeInch = 2.0, LoadLbs = 174462, NutSize = "3-1/8\"" } );
-            torqueTestingDB.Bolts.Add( new Bolt() { Size = "2-1/8\"", SizeInch = 2.125, LoadLbs = 198456, NutSize = "3-15/16\"" } );
+            torqueTestingDB.Bolts.Add( new Bolt() { Size = "2-1/8\"", SizeInch = 2.125, LoadLbs = 198456, NutSize = "3-5/16\"" } );
             torqueTestingDB.Bolts.Add( new Bolt() { Size = "2-1/4\"", SizeInch = 2.25, LoadLbs = 223996, NutSize = "3-1/2\"" } );
             torqueTestingDB.Bolts.Add( new Bolt() { Size = "2-1/2\"", SizeInch = 2.5, LoadLbs = 253075, NutSize = "3-7/8\"" } );
             torqueTestingDB.Bolts.Add( new Bolt() { Size = "3\"", SizeInch = 3.0, LoadLbs = 370672, NutSize = "4-5/8\"" } );
