@@ -94,9 +94,9 @@ namespace TorqueTesting {
                 var jsonSring = JsonSerializer.Serialize(torqueTestingDB);
                 File.WriteAllText(filepath, jsonSring);
             } catch (System.Exception ex) {
-                // Failures go only to debug output, so the caller cannot tell whether the write
-                // happened.
+                // The user is told, as Load does for a file it cannot read.
                 Debug.WriteLine(ex.Message);
+                MessageBox.Show( "Cannot write DB file " +  filepath, "Error");
                 
             }
         }
