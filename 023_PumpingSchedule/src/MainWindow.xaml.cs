@@ -420,6 +420,7 @@ namespace PumpingSchedule
 
 		private void Window_Closing(object sender, CancelEventArgs e)
 		{
+			if (mainData == null) return;
 			if (!string.IsNullOrEmpty (jobReportDestinationPictureFile))
 			{
 				ExportData (jobReportDestinationPictureFile, false);
