@@ -480,10 +480,15 @@ namespace BottomHole
             string connectionString = DB.GetConnectionString(ldData.channelList[0].serverIp, mainData);
             DB db = new DB(connectionString, mainData);
 
-            if (ReloadDbWithNewJob(ldData, identifier, dbList, selectedDbIndex, out selectedJobIndex))
+            // The new job list is read aside and put in place with its index under the lock that the reader thread takes
+            List<DatabaseType> newDbList = new List<DatabaseType>(dbList);
+            newDbList[selectedDbIndex] = new DatabaseType() { ip = dbList[selectedDbIndex].ip, port = dbList[selectedDbIndex].port };
+            if (ReloadDbWithNewJob(ldData, identifier, newDbList, selectedDbIndex, out int newJobIndex))
             {
                 lock (ldData)
                 {
+                    dbList[selectedDbIndex] = newDbList[selectedDbIndex];
+                    selectedJobIndex = newJobIndex;
                     foreach (ChannelViewType channel in ldData.channelList)
                     {
                         channel.identifier = identifier;
@@ -931,14 +936,17 @@ namespace BottomHole
                                 channelListForSavingDataInDb.Add(channels[i]);
                             }
 
-                            foreach (UnitType unit in dbList[selectedDbIndex].jobList[selectedJobIndex].unitList)
+                            lock (ldData)
                             {
-                                int index = unit.channelList.FindIndex(x => x.name == channels[i].channelName);
-                                if (index != -1)
+                                foreach (UnitType unit in dbList[selectedDbIndex].jobList[selectedJobIndex].unitList)
                                 {
-                                    ChannelType channel = unit.channelList[index];
-                                    dbChannels.Last().nameUser = dictionary.AddPrefixToTranslations(channel.channelTranslations, dictionary.Translate("BottomHole_Prefix") + " ");
-                                    if (CheckIfChannelNameIsMoreThanOne(channels, i)) dbChannels.Last().nameUser = dictionary.AddSuffixToTranslations(dbChannels.Last().nameUser, " " + channels[i].unitConnection);
+                                    int index = unit.channelList.FindIndex(x => x.name == channels[i].channelName);
+                                    if (index != -1)
+                                    {
+                                        ChannelType channel = unit.channelList[index];
+                                        dbChannels.Last().nameUser = dictionary.AddPrefixToTranslations(channel.channelTranslations, dictionary.Translate("BottomHole_Prefix") + " ");
+                                        if (CheckIfChannelNameIsMoreThanOne(channels, i)) dbChannels.Last().nameUser = dictionary.AddSuffixToTranslations(dbChannels.Last().nameUser, " " + channels[i].unitConnection);
+                                    }
                                 }
                             }
                         }
@@ -1116,11 +1124,14 @@ namespace BottomHole
 
         private ChannelType FindChannelOriginInDbList(ChannelViewType channel)
         {
-            int indexUnit = dbList[selectedDbIndex].jobList[selectedJobIndex].unitList.FindIndex(x => x.connection == channel.unitConnection);
-            if (indexUnit == -1) return null;
-            int indexChannel = dbList[selectedDbIndex].jobList[selectedJobIndex].unitList[indexUnit].channelList.FindIndex(x => x.name == channel.channelName);
-            if (indexChannel == -1) return null;
-            return dbList[selectedDbIndex].jobList[selectedJobIndex].unitList[indexUnit].channelList[indexChannel];
+            lock (ldData)
+            {
+                int indexUnit = dbList[selectedDbIndex].jobList[selectedJobIndex].unitList.FindIndex(x => x.connection == channel.unitConnection);
+                if (indexUnit == -1) return null;
+                int indexChannel = dbList[selectedDbIndex].jobList[selectedJobIndex].unitList[indexUnit].channelList.FindIndex(x => x.name == channel.channelName);
+                if (indexChannel == -1) return null;
+                return dbList[selectedDbIndex].jobList[selectedJobIndex].unitList[indexUnit].channelList[indexChannel];
+            }
         }
 
         private bool CreateTableInDatabase(string identifier, List<ChannelListType> newChannels, string generatedTableName, string generatedUnitName)
