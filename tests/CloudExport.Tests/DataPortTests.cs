@@ -196,6 +196,74 @@ public class DataPortTests : IDisposable
         await job.Stop();
     }
 
+    /// <summary>
+    /// Plays the device on each connection that the listener takes
+    /// </summary>
+    private void ServeModbusTcp(TcpListener listener, ModbusDevice device)
+    {
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                var client = await listener.AcceptTcpClientAsync(cts.Token);
+                _ = Task.Run(async () =>
+                {
+                    using (client)
+                    {
+                        var stream = client.GetStream();
+                        var header = new byte[7];
+                        while (true)
+                        {
+                            await stream.ReadExactlyAsync(header, cts.Token);
+                            var pdu = new byte[(header[4] << 8 | header[5]) - 1];
+                            await stream.ReadExactlyAsync(pdu, cts.Token);
+                            var answer = device.Answer(pdu);
+                            BinaryPrimitives.WriteUInt16BigEndian(header.AsSpan(4), (ushort)(answer.Length + 1));
+                            await stream.WriteAsync((byte[])[.. header, .. answer], cts.Token);
+                        }
+                    }
+                });
+            }
+        });
+    }
+
+    /// <summary>
+    /// A restart while the old worker is still busy with its read: the new worker keeps its own client and reads on
+    /// </summary>
+    [Fact]
+    public async Task ModbusRestartWhileTheWorkerIsBusyReadsOn()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var device = new ModbusDevice();
+        device.Holding[10] = 65000;
+        ServeModbusTcp(listener, device);
+        var config = new PortConfig_ModbusTCP { PortType = DataPortTypes.Ethernet_Modbus, IP = "127.0.0.1", Port = ((IPEndPoint)listener.LocalEndpoint).Port, ReadingIntervalMSec = 100, FixedName = "Pump", UIDSource = UIDSources.FromConfig, UID = "P1", ReceiveTimeoutSec = 0 };
+        config.ChannelList.Add(Mb("H10", ModbusFunctions.Registers, 10, ModbusDataTypes.UInt16));
+        var connector = DataPortBase.New("J0P0", config, "CLOUD-1", null).DataConnector;
+        int connects = 0, reads = 0;
+        var reconnected = new TaskCompletionSource();
+        connector.Connected += _ =>
+        {
+            if (Interlocked.Increment(ref connects) == 2)
+                reconnected.TrySetResult();
+        };
+        connector.DataReceived += (_, _) =>
+        {
+            // the first read restarts the port and goes on until the new worker connects (at most 1 s)
+            if (Interlocked.Increment(ref reads) == 1)
+            {
+                connector.Restart();
+                reconnected.Task.Wait(TimeSpan.FromSeconds(1));
+            }
+        };
+
+        connector.Start();
+        Assert.True(await TempFolder.WaitUntil(() => Task.FromResult(Volatile.Read(ref reads) >= 5)));
+        Assert.Equal(2, connects);
+        connector.Stop();
+    }
+
     private static ushort Crc16(ReadOnlySpan<byte> data)
     {
         ushort crc = 0xFFFF;

@@ -76,7 +76,7 @@ public abstract class ModbusConnectorBase : DataConnector
             return false;
         }
     }
-    private async void WorkerTask(CancellationTokenSource workerCts)
+    private async Task WorkerTask(CancellationTokenSource workerCts)
     {
         while (!workerCts.IsCancellationRequested)
         {
@@ -307,7 +307,13 @@ public abstract class ModbusConnectorBase : DataConnector
     public override void Restart()
     {
         Stop();
-        Start();
+        Task.Run(async () =>
+        {
+            // the old worker disposes its client before the new worker makes its own
+            if (worker != null)
+                await worker;
+            Start();
+        });
     }
     public override void Send(byte[] data)
     {
