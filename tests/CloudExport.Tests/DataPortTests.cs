@@ -341,6 +341,25 @@ public class DataPortTests : IDisposable
         await job.Stop();
     }
 
+    /// <summary>
+    /// A work-hours file caught half written (empty) is not read as zero hours: the input that is on does not write
+    /// one second over it
+    /// </summary>
+    [Fact]
+    public async Task OwaIOsWorkhoursFileThatCannotBeReadIsNotOverwritten()
+    {
+        DeviceState("din3=1\n");
+        var w3 = folder.Write("workhours/w3", "");
+        var port = new PortConfig_OwaIOs { Folder = Path.GetDirectoryName(w3) };
+        port.ChannelList.Add(new ChannelConfig_OwaIO { ChannelUId = "D3", InputType = OwaIOsDataTypes.Discrete, InputNumber = 3 });
+        port.ChannelList.Add(new ChannelConfig_OwaIO { ChannelUId = "W3", InputType = OwaIOsDataTypes.WorkhoursRelative, InputNumber = 3 });
+
+        var job = StartJob(port, DataPortTypes.OWA_IOs, new MiviRa());
+        await AssertRecorded(job, new() { ["D3"] = 1 });
+        Assert.Equal("", File.ReadAllText(w3));
+        await job.Stop();
+    }
+
     [Fact]
     public async Task OwaGpsLocationIsWrittenFromTheDevice()
     {

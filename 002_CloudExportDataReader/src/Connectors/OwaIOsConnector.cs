@@ -176,7 +176,7 @@ namespace CloudExport.DataReader.Connectors
             catch (Exception ex)
             {
                 logger.Error(ex, "ReadWorkhoursFromFile error");
-                return 0;
+                return -1;
             }
         }
 
@@ -246,8 +246,8 @@ namespace CloudExport.DataReader.Connectors
                         // read seconds from file
                         var workhoursInSeconds = await ReadWorkhoursFromFileAsync(channelConfig.InputNumber, token);
 
-                        // if pinState increment workhours
-                        if (pinState)
+                        // if pinState increment workhours, unless the file could not be read (-1)
+                        if (pinState && workhoursInSeconds >= 0)
                             await WriteWorkhoursToFileAsync(channelConfig.InputNumber, ++workhoursInSeconds, token);
 
                         ret = workhoursInSeconds;
