@@ -228,6 +228,38 @@ public class DataPortTests : IDisposable
     }
 
     /// <summary>
+    /// The unit's name and uid come from its channels, listed after a value channel: the values before and after them
+    /// are the named unit's
+    /// </summary>
+    [Fact]
+    public async Task ModbusUnitNamedByAChannelAfterAValueChannelIsRecorded()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var device = new ModbusDevice();
+        device.Holding[10] = 7;
+        device.Holding[11] = 9;
+        device.Holding[20] = 0x5055; // "PUMP"
+        device.Holding[21] = 0x4D50;
+        device.Holding[30] = 0x5537; // "U7"
+        ServeModbusTcp(listener, device);
+        var port = new PortConfig_ModbusTCP { IP = "127.0.0.1", Port = ((IPEndPoint)listener.LocalEndpoint).Port, ReadingIntervalMSec = 100, UnitNamesSource = UnitNamesSources.AutoDetect };
+        port.ChannelList.Add(Mb("H10", ModbusFunctions.Registers, 10, ModbusDataTypes.UInt16));
+        var name = Mb("NAME", ModbusFunctions.Registers, 20, ModbusDataTypes.String, 4);
+        name.DataType = ChannelDataTypes.UnitName;
+        port.ChannelList.Add(name);
+        var uid = Mb("UID", ModbusFunctions.Registers, 30, ModbusDataTypes.String, 2);
+        uid.DataType = ChannelDataTypes.UnitUID;
+        port.ChannelList.Add(uid);
+        port.ChannelList.Add(Mb("H11", ModbusFunctions.Registers, 11, ModbusDataTypes.UInt16));
+
+        var job = StartJob(port, DataPortTypes.Ethernet_Modbus);
+        await AssertRecorded(job, new() { ["H10"] = 7, ["H11"] = 9 });
+        Assert.Equal("PUMP", job.Units[0].Name.Trim());
+        await job.Stop();
+    }
+
+    /// <summary>
     /// A restart while the old worker is still busy with its read: the new worker keeps its own client and reads on
     /// </summary>
     [Fact]

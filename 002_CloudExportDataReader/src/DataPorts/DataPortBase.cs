@@ -143,7 +143,8 @@ namespace CloudExport.DataReader.DataPorts
                             {
                                 var ch = PortConfig.ChannelList[idx];
 
-                                if (ch.DataType == ChannelDataTypes.UnitName)
+                                // a unit starts with the record, and each unit name after the record's first starts the next unit
+                                if (idx == 0 || (ch.DataType == ChannelDataTypes.UnitName && PortConfig.ChannelList.FindIndex(c => c.DataType == ChannelDataTypes.UnitName) < idx))
                                 {
                                     Units.Add(new Unit(this, "", "", "", []));
                                 }
