@@ -275,7 +275,7 @@ namespace CloudExport.App.Controllers
                     //logs: Get container logs
                     case "logs":
                         string command_logs = string.IsNullOrEmpty(arg) ? command + " " + imageOrContainerName : $"{command} --tail {arg} {imageOrContainerName}";
-                        var result4 = await _dockerApiClient.ExecuteDockerCommandAsync(command_logs ?? "", false, 100);
+                        var result4 = await _dockerApiClient.ExecuteDockerCommandAsync(command_logs ?? "", false, 5000);
                         return Ok(result4);
 
                     //error
