@@ -133,6 +133,18 @@ public class WebAppTests : IClassFixture<WebAppFixture>
     }
 
     /// <summary>
+    /// Stopping the SSH tunnel answers as the docker stop of its container does (here it fails, without a docker engine)
+    /// </summary>
+    [Fact]
+    public async Task StopSshTunnelAnswersAsTheDockerStopOfItsContainer()
+    {
+        var stop = await Client.PostAsync("api/docker/stop/ssh-tunnel-device", null);
+        var tunnel = await Client.PostAsync("api/stopsshtunnel", null);
+        Assert.Equal(stop.StatusCode, tunnel.StatusCode);
+        Assert.Equal(await stop.Content.ReadAsStringAsync(), await tunnel.Content.ReadAsStringAsync());
+    }
+
+    /// <summary>
     /// AppConfig uploaded and read by the app; licence id set (the licence server refuses, so nothing starts by itself);
     /// job 1 started through the API records the simulator into the DB; its values, status and properties are served.
     /// </summary>

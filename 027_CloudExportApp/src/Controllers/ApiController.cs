@@ -533,7 +533,7 @@ namespace CloudExport.App.Controllers
         public async Task<IActionResult> StopSshTunnel()
         {
             var result = await DockerCommand("stop", "ssh-tunnel-device");
-            return Ok(result);
+            return result;
         }
 
         [HttpPost("setnewvalue")]
