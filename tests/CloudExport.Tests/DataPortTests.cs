@@ -174,21 +174,7 @@ public class DataPortTests : IDisposable
         using var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         var (port, device, expected) = ModbusCase(new PortConfig_ModbusTCP { IP = "127.0.0.1", Port = ((IPEndPoint)listener.LocalEndpoint).Port }, swapBytes, swapRegisters);
-        _ = Task.Run(async () =>
-        {
-            using var client = await listener.AcceptTcpClientAsync(cts.Token);
-            var stream = client.GetStream();
-            var header = new byte[7];
-            while (true)
-            {
-                await stream.ReadExactlyAsync(header, cts.Token);
-                var pdu = new byte[(header[4] << 8 | header[5]) - 1];
-                await stream.ReadExactlyAsync(pdu, cts.Token);
-                var answer = device.Answer(pdu);
-                BinaryPrimitives.WriteUInt16BigEndian(header.AsSpan(4), (ushort)(answer.Length + 1));
-                await stream.WriteAsync((byte[])[.. header, .. answer], cts.Token);
-            }
-        });
+        ServeModbusTcp(listener, device);
 
         var job = StartJob(port, DataPortTypes.Ethernet_Modbus);
         await AssertRecorded(job, expected);
