@@ -98,11 +98,7 @@ namespace dmsCloudService.Services
                             }
                             else if (!AreJobsEqual(newJob, jobsMap[newJob.Identifier]))
                             {
-                                JobResponse jobResponse;
-                                lock (jobResponses)
-                                {
-                                    jobResponse = jobResponses.FirstOrDefault(c => c.Identifier == newJob.Identifier);
-                                }
+                                JobResponse jobResponse = FindJobResponse(newJob.Identifier);
 
                                 if (jobResponse != null)
                                 {
@@ -137,11 +133,7 @@ namespace dmsCloudService.Services
 
         private async Task UpdateJobStatus(object sender, KeyValuePair<string, ExportStatus> exportJob)
         {
-            JobResponse job;
-            lock (jobResponses)
-            {
-                job = jobResponses.FirstOrDefault(c => c.Identifier == exportJob.Key);
-            }
+            JobResponse job = FindJobResponse(exportJob.Key);
             if (job == null)
             {
                 job = await jobService.GetByIdentifier(exportJob.Key);
@@ -237,11 +229,7 @@ namespace dmsCloudService.Services
             try
             {
                 statusUpdateAction.Invoke(job);
-                JobResponse cachedJob;
-                lock (jobResponses)
-                {
-                    cachedJob = jobResponses.FirstOrDefault(c => c.Identifier == job.Identifier);
-                }
+                JobResponse cachedJob = FindJobResponse(job.Identifier);
                 if (cachedJob != null)
                 {
                     cachedJob.Identifier = job.Identifier;
@@ -308,14 +296,21 @@ namespace dmsCloudService.Services
             }
         }
 
+        /// <summary>
+        /// The cached job response of a job; the cache is read under its lock, as the job poll and the event handlers run on other threads
+        /// </summary>
+        private JobResponse FindJobResponse(string identifier)
+        {
+            lock (jobResponses)
+            {
+                return jobResponses.FirstOrDefault(c => c.Identifier == identifier);
+            }
+        }
+
         public async Task UpdateJob(object sender, string jobIdentifier)
         {
             JobResponse job = await jobService.GetByIdentifier(jobIdentifier);
-            JobResponse jobResponseToUpdate;
-            lock (jobResponses)
-            {
-                jobResponseToUpdate = jobResponses.FirstOrDefault(c => c.Identifier == jobIdentifier);
-            }
+            JobResponse jobResponseToUpdate = FindJobResponse(jobIdentifier);
             if(jobResponseToUpdate != null)
             {
                 jobResponseToUpdate.StartTime = job.StartTime;
