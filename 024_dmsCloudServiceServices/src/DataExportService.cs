@@ -161,7 +161,7 @@ namespace dmsCloudService.Services
                 {
                     var job = await this.dmsCloudApiClient.GetJobByIdentifier(identifier, this.exportMonitor.AccessToken, this.exportMonitor.Headers);
                     var channelIds = new List<int>();
-                    foreach (var progressChannel in this.exportMonitor.ExportChannels)
+                    foreach (var progressChannel in this.exportMonitor.ExportChannels.Where(c => c.JobIdentifier == identifier))
                     {
                         var channel = job?.Units?.FirstOrDefault(c => c.Connection == progressChannel.UnitConnection)?.Channels?.FirstOrDefault(c => c.Name == progressChannel.Channel.Name);
                         if (channel != null)
@@ -330,7 +330,7 @@ namespace dmsCloudService.Services
             // stop time is not defined.
             if (!request.StopTime.HasValue)
             {
-                Task.Factory.StartNew(async () => await CheckAndAddNewItemsToExport(exportMonitor.ExportId, token));
+                Task.Factory.StartNew(async () => await CheckAndAddNewItemsToExport(exportMonitor.ExportId, request.Identifier, token));
             }
         }
 
@@ -585,10 +585,10 @@ namespace dmsCloudService.Services
             }
         }
 
-        private async Task CheckAndAddNewItemsToExport(Guid exportId, CancellationToken token)
+        private async Task CheckAndAddNewItemsToExport(Guid exportId, string exportJobIdentifier, CancellationToken token)
         {
             var jobUnitDictionary = new Dictionary<string, Dictionary<string, List<string>>>();
-            foreach (var jobIdentifier in this.exportMonitor.GetCurrentExportingJobIdentifiers())
+            foreach (var jobIdentifier in this.exportMonitor.GetCurrentExportingJobIdentifiers().Where(c => c == exportJobIdentifier))
             {
                 jobUnitDictionary.Add(jobIdentifier, new Dictionary<string, List<string>>());
                 foreach (var unitConnection in this.exportMonitor.GetCurrentExportingUnitConnectionsByJobIdentifier(jobIdentifier))
@@ -735,17 +735,24 @@ namespace dmsCloudService.Services
                     continue;
                 }
 
-                var events = await this.eventRepository.GetNewerEventsByJobIdentifierAndType(jobIdentifier, eventType, lastModificationDateTime);
-                if (events.Any())
+                try
                 {
-                    await this.dmsCloudApiClient.PostEvents(jobId, dmsJob, events, requiresSpecialPrivileges, this.exportMonitor.AccessToken, this.exportMonitor.Headers);
-                    lastModificationDateTime = events.Max(c => c.ModificationDateTimeUTC);
-                }
+                    var events = await this.eventRepository.GetNewerEventsByJobIdentifierAndType(jobIdentifier, eventType, lastModificationDateTime);
+                    if (events.Any())
+                    {
+                        await this.dmsCloudApiClient.PostEvents(jobId, dmsJob, events, requiresSpecialPrivileges, this.exportMonitor.AccessToken, this.exportMonitor.Headers);
+                        lastModificationDateTime = events.Max(c => c.ModificationDateTimeUTC);
+                    }
 
-                dmsJob = await this.jobRepository.GetJobByIdentifier(jobIdentifier);
-                if ((dmsJob.StopDateTime != null || !dmsJob.IsLive) && dmsJob.StartDateTime != null)
+                    dmsJob = await this.jobRepository.GetJobByIdentifier(jobIdentifier);
+                    if ((dmsJob.StopDateTime != null || !dmsJob.IsLive) && dmsJob.StartDateTime != null)
+                    {
+                        break;
+                    }
+                }
+                catch (Exception e)
                 {
-                    break;
+                    log.LogWarning($"Error while exporting {eventType} events for job " + jobIdentifier + ": " + e.Message + "\n" + e.StackTrace);
                 }
 
                 await Task.Delay(5000);
@@ -782,17 +789,24 @@ namespace dmsCloudService.Services
                     continue;
                 }
 
-                var jobProperties = await this.jobPropertyRepository.GetNewerByJobIdentifier(jobIdentifier, lastModificationDateTime);
-                if (jobProperties.Any())
+                try
                 {
-                    await this.dmsCloudApiClient.PostJobProperties(jobId, dmsJob, jobProperties, jobPropertySettings.AllChannels.RequiresSpecialPrivileges, this.exportMonitor.AccessToken, this.exportMonitor.Headers);
-                    lastModificationDateTime = jobProperties.Max(c => c.ModificationDateTimeUTC);
-                }
+                    var jobProperties = await this.jobPropertyRepository.GetNewerByJobIdentifier(jobIdentifier, lastModificationDateTime);
+                    if (jobProperties.Any())
+                    {
+                        await this.dmsCloudApiClient.PostJobProperties(jobId, dmsJob, jobProperties, jobPropertySettings.AllChannels.RequiresSpecialPrivileges, this.exportMonitor.AccessToken, this.exportMonitor.Headers);
+                        lastModificationDateTime = jobProperties.Max(c => c.ModificationDateTimeUTC);
+                    }
 
-                dmsJob = await this.jobRepository.GetJobByIdentifier(jobIdentifier);
-                if ((dmsJob.StopDateTime != null || !dmsJob.IsLive) && dmsJob.StartDateTime != null)
+                    dmsJob = await this.jobRepository.GetJobByIdentifier(jobIdentifier);
+                    if ((dmsJob.StopDateTime != null || !dmsJob.IsLive) && dmsJob.StartDateTime != null)
+                    {
+                        break;
+                    }
+                }
+                catch (Exception e)
                 {
-                    break;
+                    log.LogWarning($"Error while exporting job properties for job " + jobIdentifier + ": " + e.Message + "\n" + e.StackTrace);
                 }
 
                 await Task.Delay(5000);

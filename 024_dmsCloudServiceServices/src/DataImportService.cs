@@ -270,6 +270,7 @@ namespace dmsCloudService.Services
                         Header = "Import data error",
                         Messages = new[] {errorMessage }
                     });
+                    await Task.Delay(new TimeSpan(0, 0, 10));
                 }
             }
             while ((jobChannelDataResponse == null || jobChannelDataResponse.DelaySeconds != null || (jobChannelDataResponse.Channels != null && jobChannelDataResponse.Channels.Any())) 
@@ -372,6 +373,7 @@ namespace dmsCloudService.Services
                         Header = "Import events error",
                         Messages = new[] {errorMessage }
                     });
+                    await Task.Delay(new TimeSpan(0, 0, 10));
                 }
             }
             while (!importJob.CancellationTokenSource.Token.IsCancellationRequested && importJob.Status != Enums.ImportStatus.Completed);
@@ -443,6 +445,7 @@ namespace dmsCloudService.Services
                         Header = "Import job properties error",
                         Messages = new[] { errorMessage }
                     });
+                    await Task.Delay(new TimeSpan(0, 0, 10));
                 }
             }
             while (!importJob.CancellationTokenSource.Token.IsCancellationRequested && importJob.Status != Enums.ImportStatus.Completed);

@@ -89,7 +89,7 @@ namespace dmsCloudService.Tests
 
         public ChannelService ChannelService() => new ChannelService(Dms, ExportMonitor);
 
-        public DataExportService ExportService() => new DataExportService(NullLogger<DataExportService>.Instance, Dms, Dms, Dms, Dms, Dms, Dms, Auth, CloudClient,
+        public DataExportService ExportService(DmsCloudApiClient cloud = null) => new DataExportService(NullLogger<DataExportService>.Instance, Dms, Dms, Dms, Dms, Dms, Dms, Auth, cloud ?? CloudClient,
             ExportMonitor, new UnitsCache(Dms, Dms), ChannelService(), null, Mapper);
 
         public DataImportService ImportService() => new DataImportService(ExportMonitor, ImportMonitor, Dms, Dms, Dms, Dms, Dms, Dms, Dms, CloudClient, null, Mapper,

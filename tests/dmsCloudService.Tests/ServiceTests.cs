@@ -16,6 +16,7 @@ using dmsCloudService.Services.Monitors;
 using dmsCloudService.Services.Requests;
 using dmsCloudService.Services.Responses;
 using dmsCloudService.Services.Settings;
+using DmsCloud;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 
@@ -182,7 +183,7 @@ namespace dmsCloudService.Tests
         }
 
         [Fact]
-        public async Task DataExportService_exports_events_and_job_properties_to_a_cloud_job_that_has_none()
+        public async Task DataExportService_exports_events_and_job_properties_to_a_cloud_job_that_has_none_after_a_failed_post()
         {
             await using var c = await Context.Start();
             var job = c.Dms.AddJob("J1", Start, Start.AddHours(1), ("COM1", "Pump 1", new[] { "a" }));
@@ -193,9 +194,12 @@ namespace dmsCloudService.Tests
             c.Dms.JobProperties.Add(new JobProperty { Id = 1, Property_Name = "Well", Property_Value = "W-1", ModificationDateTimeUTC = Start });
             c.Settings(Context.All("Events"), Context.All("Job Properties"));
             var cloudJob = await c.CloudClient.CreateJob(job, c.Dms.Units["J1"], "L1", Guid.NewGuid(), "token", null);
+            // the first post of events and of job properties fails as on a dropped connection; each is sent again
+            var cloud = new DmsCloudApiClient(new HttpClient(new DroppedRequests((request, number) =>
+                request.StartsWith("POST") && (request.EndsWith("/events") || request.EndsWith("/properties")) && number == 1)) { BaseAddress = new Uri(c.CloudClient.BaseUrl) });
 
-            await c.ExportService().ExportJobProperties("J1", cloudJob.Id, CancellationToken.None);
-            await c.ExportService().ExportEvents("J1", cloudJob.Id, CancellationToken.None);
+            await c.ExportService(cloud).ExportEvents("J1", cloudJob.Id, CancellationToken.None);
+            await c.ExportService(cloud).ExportJobProperties("J1", cloudJob.Id, CancellationToken.None);
             var stored = c.Store.Jobs.Single();
             await Context.Until(() => stored.Events.Count == 3);
 
@@ -203,6 +207,46 @@ namespace dmsCloudService.Tests
             Assert.Equal(new[] { ("Pump Alarm", "inactive"), ("Pump Event", "inactive"), ("Pump Warning", "inactive") },
                 stored.Events.Select(e => (e.Text, e.EventState)).OrderBy(e => e.Text));
             Assert.Equal(("Well", "W-1"), (stored.JobProperties.Single().Name, stored.JobProperties.Single().Value));
+        }
+
+        [Fact]
+        public async Task DataExportService_exports_a_channel_that_a_live_job_gets_once_when_two_jobs_are_exported()
+        {
+            await using var c = await Context.Start();
+            foreach (var job in new[] { "J1", "J2" })
+            {
+                c.Dms.AddJob(job, Start, null, ("COM1", "Pump 1", new[] { "c1" }));
+                c.Dms.AddRow(job, "COM1", Start.AddSeconds(1), new Dictionary<string, double> { ["c1"] = 1 });
+            }
+            var service = await c.StartService();
+            (await service.PostAsJsonAsync("/api/export/start", new ExportJobDataRequest { JobIdentifiers = new[] { "J1", "J2" } })).EnsureSuccessStatusCode();
+
+            // J1's unit gets a channel during the export; each job's watcher looks for new channels every 10 s
+            await c.Dms.InsertChannel("J1", "COM1", "c2", "bar", "c2", "");
+            c.Dms.AddRow("J1", "COM1", Start.AddSeconds(2), new Dictionary<string, double> { ["c1"] = 2, ["c2"] = 5 });
+            List<DataPoint> Points() { lock (c.Store.Lock) { return c.Store.Jobs.Single(j => j.Identifier == "J1").Units.Single().Channels.Where(ch => ch.Name == "c2").SelectMany(ch => c.Store.Data[ch.Id]).ToList(); } }
+            await Context.Until(() => Points().Count > 0, 30);
+            await Task.Delay(3000);
+
+            Assert.Equal(5, Points().Single().Value);
+        }
+
+        [Fact]
+        public async Task DataExportService_drops_only_the_exported_channels_of_each_job()
+        {
+            await using var c = await Context.Start();
+            var j1 = await CloudJob(c, "J1", 3);
+            var j2 = await CloudJob(c, "J2", 3);
+            c.ExportMonitor.ExportId = Guid.NewGuid();
+            // J1 exports p1 alone, J2 exports p1 and p2 of a unit with the same connection
+            foreach (var (job, channel) in new[] { ("J1", "p1"), ("J2", "p1"), ("J2", "p2") })
+            {
+                c.ExportMonitor.ExportChannels.Add(new ExportChannel { JobIdentifier = job, UnitConnection = "COM1", Channel = new ChannelResponse { Name = channel } });
+            }
+
+            await c.ExportService().DropExportData();
+
+            Assert.Equal(new[] { 0, 3, 0, 0 }, new[] { j1, j2 }.SelectMany(j => j.Units.Single().Channels).Select(ch => c.Store.Data[ch.Id].Count));
         }
 
         [Fact]
@@ -271,33 +315,51 @@ namespace dmsCloudService.Tests
         }
 
         /// <summary>
-        /// Sends to the cloud stand-in; the first channel data request fails as on a dropped connection
+        /// Sends to the cloud stand-in; a request that the rule picks, by "METHOD path" and its number among such requests, fails as on a dropped connection
         /// </summary>
-        private sealed class FirstDataRequestFails : DelegatingHandler
+        private sealed class DroppedRequests : DelegatingHandler
         {
-            private int dataRequests;
+            private readonly Func<string, int, bool> drops;
 
-            public FirstDataRequestFails() : base(new HttpClientHandler()) { }
+            public List<(string Request, DateTime Time)> Sent { get; } = new List<(string, DateTime)>();
+
+            public DroppedRequests(Func<string, int, bool> drops) : base(new HttpClientHandler()) { this.drops = drops; }
 
             protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken token)
-                => request.RequestUri.AbsolutePath.EndsWith("/data") && Interlocked.Increment(ref dataRequests) == 1
-                    ? throw new HttpRequestException("connection reset") : base.SendAsync(request, token);
+            {
+                var name = request.Method + " " + request.RequestUri.AbsolutePath;
+                int number;
+                lock (Sent)
+                {
+                    Sent.Add((name, DateTime.UtcNow));
+                    number = Sent.Count(s => s.Request == name);
+                }
+                return drops(name, number) ? throw new HttpRequestException("connection reset") : base.SendAsync(request, token);
+            }
         }
 
         [Fact]
-        public async Task DataImportService_imports_the_data_after_a_failed_first_data_request()
+        public async Task DataImportService_imports_the_data_after_a_failed_first_data_request_and_pauses_before_each_retry()
         {
             await using var c = await Context.Start();
             var cloudJob = await CloudJob(c, "J9", 3);
-            var cloud = new DmsCloudApiClient(new HttpClient(new FirstDataRequestFails()) { BaseAddress = new Uri(c.CloudClient.BaseUrl) });
+            // the first data request fails, and every events and job properties request
+            var requests = new DroppedRequests((request, number) => request.EndsWith("/data") && number == 1 || request.EndsWith("/events") || request.EndsWith("/properties"));
+            var cloud = new DmsCloudApiClient(new HttpClient(requests) { BaseAddress = new Uri(c.CloudClient.BaseUrl) });
             var service = new DataImportService(c.ExportMonitor, c.ImportMonitor, c.Dms, c.Dms, c.Dms, c.Dms, c.Dms, c.Dms, c.Dms, cloud, null, c.Mapper,
                 NullLogger<DataImportService>.Instance);
 
             var response = await service.ImportJobsFromCloudAsync(new[] { new ImportJobRequest { Id = cloudJob.Id, Identifier = "J9" } });
-            await Context.Until(() => response.Jobs[cloudJob.Id].Status == ImportStatus.Completed);
+            await Context.Until(() => response.Jobs[cloudJob.Id].Status == ImportStatus.Completed, 30);
 
-            Assert.Equal("Import data error", response.Jobs[cloudJob.Id].ErrorLogs.Single().Header);
             Assert.Equal(new[] { 1.5, 3, 4.5 }, c.Dms.Rows["J9|COM1"].Select(r => (double)r["p1"]));
+            // a failed request is asked again after a pause, not at once
+            var errors = response.Jobs[cloudJob.Id].ErrorLogs.ToList().GroupBy(e => e.Header).ToDictionary(g => g.Key, g => g.Count());
+            Assert.Equal(1, errors["Import data error"]);
+            Assert.InRange(errors["Import events error"], 1, 3);
+            Assert.InRange(errors["Import job properties error"], 1, 3);
+            var dataRequests = requests.Sent.Where(s => s.Request.EndsWith("/data")).Select(s => s.Time).ToList();
+            Assert.True(dataRequests[1] - dataRequests[0] > TimeSpan.FromSeconds(5));
         }
 
         [Fact]
