@@ -255,6 +255,7 @@ namespace Outlook
                                 if (oContact.FullName == newContact.fullName)
                                 {
                                     oContact.Email1Address = newContact.emailAddress;
+                                    oContact.Save();
                                     contactExists = true;
                                     contactItem = oContact;
                                     break;
@@ -357,6 +358,7 @@ namespace Outlook
                                 if (oContact.FullName == newContact.fullName)
                                 {
                                     oContact.Email1Address = newContact.emailAddress;
+                                    oContact.Save();
                                     contactExists = true;
                                     contactItem = oContact;
                                     break;
@@ -468,6 +470,7 @@ namespace Outlook
                                 if (oContact.FullName == newContact.fullName)
                                 {
                                     oContact.Email1Address = newContact.emailAddress;
+                                    oContact.Save();
                                     contactExists = true;
                                     contactItem = oContact;
                                     break;

@@ -79,15 +79,15 @@ namespace Outlook
             }
             return match.Groups[1].Value + domainName;
         }
-        public static void SendEmail(string to, string subject, string body, string attachment, bool display = true, bool useSignature = true)
+        public static string SendEmail(string to, string subject, string body, string attachment, bool display = true, bool useSignature = true)
         {
-            SendEmail(new string[] { to }, subject, body, new string[] { attachment }, display, useSignature);
+            return SendEmail(new string[] { to }, subject, body, new string[] { attachment }, display, useSignature);
         }
-        public static void SendEmail(string to, string subject, string body, bool display = true, bool useSignature = true)
+        public static string SendEmail(string to, string subject, string body, bool display = true, bool useSignature = true)
         {
             // A null attachment array is passed on, and the array overload skips the attachment
             // step when it is null.
-            SendEmail(new string[] { to }, subject, body, (string[])null, display, useSignature);
+            return SendEmail(new string[] { to }, subject, body, (string[])null, display, useSignature);
         }
 
         public static Microsoft.Office.Interop.Outlook.Account GetAccountForEmailAddress(Microsoft.Office.Interop.Outlook.Application application, string smtpAddress)

@@ -628,6 +628,12 @@ namespace PLCComm
 
                         IsConnected = true;
                     }
+                    else
+                    {
+                        // no bytes: the remote side closed the connection
+                        IsConnected = false;
+                        return;
+                    }
                     dataPortObject.socket.BeginReceive(dataPortObject.tempBuffer, 0, DataPortObject.TEMPORARY_BUFFERSIZE, SocketFlags.None, new AsyncCallback(ReadCallback), dataPortObject);
                 }
             }
@@ -928,7 +934,7 @@ namespace PLCComm
                         for (int i = 0; i < PACKET_HEADERSIZE + dataSize; i++)
                             calculatedCheckSum += fifoBuffer.showByte(i);
 
-                        if (calculatedCheckSum != readedCheckSum)
+                        if ((calculatedCheckSum & 0xFFFF) != readedCheckSum)
                         {
                             fifoBuffer.ReadByte();
                             return Commands.INVALID_DATA;

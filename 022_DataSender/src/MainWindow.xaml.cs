@@ -536,6 +536,7 @@ namespace DataSender
 
         private void AddNewInstance()
         {
+            if (currentDbIndex == -1 || currentJobIndex == -1) return;
             AddNewInstance addNewInstance = new AddNewInstance(mainData, dictionary);
             addNewInstance.Owner = this;
             var dataSender = addNewInstance.ShowWindow();

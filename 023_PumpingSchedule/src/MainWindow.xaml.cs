@@ -687,8 +687,9 @@ namespace PumpingSchedule
 		{
 			if (currentDbIndex == -1 || currentJobIndex == -1) return;
 			if (databases[currentDbIndex].jobList[currentJobIndex].stopJob != DateTime.MinValue) return; //other db than current job
-			if (ReloadDbWithNewJob (ldData, identifier, databases, currentDbIndex, out currentJobIndex))
+			if (ReloadDbWithNewJob (ldData, identifier, databases, currentDbIndex, out int newJobIndex))
 			{
+				currentJobIndex = newJobIndex;
 				this.Dispatcher.Invoke (new Action (() =>
 				{
 					RefreshPumpingSchedule (false);
@@ -698,17 +699,18 @@ namespace PumpingSchedule
 
 		private bool ReloadDbWithNewJob(dmslib.LDData lddata, string identifier, List<dmslib.DatabaseType> dbList, int selectedDbIndex, out int selectedJobIndex)
 		{
-			//Reaload current database (if multiple databases are in UI, ignore others) and update list of current jobs and find new index for current job
+			//Reaload current database (if multiple databases are in UI, ignore others) and find new index for current job; the list of current jobs is updated only when the new job is in it
 			string connectionString = dmslib.DB.GetConnectionString(dbList[selectedDbIndex].ip, mainData);
 			dmslib.DB db = new dmslib.DB(connectionString, mainData);
-			dbList[selectedDbIndex].jobList = db.ReadJobList();
+			var jobList = db.ReadJobList();
 
 			selectedJobIndex = -1;
-			if (dbList[selectedDbIndex].jobList.Count > 0) selectedJobIndex = dbList[selectedDbIndex].jobList.FindIndex(x => x.identifier == identifier);
+			if (jobList.Count > 0) selectedJobIndex = jobList.FindIndex(x => x.identifier == identifier);
 
 			//New job was found, reload channels for new job and refresh pumping schedule
 			if (selectedJobIndex != -1)
 			{
+				dbList[selectedDbIndex].jobList = jobList;
 				return true;
 			}
 
