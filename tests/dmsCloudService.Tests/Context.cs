@@ -92,7 +92,7 @@ namespace dmsCloudService.Tests
         public DataExportService ExportService(DmsCloudApiClient cloud = null) => new DataExportService(NullLogger<DataExportService>.Instance, Dms, Dms, Dms, Dms, Dms, Dms, Auth, cloud ?? CloudClient,
             ExportMonitor, new UnitsCache(Dms, Dms), ChannelService(), null, Mapper);
 
-        public DataImportService ImportService() => new DataImportService(ExportMonitor, ImportMonitor, Dms, Dms, Dms, Dms, Dms, Dms, Dms, CloudClient, null, Mapper,
+        public DataImportService ImportService(DmsCloudApiClient cloud = null) => new DataImportService(ExportMonitor, ImportMonitor, Dms, Dms, Dms, Dms, Dms, Dms, Dms, cloud ?? CloudClient, null, Mapper,
             NullLogger<DataImportService>.Instance);
 
         public static async Task Until(Func<bool> condition, int seconds = 20)

@@ -346,10 +346,8 @@ namespace dmsCloudService.Tests
             // the first data request fails, and every events and job properties request
             var requests = new DroppedRequests((request, number) => request.EndsWith("/data") && number == 1 || request.EndsWith("/events") || request.EndsWith("/properties"));
             var cloud = new DmsCloudApiClient(new HttpClient(requests) { BaseAddress = new Uri(c.CloudClient.BaseUrl) });
-            var service = new DataImportService(c.ExportMonitor, c.ImportMonitor, c.Dms, c.Dms, c.Dms, c.Dms, c.Dms, c.Dms, c.Dms, cloud, null, c.Mapper,
-                NullLogger<DataImportService>.Instance);
 
-            var response = await service.ImportJobsFromCloudAsync(new[] { new ImportJobRequest { Id = cloudJob.Id, Identifier = "J9" } });
+            var response = await c.ImportService(cloud).ImportJobsFromCloudAsync(new[] { new ImportJobRequest { Id = cloudJob.Id, Identifier = "J9" } });
             await Context.Until(() => response.Jobs[cloudJob.Id].Status == ImportStatus.Completed, 30);
 
             Assert.Equal(new[] { 1.5, 3, 4.5 }, c.Dms.Rows["J9|COM1"].Select(r => (double)r["p1"]));
