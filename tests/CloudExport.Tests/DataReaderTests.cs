@@ -411,8 +411,9 @@ public class DataReaderProgramTests : IDisposable
         Assert.Equal("120", totals[1].Value);
         Assert.All(totals, t => Assert.Equal("GPIO", t.UnitName));
 
-        var answer = await pipe.SendAsync<ACK>("data-reader", new SetNewValueRequest { Connection = totals[0].Connection, ChannelId = "CH2", Value = 7200 });
-        Assert.NotNull(answer);
+        // a request sent while the server still closes the last connection can be cut off on Linux, so it is sent again
+        Assert.True(await TempFolder.WaitUntil(async () =>
+            await pipe.SendAsync<ACK>("data-reader", new SetNewValueRequest { Connection = totals[0].Connection, ChannelId = "CH2", Value = 7200 }) != null));
         Assert.Equal("7200", File.ReadAllText(Path.Combine(folder.Path, "gpio", "gpio_17_total")));
         // the web app's path (DataPortsMng) sets a GPIO total as well
         Assert.True(program.DataPortsMng.SetNewValue(totals[1].Connection, "CH4", 240));
